@@ -4,7 +4,7 @@ namespace SolnoRio.Loader.Core
     /// Use an item on yourself when a vital drops under a percentage, or an
     /// effect card runs out.
     /// </summary>
-    public sealed record AutoUseRule(AutoUseStat Stat, int ItemVNum, int Threshold, int CooldownMs = DefaultCooldownMs)
+    public sealed record AutoUseRule(AutoUseStat Stat, int ItemVNum, int Threshold, int CooldownMs = AutoUseRule.DefaultCooldownMs)
     {
         /// <summary>What the built-in rows of Auto use's tables start from.</summary>
         public const int DefaultCooldownMs = 2000;

@@ -1,0 +1,35 @@
+using Avalonia;
+
+namespace SolnoRio.Loader;
+
+/// <summary>The program's start: reads the command line, starts the allocation watch and the window.</summary>
+public static class Program
+{
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        ReadOptions(args);
+        using var watch = AllocationWatch.Start();
+        return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+    }
+
+    /// <summary>
+    /// <c>--minimized</c> starts the window minimized; <c>--section &lt;id&gt;</c> (or a bare id)
+    /// names the settings page to open.
+    /// </summary>
+    public static void ReadOptions(string[] args)
+    {
+        for (var i = 0; i < args.Length; i++)
+        {
+            if (args[i] == "--minimized")
+                LoaderOptions.StartMinimized = true;
+            else if (args[i] == "--section" && i + 1 < args.Length)
+                LoaderOptions.InitialSection = args[++i];
+            else if (!args[i].StartsWith('-'))
+                LoaderOptions.InitialSection = args[i];
+        }
+    }
+
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();
+}
