@@ -217,4 +217,7 @@ public sealed class GameforgeSignIn
         // One stamp per operation: sign-in and login code.
         public DateTimeOffset[] LastAttempt { get; } = [DateTimeOffset.MinValue, DateTimeOffset.MinValue];
     }
+
+    // The values index LastAttempt.
+    private enum Operation { SignIn = 0, LoginCode = 1 }
 }
