@@ -22,4 +22,4 @@ public sealed record PlanStep(string Action, string Text, int Bag, int Slot, int
 /// <summary>
 /// A queued preset action: impossible presets ride along as a one-line problem with no steps.
 /// </summary>
-public sealed record ActionPlan(IReadOnlyList<PlanStep> Steps, string? Problem);
+public sealed record ActionPlan(IReadOnlyList<PlanStep> Steps, string? Problem = null);

@@ -130,8 +130,8 @@ public sealed record AgentActRequest(
             ["castId"] = Within(castId, 0, MaxPetSkill, nameof(castId)),
             ["target"] = "monster",
             ["targetId"] = Within(monsterId, 1, int.MaxValue, nameof(monsterId)),
-            ["x"] = Within(x, 0, MaxPetSkill, nameof(x)),
-            ["y"] = Within(y, 0, MaxPetSkill, nameof(y))
+            ["x"] = Within(x, 0, MaxCoordinate, nameof(x)),
+            ["y"] = Within(y, 0, MaxCoordinate, nameof(y))
         });
         
     /// <summary>Casts a servant skill on a player.</summary>
@@ -174,8 +174,8 @@ public sealed record AgentActRequest(
         {
             ["castId"] = Within(castId, 0, MaxPetSkill, nameof(castId)),
             ["target"] = "self",
-            ["x"] = Within(x, 0, MaxPetSkill, nameof(x)),
-            ["y"] = Within(y, 0, MaxPetSkill, nameof(y))
+            ["x"] = Within(x, 0, MaxCoordinate, nameof(x)),
+            ["y"] = Within(y, 0, MaxCoordinate, nameof(y))
         });
         
     /// <summary>
@@ -225,7 +225,7 @@ public sealed record AgentActRequest(
             ["bag"] = bag is 0 or 1 or 2 or 3 or 6 or 7 ? bag : throw new ArgumentOutOfRangeException(nameof(bag)),
             ["slot"] = Within(slot, 0, 1023, nameof(slot)),
             ["vnum"] = Within(vnum, 1, int.MaxValue, nameof(vnum)),
-            ["amount"] = Within(amount, 1, MaxPetSkill, nameof(amount)),
+            ["amount"] = Within(amount, 1, MaxExchangeAmount, nameof(amount)),
             ["toSlot"] = toSlot == slot ? throw new ArgumentOutOfRangeException(nameof(toSlot), "must differ from the slot") : Within(toSlot, 0, 1023, nameof(toSlot))
         });
 

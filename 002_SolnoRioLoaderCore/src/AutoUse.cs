@@ -94,7 +94,7 @@ namespace SolnoRio.Loader.Core
             ArgumentNullException.ThrowIfNull(context);
 
             // A character with no HP left is dead: no rule is read.
-            if (hp is { Validity: FieldValidity.Decoded, Value: { Current: 0 } })
+            if (hp is { Validity: FieldValidity.Valid, Value: { Current: 0 } })
                 return Idle("the character is dead");
 
             // Holds the cause from the last needed rule that could not act; later rules overwrite
@@ -147,7 +147,7 @@ namespace SolnoRio.Loader.Core
             var vital = rule.Stat == AutoUseStat.Hp ? hp : mp;
             // An undecoded vital or a Max of 0 never triggers, so an unread bar is not taken for
             // an empty one.
-            if (vital is not { Validity: FieldValidity.Decoded, Value: { Max: > 0 } }) return false;
+            if (vital is not { Validity: FieldValidity.Valid, Value: { Max: > 0 } }) return false;
             if (vital.Value is not { } value) return false;
 
             // Widened to long so Current times 100 cannot overflow. Current 299, Max 1000,

@@ -134,6 +134,33 @@ public sealed record CharacterSnapshot(
 		return entries;
 	}
 
+	private static IReadOnlyList<BagContent> ParseInventory(JsonElement value)
+	{
+		var bags = new List<BagContent>();
+		foreach (var bag in value.GetProperty("bags").EnumerateArray())
+		{
+			int type = bag.GetProperty("type").GetInt32();
+			if (type == MountBag)
+				throw new InvalidDataException("The mounts bag is not sent on this protocol.");
+			if (Array.IndexOf(BagTypes, type) < 0 || bags.Any(known => known.Type == type))
+				throw new InvalidDataException($"Bag type {type} is unknown or sent twice.");
+			int slots = Range(bag, "slots", 0, 1024);
+			var items = new List<ItemEntry>();
+			foreach (var item in bag.GetProperty("items").EnumerateArray())
+				items.Add(new ItemEntry(
+					Range(item, "slot", 0, 1023),
+					Range(item, "vnum", 1, 65535),
+					Range(item, "quantity", 1, int.MaxValue),
+					Optional(item, "upgrade", 0, 255),
+					Optional(item, "rare", -128, 127),
+					Optional(item, "stone", 0, 255),
+					Optional(item, "runes", 0, 255),
+					Range(item, "equipType", 0, 255)));
+			bags.Add(new BagContent(type, slots, items));
+		}
+		return bags;
+	}
+
 	private static PetContent ParsePet(JsonElement value)
 	{
 		// The partner is read whether or not the pet is present, so a partner survives an absent

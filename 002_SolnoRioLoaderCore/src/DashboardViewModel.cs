@@ -280,16 +280,16 @@ public sealed partial class DashboardViewModel : ObservableObject
                     step = lastStep,
                     seconds = (now - _attachWatchStarted.GetValueOrDefault(client.ProcessId, now)) / 1000,
                 });
-                if (end == "gone" && client.AgentLink == AgentLink.None)
+                if (end == "gone" && client.AgentLink == AgentLink.Detached)
                 {
-                    EnqueueAgent(() => client.AgentLink == AgentLink.None && Clients.Contains(client)
+                    EnqueueAgent(() => client.AgentLink == AgentLink.Detached && Clients.Contains(client)
                         ? AttachAsync(client, true, false)
                         : Task.CompletedTask);
                 }
             }
             else
             {
-                if (next.Check == null && now >= next.ReviewAt && client.AgentLink == AgentLink.None)
+                if (next.Check == null && now >= next.ReviewAt && client.AgentLink == AgentLink.Detached)
                 {
                     int pid = client.ProcessId;
                     next = (next.Until, next.ReviewAt, Task.Run<(bool Still, string? Step)>(() => (_platform.AgentImageMapped(pid), _platform.AgentUnloadStep(pid))));

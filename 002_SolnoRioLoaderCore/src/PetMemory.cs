@@ -83,7 +83,7 @@ public sealed class PetMemory
         {
             // Advanced before any skip below, so an ignored entry is not read again either.
             SignalSeq = s.Seq;
-            if (s.Kind == SignalKind.MateMorph && s.EntityId != petId)
+            if (s.Kind == EffectSignalKind.MateMorph && s.EntityId != petId)
             {
                 _lastMorphId = s.EntityId;
                 _lastMorph = s.Effect;
@@ -94,7 +94,7 @@ public sealed class PetMemory
                 if (s.Effect == 0 || s.Effect != _partnerMorph) PartnerSkills = null;
                 _partnerMorph = s.Effect;
             }
-            else if (s.Kind == SignalKind.PartnerSkill)
+            else if (s.Kind == EffectSignalKind.PartnerSkill)
             {
                 var slot = s.State;
                 // Slots outside 0 to PartnerSlots - 1 are ignored, since the array has only

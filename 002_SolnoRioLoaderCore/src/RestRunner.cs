@@ -79,9 +79,9 @@ public sealed class RestRunner
             return null;
         var hpField = state.Hp;
         var mpField = state.Mp;
-        if (hpField is not { Validity: Validity.Observed, Value: { } hp }
+        if (hpField is not { Validity: FieldValidity.Valid, Value: { } hp }
             || hp.Current <= 0
-            || mpField is not { Validity: Validity.Observed, Value: { } mp })
+            || mpField is not { Validity: FieldValidity.Valid, Value: { } mp })
         {
             return null; // not just after a login, and not dead
         }
@@ -196,7 +196,7 @@ public sealed class RestRunner
         var decision = Rest.Decide(_options, state.Hp, state.Mp, around, position,
             new ActionContext(identity.Id, map.Id, state.Epochs.Scene), _memory,
             now, attackers, Fighting?.Invoke() ?? false, staying, around.Sitting, mates);
-        if (decision.Decision.Kind != DecisionKind.Act)
+        if (decision.Decision.Kind != EngineKind.Act)
         {
             return new BehaviourTick("rest", decision.Hold ? "pause" : "wait",
                 decision.Decision.Reason, null, null);

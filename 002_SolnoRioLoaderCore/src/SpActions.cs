@@ -221,7 +221,7 @@ public static class SpWorkflow
             .Aggregate((ItemEntry?)null, (chosen, next) => chosen is null
                 || names.Fairy(next.VNum)!.Rate > names.Fairy(chosen.VNum)!.Rate ? next : chosen);
         if (best is null) { return null; }
-        steps.Add(new PlanStep("wear", $"Wear {names.Item(best.VNum) ?? $"fairy {best.VNum}"}", 0, best.Slot, best.VNum));
+        steps.Add(new PlanStep("wear", $"Wear {names.Item(best.VNum) ?? $"fairy {best.VNum}"}", 0, best.Slot, best.VNum, StepWaitMs));
         return null;
     }
 }

@@ -1,0 +1,30 @@
+namespace SolnoRio.Loader.Core;
+
+/// <summary>
+/// The loader's side of the link to the game clients: whether an agent is still loaded in a game
+/// process, and the frames of one attached agent. Reads and acts throw
+/// <see cref="NotSupportedException"/> where the platform has no such signal, and
+/// <see cref="InvalidOperationException"/>, <see cref="InvalidDataException"/>,
+/// <see cref="IOException"/> or <see cref="TimeoutException"/> when the link fails.
+/// </summary>
+public interface IPlatformServices
+{
+    string PlatformName { get; }
+
+    /// <summary>Whether the agent's image is still mapped in the process.</summary>
+    bool AgentImageMapped(int processId);
+
+    /// <summary>The step a stuck unload of the agent is at, or null when none is.</summary>
+    string? AgentUnloadStep(int processId);
+
+    Task<AgentSnapshot> GetAgentStateAsync(AgentSession session, CancellationToken cancellationToken);
+
+    Task<CharacterSnapshot> GetAgentCharacterAsync(AgentSession session, CancellationToken cancellationToken);
+
+    Task<SceneSnapshot> GetAgentSceneAsync(AgentSession session, CancellationToken cancellationToken);
+
+    /// <summary>The latest of a topic; the callers read "status".</summary>
+    Task<ReceiveSnapshot> ReceiveAsync(AgentSession session, string topic, CancellationToken cancellationToken);
+
+    Task<AgentActResult> ActAsync(AgentSession session, AgentActRequest request, CancellationToken cancellationToken);
+}

@@ -1,0 +1,12 @@
+namespace SolnoRio.Loader.Core;
+
+/// <summary>
+/// What the character sees around it: monsters, NPCs, players and drops on the ground, and whether
+/// it sits, when the agent knows.
+/// </summary>
+public sealed record SceneContent(
+    IReadOnlyList<NearbyMonster> Monsters,
+    IReadOnlyList<NearbyNpc> Npcs,
+    IReadOnlyList<NearbyPlayer> Players,
+    IReadOnlyList<NearbyItem> Items,
+    bool? Sitting = null);
