@@ -65,7 +65,7 @@ public sealed class MapDanger
         ArgumentNullException.ThrowIfNull( text );
         ArgumentNullException.ThrowIfNull( monster );
         var levels = new Dictionary<int, int>();
-        foreach ( var line in text.Split( '\n' ) )
+        foreach ( var line in text.Split( '\n', '\r' ) )
         {
             var parts = line.Split( '#' )[0].Split( ' ', StringSplitOptions.RemoveEmptyEntries );
             // NumberStyles.None takes digits only, with no sign or spaces, so lines with negative

@@ -103,6 +103,30 @@ public sealed class ItemIconArchive
         _offsets = offsets;
     }
 
+    /// <summary>
+    /// Opens the icon archive at <paramref name="path"/> and reads its index: the entry count at
+    /// <see cref="CountOffset"/>, then from <see cref="IndexOffset"/> a 4-byte id and a 4-byte offset per entry.
+    /// </summary>
+    /// <exception cref="InvalidDataException">The count is out of range or the index runs past the file.</exception>
+    public static ItemIconArchive Open(string path)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        var head = new byte[IndexOffset];
+        stream.ReadExactly(head);
+
+        var count = BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(CountOffset));
+        if (count is < 0 or > MaxEntries || IndexOffset + count * 8L > stream.Length)
+            throw new InvalidDataException("The icon index does not fit the file.");
+
+        var index = new byte[count * 8];
+        stream.ReadExactly(index);
+        var offsets = new Dictionary<int, long>(count);
+        for (var i = 0; i < count; i++)
+            offsets[BinaryPrimitives.ReadInt32LittleEndian(index.AsSpan(i * 8))] =
+                BinaryPrimitives.ReadUInt32LittleEndian(index.AsSpan(i * 8 + 4));
+        return new ItemIconArchive(path, offsets);
+    }
+
     public int Count => _offsets.Count;
 
     /// <summary>The icon recorded under <paramref name="id"/>, or <c>null</c> when the archive has none or cannot read it.</summary>
