@@ -78,15 +78,6 @@ public static class EventPackDefaults
     public const int SiegeCount = 4;
 }
 
-public enum FeatureCategory
-{
-    BotMode,
-    Automatic,
-    Security,
-    Cheat,
-    General,
-}
-
 public enum FeaturePhase
 {
     Wired,

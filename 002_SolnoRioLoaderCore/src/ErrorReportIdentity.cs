@@ -17,6 +17,10 @@ public sealed class ErrorReportIdentity
     /// <summary>null = never asked, false/true = the explicit answer.</summary>
     public bool? Consent { get; set; }
 
+    /// <summary>The operating system the loader runs on, sent with every report.</summary>
+    public static string Platform { get; } =
+        OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : OperatingSystem.IsLinux() ? "linux" : "other";
+
     /// <summary>
     /// An HMAC keyed by the salt over the invariant-lowercased value, so case variants share one
     /// token. Only the first 10 hex characters are kept.

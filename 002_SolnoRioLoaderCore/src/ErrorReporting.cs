@@ -171,7 +171,7 @@ public sealed partial class ErrorReporter : IDisposable
             // retry.
             if (code is 200 or 409) Forget(batch, false);
             else if (code is 201 or 202 or 403 or 503) Forget(batch, true);
-            return code is 201 or 202 or 403 or 409 or 503;
+            return code is 200 or 201 or 202 or 403 or 409 or 503;
         }
         catch (Exception e) when (e is not OutOfMemoryException) { return false; }
         finally { Interlocked.Exchange(ref _sending, 0); }
@@ -222,7 +222,7 @@ public sealed partial class ErrorReporter : IDisposable
             var jsonInner = JsonSerializer.Serialize(name)[1..^1];
             text = text.Replace(name, token, StringComparison.OrdinalIgnoreCase).Replace(jsonInner, token, StringComparison.OrdinalIgnoreCase);
         }
-        text = SupportReport.Clean(text);
+        text = SupportReport.Clean(text, []);
         text = Ipv6().Replace(text, "[removed]");
         // Runs after the names are replaced. Equal numbers get equal tokens, so repeats stay
         // comparable.
@@ -252,6 +252,27 @@ public sealed partial class ErrorReporter : IDisposable
                 .Take(MaxFrames).ToArray();
         }
         catch (Exception e) when (e is not OutOfMemoryException) { return Array.Empty<string>(); }
+    }
+
+    /// <summary>
+    /// Writes the pending set where LoadPending reads it, through a temporary file so a reader never
+    /// sees half of it. Nothing is written without a file, and a failed write is left for the next save.
+    /// </summary>
+    private void SavePending()
+    {
+        if (_pendingFile is null) return;
+        ErrorSignature[] pending;
+        lock (_gate) pending = [.. _pending.Values];
+        lock (_fileGate)
+        {
+            try
+            {
+                var temporary = _pendingFile + ".tmp";
+                File.WriteAllText(temporary, JsonSerializer.Serialize(pending));
+                File.Move(temporary, _pendingFile, overwrite: true);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
     }
 
     private void LoadPending()

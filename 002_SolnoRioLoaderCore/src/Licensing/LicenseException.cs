@@ -45,6 +45,18 @@ public enum LicenseFailure
 
     /// <summary>Names a channel this build does not know how to carry.</summary>
     WrongChannel ,
+
+    /// <summary>A download answered other than 200, left its pinned address, or is not the file it should be.</summary>
+    UntrustedDownload ,
+
+    /// <summary>A download is larger than it may be.</summary>
+    TooLarge ,
+
+    /// <summary>A manifest is for another architecture.</summary>
+    WrongArchitecture ,
+
+    /// <summary>A manifest names no single acceptable installer.</summary>
+    UnsafeArtifact ,
 }
 
 /// <summary>Every licensing outcome that is not "usable".</summary>

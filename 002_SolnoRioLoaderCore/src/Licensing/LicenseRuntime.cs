@@ -98,6 +98,8 @@ public sealed class LicenseRuntime : ISeatService
 		try
 		{
 			await EnsureFreshAsync(cancellationToken).ConfigureAwait(false);
+			// Read again: the refresh may have spent the token read above.
+			refresh = _store.Get(RefreshName);
 			string? bearer;
 			lock (_gate) bearer = _token;
 			if (bearer is null) return false;
@@ -349,7 +351,7 @@ public sealed class LicenseRuntime : ISeatService
 			using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
 			var token = document.RootElement.GetProperty("entitlement").GetString() ?? string.Empty;
 			// _verifier is non-null here because _settings was checked above.
-			return Accept(_verifier!.Verify(token, _time.GetUtcNow(), _device), token, generation) ? RedeemResult.Accepted : RedeemResult.Failed;
+			return Accept(_verifier!.Verify(token, _time.GetUtcNow(), _device), token, generation) ? RedeemResult.Redeemed : RedeemResult.Failed;
 		}
 		catch (Exception error) when (IsRecoverable(error)) { return RedeemResult.Failed; }
 	}
@@ -508,7 +510,7 @@ public sealed class LicenseRuntime : ISeatService
 	/// Service/cryptographic failures are recoverable here.
 	/// </summary>
 	private static bool IsRecoverable(Exception error) => error is
-		HttpRequestException or TaskCanceledException or LicenseException or JsonException or
+		HttpRequestException or OperationCanceledException or IOException or TimeoutException or LicenseException or JsonException or
 		KeyNotFoundException or InvalidOperationException or FormatException or ArgumentException;
 
 	private int Generation() { lock (_gate) return _generation; }

@@ -492,8 +492,9 @@ public sealed class LicensingHost : IDisposable
         }
         var state = _runtime.State switch
         {
-            LicenseState.NotConfigured => UiText.T("Not configured: no service keys are pinned in this build, so the product runs as Free."),
+            LicenseState.Unconfigured => UiText.T("Not configured: no service keys are pinned in this build, so the product runs as Free."),
             LicenseState.SignedOut => UiText.T("Signed out."),
+            LicenseState.Expired => UiText.T("Signed in, but the entitlement expired and could not be renewed yet."),
             LicenseState.Offline => UiText.T("Offline: using the last signed entitlement") + Until(),
             _ => UiText.T("Signed in") + Until()
         };
@@ -505,7 +506,7 @@ public sealed class LicensingHost : IDisposable
     {
         var entitlement = _runtime.Current;
         // Grace hours print with no decimals: a 48 h grace shows "48".
-        return entitlement is null ? "." : UiText.F(" (valid until {0}, then {1} h of grace).", entitlement.ExpiresAt.ToLocalTime().ToString("g", CultureInfo.CurrentCulture), EntitlementPolicy.OfflineGrace.TotalHours.ToString("0", CultureInfo.InvariantCulture));
+        return entitlement is null ? "." : UiText.F(" (valid until {0}, then {1} h of grace).", entitlement.ExpiresAt.ToLocalTime().ToString("g", CultureInfo.CurrentCulture), (EntitlementPolicy.UsableUntil(entitlement.IssuedAt, entitlement.ExpiresAt) - entitlement.ExpiresAt).TotalHours.ToString("0", CultureInfo.InvariantCulture));
     }
 
     private void Say(ref string field, string text)

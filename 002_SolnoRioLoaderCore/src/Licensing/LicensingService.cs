@@ -1,5 +1,3 @@
-using SolnoRio.Loader.Core.Platform;
-
 namespace SolnoRio.Loader.Core.Licensing;
 
 /// <summary>

@@ -56,7 +56,7 @@ public sealed class PlanGate(Func<EffectiveAccess> access, PlanCatalog? catalog 
     {
         // Matches on the exact title among Mode sections. With no matching section, the mode is
         // never locked.
-        var section = FeatureCatalog.Sections.FirstOrDefault(item => item.Category == FeatureSectionCategory.Mode && item.Title == mode);
+        var section = FeatureCatalog.Sections.FirstOrDefault(item => item.Category == FeatureCategory.BotMode && item.Title == mode);
         return section is null ? null : LockedReason(section.Id);
     }
 }
