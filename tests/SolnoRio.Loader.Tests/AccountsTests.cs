@@ -23,7 +23,6 @@ public class AccountsTests
 
     public AccountsTests()
     {
-        _ = TestSetup.LogFolder;
         WriteAccounts(Password);
         _vault = new(_store);
         _service = new(new AccountServiceStandIn(_file, _clock, Lifetime));

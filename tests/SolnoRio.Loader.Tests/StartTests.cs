@@ -24,7 +24,6 @@ public class StartTests
     [Fact]
     public void TheAllocationWatchWritesItsThreeLinesEachWindow()
     {
-        _ = TestSetup.LogFolder;
         Platform.PipeStats.Add(42, 100, 300);
         Platform.TurnStats.Add(12.5);
         using var watch = AllocationWatch.Start();
@@ -43,7 +42,6 @@ public class StartTests
     [Fact]
     public void LoaderLogWritesOneJsonLinePerEvent()
     {
-        _ = TestSetup.LogFolder;
         LoaderLog.Info("test.info", new { map = 1, name = "x" });
         LoaderLog.Error("test.error", new InvalidOperationException("broken"), ("a", 2));
 

@@ -11,7 +11,8 @@ public static class TestSetup
 {
     public static readonly string LogFolder = Path.Combine(Path.GetTempPath(), "solnorio-tests-" + Environment.ProcessId);
 
-    static TestSetup() => LoaderLog.Directory = LogFolder;
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTheTestLogFolder() => LoaderLog.Directory = LogFolder;
 
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
