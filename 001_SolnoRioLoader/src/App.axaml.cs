@@ -4,16 +4,17 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using SolnoRio.Loader.Core;
 using SolnoRio.Loader.Core.Accounts;
+using SolnoRio.Stubs;
 
 namespace SolnoRio.Loader;
 
 /// <summary>The application: its theme, brushes and main window.</summary>
 public partial class App : Application
 {
-    /// <summary>The OS secret store the sign-in vault keeps sessions in; set before the app starts.</summary>
-    public static ISecretStore? SecretStore { get; set; }
+    /// <summary>The OS secret store the licensing runtime and the sign-in vault keep their secrets in.</summary>
+    public static ISecretStore SecretStore { get; set; }
 
-    /// <summary>Game-account sign-in, for the settings screen's account editor; null without a secret store.</summary>
+    /// <summary>Game-account sign-in, for the settings screen's account editor.</summary>
     public GameforgeSignIn? GameforgeSignIn { get; private set; }
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
@@ -23,11 +24,11 @@ public partial class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        if (SecretStore is not null)
-            GameforgeSignIn = GameforgeStart.Create(SecretStore, GameforgeStart.AccountsFile);
+        SecretStore ??= new FileSecretStore(Path.Combine(LoaderLog.Directory, "secrets.json"));
+        GameforgeSignIn = GameforgeStart.Create(SecretStore, GameforgeStart.AccountsFile);
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            Licensing = LicensingStart.ForThisBuild();
+            Licensing = LicensingStart.ForThisBuild(SecretStore);
             _ = Licensing.Host.StartAsync(CancellationToken.None).ContinueWith(start => LoaderLog.Error("licensing.start", start.Exception),
                 CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
             desktop.Exit += (_, _) => Licensing.Dispose();
