@@ -103,7 +103,7 @@ public sealed record CharacterSnapshot(
 		ParseVital(value.GetProperty("hp")),
 		ParseVital(value.GetProperty("mp")));
 
-	private static Vital ParseVital(JsonElement value)
+	internal static Vital ParseVital(JsonElement value)
 	{
 		int max = value.GetProperty("max").GetInt32();
 		int current = value.GetProperty("current").GetInt32();
@@ -275,13 +275,13 @@ public sealed record CharacterSnapshot(
 			Optional(value, "ammo", 0, int.MaxValue));
 	}
 
-	private static long LongRange(JsonElement entry, string name, long min, long max)
+	internal static long LongRange(JsonElement entry, string name, long min, long max)
 	{
 		long value = entry.GetProperty(name).GetInt64();
 		return value >= min && value <= max ? value : throw new InvalidDataException($"'{name}' is outside its range.");
 	}
 
-	private static int Range(JsonElement entry, string name, int min, int max)
+	internal static int Range(JsonElement entry, string name, int min, int max)
 	{
 		int value = entry.GetProperty(name).GetInt32();
 		// Both bounds are inclusive. A number beyond Int32 fails in GetInt32 before the bounds are
@@ -289,6 +289,6 @@ public sealed record CharacterSnapshot(
 		return value >= min && value <= max ? value : throw new InvalidDataException($"'{name}' is outside its range.");
 	}
 
-	private static int? Optional(JsonElement entry, string name, int min, int max) =>
+	internal static int? Optional(JsonElement entry, string name, int min, int max) =>
 		entry.TryGetProperty(name, out var value) ? Range(entry, name, min, max) : null;
 }

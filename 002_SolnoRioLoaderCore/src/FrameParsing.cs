@@ -28,6 +28,13 @@ public static class FrameParsing
         return value is >= 0 and <= MaxEpoch ? value : throw new InvalidDataException($"The {name} epoch is outside its range.");
     }
 
+    /// <summary>The frame's <c>epochs</c> of session, character and scene.</summary>
+    public static Epochs Epochs(JsonElement frame)
+    {
+        var epochs = frame.GetProperty("epochs");
+        return new Epochs(Epoch(epochs, "session"), Epoch(epochs, "character"), Epoch(epochs, "scene"));
+    }
+
     /// <summary>
     /// Decodes one observed-field wrapper. The value is read with <paramref name="parse"/> only
     /// when the fact is valid or stale, and is then required; an unknown or rejected fact holds none.

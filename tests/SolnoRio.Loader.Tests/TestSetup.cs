@@ -13,6 +13,10 @@ public static class TestSetup
 
     static TestSetup() => LoaderLog.Directory = LogFolder;
 
+    /// <summary>Points the log at the test folder before any test writes to it.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Start() => LoaderLog.Directory = LogFolder;
+
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
