@@ -7,5 +7,7 @@ namespace SolnoRio.Loader
     {
         public static string InitialSection { get; set; }
         public static bool StartMinimized { get; set; }
+        /// <summary>The process name of the game clients to attach to, which also names their agents' pipes.</summary>
+        public static string GameProcess { get; set; } = Platform.AgentPlatform.GameClientName;
     }
 }

@@ -15,7 +15,8 @@ public static class Program
 
     /// <summary>
     /// <c>--minimized</c> starts the window minimized; <c>--section &lt;id&gt;</c> (or a bare id)
-    /// names the settings page to open.
+    /// names the settings page to open; <c>--game-process &lt;name&gt;</c> names the game clients'
+    /// process (the game client's own name by default).
     /// </summary>
     public static void ReadOptions(string[] args)
     {
@@ -25,6 +26,8 @@ public static class Program
                 LoaderOptions.StartMinimized = true;
             else if (args[i] == "--section" && i + 1 < args.Length)
                 LoaderOptions.InitialSection = args[++i];
+            else if (args[i] == "--game-process" && i + 1 < args.Length)
+                LoaderOptions.GameProcess = args[++i];
             else if (!args[i].StartsWith('-'))
                 LoaderOptions.InitialSection = args[i];
         }
