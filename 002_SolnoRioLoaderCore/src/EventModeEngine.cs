@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using SolnoRio.Shared;
 
 namespace SolnoRio.Loader.Core;
 
@@ -119,9 +118,9 @@ public static partial class EventModeEngine
     private static EngineDecision ByInvitation(
         EventModeOptions options, DialogShown? shown, ActionContext context, EventMemory memory, long nowMs)
     {
-        // Null falls back to the single InvitationType. Casting to int? lets FirstOrDefault give
-        // null on no match instead of 0, which could be a real type.
-        var types = options.InvitationTypes ?? [options.InvitationType];
+        // Null or empty falls back to the single InvitationType. Casting to int? lets FirstOrDefault
+        // give null on no match instead of 0, which could be a real type.
+        var types = options.InvitationTypes is { Count: > 0 } listed ? listed : [options.InvitationType];
         var type = shown is null
             ? null
             : types.Cast<int?>().FirstOrDefault(candidate => shown.InvitesTo(candidate!.Value));

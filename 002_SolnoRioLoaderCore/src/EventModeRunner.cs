@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using SolnoRio.Shared;
 
 namespace SolnoRio.Loader.Core;
 
@@ -68,10 +67,10 @@ public sealed class EventModeRunner
             _scheduleLogged = true;
             // Uses wall-clock time, not the injected nowMs. Types without a schedule entry, or
             // games with no next slot, are dropped from the log.
-            var now = SolnoRio.Shared.EventSchedule.NosTaleTime(DateTimeOffset.UtcNow);
+            var now = EventSchedule.NosTaleTime(DateTimeOffset.UtcNow);
             var upcoming = options.InvitationTypes
-                .Select(SolnoRio.Shared.EventSchedule.Game).OfType<string>().Distinct()
-                .Select(game => SolnoRio.Shared.EventSchedule.Next(game, now) is { } next
+                .Select(EventSchedule.Game).OfType<string>().Distinct()
+                .Select(game => EventSchedule.Next(game, now) is { } next
                     ? new { Game = game, When = next.Item1.ToString("ddd HH:mm", System.Globalization.CultureInfo.InvariantCulture), next.Item2.Channels }
                     : null)
                 .OfType<object>().ToArray();

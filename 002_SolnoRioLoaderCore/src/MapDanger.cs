@@ -43,7 +43,7 @@ public sealed class MapDanger
         {
             // The first threshold that still leaves a route wins, so the fewest strong maps stay
             // allowed.
-            if ( graph.Route( from, to, map => Level( map ) > strength, considerTransit: true ) is not null )
+            if ( graph.Route( from, to, map => Level( map ) > strength, teleporters: true ) is not null )
             {
                 return map => Level( map ) > strength;
             }

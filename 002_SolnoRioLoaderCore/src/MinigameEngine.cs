@@ -165,7 +165,7 @@ public static class MinigameEngine
         {
             // The entry window before a game.
             "entry" => memory.Games < options.Rounds
-                ? Press( AgentActRequest.MinigameButton( context, "enter" ), "entering the game",
+                ? Press( AgentActRequest.MinigameButton( context, "enter", 0 ), "entering the game",
                     "the game does not start from its entry window: are the production points used up?", memory, nowMs )
                 : EngineDecision.Stop( $"done: {done}" ),
             // The game is ready to be played: start it.
@@ -176,7 +176,7 @@ public static class MinigameEngine
             "between" => nowMs - memory.PhaseSinceMs > EndWaitMs
                 ? EngineDecision.Stop( $"the game stays between two stages" )
                 : EngineDecision.Wait( $"the game is between two stages" ),
-            "score" => Press( AgentActRequest.MinigameButton( context, "score" ), $"sending the score {shown!.Score}",
+            "score" => Press( AgentActRequest.MinigameButton( context, "score", 0 ), $"sending the score {shown!.Score}",
                 "the score window does not take its button", memory, nowMs ),
             "result" => Claim( options, shown!, context, memory, nowMs, bags ),
             // The reward was given: go on with the next game or close the window.
@@ -271,9 +271,9 @@ public static class MinigameEngine
         {
             // Set before the press, so a window that closes afterwards ends the run as done.
             memory.Finishing = true;
-            return Press( AgentActRequest.MinigameButton( context, "finish" ), $"closing the game: {done}", "the reward window does not close", memory, nowMs );
+            return Press( AgentActRequest.MinigameButton( context, "finish", 0 ), $"closing the game: {done}", "the reward window does not close", memory, nowMs );
         }
-        return Press( AgentActRequest.MinigameButton( context, "continue" ), "playing again", "the reward window does not go on", memory, nowMs );
+        return Press( AgentActRequest.MinigameButton( context, "continue", 0 ), "playing again", "the reward window does not go on", memory, nowMs );
     }
 
     /// <summary>

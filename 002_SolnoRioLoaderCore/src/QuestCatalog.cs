@@ -8,8 +8,8 @@ public sealed record QuestStep(
     int Target,
     int Item,
     int Count,
-    GameData.QuestTarget? Place,
-    string? Reason)
+    GameData.QuestTarget? Place = null,
+    string? Reason = null)
 {
     public bool OnlyAnArrow { get; init; }
 

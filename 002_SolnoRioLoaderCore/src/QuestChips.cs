@@ -63,7 +63,7 @@ public static class QuestChips
         rows.Add(string.Create(
             CultureInfo.InvariantCulture,
             $"Quest {quest.Quest}, slot {quest.Slot}"));
-        return new EffectChip(target, string.Join('\n', rows), terminal: true);
+        return new EffectChip(target, string.Join('\n', rows), IsQuest: true);
     }
 
     /// <summary>The quest's own current target — the next step of its

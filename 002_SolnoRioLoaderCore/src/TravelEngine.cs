@@ -43,7 +43,7 @@ public static class TravelEngine
 
     /// <summary>
     /// Holds, per character, which teleporter is being talked to, when it was talked to and when the map was
-    /// asked of it (0 while not yet asked).
+    /// asked of it (-1 while not yet asked).
     /// </summary>
     private static readonly ConcurrentDictionary<int, (int Teleporter, long AtMs, long AskedMs)> Teleporting = new();
 
@@ -94,7 +94,7 @@ public static class TravelEngine
             // backwards (negative wait), the talk is made again.
             if (wait is >= 0 and < 2 * TeleporterAnswerMs)
             {
-                if (asked.AskedMs == 0)
+                if (asked.AskedMs < 0)
                 {
                     // The ask time is stored before the request goes out, so the next call waits
                     // instead of asking again.
@@ -112,7 +112,7 @@ public static class TravelEngine
         }
         // Only one teleporter per character is kept; this overwrites any earlier entry and clears
         // AskedMs, so the next call asks.
-        Teleporting[context.CharacterId] = (link.Npc, nowMs, 0);
+        Teleporting[context.CharacterId] = (link.Npc, nowMs, -1);
         return EngineDecision.Act(AgentActRequest.NpcRequest(context, npc.Id), "talk to the teleporter");
     }
 
