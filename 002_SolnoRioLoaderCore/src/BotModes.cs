@@ -4,7 +4,7 @@ namespace SolnoRio.Loader.Core;
 public static class BotModes
 {
     /// <summary>Every mode by its name; "Manual" leaves the character to the player.</summary>
-    public static IReadOnlyList<string> All { get; } = ["Manual", "Quest", "Combat", "Raids", "Minigame", "Events", "LoD", "Arena"];
+    public static IReadOnlyList<string> All { get; } = ["Manual", "Auto-pilot", "Quest", "Combat", "Raids", "Minigame", "Events", "LoD", "Arena"];
 
     /// <summary>The monsters that fight on the character's side. None is known yet.</summary>
     private static readonly HashSet<int> Helpers = [];

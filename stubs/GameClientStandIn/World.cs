@@ -267,6 +267,10 @@ public sealed class World
                     "itemMove" => Move(Int(act, "bag"), Int(act, "slot"), Int(act, "vnum"), Int(act, "amount"), Int(act, "bag"), Int(act, "toSlot")),
                     "bagMove" => Move(Int(act, "bag"), Int(act, "slot"), Int(act, "vnum"), null, Int(act, "toBag"), Int(act, "toSlot")),
                     "itemDrop" => Drop(Int(act, "bag"), Int(act, "slot"), Int(act, "vnum"), Int(act, "amount")),
+                    "cast" => Cast(Int(act, "targetId")),
+                    "minigameButton" => MinigameButton(FrameParsing.Text(act, "button")!),
+                    "minigameStart" => MinigameStep("ready", "playing"),
+                    "minigamePlay" => FrameParsing.Text(act, "input") == "press" ? MinigamePress() : MinigameStep("playing", "score"),
                     var other => $"not_supported: {other}",
                 };
                 if (refused is null)
@@ -298,7 +302,62 @@ public sealed class World
     string? NpcRun(int npcId, int runType, int runSubtype)
     {
         var run = Scene.Npcs.Find(npc => npc.Id == npcId)?.Runs.Find(run => run.RunType == runType && run.RunSubtype == runSubtype);
-        return run is null ? "unknown_target" : Enter(run.ToMap, run.ToX, run.ToY);
+        if (run is null)
+            return "unknown_target";
+        // A run without a map is a question of the NPC's; it moves nobody.
+        if (run.ToMap == 0)
+        {
+            Said.Add($"run {runType} {runSubtype}");
+            return null;
+        }
+        return Enter(run.ToMap, run.ToX, run.ToY);
+    }
+
+    // The cast takes the monster down.
+    string? Cast(int monsterId)
+    {
+        var monster = Scene.Monsters.Find(monster => monster.Id == monsterId && monster.HpPercent > 0);
+        if (monster is null)
+            return "unknown_target";
+        monster.HpPercent = 0;
+        return null;
+    }
+
+    // The minigame window's buttons, each to the phase it names: enter readies the game, score shows
+    // the result, claim takes the reward, continue readies the next game, finish closes the window.
+    string? MinigameButton(string button) => button switch
+    {
+        "enter" => MinigameStep("entry", "ready"),
+        "score" => MinigameStep("score", "result"),
+        "claim" => MinigameStep("result", "rewardDelivered"),
+        "continue" => MinigameStep("rewardDelivered", "ready"),
+        "finish" when Minigame?["phase"]?.GetValue<string>() == "rewardDelivered" => CloseMinigame(),
+        _ => "wrong_state",
+    };
+
+    string? MinigameStep(string from, string to)
+    {
+        if (Minigame?["phase"]?.GetValue<string>() != from)
+            return "wrong_state";
+        Minigame["phase"] = to;
+        if (to == "playing")
+            Minigame["score"] = 0;
+        return null;
+    }
+
+    // A press while playing scores a point.
+    string? MinigamePress()
+    {
+        if (Minigame?["phase"]?.GetValue<string>() != "playing")
+            return "wrong_state";
+        Minigame["score"] = Minigame["score"]!.GetValue<int>() + 1;
+        return null;
+    }
+
+    string? CloseMinigame()
+    {
+        Minigame = null;
+        return null;
     }
 
     string? Enter(int map, int x, int y)
