@@ -62,6 +62,30 @@ namespace SolnoRio.Loader.Core
             nostaleNow.Hour % 2 == 1 && nostaleNow.Minute >= 55 ||
             nostaleNow.Hour % 2 == 0 && nostaleNow.Minute < 3;
 
+        /// <summary>
+        /// The stretch between two events the time falls in, by its start: one starts when the
+        /// Instant Combat is over (three minutes past an even hour), and one when the Land of Death
+        /// closes on the channel. Late is true for a stretch the Land of Death's close started.
+        /// </summary>
+        public static (DateTime Start, bool Late) Period(DateTime nostaleNow, int? channel)
+        {
+            var combatOver = nostaleNow.Date.AddHours(nostaleNow.Hour - nostaleNow.Hour % 2).AddMinutes(3);
+            if (combatOver > nostaleNow) combatOver = combatOver.AddHours(-2);
+            DateTime? closed = null;
+            foreach (var slot in channel is { } ch ? EventSchedule.Slots(LandOfDeathGame).Where(slot => slot.Channels.Contains(ch)) : [])
+            {
+                if (slot.End is not { } end) continue;
+                // Yesterday's window too, for one that closed past midnight.
+                foreach (var day in new[] { nostaleNow.Date, nostaleNow.Date.AddDays(-1) })
+                {
+                    if (slot.Days.Count != 0 && !slot.Days.Contains(day.DayOfWeek)) continue;
+                    var stop = day.AddDays(end <= slot.Start ? 1 : 0) + end.ToTimeSpan();
+                    if (stop <= nostaleNow && (closed is null || stop > closed)) closed = stop;
+                }
+            }
+            return closed is { } at && at > combatOver ? (at, true) : (combatOver, false);
+        }
+
         public static IReadOnlyList<string> Fillers { get; } =
             ["Quest", "Combat", "Raids", "Minigame", "Manual"];
 

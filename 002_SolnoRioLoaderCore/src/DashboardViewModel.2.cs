@@ -222,7 +222,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         // and any other errand mode gives no trip.
         var trip = errand is null
             ? info.Trip
-            : errand.Mode == "Manual" ? errand.Travel : 0;
+            : errand.Mode == "Manual" ? errand.Map : 0;
         // A mode other than Manual picked for this process wins over the restored trip.
         var choseMode = _pickedModes.TryGetValue(client.ProcessId, out var chose) && chose != "Manual";
         var goAway = trip > 0 && !choseMode &&
@@ -232,7 +232,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             client.ProcessId,
             AgeSeconds = (long)(now - info.SavedAt).TotalSeconds,
             info.Trip,
-            Errand = info.Errand?.Kind,
+            Errand = info.Errand?.Key,
             Failed = info.ErrandFailed?.Keys,
             Travel = goAway ? trip : 0,
         });
@@ -313,6 +313,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             GearReadings.Of(client.ProcessId, character).UseSheet(choice?.Gear, sheet =>
                 _ = Dispatch(client.ProcessId, JsonSerializer.Serialize(GearResend.Request(sheet), AgentClient.Json)));
         }
+        _restoringChoices = true;
         if (!first)
         {
             // The process this client held no longer belongs to the same account: the mode,
@@ -328,7 +329,6 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         // Decided BEFORE the writes below, which fire handlers that are muted while restoring.
         var stamp = client.SelectedMap is not null || client.WantedSp is not 0 || client.WantedResistance is not 0;
-        _restoringChoices = true;
         try
         {
             if (choice is { } c)
@@ -414,8 +414,8 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// </summary>
     public TimeSpan AttachWatchPace { get; set; } = TimeSpan.FromSeconds(2);
 
-    // Lives across ticks, so a running asker is not restarted on every pass.
-    readonly Dictionary<GameClientProcess, (long Serial, long PositionSerial, Task<(bool ControlOpened, string? OpenedWindow)> Running)> _attachWatches = [];
+    // Lives across ticks, so a running check is not restarted on every pass.
+    readonly Dictionary<GameClientProcess, (long Until, long ReviewAt, Task<(bool Still, string? Step)>? Check)> _attachWatches = [];
     readonly Dictionary<GameClientProcess, string> _attachWatchSteps = [];
     // Clients the process watch has already presented to the automatic attach, so the
     // check stays one per process and not one per pass.
@@ -500,7 +500,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     readonly Dictionary<(GameClientProcess Client, string Key), (long, long)> _errandAbovePrice = [];
     readonly HashSet<GameClientProcess> _errandShops = [];
     readonly HashSet<GameClientProcess> _resuming = [];
-    readonly Dictionary<GameClientProcess, (string, int)> _beforeEvent = [];
+    readonly Dictionary<GameClientProcess, (string BotMode, int TravelTarget)> _beforeEvent = [];
     readonly Dictionary<GameClientProcess, uint> _eventCallsAnswered = [];
     readonly Dictionary<GameClientProcess, uint> _cardYieldLogged = [];
     readonly Dictionary<GameClientProcess, (uint, int)> _eventCallAnswers = [];

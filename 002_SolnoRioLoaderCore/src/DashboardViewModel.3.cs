@@ -220,8 +220,8 @@ public sealed partial class DashboardViewModel : ObservableObject
         // A manual account with no travel target (0) is left where it is. The invariant-culture
         // name is used when the map has no known name.
         if (before.TravelTarget != 0)
-            StartTravelAsync(client, new MapEntry(before.TravelTarget, _mapNames.Map(before.TravelTarget)
-                ?? string.Create(CultureInfo.InvariantCulture, $"map {before.TravelTarget}")));
+            EnqueueAgent(() => StartTravelAsync(client, new MapEntry(before.TravelTarget, _mapNames.Map(before.TravelTarget)
+                ?? string.Create(CultureInfo.InvariantCulture, $"map {before.TravelTarget}"))));
     }
 
     // The global specialist-card row: how many accounts wear a card that can be put on everywhere.
@@ -384,7 +384,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             _channelMoves.Remove(pid);
         if (_settingValues is not { } settings || !settings.Toggle("events.combatChannels"))
             return;
-        var now = _reminderClock();
+        var now = AutopilotNow();
         var channel = InstantCombatChannel.Next(now);
         // The stop holds only while the rotation points at the same channel.
         if (_channelMovesStoppedFor is { } stopped && stopped == channel)
@@ -446,6 +446,8 @@ public sealed partial class DashboardViewModel : ObservableObject
                     if (!skipped)
                         result = await ChannelHop.RunAsync(_platform, session, to, ScriptDelay, CancellationToken.None);
                 }
+                else
+                    skipped = true;
             }
             finally { client.ActionGate.Release(); }
         }
@@ -461,7 +463,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             LoaderLog.Info("combat.channel.skipped", new
             {
                 client.ProcessId, From = from, To = to, Back = back,
-                What = "in a time-space or a raid",
+                What = client.Agent is null ? "no agent" : "in a time-space or a raid",
             });
             return;
         }
@@ -474,7 +476,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         // The stop is set both on a failed hop and on an exception (no result), for the channel
         // the rotation is heading to when the move finished.
-        _channelMovesStoppedFor = InstantCombatChannel.Next(_reminderClock());
+        _channelMovesStoppedFor = InstantCombatChannel.Next(AutopilotNow());
         LoaderLog.Info("combat.channel.stopped", new
         {
             client.ProcessId, From = from, To = to, Back = back, At = result?.StoppedAt, Reason = result?.Reason,
@@ -513,7 +515,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             return;
         LoaderLog.Info(alarm.Raised ? "memory.commit.high" : "memory.commit.ok", new
         {
-            alarm.Percent, CastTurnMs, Threshold = 85,
+            alarm.Percent, Threshold = alarm.Raised ? MemoryAlarm.RaisePercent : MemoryAlarm.ClearPercent,
         });
         if (alarm.Raised)
             _alertSink?.Send(

@@ -18,6 +18,9 @@ public static class EventCall
         => !reason.StartsWith(SecuritySource, StringComparison.Ordinal)
         && !reason.StartsWith("failed:", StringComparison.Ordinal);
 
+    /// <summary>True while the status shows the Instant Combat's invitation (type 1), as <see cref="Invited"/> hears it.</summary>
+    public static bool InstantCombatCalls(ReceiveSnapshot seen, int map) => Invited(seen, [1], map) is not null;
+
     /// <summary>The first of the given invitation types the current dialog invites to, or null. Only
     /// heard while on, outside a raid and a room, off map 150, and for a dialog at most a minute old.</summary>
     public static int? Invited(ReceiveSnapshot seen, System.Collections.Generic.IReadOnlyList<int> types, int map = 0)

@@ -40,6 +40,7 @@ public sealed partial class GameClientProcess(int processId) : ObservableObject
     [ObservableProperty] private int _wantedResistance;
 
     Dictionary<int, int> _cooldowns = [];
+    Dictionary<int, SkillCondition> _conditions = [];
 
     /// <summary>Called after the travel target changes.</summary>
     public Action? TravelChanged { get; set; }
@@ -73,4 +74,10 @@ public sealed partial class GameClientProcess(int processId) : ObservableObject
 
     /// <summary>The cooldowns picked per skill; null when none is.</summary>
     public IReadOnlyDictionary<int, int>? PickedCooldowns() => _cooldowns.Count == 0 ? null : _cooldowns;
+
+    /// <summary>Puts back the conditions picked per skill.</summary>
+    public void RestoreSkillConditions(IReadOnlyDictionary<int, SkillCondition> conditions) => _conditions = new(conditions);
+
+    /// <summary>The conditions picked per skill; null when none is.</summary>
+    public IReadOnlyDictionary<int, SkillCondition>? PickedConditions() => _conditions.Count == 0 ? null : _conditions;
 }

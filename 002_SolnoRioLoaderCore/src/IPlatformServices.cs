@@ -11,6 +11,22 @@ public interface IPlatformServices
 {
     string PlatformName { get; }
 
+    /// <summary>The ids of the running game clients; none where the platform cannot list them.</summary>
+    IReadOnlyList<int> FindClients() => [];
+
+    /// <summary>Attaches to the agent of the process: a new session each time.</summary>
+    Task<AgentSession> AttachAsync(int processId, CancellationToken cancellationToken)
+        => throw new NotSupportedException("This platform does not attach to game clients.");
+
+    /// <summary>Lets the session go.</summary>
+    void Detach(AgentSession session)
+    {
+    }
+
+    /// <summary>Sends one message of the session's process as it is and returns the answer.</summary>
+    Task<System.Text.Json.JsonElement> DispatchAsync(AgentSession session, string json, CancellationToken cancellationToken)
+        => throw new NotSupportedException("This platform sends no messages as they are.");
+
     /// <summary>Whether the agent's image is still mapped in the process.</summary>
     bool AgentImageMapped(int processId);
 

@@ -27,9 +27,14 @@ public sealed class AgentPlatform(string processName = AgentPlatform.GameClientN
 
     public string PlatformName => RuntimeInformation.OSDescription;
 
+    /// <summary>Lists the running game clients' process ids instead of the processes of <see cref="ProcessName"/>, when given.</summary>
+    public Func<IReadOnlyList<int>>? Processes { get; init; }
+
     /// <summary>The ids of the running game clients.</summary>
     public IReadOnlyList<int> FindClients()
     {
+        if (Processes is { } processes)
+            return processes();
         var processes = Process.GetProcessesByName(ProcessName);
         try
         {

@@ -1,0 +1,520 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text.Json;
+using CommunityToolkit.Mvvm.ComponentModel;
+using SolnoRio.Loader.Core.Scripting;
+using SolnoRio.Loader.Platform;
+
+namespace SolnoRio.Loader.Core;
+
+// The bot modes and the trips: each card runs one loop at a time, the runner of its mode or a trip,
+// a turn every TurnMs; what ends on its own goes back to what the account did before.
+public sealed partial class DashboardViewModel : ObservableObject
+{
+    /// <summary>Every mode a card can be set to, the auto-pilot first after Manual.</summary>
+    public IReadOnlyList<string> Modes { get; } = ["Manual", "Auto-pilot", .. BotModes.All.Where(mode => mode != "Manual")];
+
+    /// <summary>What the card's mode picker calls: the mode is remembered for the account and applied.</summary>
+    public void SetBotMode(GameClientProcess client, string mode)
+    {
+        ArgumentNullException.ThrowIfNull(client);
+        if (mode == "Auto-pilot")
+        {
+            if (!_autopilot.ContainsKey(client))
+            {
+                _autopilot[client] = new AutopilotState();
+                client.Autopiloted = true;
+                LoaderLog.Info("autopilot.on", new { pid = client.ProcessId });
+            }
+        }
+        else
+        {
+            ForgetAutopilot(client);
+        }
+        client.BotMode = mode;
+        RememberMode(client, mode);
+        CloseCardPickers();
+        EnqueueAgent(() => ApplyBotModeAsync(client));
+    }
+
+    /// <summary>The global mode picker: every card to the mode.</summary>
+    public void SetAllBotModes(string mode)
+    {
+        foreach (var client in Clients.ToList())
+            SetBotMode(client, mode);
+        CloseGlobalPickers();
+    }
+
+    /// <summary>
+    /// Makes the running mode follow the one asked for: the previous run stops and the new mode's
+    /// runner starts. A mode the plan locks, or one whose settings do not hold, says why and does not start.
+    /// </summary>
+    private async Task ApplyBotModeAsync(GameClientProcess client)
+    {
+        if (!Clients.Contains(client) || _shuttingDown)
+            return;
+        var mode = client.BotMode == "Auto-pilot" ? AutopilotActivity(client) : client.BotMode;
+        if (mode != "Manual" && _planGate?.LockedReasonForMode(mode) is { } locked)
+        {
+            Refuse(client, mode, locked);
+            return;
+        }
+        if (mode == client.AppliedBotMode && (mode == "Manual" || _runs.ContainsKey(client)))
+        {
+            ApplyCheats(client);
+            return;
+        }
+        if (client.Agent is not { } session)
+            return;
+        Func<CancellationToken, Task<BehaviourTick>>? turn;
+        try
+        {
+            turn = mode == "Manual" ? null : ModeTurn(client, session, mode);
+        }
+        catch (ArgumentException error)
+        {
+            Refuse(client, mode, error.Message);
+            return;
+        }
+        if (mode != "Manual" && turn is null)
+        {
+            Refuse(client, mode, UiText.T("this mode has no runner in this build"));
+            return;
+        }
+        await StopRunAsync(client);
+        var before = client.AppliedBotMode;
+        client.AppliedBotMode = mode;
+        LoaderLog.Info("mode.applied", new { pid = client.ProcessId, mode, before, autopilot = InAutopilot(client) });
+        if (turn is not null)
+        {
+            if (client.TravelTarget != 0)
+                client.TravelTarget = 0;
+            StartRun(client, mode, turn, reason => ModeEnded(client, mode, reason));
+            Status = UiText.F("{0}: {1} runs.", client.Display, UiText.T(mode));
+        }
+        ApplyCheats(client);
+    }
+
+    // The mode does not start: the card goes back to what runs.
+    private void Refuse(GameClientProcess client, string mode, string why)
+    {
+        Status = UiText.F("{0}: {1} does not start: {2}", client.Display, UiText.T(mode), why);
+        LoaderLog.Info("mode.refused", new { pid = client.ProcessId, mode, why });
+        client.BotMode = client.AppliedBotMode;
+    }
+
+    // The turn of a mode's runner.
+    private Func<CancellationToken, Task<BehaviourTick>>? ModeTurn(GameClientProcess client, AgentSession session, string mode)
+    {
+        var values = _settingValues;
+        Func<long> clock = () => Environment.TickCount64;
+        BehaviourStep fight = _ => Task.FromResult(new BehaviourTick("fight", "wait", "nothing to fight with"));
+        switch (mode)
+        {
+            case "Quest":
+                var quest = new QuestRunner(_platform, session, _mapNames, clock) { Graph = TravelGraph() };
+                return async cancellationToken =>
+                {
+                    var tick = await quest.TickAsync(cancellationToken);
+                    return new BehaviourTick("quest", tick.Status, tick.Reason ?? tick.Step ?? "", tick.Sent, tick.Refusal);
+                };
+            case "Minigame" when values is not null:
+                var minigame = new MinigameRunner(_platform, session, new MinigameOptions(values.Choice("minigame.game"),
+                    values.Number("minigame.level"), values.Number("minigame.rounds"), values.Number("minigame.playSeconds"),
+                    values.Number("minigame.stopScore")).Checked(), clock, ScriptDelay);
+                return minigame.TickAsync;
+            case "Events" when values is not null:
+                var events = new EventModeRunner(_platform, session, new EventModeOptions(1, true, 0, 0, false,
+                    InvitationTypes: BotModeSettings.JoinedTypes(values)) { Answered = TakeEventCallAnswer(client) }, clock);
+                return cancellationToken => events.TickAsync(fight, cancellationToken);
+            case "LoD" when values is not null:
+                var lod = new EventModeRunner(_platform, session, new EventModeOptions(EventModeOptions.LandOfDeathLevel, false,
+                    values.Number("lod.gateNpc"), EventModeOptions.LandOfDeathRunType, false, EventModeOptions.LandOfDeathMap).Checked(), clock);
+                return cancellationToken => lod.TickAsync(fight, cancellationToken);
+            default:
+                return null;
+        }
+    }
+
+    // A mode's run that stopped by itself: back to what the event call displaced, or the auto-pilot's next pick.
+    private void ModeEnded(GameClientProcess client, string mode, string reason)
+    {
+        LoaderLog.Info("mode.ended", new { pid = client.ProcessId, mode, reason });
+        Status = UiText.F("{0}: {1} stopped: {2}", client.Display, UiText.T(mode), reason);
+        client.AppliedBotMode = "Manual";
+        client.BotMode = "Manual";
+        if (mode == "Events" && CalledToEvent(client))
+            ResumeAfterEvent(client, reason);
+        else
+            ResumeAutopilot(client, mode, false, reason, false);
+    }
+
+    // Runs one loop for the client: a turn, then TurnMs, until it says stop or is stopped. Each turn
+    // counts into the turn statistics.
+    private void StartRun(GameClientProcess client, string what, Func<CancellationToken, Task<BehaviourTick>> turn, Action<string> ended)
+    {
+        var stop = new CancellationTokenSource();
+        _lastModes[client] = what;
+        var loop = LoopAsync();
+        _runs[client] = (stop, loop);
+        _lastLoops.AddOrUpdate(client, loop);
+
+        async Task LoopAsync()
+        {
+            await Task.Yield();
+            string reason;
+            try
+            {
+                while (true)
+                {
+                    long started = Stopwatch.GetTimestamp();
+                    var tick = await turn(stop.Token);
+                    TurnStats.Add(Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+                    if (tick.Status == "stop")
+                    {
+                        reason = tick.Reason;
+                        break;
+                    }
+                    await RunDelay(TimeSpan.FromMilliseconds(TurnMs), stop.Token);
+                }
+            }
+            catch (OperationCanceledException) when (stop.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception error) when (error is IOException or InvalidOperationException or InvalidDataException
+                or NotSupportedException or TimeoutException or ArgumentException)
+            {
+                reason = "failed: " + error.Message;
+            }
+            if (_runs.TryGetValue(client, out var current) && current.Item1 == stop)
+            {
+                _runs.Remove(client);
+                _lastModes.Remove(client);
+                stop.Dispose();
+                ended(reason);
+            }
+        }
+    }
+
+    // Stops the client's loop and waits for it to let go; a stopped trip leaves no target.
+    private async Task StopRunAsync(GameClientProcess client)
+    {
+        if (!_runs.Remove(client, out var run))
+            return;
+        if (_lastModes.Remove(client, out var what) && what == "travel")
+            client.TravelTarget = 0;
+        await run.Item1.CancelAsync();
+        try
+        {
+            await run.Item2;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        run.Item1.Dispose();
+    }
+
+    /// <summary>Sends the character to the map through the portal graph: the card is Manual while it travels.</summary>
+    private async Task StartTravelAsync(GameClientProcess client, MapEntry map)
+    {
+        if (!Clients.Contains(client) || client.Agent is not { } session || _shuttingDown)
+            return;
+        await StopRunAsync(client);
+        if (client.AppliedBotMode != "Manual" || client.BotMode != "Manual")
+        {
+            client.AppliedBotMode = "Manual";
+            client.BotMode = "Manual";
+        }
+        var graph = TravelGraph();
+        var danger = TravelDanger();
+        var trip = new TravelRunner(_platform, session, graph, map.Id, build => KeepPortalGraph(graph, build))
+        {
+            Avoid = danger.AvoidFor(graph, client.MapId, map.Id, client.CharacterLevel ?? 1),
+        };
+        client.TravelTarget = map.Id;
+        LoaderLog.Info("travel.start", new { pid = client.ProcessId, from = client.MapId, to = map.Id });
+        Status = UiText.F("{0}: travelling to {1}.", client.Display, map.Name);
+        StartRun(client, "travel", trip.TickAsync, reason => TripEnded(client, map, reason));
+    }
+
+    private void TripEnded(GameClientProcess client, MapEntry map, string reason)
+    {
+        client.TravelTarget = 0;
+        LoaderLog.Info("travel.end", new { pid = client.ProcessId, to = map.Id, map = client.MapId, reason });
+        Status = UiText.F("{0}: the trip to {1} ended: {2}", client.Display, map.Name, reason);
+        ResumeAutopilot(client, "Manual", true, reason, false);
+    }
+
+    /// <summary>Switches an auto-piloted card to what the auto-pilot picks now; the card is looked at again once done.</summary>
+    private async Task SwitchAutopilotAsync(GameClientProcess client, string mode)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        LoaderLog.Info("autopilot.switch", new { pid = client.ProcessId, from = client.AppliedBotMode, to = mode });
+        EnqueueAgent(async () =>
+        {
+            try
+            {
+                if (InAutopilot(client) && Clients.Contains(client))
+                {
+                    client.BotMode = "Auto-pilot";
+                    await ApplyBotModeAsync(client);
+                }
+            }
+            finally
+            {
+                done.TrySetResult();
+            }
+        });
+        try
+        {
+            await done.Task;
+        }
+        finally
+        {
+            _autopilotSwitching.Remove(client);
+        }
+    }
+
+    /// <summary>The portal graph, read from <see cref="PortalGraphPath"/> on first use.</summary>
+    private PortalGraph TravelGraph()
+    {
+        lock (_portalGraphLoad)
+            return _portalGraph ??= Core.PortalGraph.Load(PortalGraphPath);
+    }
+
+    // A portal learned on a trip is kept in the graph's file; a new game build is noted.
+    private void KeepPortalGraph(PortalGraph graph, string build)
+    {
+        lock (_portalGraphLoad)
+        {
+            _portalGraphBuild = build;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(PortalGraphPath))!);
+                graph.Save(PortalGraphPath);
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                LoaderLog.Error("travel.graph.unsaved", error);
+            }
+        }
+    }
+
+    private MapDanger TravelDanger()
+    {
+        var names = _mapNames;
+        if (_mapDanger is not { } known || known.Names != names)
+            _mapDanger = known = (names, Core.MapDanger.Shipped(names.Monster));
+        return known.Danger;
+    }
+
+    /// <summary>Closes the pickers of every card.</summary>
+    private void CloseCardPickers() => ActivePickerClient = null;
+
+    /// <summary>Cancels the client's errand, and gives the mode and the trip it took the account from.</summary>
+    private (string BotMode, int TravelTarget)? AbandonErrand(GameClientProcess client)
+    {
+        if (!_errands.Remove(client, out var errand))
+            return null;
+        _ = StopRunAsync(client);
+        LoaderLog.Info("errand.abandoned", new { pid = client.ProcessId, errand.Key, errand.Mode });
+        return (errand.Mode, errand.Mode == "Manual" ? errand.Map : 0);
+    }
+
+    /// <summary>Notes that something watches this observation on the client, so it is kept running.</summary>
+    private void AcquireObservation(GameClientProcess client, string observation)
+    {
+        if (!_observers.TryGetValue(client, out var observers))
+            _observers[client] = observers = [];
+        observers.Add(observation);
+    }
+
+    private void ReleaseObservation(GameClientProcess client, string observation)
+    {
+        if (_observers.TryGetValue(client, out var observers) && observers.Remove(observation) && observers.Count == 0)
+            _observers.Remove(client);
+    }
+
+    /// <summary>Whether an account in this mode and on this map may be taken away for an errand or a channel move: not while called to an event, in a mode that answers no call, or on an event's map.</summary>
+    private static bool LeavesForErrands(string mode, int map, bool calledToEvent)
+        => !calledToEvent && EventCall.Answers(mode) && map is not (150 or 2004 or 2005 or 2009);
+
+    /// <summary>One dashboard setting added to the tweaks a client is told to keep, with its value when it takes one (the cast bar's ms, the speed).</summary>
+    private static void WantTweak(string setting, string tweak, int? value, Dictionary<string, int?> wanted, ISettingValues values)
+        => Tweak(values, wanted, setting, tweak, value);
+
+    /// <summary>
+    /// Sends the agent what differs between the tweaks wanted and those it holds: the ones to set
+    /// (with their values) and the ones to clear. What it took is kept as held.
+    /// </summary>
+    private async Task ApplyCheatsAsync(GameClientProcess client, bool force)
+    {
+        if (client.Agent is not { } session)
+            return;
+        var wanted = WantedTweaks(client);
+        var held = _tweaksApplied.TryGetValue(client, out var applied) ? applied : [];
+        var set = wanted.Where(tweak => force || !held.TryGetValue(tweak.Key, out var value) || value != tweak.Value)
+            .ToDictionary(tweak => tweak.Key, tweak => tweak.Value);
+        var clear = held.Keys.Where(key => !wanted.ContainsKey(key)).ToList();
+        if (set.Count == 0 && clear.Count == 0)
+            return;
+        try
+        {
+            await _platform.DispatchAsync(session, JsonSerializer.Serialize(new
+            {
+                schemaVersion = AgentClient.SchemaVersion,
+                type = "tweaks",
+                set,
+                clear,
+            }, AgentClient.Json), CancellationToken.None);
+            _tweaksApplied[client] = wanted;
+            _barKept[client] = wanted.ContainsKey("shortBar");
+            _chainsHits[client] = wanted.ContainsKey("attackSpeed");
+            LoaderLog.Info("cheats.applied", new { pid = client.ProcessId, set = set.Keys, clear });
+        }
+        catch (Exception error) when (error is IOException or InvalidOperationException or TimeoutException
+            or InvalidDataException or NotSupportedException)
+        {
+            LoaderLog.Error("cheats.failed", error, new { pid = client.ProcessId });
+        }
+    }
+
+    /// <summary>
+    /// Writes the account's choices from its card: the map, resistance, card, skills with their
+    /// cooldowns and conditions, the gear sheet, the mode and the auto-pilot, and the shared switches.
+    /// Nothing while choices are restored; a refused write is said once.
+    /// </summary>
+    private void RememberChoices(GameClientProcess client)
+    {
+        if (_restoringChoices || _choiceStore is not { } store || Account(client) is not { } account)
+            return;
+        var choice = new AccountChoice
+        {
+            Map = client.SelectedMap?.Id ?? 0,
+            Resistance = client.WantedResistance,
+            Sp = client.WantedSp,
+            Skills = [.. client.TickedSkills],
+            Cooldowns = client.PickedCooldowns(),
+            Conditions = client.PickedConditions(),
+            Gear = client.CharacterId is { } character ? GearReadings.Of(client.ProcessId, character).Sheet() : null,
+            Autopilot = InAutopilot(client),
+            Mode = _pickedModes.GetValueOrDefault(client.ProcessId),
+        };
+        try
+        {
+            lock (_choicesLock)
+            {
+                _choices.Accounts[account] = choice;
+                _choices.Shared = new SharedSwitches(client.SecurityEnabled, client.CheatEnabled, client.PerformanceEnabled);
+                store.Save(_choices);
+            }
+            _choicesRefused = null;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            if (_choicesRefused != error.Message)
+            {
+                _choicesRefused = error.Message;
+                Status = UiText.F("Choices are not remembered this session: {0}", error.Message);
+                LoaderLog.Error("choices.write.failed", error);
+            }
+        }
+    }
+
+    /// <summary>Sends a chat command to the agent, a switch such as "/eco", and follows it on the card.</summary>
+    private async Task SendToggle(GameClientProcess client, string command)
+    {
+        if (client.Agent is not { } session)
+            return;
+        try
+        {
+            await _platform.DispatchAsync(session, JsonSerializer.Serialize(new
+            {
+                schemaVersion = AgentClient.SchemaVersion,
+                type = "command",
+                text = command,
+            }, AgentClient.Json), CancellationToken.None);
+            if (command == "/eco")
+                client.PerformanceEnabled = !client.PerformanceEnabled;
+            LoaderLog.Info("agent.command", new { pid = client.ProcessId, command });
+        }
+        catch (Exception error) when (error is IOException or InvalidOperationException or TimeoutException
+            or InvalidDataException or NotSupportedException)
+        {
+            LoaderLog.Error("agent.command.failed", error, new { pid = client.ProcessId, command });
+        }
+    }
+
+    /// <summary>The card's eco switch: the agent is told, and the account's choice follows.</summary>
+    public void ToggleEco(GameClientProcess client)
+        => Enqueue(async () =>
+        {
+            await SendToggle(client, "/eco");
+            RememberChoices(client);
+        });
+
+    /// <summary>The script that puts the card on and switches it on, as <see cref="SpWorkflow.Plan"/> plans it from the bags.</summary>
+    private Func<AgentSession, Task<ScriptResult>> SpScript(GameClientProcess client, int vnum) => async session =>
+    {
+        var state = await _platform.GetAgentStateAsync(session, CancellationToken.None);
+        var character = await _platform.GetAgentCharacterAsync(session, CancellationToken.None);
+        if (state.Identity.Value is not { } identity || state.Map.Value is not { } map || character.Inventory.Value is not { } bags)
+            return new ScriptResult(false) { Reason = "the character is not readable" };
+        var plan = SpWorkflow.Plan(bags, vnum, false, null, _mapNames);
+        if (plan.Problem is { } problem)
+            return new ScriptResult(false) { Reason = problem };
+        var run = await PlanRunner.RunAsync(_platform, session, new ActionContext(identity.Id, map.Id, state.Epochs.Scene),
+            plan, ScriptDelay, CancellationToken.None);
+        LoaderLog.Info("sp.script", new { pid = client.ProcessId, vnum, sent = run.Sent.Count, run.Reason });
+        return new ScriptResult(run.Completed) { StoppedAt = run.Stopped?.Text, Reason = run.Reason };
+    };
+
+    /// <summary>Runs each script on its client, the clients side by side and one script at a time on each; the status says how it went.</summary>
+    private void LaunchScripts(string label, IReadOnlyList<(GameClientProcess Client, Func<AgentSession, Task<ScriptResult>> Run)> scripts)
+    {
+        Status = label;
+        _scriptWork = Chain(_scriptWork, async () =>
+        {
+            var results = await Task.WhenAll(scripts.Select(async script =>
+            {
+                if (script.Client.Agent is not { } session)
+                    return (ScriptResult?)null;
+                await script.Client.ActionGate.WaitAsync();
+                try
+                {
+                    return await script.Run(session);
+                }
+                catch (Exception error) when (error is IOException or InvalidOperationException or TimeoutException
+                    or InvalidDataException or NotSupportedException or ArgumentException)
+                {
+                    LoaderLog.Error("scripts.failed", error, new { pid = script.Client.ProcessId, label });
+                    return null;
+                }
+                finally
+                {
+                    script.Client.ActionGate.Release();
+                }
+            }));
+            var done = results.Count(result => result is { Completed: true });
+            LoaderLog.Info("scripts.done", new { label, done, total = results.Length });
+            Status = UiText.F("{0}: {1} of {2} done.", label, done, results.Length);
+        }, "scripts.failed");
+    }
+
+    /// <summary>An act of the inventories screen, sent to the client's agent.</summary>
+    private async Task<AgentActResult> SendInventoryActAsync(GameClientProcess client, AgentActRequest request)
+    {
+        if (client.Agent is not { } session)
+            return new AgentActResult(false, "not_attached");
+        var result = await _platform.ActAsync(session, request, CancellationToken.None);
+        LoaderLog.Info("inventory.act", new { pid = client.ProcessId, request.Action, result.Sent, result.Reason });
+        return result;
+    }
+
+    /// <summary>The maps the pickers offer: those of the game data whose name holds <see cref="GlobalMapSearch"/>.</summary>
+    public IReadOnlyList<MapEntry> MapChoices
+        => [.. _mapNames.SearchMapNames(GlobalMapSearch, 200).Select(map => new MapEntry(map.Number, map.Name))];
+
+    partial void OnGlobalMapSearchChanged(string value) => OnPropertyChanged(nameof(MapChoices));
+}
