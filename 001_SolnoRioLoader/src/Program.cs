@@ -8,6 +8,9 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // A run of one account or of a party plan goes without the window.
+        if (AgentRun.Run(args, Console.Out) is { } code)
+            return code;
         ReadOptions(args);
         using var watch = AllocationWatch.Start();
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);

@@ -290,7 +290,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 !_errands.ContainsKey(other) && !CalledToEvent(other))
             .Select(other => (other, other.Agent, other.CharacterId, other.CharacterName, other.MapId))
             .Where(other => other.Agent is not null && other.CharacterId is not null &&
-                !string.IsNullOrEmpty(other.CharacterName) && !SteeredByThePlayer(other.Agent))
+                !string.IsNullOrEmpty(other.CharacterName) && !(_joinRunners.TryGetValue(other.Agent, out var join) && join.SteeredByThePlayer))
             .Select(other => (Client: other.Item1, Side: new TradeSide(other.Item2!, (int)other.Item3!.Value, other.Item4!),
                 Map: other.Item5))
             .ToList()).ConfigureAwait(false);

@@ -11,8 +11,8 @@ public sealed class GearReadings
 
     private const int MainBag = 0;
     private const int EquippedBag = 8;
-    private const int WeaponType = 3;
-    private const int GlovesType = 4;
+    private const int GlovesType = 3;
+    private const int BootsType = 4;
 
     /// <summary>
     /// One instance per game process and character, created on first use and shared across threads;
@@ -139,12 +139,12 @@ public sealed class GearReadings
     {
         ArgumentNullException.ThrowIfNull(bags);
         ArgumentNullException.ThrowIfNull(names);
-        // Weapons or gloves held more than once across equipped and main bag; replaced on every
+        // Gloves or boots held more than once across equipped and main bag; replaced on every
         // call, so pieces no longer doubled go back to sheet lookup.
         var twins = new HashSet<(int VNum, int? Rare, int? Upgrade)>(
             from bag in new[] { EquippedBag, MainBag }
             from item in bags.FirstOrDefault(content => content.Type == bag)?.Items ?? []
-            where names.Gear(item.VNum) is { EquipType: WeaponType or GlovesType }
+            where names.Gear(item.VNum) is { EquipType: GlovesType or BootsType }
             group item by Piece(item) into pieces
             where pieces.Count() > 1
             select pieces.Key);
@@ -152,7 +152,7 @@ public sealed class GearReadings
             _alike = twins;
         foreach (var bag in new[] { EquippedBag, MainBag })
             foreach (var item in bags.FirstOrDefault(content => content.Type == bag)?.Items ?? [])
-                if (names.Gear(item.VNum) is { EquipType: WeaponType or GlovesType } gear
+                if (names.Gear(item.VNum) is { EquipType: GlovesType or BootsType } gear
                     && (bag == MainBag ? item.EquipType == gear.EquipType : item.Slot == gear.EquipType)
                     && !Knows(bag, item))
                     return (bag, item);
@@ -176,10 +176,10 @@ public sealed class GearReadings
             ? null : resistance;
     }
 
-    public static (GearSheetEntry? Weapon, GearSheetEntry? Gloves) PairFor(IReadOnlyList<GearSheetEntry> sheet, int element)
+    public static (GearSheetEntry? Gloves, GearSheetEntry? Boots) PairFor(IReadOnlyList<GearSheetEntry> sheet, int element)
     {
         ArgumentNullException.ThrowIfNull(sheet);
-        return (Best(WeaponType), Best(GlovesType));
+        return (Best(GlovesType), Best(BootsType));
 
         // Highest in the element, then highest total; pieces with zero in the element are skipped,
         // so either result may be null.

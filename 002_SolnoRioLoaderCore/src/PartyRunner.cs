@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Text.Json;
 
 namespace SolnoRio.Loader.Core;
 
@@ -7,7 +8,7 @@ namespace SolnoRio.Loader.Core;
 /// One account of a party plan: its character or its process, whether it leads, and the flags its
 /// own run takes. Each member runs exactly what those flags say, through its own <see cref="BehaviourLoop"/>.
 /// </summary>
-public sealed record PartyMember(string Character, int? ProcessId, bool Leader, IReadOnlyList<string> Args)
+public sealed record PartyMember(string? Character, int? ProcessId, bool Leader, IReadOnlyList<string> Args)
 {
     /// <summary>How the member is named in reports: its character, else its process.</summary>
     public string Label => Character ?? string.Create(CultureInfo.InvariantCulture, $"pid {ProcessId}");
@@ -39,6 +40,34 @@ public sealed record PartyPlan(int Seconds, IReadOnlyList<PartyMember> Members)
                                  .. member.Args, "--confirm-send"]);
     }
 
+    /// <summary>
+    /// Reads a party plan file: at most <see cref="MaxBytes"/>, of this <see cref="SchemaVersion"/>,
+    /// <c>{"schemaVersion", "seconds", "members": [{"character" or "processId", "leader", "args"}]}</c>,
+    /// held to every check of a plan. Anything else is an <see cref="InvalidDataException"/>.
+    /// </summary>
+    public static PartyPlan Read(string path)
+    {
+        if (new FileInfo(path).Length > MaxBytes)
+            throw new InvalidDataException($"A party plan is at most {MaxBytes} bytes.");
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllBytes(path));
+            var root = document.RootElement;
+            if (root.GetProperty("schemaVersion").GetString() != SchemaVersion)
+                throw new InvalidDataException($"A party plan says \"schemaVersion\": \"{SchemaVersion}\".");
+            return Validated(new PartyPlan(root.GetProperty("seconds").GetInt32(), [.. root.GetProperty("members").EnumerateArray()
+                .Select(member => new PartyMember(
+                    member.TryGetProperty("character", out var character) ? character.GetString() : null,
+                    member.TryGetProperty("processId", out var process) ? process.GetInt32() : null,
+                    member.TryGetProperty("leader", out var leader) && leader.GetBoolean(),
+                    member.TryGetProperty("args", out var args) ? [.. args.EnumerateArray().Select(arg => arg.GetString()!)] : []))]));
+        }
+        catch (Exception failure) when (failure is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            throw new InvalidDataException($"The party plan is not readable: {failure.Message}", failure);
+        }
+    }
+
     private static PartyPlan Validated(PartyPlan plan)
     {
         // Zero members and nine or more are both refused; a party with no leader is allowed.
@@ -51,7 +80,8 @@ public sealed record PartyPlan(int Seconds, IReadOnlyList<PartyMember> Members)
         // Characters are compared case-insensitively, so "Ann" and "ANN" count as the same
         // account. A member without a character is keyed by its process id.
         if (plan.Members.Select(member => member.Character?.ToUpperInvariant()
-                                          ?? member.ProcessId!.Value.ToString(CultureInfo.InvariantCulture))
+                                          ?? member.ProcessId?.ToString(CultureInfo.InvariantCulture)
+                                          ?? throw new InvalidDataException("A member names its character or its process."))
                      .Distinct().Count() != plan.Members.Count)
             throw new InvalidDataException("An account appears twice.");
         // A member's flags are parsed exactly like its own command line would be: a wrong value is the

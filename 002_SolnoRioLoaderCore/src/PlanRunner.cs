@@ -191,7 +191,7 @@ public static class PlanRunner
                 LoaderLog.Info("plan.server-wait", new
                 {
                     session.ProcessId,
-                    Answered = true,
+                    Answered = answered,
                     announced = now is not null,
                     now?.AgeMs,
                     Waited = after is null ? (long?)null : Environment.TickCount64 - startedAt
@@ -225,7 +225,7 @@ public static class PlanRunner
         LoaderLog.Info("plan.server-wait", new
         {
             session.ProcessId,
-            Timeout = false,
+            Timeout = true,
             Waited = after is null ? (long?)null : Environment.TickCount64 - startedAt
         });
     }

@@ -214,7 +214,7 @@ public sealed class RestRunner
             return new BehaviourTick("rest", "act", decision.Decision.Reason, used.Sent, used.Reason) { Hold = true };
         }
 
-        var sitting = (string)decision.Decision.Request.Fields["posture"] == "sit";
+        var sitting = decision.Decision.Request.Fields.GetValueOrDefault("posture") as string == "sit";
         // A wrong_state answer is treated like a sent request and updates posture and timers.
         var settled = used.Sent || used.Reason == "wrong_state";
         if (used.Sent && sitting) _memory.SitsUnseen++;

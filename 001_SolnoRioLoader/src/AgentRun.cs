@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using System.Globalization;
+using SolnoRio.Loader.Core;
+using SolnoRio.Loader.Core.GameData;
+
+namespace SolnoRio.Loader;
+
+/// <summary>
+/// The runs without the window: <c>--agent-run &lt;pid&gt; …</c> runs that account's behaviours as
+/// <see cref="RunCommand"/> reads its flags, and <c>--party &lt;plan.json&gt;</c> runs the members of
+/// a party plan together through <see cref="PartyRunner"/>. Every tick that does something is
+/// printed, then how each run ended. A bad command or plan prints its message and exits with 2.
+/// </summary>
+public static class AgentRun
+{
+    /// <summary>
+    /// THE PLATFORM SPOT. Attaches to the game client of a process id, or else of a character name,
+    /// and gives the platform and the session to run over. The program's agent link
+    /// (<c>SolnoRio.Loader.Platform</c>) is not in this build yet, so until it is set here every
+    /// headless run stops with this message.
+    /// </summary>
+    public static Func<int?, string?, CancellationToken, Task<(IPlatformServices Platform, AgentSession Session)>> Attach { get; set; }
+        = (_, _, _) => throw new NotSupportedException("The agent link to the game clients is not in this build yet.");
+
+    /// <summary>The exit code of a headless run, or null when the arguments ask for the window.</summary>
+    public static int? Run(string[] args, TextWriter output)
+    {
+        ArgumentNullException.ThrowIfNull(args);
+        ArgumentNullException.ThrowIfNull(output);
+        output = TextWriter.Synchronized(output);
+        try
+        {
+            return args switch
+            {
+                ["--agent-run", ..] => SingleAsync(args, output).GetAwaiter().GetResult(),
+                ["--party", var plan] => PartyAsync(plan, output).GetAwaiter().GetResult(),
+                _ => null,
+            };
+        }
+        catch (Exception failure) when (failure is ArgumentException or InvalidDataException or IOException
+            or NotSupportedException or InvalidOperationException or TimeoutException)
+        {
+            output.WriteLine(failure.Message);
+            return failure is ArgumentException or InvalidDataException ? 2 : 1;
+        }
+    }
+
+    private static async Task<int> SingleAsync(string[] args, TextWriter output)
+    {
+        var command = RunCommand.Parse(args);
+        var (platform, session) = await Attach(command.ProcessId, null, CancellationToken.None).ConfigureAwait(false);
+        var clock = Stopwatch.StartNew();
+        var stopped = false;
+        Console.CancelKeyPress += (_, press) => { press.Cancel = true; stopped = true; };
+        var loop = BehaviourFactory.Create(platform, session, command, () => clock.ElapsedMilliseconds, null, new QuestInputs(GameNames.Empty));
+        var result = await PartyRunner.RunMemberAsync(string.Create(CultureInfo.InvariantCulture, $"pid {command.ProcessId}"), loop,
+            happened => Print(output, happened),
+            () => !stopped && (command.Seconds is not { } seconds || clock.Elapsed.TotalSeconds < seconds),
+            () => Task.Delay(650), CancellationToken.None).ConfigureAwait(false);
+        Print(output, result);
+        return 0;
+    }
+
+    private static async Task<int> PartyAsync(string path, TextWriter output)
+    {
+        var plan = PartyPlan.Read(path);
+        IPlatformServices? platform = null;
+        var accounts = new List<PartyAccount>();
+        foreach (var member in plan.Members)
+        {
+            (platform, var session) = await Attach(member.ProcessId, member.Character, CancellationToken.None).ConfigureAwait(false);
+            accounts.Add(new PartyAccount(member, PartyPlan.CommandFor(member, session.ProcessId), session));
+        }
+        var results = await PartyRunner.RunAsync(platform!, accounts, plan, _ => new QuestInputs(GameNames.Empty),
+            happened => Print(output, happened), CancellationToken.None).ConfigureAwait(false);
+        foreach (var result in results)
+            Print(output, result);
+        return 0;
+    }
+
+    private static void Print(TextWriter output, PartyEvent happened)
+        => output.WriteLine(string.Create(CultureInfo.InvariantCulture,
+            $"{happened.Account}: {happened.Tick.Source} {happened.Tick.Status}: {happened.Tick.Reason}{(happened.Tick.Sent is { } sent ? sent ? " (sent)" : $" (not sent: {happened.Tick.Refusal})" : "")}"));
+
+    private static void Print(TextWriter output, PartyResult result)
+        => output.WriteLine(string.Create(CultureInfo.InvariantCulture,
+            $"{result.Account}: {result.Actions} actions, {result.StoppedBecause ?? "the time ran out"}"));
+}
