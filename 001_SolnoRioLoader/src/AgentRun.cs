@@ -71,7 +71,9 @@ public static class AgentRun
             (platform, var session) = await Attach(member.ProcessId, member.Character, CancellationToken.None).ConfigureAwait(false);
             accounts.Add(new PartyAccount(member, PartyPlan.CommandFor(member, session.ProcessId), session));
         }
-        var results = await PartyRunner.RunAsync(platform!, accounts, plan, _ => new QuestInputs(GameNames.Empty),
+        // The members share one group book, so each follows the party's leader, and one portal graph.
+        var inputs = new QuestInputs(GameNames.Empty, new GroupBook(), new PortalGraph());
+        var results = await PartyRunner.RunAsync(platform!, accounts, plan, _ => inputs,
             happened => Print(output, happened), CancellationToken.None).ConfigureAwait(false);
         foreach (var result in results)
             Print(output, result);

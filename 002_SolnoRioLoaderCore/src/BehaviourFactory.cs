@@ -3,7 +3,8 @@ namespace SolnoRio.Loader.Core;
 /// <summary>
 /// Builds one account's <see cref="BehaviourLoop"/> from its <see cref="RunCommand"/>: the fight's
 /// helpers (auto-use, rest, pet support, pet food) rank as <see cref="BehaviourRank.Fight"/>, the
-/// bag tidy-up as <see cref="BehaviourRank.Mode"/>. Without <see cref="RunCommand.ConfirmSend"/>
+/// walk to the group as <see cref="BehaviourRank.Rejoin"/>, the bag tidy-up as
+/// <see cref="BehaviourRank.Mode"/>. Without <see cref="RunCommand.ConfirmSend"/>
 /// every act comes back refused as <see cref="NotConfirmed"/> and nothing reaches the game.
 /// </summary>
 public static class BehaviourFactory
@@ -28,6 +29,8 @@ public static class BehaviourFactory
             steps.Add((BehaviourRank.Fight, PetSupportStep(sending, session, inputs, clock)));
         if (command.PetFood)
             steps.Add((BehaviourRank.Fight, new PetFeedRunner(sending, session).TickAsync));
+        if (command.Group)
+            steps.Add((BehaviourRank.Rejoin, GroupStep(sending, session, inputs, clock, leaderId)));
         if (command.Bags)
             steps.Add((BehaviourRank.Mode, new BagPurgeRunner(sending, session, clock).TickAsync));
         return new BehaviourLoop(steps);
@@ -79,6 +82,29 @@ public static class BehaviourFactory
             if (decision.Kind != EngineKind.Act)
                 decision = PetSupport.DecidePartner(options, hunt, around, context, self, memory, now, pet.Partner);
             return await SendAsync(platform, session, "petSupport", decision, cancellationToken).ConfigureAwait(false);
+        };
+    }
+
+    /// <summary>
+    /// Notes the character in the group book (leading the bot's group when it is the run's leader,
+    /// leading its game group when it is first in the group's order), then walks it to the group.
+    /// </summary>
+    private static BehaviourStep GroupStep(IPlatformServices platform, AgentSession session, QuestInputs inputs, Func<long> clock, int? leaderId)
+    {
+        var book = inputs.Groups ?? new GroupBook();
+        var portals = inputs.Portals ?? new PortalGraph();
+        var runner = new GroupJoinRunner(platform, session, book, _ => portals, _ => { }, clock);
+        return async cancellationToken =>
+        {
+            var state = await platform.GetAgentStateAsync(session, cancellationToken).ConfigureAwait(false);
+            var character = await platform.GetAgentCharacterAsync(session, cancellationToken).ConfigureAwait(false);
+            if (state.Identity.Value is { } self && state.Map.Value is { } map && state.Position.Value is { } at)
+            {
+                var group = character.Group.Value;
+                book.Note(self.Id, new GroupPlace(map.Id, at.X, at.Y, null, false), group?.GroupId ?? 0,
+                    group?.Members.MinBy(member => member.Position)?.Id == self.Id, self.Id == leaderId, clock());
+            }
+            return await runner.TickAsync(cancellationToken).ConfigureAwait(false);
         };
     }
 

@@ -12,6 +12,7 @@ namespace SolnoRio.Loader.Core;
 /// <item><c>--rest &lt;hp&gt;,&lt;mp&gt;</c>: sit down under these percentages (0 to 99; 0 turns one off).</item>
 /// <item><c>--auto-use &lt;hp|mp|effect&gt;:&lt;item&gt;:&lt;threshold&gt;[:&lt;cooldown ms&gt;]</c>: one rule of <see cref="AutoUse"/>, repeatable, in priority order.</item>
 /// <item><c>--pet-food</c>, <c>--pet-support</c>, <c>--bags</c>: feed the pet, order the pet and partner into the fight, tidy the bags.</item>
+/// <item><c>--group</c>: walk to the bot's leader, or the game group's, and join it.</item>
 /// </list>
 /// A value out of range, a missing one, or an unknown flag is an <see cref="ArgumentException"/>.
 /// </summary>
@@ -33,6 +34,8 @@ public sealed class RunCommand
     public bool PetSupport { get; private set; }
 
     public bool Bags { get; private set; }
+
+    public bool Group { get; private set; }
 
     private readonly List<AutoUseRule> _autoUse = [];
 
@@ -76,6 +79,9 @@ public sealed class RunCommand
                     break;
                 case "--bags":
                     command.Bags = true;
+                    break;
+                case "--group":
+                    command.Group = true;
                     break;
                 default:
                     throw new ArgumentException(flag == "--agent-run" ? "--agent-run is given once." : $"Unknown flag {flag}.");
