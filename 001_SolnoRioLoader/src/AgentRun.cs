@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using SolnoRio.Loader.Core;
 using SolnoRio.Loader.Core.GameData;
+using SolnoRio.Loader.Platform;
 
 namespace SolnoRio.Loader;
 
@@ -13,14 +14,17 @@ namespace SolnoRio.Loader;
 /// </summary>
 public static class AgentRun
 {
+    private static readonly Lazy<AgentPlatform> s_platform = new(() => new AgentPlatform());
+
     /// <summary>
     /// THE PLATFORM SPOT. Attaches to the game client of a process id, or else of a character name,
-    /// and gives the platform and the session to run over. The program's agent link
-    /// (<c>SolnoRio.Loader.Platform</c>) is not in this build yet, so until it is set here every
-    /// headless run stops with this message.
+    /// and gives the platform and the session to run over: the program's agent link
+    /// (<see cref="AgentPlatform"/>), which finds a game client by its process id only.
     /// </summary>
     public static Func<int?, string?, CancellationToken, Task<(IPlatformServices Platform, AgentSession Session)>> Attach { get; set; }
-        = (_, _, _) => throw new NotSupportedException("The agent link to the game clients is not in this build yet.");
+        = async (processId, character, cancellationToken) => processId is { } id
+            ? (s_platform.Value, await s_platform.Value.AttachAsync(id, cancellationToken).ConfigureAwait(false))
+            : throw new NotSupportedException($"{character}: the agent link finds a game client by its process id; give the member its processId.");
 
     /// <summary>The exit code of a headless run, or null when the arguments ask for the window.</summary>
     public static int? Run(string[] args, TextWriter output)

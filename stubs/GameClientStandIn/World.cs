@@ -9,7 +9,7 @@ using SolnoRio.Loader.Core;
 
 namespace SolnoRio.Loader.Stubs;
 
-public sealed class World
+public sealed partial class World
 {
     static readonly JsonSerializerOptions FileOptions = new(JsonSerializerDefaults.Web)
     {
@@ -35,6 +35,11 @@ public sealed class World
     public JsonNode? Fishing { get; set; }
     public JsonNode? Effects { get; set; }
     public JsonNode? Minigame { get; set; }
+    /// <summary>The status topic's signals, hits, specialist wait and time-space room, as the frame writes them; not shown when absent.</summary>
+    public JsonNode? Signals { get; set; }
+    public JsonNode? Combat { get; set; }
+    public JsonNode? SpecialistWait { get; set; }
+    public JsonNode? Room { get; set; }
     public WorldEpochs Epochs { get; set; } = new();
     /// <summary>The character snapshot's revision, moved by every act applied.</summary>
     public long Revision { get; set; } = 1;
@@ -224,6 +229,11 @@ public sealed class World
             ["message"] = Dialog.Message,
         };
         frame["gold"] = new JsonObject { ["gold"] = Character.Gold, ["seq"] = Revision };
+        frame["signals"] = Signals?.DeepClone();
+        frame["combat"] = Combat?.DeepClone();
+        frame["specialistWait"] = SpecialistWait?.DeepClone();
+        frame["room"] = Room?.DeepClone();
+        frame["exchange"] = Exchange?.ToFrame();
         return frame;
     }
 
@@ -267,6 +277,19 @@ public sealed class World
                     "itemMove" => Move(Int(act, "bag"), Int(act, "slot"), Int(act, "vnum"), Int(act, "amount"), Int(act, "bag"), Int(act, "toSlot")),
                     "bagMove" => Move(Int(act, "bag"), Int(act, "slot"), Int(act, "vnum"), null, Int(act, "toBag"), Int(act, "toSlot")),
                     "itemDrop" => Drop(Int(act, "bag"), Int(act, "slot"), Int(act, "vnum"), Int(act, "amount")),
+                    "target" => Record($"target {FrameParsing.Text(act, "target")} {Int(act, "targetId")}"),
+                    "mateAttack" => Scene.Monsters.Exists(monster => monster.Id == Int(act, "targetId"))
+                        ? Record($"attack {FrameParsing.Text(act, "mate")} {Int(act, "targetId")}") : "unknown_target",
+                    "petWalk" => MateWalk(act.TryGetProperty("mate", out _) ? Partner?.Id : Pet?.Id, Int(act, "x"), Int(act, "y")),
+                    "petSkill" or "partnerSkill" => Record($"{FrameParsing.Text(act, "action")} {Int(act, "skill")}"),
+                    "spTransform" => Record($"spTransform {Int(act, "vnum")}"),
+                    "timeSpaceEnter" => Record("timeSpaceEnter"),
+                    "exchangeRequest" => ExchangeRequest(Int(act, "playerId")),
+                    "exchangeOffer" => ExchangeOffer(Int(act, "playerId"), act.GetProperty("gold").GetInt64(),
+                        act.TryGetProperty("vnum", out _) ? new WorldItem { Slot = Int(act, "slot"), Vnum = Int(act, "vnum"), Quantity = Int(act, "amount") } : null,
+                        act.TryGetProperty("bag", out _) ? Int(act, "bag") : 0),
+                    "exchangeConfirm" => ExchangeConfirm(Int(act, "playerId"), act.GetProperty("partnerGold").GetInt64()),
+                    "exchangeCancel" => ExchangeCancel(Int(act, "playerId")),
                     var other => $"not_supported: {other}",
                 };
                 if (refused is null)
@@ -328,6 +351,8 @@ public sealed class World
             return "wrong_state";
         _sequence = Math.Max(_sequence, Dialog.Sequence);
         Said.Add($"{answer} {Dialog.Topic}");
+        if (Dialog.Topic == "req_exc" && answer == "accept")
+            OpenExchange();
         Dialog = null;
         return null;
     }
