@@ -153,7 +153,8 @@ public sealed partial class World
         frame["skills"] = Known(Skills);
         frame["inventory"] = Valid(new JsonObject
         {
-            ["bags"] = new JsonArray([.. Bags.Select(bag => new JsonObject
+            // The mount inventory is not sent on this protocol.
+            ["bags"] = new JsonArray([.. Bags.Where(bag => bag.Type != Core.CharacterSnapshot.MountBag).Select(bag => new JsonObject
             {
                 ["type"] = bag.Type,
                 ["slots"] = bag.Slots,
