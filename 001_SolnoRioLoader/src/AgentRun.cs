@@ -14,7 +14,7 @@ namespace SolnoRio.Loader;
 /// </summary>
 public static class AgentRun
 {
-    private static readonly Lazy<AgentPlatform> s_platform = new(() => new AgentPlatform());
+    private static readonly Lazy<AgentPlatform> s_platform = new(() => new AgentPlatform(LoaderOptions.GameProcess));
 
     /// <summary>
     /// THE PLATFORM SPOT. Attaches to the game client of a process id, or else of a character name,
