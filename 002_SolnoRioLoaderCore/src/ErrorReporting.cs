@@ -222,7 +222,7 @@ public sealed partial class ErrorReporter : IDisposable
             var jsonInner = JsonSerializer.Serialize(name)[1..^1];
             text = text.Replace(name, token, StringComparison.OrdinalIgnoreCase).Replace(jsonInner, token, StringComparison.OrdinalIgnoreCase);
         }
-        text = SupportReport.Clean(text);
+        text = SupportReport.Clean(text, []);
         text = Ipv6().Replace(text, "[removed]");
         // Runs after the names are replaced. Equal numbers get equal tokens, so repeats stay
         // comparable.
