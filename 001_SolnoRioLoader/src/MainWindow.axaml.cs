@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using SolnoRio.Loader.Core;
 
 namespace SolnoRio.Loader;
 
@@ -6,4 +7,11 @@ namespace SolnoRio.Loader;
 public partial class MainWindow : Window
 {
     public MainWindow() => InitializeComponent();
+
+    /// <summary>The inventories tab's view model, the dashboard's <c>Inventories</c>: the dashboard sets it.</summary>
+    public InventoriesViewModel? Inventories
+    {
+        get => InventoriesPage.DataContext as InventoriesViewModel;
+        set => InventoriesPage.DataContext = value;
+    }
 }

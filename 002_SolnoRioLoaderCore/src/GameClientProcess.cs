@@ -22,6 +22,8 @@ public sealed partial class GameClientProcess(int processId) : ObservableObject
     /// <summary>The map the character stands on; 0 while unknown.</summary>
     [ObservableProperty] private int _mapId;
     [ObservableProperty] private int? _lastChannel;
+    /// <summary>The character snapshot last read from the agent, the bags among it; null before the first read.</summary>
+    [ObservableProperty] private CharacterSnapshot? _snapshot;
 
     /// <summary>The mode the player or the auto-pilot asked for.</summary>
     [ObservableProperty] private string _botMode = "Manual";
