@@ -1,6 +1,7 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SolnoRio.Loader.Core.GameData;
+using SolnoRio.Loader.Core.Scripting;
 
 namespace SolnoRio.Loader.Core;
 

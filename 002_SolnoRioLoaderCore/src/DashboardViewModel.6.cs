@@ -108,9 +108,12 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         var values = _settingValues;
         Func<long> clock = () => Environment.TickCount64;
-        BehaviourStep fight = _ => Task.FromResult(new BehaviourTick("fight", "wait", "nothing to fight with"));
+        BehaviourStep fight = values is null ? _ => Task.FromResult(new BehaviourTick("fight", "wait", "no settings"))
+            : CombatTurn(client, session, values, clock);
         switch (mode)
         {
+            case "Combat" when values is not null:
+                return cancellationToken => fight(cancellationToken);
             case "Quest":
                 var quest = new QuestRunner(_platform, session, _mapNames, clock) { Graph = TravelGraph() };
                 return async cancellationToken =>
@@ -126,7 +129,15 @@ public sealed partial class DashboardViewModel : ObservableObject
             case "Events" when values is not null:
                 var events = new EventModeRunner(_platform, session, new EventModeOptions(1, true, 0, 0, false,
                     InvitationTypes: BotModeSettings.JoinedTypes(values)) { Answered = TakeEventCallAnswer(client) }, clock);
-                return cancellationToken => events.TickAsync(fight, cancellationToken);
+                // A call's event is over once the character is back on the map it was called on.
+                var calledOn = CalledToEvent(client) ? client.MapId : 0;
+                var left = false;
+                return async cancellationToken =>
+                {
+                    var tick = await events.TickAsync(fight, cancellationToken);
+                    left |= calledOn != 0 && client.MapId != calledOn;
+                    return left && client.MapId == calledOn ? new BehaviourTick("event", "stop", "the event is over") : tick;
+                };
             case "LoD" when values is not null:
                 var lod = new EventModeRunner(_platform, session, new EventModeOptions(EventModeOptions.LandOfDeathLevel, false,
                     values.Number("lod.gateNpc"), EventModeOptions.LandOfDeathRunType, false, EventModeOptions.LandOfDeathMap).Checked(), clock);
@@ -134,6 +145,24 @@ public sealed partial class DashboardViewModel : ObservableObject
             default:
                 return null;
         }
+    }
+
+    // The fight's behaviours the combat page and the automatic actions switch on (the rest, the pet's
+    // support, the group), as a headless run builds them; a turn gives the tick that ended it.
+    private BehaviourStep CombatTurn(GameClientProcess client, AgentSession session, ISettingValues values, Func<long> clock)
+    {
+        List<string> args = ["--agent-run", client.ProcessId.ToString(CultureInfo.InvariantCulture), "--confirm-send"];
+        if (values.Toggle("combat.restWhenLow"))
+            args.AddRange(["--rest", string.Create(CultureInfo.InvariantCulture,
+                $"{Math.Clamp(values.Number("combat.restHp"), 0, 99)},{Math.Clamp(values.Number("combat.restMp"), 0, 99)}")]);
+        if (values.Toggle("combat.petSupport"))
+            args.Add("--pet-support");
+        if (values.Toggle("automatic.group"))
+            args.Add("--group");
+        var loop = BehaviourFactory.Create(_platform, session, RunCommand.Parse(args), clock, null,
+            new QuestInputs(_mapNames, _groups, TravelGraph()));
+        return async cancellationToken => await loop.TickAsync(cancellationToken) is { Count: > 0 } ticks
+            ? ticks[^1] : new BehaviourTick("combat", "wait", "nothing to do");
     }
 
     // A mode's run that stopped by itself: back to what the event call displaced, or the auto-pilot's next pick.
@@ -509,6 +538,8 @@ public sealed partial class DashboardViewModel : ObservableObject
             return new AgentActResult(false, "not_attached");
         var result = await _platform.ActAsync(session, request, CancellationToken.None);
         LoaderLog.Info("inventory.act", new { pid = client.ProcessId, request.Action, result.Sent, result.Reason });
+        if (client.Agent == session)
+            client.Snapshot = await _platform.GetAgentCharacterAsync(session, CancellationToken.None);
         return result;
     }
 

@@ -40,6 +40,8 @@ public sealed partial class GameClientProcess(int processId) : ObservableObject
     [ObservableProperty] private bool _performanceEnabled;
     [ObservableProperty] private int _wantedSp;
     [ObservableProperty] private int _wantedResistance;
+    /// <summary>The specialist card the character wears; null when it wears none or the bags are not read yet.</summary>
+    [ObservableProperty] private SpChoice? _wornSpChoice;
 
     Dictionary<int, int> _cooldowns = [];
     Dictionary<int, SkillCondition> _conditions = [];

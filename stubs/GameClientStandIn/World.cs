@@ -295,6 +295,7 @@ public sealed partial class World
                         act.TryGetProperty("bag", out _) ? Int(act, "bag") : 0),
                     "exchangeConfirm" => ExchangeConfirm(Int(act, "playerId"), act.GetProperty("partnerGold").GetInt64()),
                     "exchangeCancel" => ExchangeCancel(Int(act, "playerId")),
+                    "loginStep" => LoginStep(FrameParsing.Text(act, "step")!, act),
                     var other => $"not_supported: {other}",
                 };
                 if (refused is null)

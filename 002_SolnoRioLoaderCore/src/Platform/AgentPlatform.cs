@@ -33,8 +33,8 @@ public sealed class AgentPlatform(string processName = AgentPlatform.GameClientN
     /// <summary>The ids of the running game clients.</summary>
     public IReadOnlyList<int> FindClients()
     {
-        if (Processes is { } processes)
-            return processes();
+        if (Processes is { } listed)
+            return listed();
         var processes = Process.GetProcessesByName(ProcessName);
         try
         {
