@@ -22,6 +22,9 @@ public partial class App : Application
     /// <summary>Licensing, updates and error reports, started with the window; null before.</summary>
     public static LicensingStart Licensing { get; private set; }
 
+    /// <summary>The settings, their saved profile, language and shortcuts, started with the window; null before.</summary>
+    public static SettingsStart Settings { get; private set; }
+
     public override void OnFrameworkInitializationCompleted()
     {
         SecretStore ??= new FileSecretStore(Path.Combine(LoaderLog.Directory, "secrets.json"));
@@ -32,7 +35,9 @@ public partial class App : Application
             _ = Licensing.Host.StartAsync(CancellationToken.None).ContinueWith(start => LoaderLog.Error("licensing.start", start.Exception),
                 CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
             desktop.Exit += (_, _) => Licensing.Dispose();
-            desktop.MainWindow = new MainWindow
+            Settings = new SettingsStart(Licensing.Gate, new ProfileStore(), Licensing.Host);
+            Settings.Open(LoaderOptions.InitialSection);
+            desktop.MainWindow = new MainWindow(Settings)
             {
                 WindowState = LoaderOptions.StartMinimized ? WindowState.Minimized : WindowState.Normal,
             };

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using SolnoRio.Loader.Core;
+using SolnoRio.Loader.Views;
 
 namespace SolnoRio.Loader;
 
@@ -6,4 +8,15 @@ namespace SolnoRio.Loader;
 public partial class MainWindow : Window
 {
     public MainWindow() => InitializeComponent();
+
+    /// <summary>The window with the settings screen in its Settings tab, the tab's header in the window's language.</summary>
+    public MainWindow(SettingsStart settings) : this()
+    {
+        SettingsTab.Content = new SettingsView { DataContext = settings };
+        ShowHeaders();
+        UiText.Changed += ShowHeaders;
+        Closed += (_, _) => UiText.Changed -= ShowHeaders;
+    }
+
+    private void ShowHeaders() => SettingsTab.Header = UiText.T("Settings");
 }

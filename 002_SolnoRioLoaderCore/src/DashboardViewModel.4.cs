@@ -32,7 +32,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// <param name="percent">HP percentage to hold at, when the setting
     /// is a lift.</param>
     private static void Tweak(
-        SettingValues values, IDictionary<string, int?> wanted,
+        ISettingValues values, IDictionary<string, int?> wanted,
         string setting, string tweak, int? percent = null)
     {
         if (values.Toggle("cheats." + setting))

@@ -77,7 +77,7 @@ public sealed class ProfileStore
         // changed, so the new defaults apply. A profile written now says which revision it holds, and
         // keeps everything.
         if (!(root.TryGetProperty("defaultsRevision", out var revision) &&
-              revision.ValueKind == JsonValueKind.Number && revision.GetInt32() >= 6))
+              revision.ValueKind == JsonValueKind.Number && revision.TryGetInt32(out var held) && held >= DefaultsRevision))
         {
             foreach (var key in RevisedDefaults) values.Remove(key);
         }

@@ -231,10 +231,10 @@ public sealed partial class SettingViewModel : ObservableObject
             case SettingKind.Toggle when value.ValueKind is JsonValueKind.True or JsonValueKind.False:
                 BoolValue = value.GetBoolean();
                 break;
-            case SettingKind.Number when value.ValueKind is JsonValueKind.Number:
-                // The kind check alone is not enough: GetInt32 throws FormatException for a number
-                // with a fraction or one outside the int range.
-                NumberValue = value.GetInt32();
+            case SettingKind.Number when value.ValueKind is JsonValueKind.Number && value.TryGetInt32(out var number):
+                // The kind check alone is not enough: a number with a fraction or one outside the int
+                // range is no whole number, and is ignored.
+                NumberValue = number;
                 break;
             // A saved option that is no longer offered is dropped and the current choice kept.
             case SettingKind.Choice

@@ -135,7 +135,7 @@ public sealed partial class SectionViewModel : ObservableObject
     };
     public IReadOnlyList<FeatureGroupViewModel> Groups { get; }
     public IEnumerable<SettingViewModel> AllSettings => Groups.SelectMany(group => group.Settings);
-    public SettingViewModel Find(string key) => AllSettings.FirstOrDefault(setting => setting.Definition.Key == key);
+    public SettingViewModel Find(string key) => AllSettings.FirstOrDefault(setting => setting.Key == key);
 
     /// <summary>
     /// IsLocked is derived from LockedReason, so it has to be announced whenever the reason
@@ -248,7 +248,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         GroupPages.Clear();
         // The pages are cleared before the null check, so clearing the heading also empties the
         // page list.
-        if (value is null) return;
+        if (value is null) { OnPropertyChanged(nameof(HasMultiplePages)); return; }
         foreach (var page in value.Children) GroupPages.Add(page);
         OnPropertyChanged(nameof(HasMultiplePages));
         // Null when no child has a section, in which case SelectedCategory keeps its previous

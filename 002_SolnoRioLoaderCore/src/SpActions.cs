@@ -276,7 +276,7 @@ public static partial class SupportReport
         {
             switch (kind)
             {
-                case SettingKind.Flag or SettingKind.Number or SettingKind.Choice:
+                case SettingKind.Toggle or SettingKind.Number or SettingKind.Choice:
                     values[key] = value;
                     break;
                 case SettingKind.Text:

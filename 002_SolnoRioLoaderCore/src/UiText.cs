@@ -63,7 +63,7 @@ public static class UiText
 
     /// <summary>A window string as it reads now - <paramref name="english"/> itself when there is no translation.</summary>
     public static string T(string english) =>
-        IsFrench && english.Length > 0 && FrenchTexts.TryGetValue(english, out string? translated)
+        IsFrench && !string.IsNullOrEmpty(english) && FrenchTexts.TryGetValue(english, out string? translated)
             ? translated
             : english;
 

@@ -88,6 +88,8 @@ public sealed class GameNames
     /// <summary>The name of a monster or an NPC.</summary>
     public string? MonsterName(int vnum) => _monsterNames.GetValueOrDefault(vnum);
 
+    public string? Skill(int vnum) => _skills.GetValueOrDefault(vnum);
+
     public MonsterElement? Monster(int vnum) => _monsters.GetValueOrDefault(vnum);
 
     /// <summary>The skills a monster holds, in the table's order; none for an unknown monster.</summary>
