@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using SolnoRio.Loader.Core;
+using SolnoRio.Loader.Views;
 
 namespace SolnoRio.Loader;
 
@@ -14,4 +15,14 @@ public partial class MainWindow : Window
         get => InventoriesPage.DataContext as InventoriesViewModel;
         set => InventoriesPage.DataContext = value;
     }
+    /// <summary>The window with the settings screen in its Settings tab, the tab's header in the window's language.</summary>
+    public MainWindow(SettingsStart settings) : this()
+    {
+        SettingsTab.Content = new SettingsView { DataContext = settings };
+        ShowHeaders();
+        UiText.Changed += ShowHeaders;
+        Closed += (_, _) => UiText.Changed -= ShowHeaders;
+    }
+
+    private void ShowHeaders() => SettingsTab.Header = UiText.T("Settings");
 }

@@ -1,13 +1,20 @@
 namespace SolnoRio.Loader.Core;
 
-/// <summary>What a setting holds, and so how it is shown and saved.</summary>
+/// <summary>What a setting is on screen, and so which of its values is saved.</summary>
 public enum SettingKind
 {
+    /// <summary>A switch.</summary>
     Toggle,
-    Number,
-    Choice,
+    /// <summary>Anything typed.</summary>
     Text,
+    /// <summary>Typed and hidden; never saved.</summary>
     Secret,
-    Action,
+    /// <summary>A whole number within its range.</summary>
+    Number,
+    /// <summary>One of its options.</summary>
+    Choice,
+    /// <summary>A line the loader writes, a status for instance; never saved.</summary>
     ReadOnly,
+    /// <summary>A button; never saved.</summary>
+    Action,
 }
