@@ -25,6 +25,9 @@ public partial class App : Application
     /// <summary>The settings, their saved profile, language and shortcuts, started with the window; null before.</summary>
     public static SettingsStart Settings { get; private set; }
 
+    /// <summary>The dashboard over the game clients, started with the window; null before.</summary>
+    public static DashboardStart Dashboard { get; private set; }
+
     public override void OnFrameworkInitializationCompleted()
     {
         SecretStore ??= new FileSecretStore(Path.Combine(LoaderLog.Directory, "secrets.json"));
@@ -37,7 +40,9 @@ public partial class App : Application
             desktop.Exit += (_, _) => Licensing.Dispose();
             Settings = new SettingsStart(Licensing.Gate, new ProfileStore(), Licensing.Host);
             Settings.Open(LoaderOptions.InitialSection);
-            desktop.MainWindow = new MainWindow(Settings)
+            Dashboard = DashboardStart.ForThisBuild(Settings, Licensing);
+            Licensing.Names = () => Dashboard.Dashboard.AccountNames;
+            desktop.MainWindow = new MainWindow(Settings, Dashboard.Dashboard)
             {
                 WindowState = LoaderOptions.StartMinimized ? WindowState.Minimized : WindowState.Normal,
             };

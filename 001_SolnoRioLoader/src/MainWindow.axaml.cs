@@ -24,5 +24,17 @@ public partial class MainWindow : Window
         Closed += (_, _) => UiText.Changed -= ShowHeaders;
     }
 
+    /// <summary>
+    /// The window of the running program: the dashboard in its first tab, its inventories in the
+    /// inventories tab, the settings in theirs; closing the window shuts the dashboard down.
+    /// </summary>
+    public MainWindow(SettingsStart settings, DashboardViewModel dashboard) : this(settings)
+    {
+        DashboardPage.DataContext = dashboard;
+        Tabs.SelectedItem = DashboardTab;
+        Inventories = dashboard.Inventories;
+        Closed += (_, _) => dashboard.Shutdown();
+    }
+
     private void ShowHeaders() => SettingsTab.Header = UiText.T("Settings");
 }

@@ -2,6 +2,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
+using SolnoRio.Loader.Core.GameData;
 using SolnoRio.Loader.Core.Licensing;
 
 namespace SolnoRio.Loader.Core;
@@ -197,6 +198,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         client.AgentNote = null;
         _attachWatched.Remove(pid);
         LoaderLog.Info("agent.attach", new { pid, automatic, force });
+        LoadNames(client);
         await ReadClientAsync(client, session);
         if (client.BotMode != client.AppliedBotMode)
             await ApplyBotModeAsync(client);
@@ -247,8 +249,11 @@ public sealed partial class DashboardViewModel : ObservableObject
                 bound = client.CharacterId != identity.Id;
                 client.CharacterId = identity.Id;
                 client.CharacterLevel = identity.Level;
-                if (identity.Name is { } name)
+                if (identity.Name is { } name && name != client.CharacterName)
+                {
                     client.CharacterName = name;
+                    _accountNames = [.. Clients.Select(other => other.CharacterName).OfType<string>()];
+                }
             }
             if (state.Map.Value is { } map)
             {
@@ -257,13 +262,18 @@ public sealed partial class DashboardViewModel : ObservableObject
                     client.LastChannel = channel;
             }
             client.Snapshot = character;
-            var worn = character.Inventory.Value is { } bags ? SpInventory.From(bags).Worn : null;
+            if (character.Inventory.Value is { } seen)
+                client.Stats.SeeBags(seen, client.CharacterName);
+            client.StatRows = StatView.Rows(client.Stats, _mapNames, Environment.TickCount64);
+            var cards = character.Inventory.Value is { } bags ? SpInventory.From(bags) : null;
+            var worn = cards?.Worn;
             if (client.WornSpChoice?.Card != worn)
             {
-                client.WornSpChoice = worn is null ? null : new SpChoice(worn, _mapNames.Item(worn.VNum)
-                    ?? string.Create(CultureInfo.InvariantCulture, $"card {worn.VNum}"));
+                client.WornSpChoice = worn is null ? null : SpChoiceOf(worn);
                 OnPropertyChanged(nameof(GlobalSpChoices));
             }
+            if (cards is not null && !client.SpChoices.Select(choice => choice.Card).SequenceEqual([.. worn is null ? [] : new[] { worn }, .. cards.Cards]))
+                client.SpChoices = [.. client.WornSpChoice is { } on ? [on] : Array.Empty<SpChoice>(), .. cards.Cards.Select(SpChoiceOf)];
             if (bound)
             {
                 LoaderLog.Info("clients.bound", new { pid = client.ProcessId, character = client.CharacterId, client.CharacterName });
@@ -281,6 +291,52 @@ public sealed partial class DashboardViewModel : ObservableObject
             LoaderLog.Info("clients.read.refused", new { pid = client.ProcessId, error.Message });
         }
     }
+
+    /// <summary>The names of the characters the clients play, readable from any thread.</summary>
+    public IReadOnlyList<string> AccountNames => _accountNames;
+
+    /// <summary>The game's names, from the folder of the first client whose data could be read; empty before.</summary>
+    public GameNames Names => _mapNames;
+
+    // The game's names from the client's folder, read once per folder; a folder without them is
+    // read again after NamesRetryDelay.
+    private void LoadNames(GameClientProcess client)
+    {
+        if (_platform.GameFolder(client.ProcessId) is not { } folder)
+            return;
+        Task<GameNames> load;
+        lock (_namesLock)
+        {
+            if (_namesByFolder.TryGetValue(folder, out var known)
+                && (!known.IsCompleted || known.Result != GameNames.Empty || DateTime.UtcNow - _namesFailedAt < NamesRetryDelay))
+                return;
+            _namesByFolder[folder] = load = Task.Run(() => GameNames.Load(folder));
+            _nameLoads.Add(load);
+        }
+        _ = UseNamesAsync(load);
+    }
+
+    private async Task UseNamesAsync(Task<GameNames> load)
+    {
+        var names = await load;
+        lock (_namesLock)
+            _nameLoads.Remove(load);
+        if (names == GameNames.Empty)
+        {
+            _namesFailedAt = DateTime.UtcNow;
+            return;
+        }
+        if (_mapNames != GameNames.Empty)
+            return;
+        _mapNames = names;
+        Inventories.Names = names;
+        OnPropertyChanged(nameof(Names));
+        OnPropertyChanged(nameof(MapChoices));
+        LoaderLog.Info("names.loaded");
+    }
+
+    private SpChoice SpChoiceOf(SpCard card)
+        => new(card, _mapNames.Item(card.VNum) ?? string.Create(CultureInfo.InvariantCulture, $"card {card.VNum}"));
 
     // What the card's own switches and pickers change: a picked map is travelled to, and every
     // pick is remembered for the account; a cheat switch is applied. Muted while choices are restored.

@@ -499,6 +499,17 @@ public sealed partial class DashboardViewModel : ObservableObject
         return new ScriptResult(run.Completed) { StoppedAt = run.Stopped?.Text, Reason = run.Reason };
     };
 
+    /// <summary>The card's specialist picker: the card is wanted, remembered, and put on.</summary>
+    public void PutOnSp(GameClientProcess client, SpChoice choice)
+    {
+        ArgumentNullException.ThrowIfNull(client);
+        ArgumentNullException.ThrowIfNull(choice);
+        client.WantedSp = choice.Card.VNum;
+        RememberChoices(client);
+        CloseCardPickers();
+        LaunchScripts(UiText.F("{0}: putting on {1}", client.Display, choice.Label), [(client, SpScript(client, choice.Card.VNum))]);
+    }
+
     /// <summary>Runs each script on its client, the clients side by side and one script at a time on each; the status says how it went.</summary>
     private void LaunchScripts(string label, IReadOnlyList<(GameClientProcess Client, Func<AgentSession, Task<ScriptResult>> Run)> scripts)
     {

@@ -45,13 +45,36 @@ public static class FeatureCatalog
         },
         new("quest", "Quest", FeatureCategory.BotMode),
         new("raids", "Raids", FeatureCategory.BotMode),
-        new("minigame", "Minigame", FeatureCategory.BotMode),
+        new("minigame", "Minigame", FeatureCategory.BotMode)
+        {
+            Subtitle = "The game a building's minigame mode plays.",
+            Available = true,
+            Groups =
+            [
+                new("Game",
+                [
+                    Choice("game", "Game", "The building's game.", "sawMill", "stoneQuarry", "sawMill", "shootingRange", "fishPond"),
+                    Number("level", "Reward level", "The reward level taken.", 1, 1, 5),
+                    Number("rounds", "Games", "How many games are played.", 1, 1, MinigameOptions.MaxRounds),
+                    Number("playSeconds", "Play for", "How long each game is played.", MinigameOptions.DefaultPlaySeconds,
+                        MinigameOptions.MinPlaySeconds, MinigameOptions.MaxPlaySeconds, "s"),
+                    Number("stopScore", "Stop at score", "The score that ends a game early; 0 for none.", 0, 0, MinigameOptions.MaxStopScore),
+                ]),
+            ],
+        },
         new("events", "Events", FeatureCategory.BotMode)
         {
             Subtitle = "The events the accounts take part in.",
             Available = true,
             Groups =
             [
+                new("Invitations",
+                [
+                    Toggle("instantCombat", "Instant Combat", "Answer the Instant Combat's call."),
+                    Toggle("instantCombatAsgobas", "Asgobas' Instant Combat", "Answer the call of the Instant Combat of the Asgobas event."),
+                    Toggle("rainbowBattle", "Rainbow Battle", "Answer the Rainbow Battle's call."),
+                    Toggle("sheepFarm", "Sheep farm", "Answer the sheep farm mini-raid's call."),
+                ]),
                 new("Instant Combat",
                 [
                     Toggle("combatChannels", "Move to the Instant Combat channel",
@@ -186,7 +209,18 @@ public static class FeatureCatalog
                 ]),
             ],
         },
-        new("tools", "Tools", FeatureCategory.General),
+        new("tools", "Tools", FeatureCategory.General)
+        {
+            Subtitle = "Where the loader's alerts go.",
+            Available = true,
+            Groups =
+            [
+                new("Alerts",
+                [
+                    Text("alertWebhook", "Alert webhook", "The Discord webhook a failed channel move or low memory is posted to; empty for none."),
+                ]),
+            ],
+        },
         new("accounts", "Accounts", FeatureCategory.General)
         {
             Subtitle = "Your licence: sign-in and keys.",

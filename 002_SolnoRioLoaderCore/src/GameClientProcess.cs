@@ -42,6 +42,8 @@ public sealed partial class GameClientProcess(int processId) : ObservableObject
     [ObservableProperty] private int _wantedResistance;
     /// <summary>The specialist card the character wears; null when it wears none or the bags are not read yet.</summary>
     [ObservableProperty] private SpChoice? _wornSpChoice;
+    /// <summary>The specialist cards the character holds, worn first, for the card's picker.</summary>
+    [ObservableProperty] private IReadOnlyList<SpChoice> _spChoices = [];
 
     Dictionary<int, int> _cooldowns = [];
     Dictionary<int, SkillCondition> _conditions = [];
@@ -51,6 +53,11 @@ public sealed partial class GameClientProcess(int processId) : ObservableObject
 
     /// <summary>The name the client goes by on screen: its character's, or its process's.</summary>
     public string Display => CharacterName ?? UiText.F("Game client {0}", ProcessId);
+
+    /// <summary>The run's counters, fed from the bags read; <see cref="StatRows"/> shows them.</summary>
+    public AccountStats Stats { get; } = new(Environment.TickCount64);
+
+    [ObservableProperty] private IReadOnlyList<StatRow> _statRows = [];
 
     /// <summary>The skills ticked for the rotation.</summary>
     public ObservableCollection<int> TickedSkills { get; } = [];

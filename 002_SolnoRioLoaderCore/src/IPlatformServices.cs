@@ -18,6 +18,9 @@ public interface IPlatformServices
     Task<AgentSession> AttachAsync(int processId, CancellationToken cancellationToken)
         => throw new NotSupportedException("This platform does not attach to game clients.");
 
+    /// <summary>The folder the game client runs from, where its data is; null when it cannot be told.</summary>
+    string? GameFolder(int processId) => null;
+
     /// <summary>Lets the session go.</summary>
     void Detach(AgentSession session)
     {

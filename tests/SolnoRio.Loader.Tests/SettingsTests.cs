@@ -160,7 +160,7 @@ public class SettingsTests
             "raids", "multibox", "arena", "cheats" }, id => Assert.Single(FeatureCatalog.Sections, section => section.Id == id));
         Assert.Equal("Needs the pro plan.", FreeGate().LockedReasonForMode("Raids"));
         Assert.Null(FreeGate().LockedReasonForMode("Auto-pilot"));
-        Assert.Equal(["events", "lod", "autopilot", "cheats", "qol", "accounts", "updates"],
+        Assert.Equal(["minigame", "events", "lod", "autopilot", "cheats", "qol", "tools", "accounts", "updates"],
             FeatureCatalog.Sections.Where(section => section.Available).Select(section => section.Id));
 
         var texts = FeatureCatalog.Sections.SelectMany(section => new[] { section.Title, section.Subtitle }

@@ -87,6 +87,23 @@ public sealed class AgentPlatform(string processName = AgentPlatform.GameClientN
         return File.Exists(OperatingSystem.IsWindows() ? $@"\\.\pipe\{name}" : Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name));
     }
 
+    /// <summary>The folder the game client runs from: its working folder here, its program's folder on Windows.</summary>
+    public string? GameFolder(int processId)
+    {
+        try
+        {
+            if (!OperatingSystem.IsWindows())
+                return new DirectoryInfo($"/proc/{processId}/cwd").ResolveLinkTarget(true)?.FullName;
+            using var process = Process.GetProcessById(processId);
+            return Path.GetDirectoryName(process.MainModule?.FileName);
+        }
+        catch (Exception error) when (error is IOException or ArgumentException or InvalidOperationException
+            or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        {
+            return null;
+        }
+    }
+
     /// <summary>The agent's pipe shows no unload steps: none is ever stuck.</summary>
     public string? AgentUnloadStep(int processId) => null;
 
