@@ -280,7 +280,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     }
 
     // The attached account on another reachable map that holds the most gold, at least the missing amount plus 50000, and is free to trade.
-    private async Task<(GameClientProcess Giver, TradeSide Side, int Map)?> FarGiverAsync(GameClientProcess client,
+    internal async Task<(GameClientProcess Giver, TradeSide Side, int Map)?> FarGiverAsync(GameClientProcess client,
         long missing, PortalGraph graph, MapDanger danger, int level, int from, SynchronizationContext? ui,
         CancellationToken cancellationToken)
     {
@@ -470,6 +470,8 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         if (result is { Completed: true })
         {
+            // The channel read last is the one left: the origin check would take the account for back home.
+            client.LastChannel = to;
             if (back) _channelOrigins.Remove(client.ProcessId);
             else _channelOrigins.TryAdd(client.ProcessId, from);
             LoaderLog.Info("combat.channel.done", new { client.ProcessId, From = from, To = to, Back = back });

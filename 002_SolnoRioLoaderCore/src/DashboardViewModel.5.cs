@@ -37,6 +37,13 @@ public sealed partial class DashboardViewModel : ObservableObject
         CheatSettingsChanged();
     }
 
+    /// <summary>The PC's clock the auto-pilot and the Instant Combat's channels take the game's time from.</summary>
+    public Func<DateTime> LocalClock
+    {
+        get => _reminderClock;
+        set => _reminderClock = value;
+    }
+
     /// <summary>
     /// Starts the periodic tick on the calling context, once: each tick keeps the list of clients
     /// and their links, and runs the checks (the unload watch, the checkpoint, the auto-pilot, the
@@ -106,12 +113,16 @@ public sealed partial class DashboardViewModel : ObservableObject
                 Remove(gone);
             foreach (var pid in found.Where(pid => Clients.All(client => client.ProcessId != pid)))
             {
-                var client = new GameClientProcess(pid) { AgentNote = NoAgentNote };
+                var client = new GameClientProcess(pid) { AgentNote = NoAgentNote, TravelChanged = () => _checkpointDirty = true };
                 Clients.Add(client);
                 client.PropertyChanged += OnClientChanged;
                 LoaderLog.Info("clients.found", new { pid });
             }
-            ClientCount = Clients.Count;
+            if (ClientCount != Clients.Count)
+            {
+                ClientCount = Clients.Count;
+                OnPropertyChanged(nameof(GlobalSpChoices));
+            }
             _discoveryStatus = string.Empty;
             foreach (var client in Clients.Where(client => client.AgentLink == AgentLink.Detached && !_attachWatches.ContainsKey(client)))
             {

@@ -89,7 +89,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         {
             if (client.TravelTarget != 0)
                 client.TravelTarget = 0;
-            StartRun(client, mode, turn, reason => ModeEnded(client, mode, reason));
+            StartRun(client, session, mode, turn, reason => ModeEnded(client, mode, reason));
             Status = UiText.F("{0}: {1} runs.", client.Display, UiText.T(mode));
         }
         ApplyCheats(client);
@@ -179,8 +179,9 @@ public sealed partial class DashboardViewModel : ObservableObject
     }
 
     // Runs one loop for the client: a turn, then TurnMs, until it says stop or is stopped. Each turn
-    // counts into the turn statistics.
-    private void StartRun(GameClientProcess client, string what, Func<CancellationToken, Task<BehaviourTick>> turn, Action<string> ended)
+    // counts into the turn statistics. What ended on its own is told once the card shows where the
+    // character stands.
+    private void StartRun(GameClientProcess client, AgentSession session, string what, Func<CancellationToken, Task<BehaviourTick>> turn, Action<string> ended)
     {
         var stop = new CancellationTokenSource();
         _lastModes[client] = what;
@@ -196,9 +197,12 @@ public sealed partial class DashboardViewModel : ObservableObject
             {
                 while (true)
                 {
+                    // A turn is not cut short: a read given up half way ends the agent's link.
                     long started = Stopwatch.GetTimestamp();
-                    var tick = await turn(stop.Token);
+                    var tick = await turn(CancellationToken.None);
                     TurnStats.Add(Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+                    if (stop.IsCancellationRequested)
+                        return;
                     if (tick.Status == "stop")
                     {
                         reason = tick.Reason;
@@ -214,6 +218,8 @@ public sealed partial class DashboardViewModel : ObservableObject
             catch (Exception error) when (error is IOException or InvalidOperationException or InvalidDataException
                 or NotSupportedException or TimeoutException or ArgumentException)
             {
+                if (stop.IsCancellationRequested)
+                    return;
                 reason = "failed: " + error.Message;
             }
             if (_runs.TryGetValue(client, out var current) && current.Item1 == stop)
@@ -221,6 +227,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 _runs.Remove(client);
                 _lastModes.Remove(client);
                 stop.Dispose();
+                await ReadClientAsync(client, session);
                 ended(reason);
             }
         }
@@ -264,7 +271,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         client.TravelTarget = map.Id;
         LoaderLog.Info("travel.start", new { pid = client.ProcessId, from = client.MapId, to = map.Id });
         Status = UiText.F("{0}: travelling to {1}.", client.Display, map.Name);
-        StartRun(client, "travel", trip.TickAsync, reason => TripEnded(client, map, reason));
+        StartRun(client, session, "travel", trip.TickAsync, reason => TripEnded(client, map, reason));
     }
 
     private void TripEnded(GameClientProcess client, MapEntry map, string reason)

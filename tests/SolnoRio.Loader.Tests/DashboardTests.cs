@@ -1,0 +1,393 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Avalonia.Headless.XUnit;
+using SolnoRio.Loader.Core;
+using SolnoRio.Loader.Core.Licensing;
+using SolnoRio.Stubs;
+using SolnoRio.Loader.Stubs;
+using Xunit;
+
+namespace SolnoRio.Loader.Tests;
+
+/// <summary>
+/// The dashboard as the program starts it (<see cref="DashboardStart"/>, on the window's thread),
+/// over stand-in worlds served as running game clients; then the rules its checks rest on.
+/// </summary>
+public class DashboardTests
+{
+    /// <summary>The dashboard over the worlds, with its settings and files in a folder of its own, and a plan's gate.</summary>
+    sealed class Desk : IAsyncDisposable
+    {
+        public readonly SettingsStart Settings;
+        public readonly DashboardViewModel Dashboard;
+        readonly bool _ownsWorlds;
+
+        public Desk(Plan plan = Plan.Free, WorldPlatform? worlds = null, string? folder = null, Action<Desk>? before = null,
+            IPlatformServices? platform = null)
+        {
+            _ownsWorlds = worlds is null;
+            Worlds = worlds ?? new WorldPlatform();
+            Folder = folder ?? Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N"));
+            var gate = new PlanGate(() => new EffectiveAccess(plan, PlanCatalog.Embedded.CapabilitiesOf(plan), false));
+            Settings = new SettingsStart(gate, new ProfileStore(Path.Combine(Folder, "ui-profile.json")));
+            Start = new DashboardStart(platform ?? Worlds.Platform, Settings, gate, null, new HttpClient(), Folder, start: false);
+            Dashboard = Start.Dashboard;
+            Dashboard.RunDelay = (_, token) => Task.Delay(20, token);
+            Dashboard.ScriptDelay = (_, _) => Task.CompletedTask;
+            before?.Invoke(this);
+            Dashboard.Refresh();
+        }
+
+        public WorldPlatform Worlds { get; }
+        public string Folder { get; }
+        public DashboardStart Start { get; }
+
+        public SettingViewModel this[string key] => SettingsTests.Setting(Settings, key);
+
+        public GameClientProcess Client(string name) => Dashboard.Clients.Single(client => client.CharacterName == name);
+
+        /// <summary>Serves the world and waits until its card is attached and bound.</summary>
+        public async Task<GameClientProcess> OpenAsync(World world)
+        {
+            Worlds.Serve(world);
+            await Until(() => Dashboard.Clients.Any(client => client.CharacterName == world.Character.Name && client.AgentLink == AgentLink.Attached));
+            return Client(world.Character.Name);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            Dashboard.Shutdown();
+            if (_ownsWorlds)
+                await Worlds.DisposeAsync();
+        }
+    }
+
+    static async Task Until(Func<bool> condition, int seconds = 15)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); !condition();)
+        {
+            Assert.True(DateTime.UtcNow < until, "The dashboard did not get there in time.");
+            await Task.Delay(20);
+        }
+    }
+
+    static World Character(string name, int id, int level = 50, int map = 1, int channel = 1) =>
+        new() { Character = new() { Id = id, Name = name, Level = level, Map = map, Channel = channel, X = 10, Y = 10 } };
+
+    static void Graph(string folder, params RouteHop[] hops)
+    {
+        var graph = new PortalGraph();
+        foreach (var hop in hops)
+            graph.Add(hop);
+        Directory.CreateDirectory(folder);
+        graph.Save(Path.Combine(folder, "portal-graph.json"));
+    }
+
+    static DateTime Paris(int hour, int minute) => new(2027, 1, 12, hour - 1, minute, 0, DateTimeKind.Utc);
+
+    [AvaloniaFact]
+    public async Task TheClientsAreListedAttachedAndLeaveAndAStuckAgentShowsItsStepUntilItIsGone()
+    {
+        await using var worlds = new WorldPlatform();
+        var stuck = new UnloadingPlatform(worlds.Platform);
+        await using var desk = new Desk(worlds: worlds, platform: stuck, before: desk => desk.Dashboard.AttachWatchPace = TimeSpan.FromMilliseconds(50));
+        var amber = await desk.OpenAsync(Character("Amber", 1001, level: 42));
+        var basil = await desk.OpenAsync(Character("Basil", 1002, map: 2, channel: 3));
+        Assert.Equal((42, 1, 1), (amber.CharacterLevel, amber.MapId, amber.LastChannel));
+        Assert.Equal((2, 3, 2), (basil.MapId, basil.LastChannel, desk.Dashboard.ClientCount));
+
+        await worlds.CloseAsync(basil.ProcessId);
+        await Until(() => desk.Dashboard.Clients.Count == 1);
+        Assert.Equal(AgentLink.Detached, basil.AgentLink);
+
+        var cedar = worlds.Serve(Character("Cedar", 1003));
+        stuck.Steps[cedar] = "unhooking the send hook";
+        await Until(() => desk.Dashboard.Clients.FirstOrDefault(client => client.ProcessId == cedar)?.AgentNote?.Contains("unhooking the send hook") == true);
+        var card = desk.Dashboard.Clients.Single(client => client.ProcessId == cedar);
+        Assert.Equal(AgentLink.Detached, card.AgentLink);
+        stuck.Steps[cedar] = "freeing the image";
+        await Until(() => card.AgentNote?.Contains("freeing the image") == true);
+        stuck.Steps.Remove(cedar);
+        await Until(() => card.AgentLink == AgentLink.Attached && card.CharacterName == "Cedar");
+        Assert.Null(card.AgentNote);
+        Assert.Contains(TestSetup.LogLines("agent.attach.watch.end"), line =>
+            line.GetProperty("fields").GetProperty("pid").GetInt32() == cedar && line.GetProperty("fields").GetProperty("reason").GetString() == "gone");
+    }
+
+    [AvaloniaFact]
+    public async Task AModeForAllCardsStartsItsRunnerManualStopsItAndALockedModeSaysWhy()
+    {
+        await using var desk = new Desk(before: desk =>
+        {
+            desk["minigame.game"].Choice = "sawMill";
+            desk["minigame.rounds"].NumberValue = 100;
+            desk["minigame.playSeconds"].NumberValue = 600;
+        });
+        World Playing(string name, int id)
+        {
+            var world = Character(name, id);
+            world.Minigame = JsonNode.Parse("""{ "open": true, "game": "sawMill", "phase": "entry", "score": 0, "level": 3 }""");
+            return world;
+        }
+        var amber = Playing("Amber", 1001);
+        var basil = Playing("Basil", 1002);
+        var amberCard = await desk.OpenAsync(amber);
+        var basilCard = await desk.OpenAsync(basil);
+
+        desk.Dashboard.SetAllBotModes("Minigame");
+        await Until(() => amber.Minigame?["score"]?.GetValue<int>() > 3 && basil.Minigame?["score"]?.GetValue<int>() > 3);
+        Assert.Equal("Minigame", amberCard.AppliedBotMode);
+
+        desk.Dashboard.SetBotMode(amberCard, "Manual");
+        await Until(() => amberCard.AppliedBotMode == "Manual");
+        var score = amber.Minigame!["score"]!.GetValue<int>();
+        var other = basil.Minigame!["score"]!.GetValue<int>();
+        await Until(() => basil.Minigame!["score"]!.GetValue<int>() > other + 3);
+        Assert.Equal(score, amber.Minigame!["score"]!.GetValue<int>());
+
+        // Quests need the plus plan: the card says so and stays as it was.
+        desk.Dashboard.SetBotMode(amberCard, "Quest");
+        await Until(() => desk.Dashboard.Status.Contains("Needs the plus plan."));
+        Assert.Equal(("Manual", "Manual"), (amberCard.BotMode, amberCard.AppliedBotMode));
+        Assert.Equal("Minigame", basilCard.AppliedBotMode);
+    }
+
+    [AvaloniaFact]
+    public async Task AMapPickedIsTravelledToThroughThePortalGraphAndTheTripSurvivesARestart()
+    {
+        await using var worlds = new WorldPlatform();
+        var folder = Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N"));
+        Graph(folder, new RouteHop(1, 30, 10, 2), new RouteHop(2, 5, 5, 3));
+        var amber = Character("Amber", 1001);
+        amber.Maps[1] = new() { Portals = [new() { X = 30, Y = 10, ToMap = 2, ToX = 1, ToY = 1 }] };
+        amber.Maps[2] = new() { Portals = [new() { X = 5, Y = 5, ToMap = 3, ToX = 2, ToY = 2 }] };
+        var checkpoint = Path.Combine(folder, "runtime-checkpoint.json");
+
+        // The first run takes one step and is closed half way.
+        await using (var first = new Desk(worlds: worlds, folder: folder, before: desk => desk.Dashboard.RunDelay = (_, token) => Task.Delay(Timeout.Infinite, token)))
+        {
+            var card = await first.OpenAsync(amber);
+            card.SelectedMap = new MapEntry(3, "map 3");
+            await Until(() => File.Exists(checkpoint) && File.ReadAllText(checkpoint).Contains("\"trip\": 3"));
+            Assert.Equal(1, amber.Character.Map);
+        }
+
+        await using var second = new Desk(worlds: worlds, folder: folder);
+        await Until(() => amber.Character.Map == 3);
+        await Until(() => second.Dashboard.Clients.Single().TravelTarget == 0);
+        Assert.Contains(TestSetup.LogLines("checkpoint.restore"), line => line.GetProperty("fields").GetProperty("Travel").GetInt32() == 3);
+    }
+
+    [AvaloniaFact]
+    public async Task TheAutopilotPlaysTheFillerThenWalksToTheGateAndPlaysTheLandOfDeathOnceItOpens()
+    {
+        var clock = Paris(19, 30);
+        await using var desk = new Desk(before: desk => desk.Dashboard.LocalClock = () => clock);
+        NpcMaps.Seen(2, [new NearbyNpc(3453, EventModeOptions.LandOfDeathGate, 20, 10)]);
+        Graph(desk.Folder, new RouteHop(1, 30, 10, 2));
+        var amber = Character("Amber", 1001, level: 70);
+        amber.Maps[1] = new() { Portals = [new() { X = 30, Y = 10, ToMap = 2, ToX = 18, ToY = 10 }] };
+        amber.Maps[2] = new()
+        {
+            Npcs = [new() { Id = 3453, Vnum = EventModeOptions.LandOfDeathGate, X = 20, Y = 10,
+                Runs = [new() { RunType = 150 }, new() { RunType = 150, RunSubtype = 1, ToMap = 150, ToX = 5, ToY = 5 }] }],
+        };
+        var card = await desk.OpenAsync(amber);
+
+        desk.Dashboard.SetBotMode(card, "Auto-pilot");
+        await Until(() => card.AppliedBotMode == "Combat");
+        Assert.True(card.Autopiloted);
+
+        // At 20:05 the Land of Death is open on channel 1: the next look walks to its gate, then goes in.
+        clock = Paris(20, 5);
+        await Until(() => amber.Character.Map == 2, 45);
+        await Until(() => amber.Character.Map == 150, 30);
+        Assert.Equal("LoD", card.AppliedBotMode);
+        Assert.Contains("talk 3453", amber.Said);
+    }
+
+    [AvaloniaFact]
+    public async Task AnInvitationOfAJoinedEventIsAnsweredAndTheModeComesBackOnceTheEventIsOver()
+    {
+        await using var desk = new Desk(before: desk => desk["events.instantCombat"].BoolValue = true);
+        var amber = Character("Amber", 1001);
+        var card = await desk.OpenAsync(amber);
+        desk.Dashboard.SetBotMode(card, "Combat");
+        await Until(() => card.AppliedBotMode == "Combat");
+
+        amber.Dialog = new() { Sequence = 7, Topic = "event", Type = 1, Message = "Instant Combat" };
+        await Until(() => amber.Said.Contains("register event"));
+        await Until(() => card.AppliedBotMode == "Events");
+        (amber.Character.Map, amber.Epochs.Scene) = (2004, 2);
+        await Until(() => card.MapId == 2004);
+        await Task.Delay(200);
+        Assert.Equal("Events", card.AppliedBotMode);
+        (amber.Character.Map, amber.Epochs.Scene) = (1, 3);
+        await Until(() => card.AppliedBotMode == "Combat");
+        Assert.Contains(TestSetup.LogLines("events.call.resume"), line => line.GetProperty("fields").GetProperty("Mode").GetString() == "Combat");
+    }
+
+    [AvaloniaFact]
+    public async Task TheInstantCombatMovesFreeAccountsToTheirChannelBeforeTheEvenHourAndBackAfter()
+    {
+        var clock = Paris(13, 56);
+        await using var desk = new Desk(before: desk =>
+        {
+            desk["events.combatChannels"].BoolValue = true;
+            desk.Dashboard.LocalClock = () => clock;
+        });
+        var high = Character("High", 1001, level: 85, channel: 3);
+        var low = Character("Low", 1002, level: 50, channel: 1);
+        var fits = Character("Fits", 1003, level: 50, channel: 2);
+        foreach (var world in new[] { high, low, fits })
+            Worlds(desk).Serve(world);
+        await Until(() => (high.Character.Channel, low.Character.Channel) == (1, 2));
+        Assert.Equal(2, fits.Character.Channel);
+
+        clock = Paris(14, 4);
+        await Until(() => (high.Character.Channel, low.Character.Channel) == (3, 1));
+        Assert.Equal(2, fits.Character.Channel);
+    }
+
+    static WorldPlatform Worlds(Desk desk) => desk.Worlds;
+
+    static List<JsonElement> Tweaks(World world) => [.. world.Dispatched.Select(line => JsonDocument.Parse(line).RootElement)
+        .Where(message => message.GetProperty("type").GetString() == "tweaks")];
+
+    [AvaloniaFact]
+    public async Task CheatsStayLockedOnTheFreePlanAndBehindTheGateTheTweaksAndTheirChangesReachTheAgent()
+    {
+        await using (var free = new Desk(before: desk => desk["cheats.talkFromFar"].BoolValue = true))
+        {
+            var amber = Character("Amber", 1001);
+            var card = await free.OpenAsync(amber);
+            card.CheatEnabled = true;
+            await Task.Delay(500);
+            Assert.Empty(Tweaks(amber));
+        }
+
+        await using var plus = new Desk(Plan.Plus, before: desk =>
+        {
+            desk["cheats.talkFromFar"].BoolValue = true;
+            desk["cheats.shortBar"].BoolValue = true;
+            desk["cheats.shortBarMs"].NumberValue = 50;
+        });
+        var basil = Character("Basil", 1002);
+        var basilCard = await plus.OpenAsync(basil);
+        basilCard.CheatEnabled = true;
+        await Until(() => Tweaks(basil).Count == 1);
+        var set = Tweaks(basil)[0].GetProperty("set");
+        Assert.Equal(JsonValueKind.Null, set.GetProperty("talkFromFar").ValueKind);
+        Assert.Equal(100, set.GetProperty("shortBar").GetInt32());
+
+        plus["cheats.talkFromFar"].BoolValue = false;
+        plus["cheats.zoomHack"].BoolValue = true;
+        await Until(() => Tweaks(basil).Count >= 2 && Tweaks(basil)[^1].GetProperty("set").TryGetProperty("zoomHack", out _));
+        var change = Tweaks(basil)[^1];
+        Assert.Equal(["zoomHack"], change.GetProperty("set").EnumerateObject().Select(tweak => tweak.Name));
+        Assert.Equal(["talkFromFar"], change.GetProperty("clear").EnumerateArray().Select(key => key.GetString()));
+    }
+
+    [AvaloniaFact]
+    public async Task AnAccountsChoicesComeBackWhenItBindsAgainAndAnUnreadableFileSaysTheyAreNotRemembered()
+    {
+        await using var worlds = new WorldPlatform();
+        var folder = Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N"));
+        var amber = Character("Amber", 1001);
+        await using (var first = new Desk(worlds: worlds, folder: folder))
+        {
+            var card = await first.OpenAsync(amber);
+            card.RestoreSkills([11, 12]);
+            card.WantedResistance = 2;
+            card.SecurityEnabled = true;
+            first.Dashboard.SetBotMode(card, "Combat");
+            card.SelectedMap = new MapEntry(1, "map 1");
+        }
+
+        await using (var second = new Desk(worlds: worlds, folder: folder))
+        {
+            await Until(() => second.Dashboard.Clients.SingleOrDefault()?.CharacterName == "Amber");
+            var card = second.Dashboard.Clients.Single();
+            await Until(() => card.AppliedBotMode == "Combat");
+            Assert.Equal((1, 2, true), (card.SelectedMap!.Id, card.WantedResistance, card.SecurityEnabled));
+            Assert.Equal([11, 12], card.TickedSkills);
+        }
+
+        File.WriteAllText(Path.Combine(folder, "account-choices.json"), "{ not json");
+        await using var third = new Desk(worlds: worlds, folder: folder);
+        Assert.StartsWith("Choices are not remembered this session:", third.Dashboard.Status);
+        Assert.NotNull(third.Dashboard.ChoicesRefused);
+    }
+
+    static World Wearing(string name, int id, int card)
+    {
+        var world = Character(name, id);
+        world.Bags = [new() { Type = 8, Slots = 18, Items = [new() { Slot = SpInventory.SpEquipType, Vnum = card, EquipType = SpInventory.SpEquipType }] }];
+        return world;
+    }
+
+    [AvaloniaFact]
+    public async Task TheSpecialistCardGoesOnEveryAccountTheRichestFreeGiverIsFoundAndLowMemoryAlertsOnce()
+    {
+        using var webhook = new AlertWebhookReceiver();
+        int? memory = 80;
+        await using var desk = new Desk(before: desk => desk["tools.alertWebhook"].TextValue = webhook.Url.ToString());
+        var amber = Wearing("Amber", 1001, 901);
+        var basil = Wearing("Basil", 1002, 903);
+        await desk.OpenAsync(amber);
+        await desk.OpenAsync(basil);
+        await Until(() => desk.Dashboard.GlobalSpChoices[0].Wearing == 2);
+        Assert.Equal("Put on the specialist card each account wears (2 of 2)", desk.Dashboard.GlobalSpChoices[0].Label);
+        desk.Dashboard.PutOnWornSpOnAll();
+        await Until(() => amber.Said.Contains("spTransform 901") && basil.Said.Contains("spTransform 903"));
+        Assert.Equal(901, desk.Client("Amber").WantedSp);
+
+        // Gold: the richest account on another reachable map that keeps the reserve.
+        var rich = Character("Rich", 1003, map: 3);
+        rich.Character.Gold = 900_000;
+        var near = Character("Near", 1004, map: 1);
+        near.Character.Gold = 2_000_000;
+        var poor = Character("Poor", 1005, map: 2);
+        poor.Character.Gold = 120_000;
+        foreach (var world in new[] { rich, near, poor })
+            await desk.OpenAsync(world);
+        var graph = new PortalGraph();
+        graph.Add(new RouteHop(1, 1, 1, 2));
+        graph.Add(new RouteHop(1, 2, 2, 3));
+        var giver = await desk.Dashboard.FarGiverAsync(desk.Client("Amber"), 100_000, graph, MapDanger.None, 50, 1, null, CancellationToken.None);
+        Assert.Equal(("Rich", 3), (giver!.Value.Giver.CharacterName, giver.Value.Map));
+
+        desk.Dashboard.UseMemoryProbe(() => memory);
+        Assert.False(desk.Dashboard.HasMemoryWarning);
+        memory = 91;
+        await Until(() => desk.Dashboard.HasMemoryWarning);
+        Assert.Contains("91%", desk.Dashboard.MemoryWarning);
+        memory = 88;
+        await Until(() => desk.Dashboard.MemoryWarning.Contains("88%"));
+        await Until(() => !webhook.Messages.IsEmpty);
+        memory = 84;
+        await Until(() => !desk.Dashboard.HasMemoryWarning);
+        Assert.Single(webhook.Messages);
+        Assert.Contains("out of memory (91%", JsonDocument.Parse(webhook.Messages.Single()).RootElement.GetProperty("content").GetString());
+    }
+
+    /// <summary>The program's platform, with an old agent stuck unloading in the processes it is given a step for.</summary>
+    sealed class UnloadingPlatform(IPlatformServices platform) : IPlatformServices
+    {
+        public readonly Dictionary<int, string> Steps = [];
+
+        public string PlatformName => platform.PlatformName;
+        public IReadOnlyList<int> FindClients() => platform.FindClients();
+        public Task<AgentSession> AttachAsync(int processId, CancellationToken cancellationToken) => Steps.ContainsKey(processId)
+            ? throw new IOException("the old agent still holds the pipe") : platform.AttachAsync(processId, cancellationToken);
+        public void Detach(AgentSession session) => platform.Detach(session);
+        public bool AgentImageMapped(int processId) => Steps.ContainsKey(processId);
+        public string? AgentUnloadStep(int processId) => Steps.GetValueOrDefault(processId);
+        public Task<AgentSnapshot> GetAgentStateAsync(AgentSession session, CancellationToken cancellationToken) => platform.GetAgentStateAsync(session, cancellationToken);
+        public Task<CharacterSnapshot> GetAgentCharacterAsync(AgentSession session, CancellationToken cancellationToken) => platform.GetAgentCharacterAsync(session, cancellationToken);
+        public Task<SceneSnapshot> GetAgentSceneAsync(AgentSession session, CancellationToken cancellationToken) => platform.GetAgentSceneAsync(session, cancellationToken);
+        public Task<ReceiveSnapshot> ReceiveAsync(AgentSession session, string topic, CancellationToken cancellationToken) => platform.ReceiveAsync(session, topic, cancellationToken);
+        public Task<AgentActResult> ActAsync(AgentSession session, AgentActRequest request, CancellationToken cancellationToken) => platform.ActAsync(session, request, cancellationToken);
+        public Task<JsonElement> DispatchAsync(AgentSession session, string json, CancellationToken cancellationToken) => platform.DispatchAsync(session, json, cancellationToken);
+    }
+}
