@@ -497,6 +497,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         var character = await _platform.GetAgentCharacterAsync(session, CancellationToken.None);
         if (state.Identity.Value is not { } identity || state.Map.Value is not { } map || character.Inventory.Value is not { } bags)
             return new ScriptResult(false) { Reason = "the character is not readable" };
+        // The agent says nothing of the character's own transformation: the card is taken as not switched on.
         var plan = SpWorkflow.Plan(bags, vnum, false, null, _mapNames);
         if (plan.Problem is { } problem)
             return new ScriptResult(false) { Reason = problem };

@@ -239,14 +239,16 @@ public class DashboardTests
         var high = Character("High", 1001, level: 85, channel: 3);
         var low = Character("Low", 1002, level: 50, channel: 1);
         var fits = Character("Fits", 1003, level: 50, channel: 2);
-        foreach (var world in new[] { high, low, fits })
+        // In the Land of Death an account is not taken away.
+        var inside = Character("Inside", 1004, level: 85, map: 150, channel: 3);
+        foreach (var world in new[] { high, low, fits, inside })
             Worlds(desk).Serve(world);
         await Until(() => (high.Character.Channel, low.Character.Channel) == (1, 2));
-        Assert.Equal(2, fits.Character.Channel);
+        Assert.Equal((2, 3), (fits.Character.Channel, inside.Character.Channel));
 
         clock = Paris(14, 4);
         await Until(() => (high.Character.Channel, low.Character.Channel) == (3, 1));
-        Assert.Equal(2, fits.Character.Channel);
+        Assert.Equal((2, 3), (fits.Character.Channel, inside.Character.Channel));
     }
 
     static WorldPlatform Worlds(Desk desk) => desk.Worlds;
@@ -369,6 +371,116 @@ public class DashboardTests
         await Until(() => !desk.Dashboard.HasMemoryWarning);
         Assert.Single(webhook.Messages);
         Assert.Contains("out of memory (91%", JsonDocument.Parse(webhook.Messages.Single()).RootElement.GetProperty("content").GetString());
+        // The log names the level each change crossed: raised at 90, cleared under 85.
+        int Threshold(string change, int percent) => TestSetup.LogLines(change).Select(line => line.GetProperty("fields"))
+            .Single(fields => fields.GetProperty("Percent").GetInt32() == percent).GetProperty("Threshold").GetInt32();
+        Assert.Equal((90, 85), (Threshold("memory.commit.high", 91), Threshold("memory.commit.ok", 84)));
+    }
+
+    [AvaloniaFact]
+    public async Task AnotherAccountInTheSameProcessGetsItsOwnChoicesWithoutWritingOverThem()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N"));
+        var file = new AccountChoiceStore(Path.Combine(folder, "account-choices.json"));
+        file.Save(new AccountChoiceSet { Accounts = { ["Basil"] = new AccountChoice { Map = 5, Resistance = 3 } } });
+        await using var desk = new Desk(folder: folder);
+        var world = Character("Amber", 1001);
+        var card = await desk.OpenAsync(world);
+        card.WantedResistance = 2;
+
+        (world.Character.Id, world.Character.Name) = (1002, "Basil");
+        await Until(() => card.CharacterName == "Basil" && card.SelectedMap?.Id == 5);
+        Assert.Equal(3, card.WantedResistance);
+        var saved = file.Load();
+        Assert.Equal((5, 3, 2), (saved.Find("Basil")!.Map, saved.Find("Basil")!.Resistance, saved.Find("Amber")!.Resistance));
+    }
+
+    [Fact]
+    public void TheAutopilotsStretchesTheCallsItHearsAndTheTypedValuesFollowTheirRules()
+    {
+        // A stretch starts when the Instant Combat is over (:03 past an even hour), or when the Land of Death closes on the channel.
+        Assert.Equal((new DateTime(2027, 1, 12, 14, 3, 0), false), Autopilot.Period(new(2027, 1, 12, 15, 30, 0), 1));
+        Assert.Equal((new DateTime(2027, 1, 12, 12, 3, 0), false), Autopilot.Period(new(2027, 1, 12, 14, 2, 0), 1));
+        Assert.Equal((new DateTime(2027, 1, 12, 21, 0, 0), true), Autopilot.Period(new(2027, 1, 12, 21, 30, 0), 1));
+        Assert.Equal((new DateTime(2027, 1, 12, 20, 3, 0), false), Autopilot.Period(new(2027, 1, 12, 21, 30, 0), null));
+        Assert.Equal((new DateTime(2027, 1, 16, 15, 0, 0), true), Autopilot.Period(new(2027, 1, 16, 15, 10, 0), 2));
+
+        // The Instant Combat calls with an invitation of its type at most a minute old, never inside the Land of Death.
+        static ReceiveSnapshot Seen(int type, long ageMs) => new()
+        {
+            On = true, Dialog = new DialogShown(3, ageMs, DialogAnswerKind.Choice, "event", "", true, true, type, null),
+        };
+        Assert.True(EventCall.InstantCombatCalls(Seen(1, 60_000), 1));
+        Assert.False(EventCall.InstantCombatCalls(Seen(1, 60_001), 1));
+        Assert.False(EventCall.InstantCombatCalls(Seen(8, 0), 1));
+        Assert.False(EventCall.InstantCombatCalls(Seen(1, 0), 150));
+
+        var start = SettingsTests.Start();
+        SettingsTests.Setting(start, "events.rainbowBattle").BoolValue = true;
+        SettingsTests.Setting(start, "events.instantCombat").BoolValue = true;
+        Assert.Equal([1, 8], BotModeSettings.JoinedTypes(start.Values));
+
+        Assert.Equal([12, 59, null, null, null, null], new[] { "12", " 59 ", "0", "60", "fast", "" }.Select(TweakNames.TypedSpeed));
+    }
+
+    [Fact]
+    public void TheCheckpointAndChoiceFilesKeepWhatIsFreshAndRefuseWhatCannotBeRead()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "solnorio-files-" + Guid.NewGuid().ToString("N"));
+        var store = new RuntimeCheckpointStore(Path.Combine(folder, "checkpoint.json"));
+        var now = DateTimeOffset.UtcNow;
+        Assert.Empty(store.Load(now));
+        var fresh = new CheckpointEntry(now, 0, new CheckpointErrand("Manual", "arrows", 5),
+            new Dictionary<string, DateTimeOffset> { ["arrows"] = now.AddMinutes(-1) });
+        var stale = new CheckpointEntry(now - RuntimeCheckpointStore.MaxAge - TimeSpan.FromSeconds(1), 7, null, null);
+        store.Save(new Dictionary<long, CheckpointEntry> { [1] = fresh, [2] = stale });
+        var (character, loaded) = Assert.Single(store.Load(now));
+        Assert.Equal(1, character);
+        Assert.True(loaded.SameAs(fresh with { SavedAt = now.AddHours(1) }));
+        Assert.False(loaded.SameAs(fresh with { ErrandFailed = null }));
+        Assert.True(new CheckpointEntry(now, 0, null, new Dictionary<string, DateTimeOffset>()).IsEmpty);
+        Assert.False(stale.IsEmpty);
+        File.WriteAllText(store.Path, "[");
+        Assert.Empty(store.Load(now));
+
+        var choices = new AccountChoiceStore(Path.Combine(folder, "choices.json"));
+        Assert.Empty(choices.Load().Accounts);
+        choices.Save(new AccountChoiceSet
+        {
+            Shared = new(Security: true),
+            Accounts = { ["Amber"] = new AccountChoice { Map = 3, Conditions = new Dictionary<int, SkillCondition> { [11] = new("hpBelow", 40) } } },
+        });
+        var back = choices.Load();
+        Assert.Equal((3, new SkillCondition("hpBelow", 40), true), (back.Find("Amber")!.Map, back.Find("Amber")!.Conditions![11], back.Shared.Security));
+        Assert.Null(back.Find("amber"));
+        File.WriteAllText(choices.Path, "{ \"accounts\": 3 }");
+        Assert.Throws<InvalidDataException>(choices.Load);
+    }
+
+    [Fact]
+    public async Task AChannelHopStopsAtTheLoginStepRefusedAndAnAlertNeedsAWebhook()
+    {
+        await using var worlds = new WorldPlatform();
+        var world = Character("Amber", 1001);
+        var session = await worlds.AttachAsync(world);
+        Task NoWait(TimeSpan wait, CancellationToken token) => Task.CompletedTask;
+        Assert.True((await ChannelHop.RunAsync(worlds.Platform, session, 4, NoWait, default)).Completed);
+        var revision = world.Revision;
+        Assert.True((await ChannelHop.RunAsync(worlds.Platform, session, 4, NoWait, default)).Completed);
+        Assert.Equal((4, revision), (world.Character.Channel, world.Revision));
+
+        // Already out at the channel list: the hop's own way out is refused and it says where.
+        var state = await worlds.Platform.GetAgentStateAsync(session, default);
+        await worlds.Platform.ActAsync(session, AgentActRequest.LoginStep(new ActionContext(1001, 1, state.Epochs.Scene), "leave"), default);
+        var refused = await ChannelHop.RunAsync(worlds.Platform, session, 2, NoWait, default);
+        Assert.Equal((false, "leave", "wrong_state"), (refused.Completed, refused.StoppedAt, refused.Reason));
+
+        using var webhook = new AlertWebhookReceiver();
+        using var http = new HttpClient();
+        Assert.Equal(DiscordResult.Rejected, await new DiscordAlertSink(http, () => "").SendAsync("a"));
+        Assert.Equal(DiscordResult.Rejected, await new DiscordAlertSink(http, () => "not an address").SendAsync("b"));
+        Assert.Equal(DiscordResult.Sent, await new DiscordAlertSink(http, () => webhook.Url.ToString()).SendAsync("c"));
+        Assert.Equal("c", JsonDocument.Parse(Assert.Single(webhook.Messages)).RootElement.GetProperty("content").GetString());
     }
 
     /// <summary>The program's platform, with an old agent stuck unloading in the processes it is given a step for.</summary>
