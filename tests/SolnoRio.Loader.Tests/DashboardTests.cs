@@ -1,6 +1,9 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using SolnoRio.Loader.Core;
 using SolnoRio.Loader.Core.Licensing;
 using SolnoRio.Stubs;
@@ -95,6 +98,13 @@ public class DashboardTests
         var basil = await desk.OpenAsync(Character("Basil", 1002, map: 2, channel: 3));
         Assert.Equal((42, 1, 1), (amber.CharacterLevel, amber.MapId, amber.LastChannel));
         Assert.Equal((2, 3, 2), (basil.MapId, basil.LastChannel, desk.Dashboard.ClientCount));
+        // The window opens on the dashboard: a card per client.
+        var window = new MainWindow(desk.Settings, desk.Dashboard);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["Amber", "Basil"], window.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text)
+            .Where(text => text is "Amber" or "Basil"));
+        Assert.Same(desk.Dashboard.Inventories, window.Inventories);
 
         await worlds.CloseAsync(basil.ProcessId);
         await Until(() => desk.Dashboard.Clients.Count == 1);
@@ -112,6 +122,10 @@ public class DashboardTests
         Assert.Null(card.AgentNote);
         Assert.Contains(TestSetup.LogLines("agent.attach.watch.end"), line =>
             line.GetProperty("fields").GetProperty("pid").GetInt32() == cedar && line.GetProperty("fields").GetProperty("reason").GetString() == "gone");
+
+        // Closing the window lets the agents go.
+        window.Close();
+        await Until(() => !worlds.Platform.IsOpen(amber.Agent!));
     }
 
     [AvaloniaFact]
