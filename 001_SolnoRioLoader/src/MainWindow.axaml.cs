@@ -15,6 +15,7 @@ public partial class MainWindow : Window
         get => InventoriesPage.DataContext as InventoriesViewModel;
         set => InventoriesPage.DataContext = value;
     }
+
     /// <summary>The window with the settings screen in its Settings tab, the tab's header in the window's language.</summary>
     public MainWindow(SettingsStart settings) : this()
     {
@@ -31,7 +32,8 @@ public partial class MainWindow : Window
     public MainWindow(SettingsStart settings, DashboardViewModel dashboard) : this(settings)
     {
         DashboardPage.DataContext = dashboard;
-        Tabs.SelectedItem = DashboardTab;
+        // A settings page named on the command line opens the settings; otherwise the dashboard shows.
+        Tabs.SelectedItem = LoaderOptions.InitialSection is null ? DashboardTab : SettingsTab;
         Inventories = dashboard.Inventories;
         Closed += (_, _) => dashboard.Shutdown();
     }

@@ -257,6 +257,7 @@ public class InventoriesTests
             (_, request) => { sent.Add(request); return Task.FromResult(new AgentActResult(true, null)); });
         // The main window's inventories tab, as the dashboard sets it.
         var window = new MainWindow { Height = 900, Inventories = inventories };
+        window.Tabs.SelectedItem = window.InventoriesPage.Parent;
         window.Show();
         Dispatcher.UIThread.RunJobs();
 

@@ -19,6 +19,8 @@ public class StartTests
         Assert.True(window.IsVisible);
         Assert.Equal(WindowState.Minimized, window.WindowState);
         window.Close();
+        // The options are the process's: the other window tests start without them.
+        (LoaderOptions.StartMinimized, LoaderOptions.InitialSection) = (false, null);
     }
 
     [Fact]
