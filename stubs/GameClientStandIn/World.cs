@@ -97,6 +97,7 @@ public sealed partial class World
                     "agentState" => AgentState(),
                     "characterSnapshot" => CharacterSnapshot(),
                     "scene" => SceneFrame(),
+                    "mapGrid" => MapGridFrame(message.GetProperty("map").GetInt32()),
                     _ => Error("unknown_frame"),
                 },
                 "receive" => FrameParsing.Text(message, "topic") == "status" ? Status() : Error("unsupported_topic"),
@@ -105,6 +106,17 @@ public sealed partial class World
             };
             return answer.ToJsonString();
         }
+    }
+
+    // The map's walkable cells, as its scene in the world file lists them; unknown where it lists none.
+    JsonObject MapGridFrame(int map)
+    {
+        var frame = Frame("mapGrid");
+        frame["map"] = map;
+        frame["grid"] = Known(Maps.TryGetValue(map, out var scene) && scene.Grid is { } grid
+            ? new JsonObject { ["width"] = grid.Width, ["height"] = grid.Height, ["cells"] = string.Concat(grid.Rows) }
+            : null);
+        return frame;
     }
 
     JsonObject Frame(string type) => new() { ["schemaVersion"] = SchemaVersion, ["type"] = type };

@@ -90,6 +90,15 @@ public sealed class WorldScene
     public List<WorldPlayer> Players { get; set; } = [];
     public List<WorldPortal> Portals { get; set; } = [];
     public List<WorldDrop> Drops { get; set; } = [];
+    public WorldGrid? Grid { get; set; }
+}
+
+/// <summary>A map's walkable cells, one string a row: '1' walkable, '0' not.</summary>
+public sealed class WorldGrid
+{
+    public int Width { get; set; }
+    public int Height { get; set; }
+    public List<string> Rows { get; set; } = [];
 }
 
 public sealed class WorldMonster

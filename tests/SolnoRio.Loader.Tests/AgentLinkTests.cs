@@ -96,6 +96,14 @@ public class AgentLinkTests
         Assert.True(status.Dialog!.InvitesTo(3));
         Assert.True(status.Dialog.Names("Basil"));
         Assert.Equal(250000, status.Gold!.Gold);
+
+        // The map grids the group walk reads through the agent: a map the world draws, and one it does not.
+        World world = World.Load(Path.Combine(Worlds, "first.json"));
+        world.Maps[1].Grid = new WorldGrid { Width = 3, Height = 2, Rows = ["110", "011"] };
+        var grids = GridCache.For(platform, await worlds.AttachAsync(world));
+        var grid = await grids.GetAsync(1, 0, CancellationToken.None);
+        Assert.Equal((3, 2, true, false, true), (grid!.Width, grid.Height, grid.Passable(1, 0), grid.Passable(2, 0), grid.Passable(2, 1)));
+        Assert.Null(await grids.GetAsync(2, 0, CancellationToken.None));
     }
 
     [Fact]

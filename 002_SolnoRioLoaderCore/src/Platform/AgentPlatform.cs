@@ -12,7 +12,7 @@ namespace SolnoRio.Loader.Platform;
 /// frames over it. A session ends when its pipe closes, fails or falls out of step; a call on an
 /// ended session throws <see cref="InvalidOperationException"/>.
 /// </summary>
-public sealed class AgentPlatform(string processName = AgentPlatform.GameClientName) : IPlatformServices, IDisposable
+public sealed class AgentPlatform(string processName = AgentPlatform.GameClientName) : IPlatformServices, IMapGridSource, IDisposable
 {
     /// <summary>The game client's own process name, what the program looks for unless set otherwise.</summary>
     public const string GameClientName = "NostaleClientX";
@@ -118,6 +118,28 @@ public sealed class AgentPlatform(string processName = AgentPlatform.GameClientN
 
     public async Task<ReceiveSnapshot> ReceiveAsync(AgentSession session, string topic, CancellationToken cancellationToken) =>
         ReceiveSnapshot.Parse(await ReadAsync(session, new { schemaVersion = AgentClient.SchemaVersion, type = "receive", topic }, cancellationToken).ConfigureAwait(false));
+
+    /// <summary>
+    /// Reads a <c>mapGrid</c> frame: the map's cells row by row, '1' walkable, '0' not; null where
+    /// the agent has no grid of that map.
+    /// </summary>
+    public async Task<MapGrid?> GetMapGridAsync(AgentSession session, int map, CancellationToken cancellationToken)
+    {
+        var frame = await ReadAsync(session, new { schemaVersion = AgentClient.SchemaVersion, type = "read", frame = "mapGrid", map }, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            if (!FrameParsing.Is(frame, "type", "mapGrid"u8))
+                throw new InvalidDataException($"Expected a map grid frame, got: {frame}");
+            var grid = FrameParsing.Observed(frame.GetProperty("grid"), value => new MapGrid(
+                CharacterSnapshot.Range(value, "width", 0, 32767), CharacterSnapshot.Range(value, "height", 0, 32767),
+                [.. value.GetProperty("cells").GetString()!.Select(cell => cell == '1')]));
+            return grid.HasValue ? grid.Value : null;
+        }
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or ArgumentException)
+        {
+            throw new InvalidDataException($"The map grid is outside the contract: {ex.Message}", ex);
+        }
+    }
 
     public async Task<AgentActResult> ActAsync(AgentSession session, AgentActRequest request, CancellationToken cancellationToken)
     {
