@@ -40,6 +40,7 @@ public partial class App : Application
             desktop.Exit += (_, _) => Licensing.Dispose();
             Settings = new SettingsStart(Licensing.Gate, new ProfileStore(), Licensing.Host);
             Settings.Open(LoaderOptions.InitialSection);
+            Settings.JoinGameAccount(GameforgeSignIn);
             Dashboard = DashboardStart.ForThisBuild(Settings, Licensing);
             Licensing.Names = () => Dashboard.Dashboard.AccountNames;
             desktop.MainWindow = new MainWindow(Settings, Dashboard.Dashboard)

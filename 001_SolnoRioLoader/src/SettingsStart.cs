@@ -4,6 +4,7 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SolnoRio.Loader.Core;
+using SolnoRio.Loader.Core.Accounts;
 using SolnoRio.Loader.Core.GameData;
 using SolnoRio.Loader.Core.Licensing;
 
@@ -137,6 +138,36 @@ public sealed partial class SettingsStart : ObservableObject
             lines.Add(UiText.F("Your saved settings could not be read ({0}); the defaults are used, and the next change replaces them.", _profileError));
         lines.AddRange(Shortcuts.Problems);
         Notice = string.Join(Environment.NewLine, lines);
+    }
+
+    /// <summary>The vault entry of the game account the accounts page signs in.</summary>
+    public const string GameAccountId = "player";
+
+    /// <summary>
+    /// The game-account editor on the accounts page: the typed pair signs the player in once and
+    /// the game accounts it holds are listed; the password box is emptied after each try.
+    /// </summary>
+    public void JoinGameAccount(GameforgeSignIn signIn)
+    {
+        var (email, password, remember, shown) = (Setting("accounts.gameEmail"), Setting("accounts.gamePassword"),
+            Setting("accounts.gameRemember"), Setting("accounts.gameAccounts"));
+        Setting("accounts.gameSignIn").ActionCommand = new AsyncRelayCommand(async () =>
+        {
+            // A password is never empty: nothing typed is no sign-in.
+            var result = string.IsNullOrEmpty(password.TextValue)
+                ? GameforgeResult<IReadOnlyList<GameAccount>>.Fail(GameforgeFailure.WrongCredentials)
+                : await signIn.SignInAsync(GameAccountId, SignInReason.Player, new GameforgeCredentials(email.TextValue ?? "",
+                    new GameforgePassword(password.TextValue), remember.BoolValue), CancellationToken.None);
+            password.TextValue = "";
+            shown.SetReadOnlyText(result.Succeeded
+                ? string.Join(", ", result.Value!.Select(account => account.DisplayName))
+                : string.Format(UiText.T("Not signed in: {0}."), result.Failure));
+        });
+        Setting("accounts.gameSignOut").ActionCommand = new AsyncRelayCommand(async () =>
+        {
+            await signIn.SignOutAsync(GameAccountId, CancellationToken.None);
+            shown.SetReadOnlyText(UiText.T("Signed out."));
+        });
     }
 
     /// <summary>The licensing host's state, sign-in, key and update lines, and its buttons, on the accounts and updates pages.</summary>

@@ -227,6 +227,15 @@ public static class FeatureCatalog
             Available = true,
             Groups =
             [
+                new("Game account",
+                [
+                    Text("gameEmail", "E-mail", "The e-mail the game account signs in with."),
+                    new("gamePassword", "Password", SettingKind.Secret) { Description = "Typed for one sign-in; kept only when remembered." },
+                    Toggle("gameRemember", "Remember the password", "Keeps the password in the secret store, so the loader can sign in again by itself."),
+                    Button("gameSignIn", "Sign in to the game account"),
+                    Button("gameSignOut", "Sign out of the game account"),
+                    Shown("gameAccounts", "Game accounts"),
+                ]),
                 new("Licence",
                 [
                     Shown("licence", "Licence"),

@@ -67,6 +67,26 @@ public class AccountsTests
     }
 
     [Fact]
+    public async Task TheAccountsPageSignsThePlayerInListsTheGameAccountsAndSignsOut()
+    {
+        // As the program joins them: the settings' accounts page over the sign-in.
+        var settings = SettingsTests.Start();
+        settings.JoinGameAccount(GameforgeStart.Create(_store, _file));
+        var page = settings.Settings.Find("accounts");
+        Task Press(string key) => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)page.Find("accounts." + key).ActionCommand!).ExecuteAsync(null);
+
+        page.Find("accounts.gameEmail").TextValue = Email;
+        await Press("gameSignIn");
+        Assert.Equal("Not signed in: WrongCredentials.", page.Find("accounts.gameAccounts").TextValue);
+        page.Find("accounts.gamePassword").TextValue = Password;
+        await Press("gameSignIn");
+        Assert.Equal(("Main, Alt", ""), (page.Find("accounts.gameAccounts").TextValue, page.Find("accounts.gamePassword").TextValue));
+        Assert.NotNull(_vault.Read(SettingsStart.GameAccountId)!.Token);
+        await Press("gameSignOut");
+        Assert.Null(_vault.Read(SettingsStart.GameAccountId));
+    }
+
+    [Fact]
     public async Task AutomaticSignInUsesTheSessionThenTheRememberedPasswordElseNeedsThePlayer()
     {
         Assert.Equal(NeedsPlayer, (await Auto()).Failure);
