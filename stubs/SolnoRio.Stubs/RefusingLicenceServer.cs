@@ -3,78 +3,39 @@
 // packs and account deletion. A test reaches it through the LicensingSettings it gives the runtime.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace SolnoRio.Stubs;
 
 /// <summary>Answers each licence-service call with a refusal, and records what it was asked.</summary>
-public sealed class RefusingLicenceServer : IDisposable
+public sealed class RefusingLicenceServer() : LoopbackHttpServer("/")
 {
-    private readonly HttpListener _listener = new();
-    private readonly Task _serving;
-
-    public RefusingLicenceServer()
-    {
-        Url = new Uri($"http://127.0.0.1:{FreePort()}/");
-        _listener.Prefixes.Add(Url.ToString());
-        _listener.Start();
-        _serving = ServeAsync();
-    }
-
-    /// <summary>The service address to put in <c>LicensingSettings.ServiceUrl</c>.</summary>
-    public Uri Url { get; }
-
     /// <summary>The refusal a refresh gets: 401 (the session is gone) unless a test asks for another.</summary>
     public int RefreshStatus { get; set; } = 401;
 
     /// <summary>Each call as "METHOD /path body".</summary>
     public ConcurrentQueue<string> Requests { get; } = new();
 
-    public void Dispose()
+    protected override async Task AnswerAsync(HttpListenerContext context)
     {
-        _listener.Close();
-        try { _serving.Wait(TimeSpan.FromSeconds(2)); } catch (AggregateException) { }
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
+        var request = context.Request;
+        var body = await new StreamReader(request.InputStream, Encoding.UTF8).ReadToEndAsync().ConfigureAwait(false);
+        var path = request.Url!.AbsolutePath;
+        Requests.Enqueue($"{request.HttpMethod} {path} {body}".TrimEnd());
+        var (status, answer) = (request.HttpMethod, path) switch
         {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync().ConfigureAwait(false); }
-            catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            using (context.Response)
-            {
-                var request = context.Request;
-                var body = await new StreamReader(request.InputStream, Encoding.UTF8).ReadToEndAsync().ConfigureAwait(false);
-                var path = request.Url!.AbsolutePath;
-                Requests.Enqueue($"{request.HttpMethod} {path} {body}".TrimEnd());
-                var (status, answer) = (request.HttpMethod, path) switch
-                {
-                    ("POST", "/v1/auth/token") => (400, """{"error":"invalid_grant"}"""),
-                    ("POST", "/v1/auth/refresh") => (RefreshStatus, """{"error":"refused"}"""),
-                    ("POST", "/v1/licenses/redeem") => (400, """{"error":"invalid_key"}"""),
-                    ("POST", "/v1/seats/leases") => (403, """{"error":"no_seat"}"""),
-                    ("GET", "/v1/manifest") => (404, """{"error":"no_release"}"""),
-                    (_, _) when path.StartsWith("/v1/packs/", StringComparison.Ordinal) => (404, """{"error":"no_pack"}"""),
-                    _ => (403, """{"error":"refused"}"""),
-                };
-                var bytes = Encoding.UTF8.GetBytes(answer);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                try { await context.Response.OutputStream.WriteAsync(bytes).ConfigureAwait(false); }
-                catch (Exception error) when (error is HttpListenerException or IOException) { }
-            }
-        }
-    }
-
-    internal static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+            ("POST", "/v1/auth/token") => (400, """{"error":"invalid_grant"}"""),
+            ("POST", "/v1/auth/refresh") => (RefreshStatus, """{"error":"refused"}"""),
+            ("POST", "/v1/licenses/redeem") => (400, """{"error":"invalid_key"}"""),
+            ("POST", "/v1/seats/leases") => (403, """{"error":"no_seat"}"""),
+            ("GET", "/v1/manifest") => (404, """{"error":"no_release"}"""),
+            (_, _) when path.StartsWith("/v1/packs/", StringComparison.Ordinal) => (404, """{"error":"no_pack"}"""),
+            _ => (403, """{"error":"refused"}"""),
+        };
+        var bytes = Encoding.UTF8.GetBytes(answer);
+        context.Response.StatusCode = status;
+        context.Response.ContentType = "application/json";
+        try { await context.Response.OutputStream.WriteAsync(bytes).ConfigureAwait(false); }
+        catch (Exception error) when (error is HttpListenerException or IOException) { }
     }
 }
