@@ -1,3 +1,4 @@
+using SolnoRio.Loader.Converters;
 using SolnoRio.Loader.Core;
 using SolnoRio.Loader.Core.Licensing;
 using SolnoRio.Loader.Platform;
@@ -37,6 +38,11 @@ public sealed class DashboardStart
                 setting.PropertyChanged += (_, _) => Dashboard.CheatSettingsChanged();
         }
         settings.Names = () => Dashboard.Names;
+        // The inventories' icons come from the same game data, once the dashboard has read it.
+        Dashboard.PropertyChanged += (_, change) =>
+        {
+            if (change.PropertyName == nameof(DashboardViewModel.Names)) ItemIconConverter.Names = Dashboard.Names;
+        };
     }
 
     public DashboardViewModel Dashboard { get; }

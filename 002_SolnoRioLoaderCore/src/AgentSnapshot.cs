@@ -33,7 +33,7 @@ public sealed record AgentSnapshot(
                     CharacterSnapshot.Range(value, "id", 1, int.MaxValue), CharacterSnapshot.Range(value, "level", 1, 255))
                     { Name = FrameParsing.Text(value, "name") }),
                 FrameParsing.Observed(frame.GetProperty("map"), value => new MapPlace(CharacterSnapshot.Range(value, "id", 1, 100_000))
-                    { Channel = value.TryGetProperty("channel", out _) ? CharacterSnapshot.Range(value, "channel", 1, 7) : null }),
+                    { Channel = CharacterSnapshot.Optional(value, "channel", 1, 7) }),
                 FrameParsing.Observed(frame.GetProperty("position"), value => new Position(
                     CharacterSnapshot.Range(value, "x", 0, 32767), CharacterSnapshot.Range(value, "y", 0, 32767))),
                 new VitalField(hp.Validity, hp.Value),

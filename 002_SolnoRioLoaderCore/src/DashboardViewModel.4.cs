@@ -29,11 +29,11 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// <param name="wanted">Tweaks wanted so far, by key.</param>
     /// <param name="setting">Setting key.</param>
     /// <param name="tweak">Key the agent keeps it by.</param>
-    /// <param name="percent">HP percentage to hold at, when the setting
-    /// is a lift.</param>
-    private static void Tweak(
-        ISettingValues values, IDictionary<string, int?> wanted,
-        string setting, string tweak, int? percent = null)
+    /// <param name="percent">Value the tweak holds (the cast bar's ms,
+    /// the speed), when it takes one.</param>
+    private static void WantTweak(
+        string setting, string tweak, int? percent,
+        IDictionary<string, int?> wanted, ISettingValues values)
     {
         if (values.Toggle("cheats." + setting))
         {

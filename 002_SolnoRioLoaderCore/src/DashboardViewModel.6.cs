@@ -12,7 +12,7 @@ namespace SolnoRio.Loader.Core;
 public sealed partial class DashboardViewModel : ObservableObject
 {
     /// <summary>Every mode a card can be set to, the auto-pilot first after Manual.</summary>
-    public IReadOnlyList<string> Modes { get; } = ["Manual", "Auto-pilot", .. BotModes.All.Where(mode => mode != "Manual")];
+    public IReadOnlyList<string> Modes => BotModes.All;
 
     /// <summary>What the card's mode picker calls: the mode is remembered for the account and applied.</summary>
     public void SetBotMode(GameClientProcess client, string mode)
@@ -375,10 +375,6 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// <summary>Whether an account in this mode and on this map may be taken away for an errand or a channel move: not while called to an event, in a mode that answers no call, or on an event's map.</summary>
     private static bool LeavesForErrands(string mode, int map, bool calledToEvent)
         => !calledToEvent && EventCall.Answers(mode) && map is not (150 or 2004 or 2005 or 2009);
-
-    /// <summary>One dashboard setting added to the tweaks a client is told to keep, with its value when it takes one (the cast bar's ms, the speed).</summary>
-    private static void WantTweak(string setting, string tweak, int? value, Dictionary<string, int?> wanted, ISettingValues values)
-        => Tweak(values, wanted, setting, tweak, value);
 
     /// <summary>
     /// Sends the agent what differs between the tweaks wanted and those it holds: the ones to set

@@ -261,10 +261,11 @@ public sealed partial class ErrorReporter : IDisposable
     private void SavePending()
     {
         if (_pendingFile is null) return;
-        ErrorSignature[] pending;
-        lock (_gate) pending = [.. _pending.Values];
         lock (_fileGate)
         {
+            // Copied under the file's lock, so an older copy is never written over a newer one.
+            ErrorSignature[] pending;
+            lock (_gate) pending = [.. _pending.Values];
             try
             {
                 var temporary = _pendingFile + ".tmp";

@@ -4,7 +4,7 @@ namespace SolnoRio.Loader.Core;
 
 /// <summary>
 /// The map grids of one session, read through its agent where the platform reads them
-/// (<see cref="IMapGridSource"/>; no grid otherwise) and kept per map. A grid on which a path was
+/// (none where it has no grid) and kept per map. A grid on which a path was
 /// not found is read again once it is <see cref="RereadMs"/> old, in case it was read wrong.
 /// </summary>
 public sealed class GridCache
@@ -38,8 +38,7 @@ public sealed class GridCache
         _lastMap = map;
         if (_grids.TryGetValue(map, out var kept) && !(_doubted.Contains(map) && now - kept.ReadAtMs >= RereadMs))
             return kept.Grid;
-        var grid = _platform is IMapGridSource source
-            ? await source.GetMapGridAsync(_session, map, cancellationToken).ConfigureAwait(false) : null;
+        var grid = await _platform.GetMapGridAsync(_session, map, cancellationToken).ConfigureAwait(false);
         _grids[map] = (grid, now);
         _doubted.Remove(map);
         return grid;

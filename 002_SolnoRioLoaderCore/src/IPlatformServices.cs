@@ -30,6 +30,10 @@ public interface IPlatformServices
     Task<System.Text.Json.JsonElement> DispatchAsync(AgentSession session, string json, CancellationToken cancellationToken)
         => throw new NotSupportedException("This platform sends no messages as they are.");
 
+    /// <summary>The walkable cells of the map, as the agent sends them; null where it has none.</summary>
+    Task<MapGrid?> GetMapGridAsync(AgentSession session, int map, CancellationToken cancellationToken)
+        => Task.FromResult<MapGrid?>(null);
+
     /// <summary>Whether the agent's image is still mapped in the process.</summary>
     bool AgentImageMapped(int processId);
 

@@ -12,7 +12,7 @@ namespace SolnoRio.Loader.Platform;
 /// frames over it. A session ends when its pipe closes, fails or falls out of step; a call on an
 /// ended session throws <see cref="InvalidOperationException"/>.
 /// </summary>
-public sealed class AgentPlatform(string processName = AgentPlatform.GameClientName) : IPlatformServices, IMapGridSource, IDisposable
+public sealed class AgentPlatform(string processName = AgentPlatform.GameClientName) : IPlatformServices, IDisposable
 {
     /// <summary>The game client's own process name, what the program looks for unless set otherwise.</summary>
     public const string GameClientName = "NostaleClientX";
