@@ -143,6 +143,9 @@ public static class BehaviourFactory
         public Task<ReceiveSnapshot> ReceiveAsync(AgentSession session, string topic, CancellationToken cancellationToken)
             => platform.ReceiveAsync(session, topic, cancellationToken);
 
+        public Task<MapGrid?> GetMapGridAsync(AgentSession session, int map, CancellationToken cancellationToken)
+            => platform.GetMapGridAsync(session, map, cancellationToken);
+
         public Task<AgentActResult> ActAsync(AgentSession session, AgentActRequest request, CancellationToken cancellationToken)
             => Task.FromResult(new AgentActResult(false, NotConfirmed));
     }

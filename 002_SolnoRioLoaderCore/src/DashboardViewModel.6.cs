@@ -115,12 +115,10 @@ public sealed partial class DashboardViewModel : ObservableObject
             case "Combat" when values is not null:
                 return cancellationToken => fight(cancellationToken);
             case "Quest":
-                var quest = new QuestRunner(_platform, session, _mapNames, clock) { Graph = TravelGraph() };
-                return async cancellationToken =>
-                {
-                    var tick = await quest.TickAsync(cancellationToken);
-                    return new BehaviourTick("quest", tick.Status, tick.Reason ?? tick.Step ?? "", tick.Sent, tick.Refusal);
-                };
+                // The keeper restarts a stopped run and gives up on one that sends nothing for long.
+                var graph = TravelGraph();
+                return new QuestPersistence(() => new QuestRunner(_platform, session, _mapNames, clock)
+                    { Graph = graph, Learned = build => KeepPortalGraph(graph, build) }, clock, processId: session.ProcessId).TickAsync;
             case "Minigame" when values is not null:
                 var minigame = new MinigameRunner(_platform, session, new MinigameOptions(values.Choice("minigame.game"),
                     values.Number("minigame.level"), values.Number("minigame.rounds"), values.Number("minigame.playSeconds"),

@@ -26,6 +26,9 @@ public sealed class QuestRunner(IPlatformServices platform, AgentSession session
     /// <summary>The portals a step on another map is reached by; without it such a step stops the run.</summary>
     public PortalGraph? Graph { get; init; }
 
+    /// <summary>Told the game build when a trip learned a portal, so the owner keeps the graph.</summary>
+    public Action<string>? Learned { get; init; }
+
     /// <summary>The leg of the time-space route for a room, null for a room without one.</summary>
     public Func<RoomShown, RouteLeg?>? Route { get; init; }
 
@@ -234,7 +237,7 @@ public sealed class QuestRunner(IPlatformServices platform, AgentSession session
         }
         if (_travel is null || _travelTarget != target)
         {
-            _travel = new TravelRunner(platform, session, Graph, target, _ => { }) { Clock = clock };
+            _travel = new TravelRunner(platform, session, Graph, target, Learned ?? (_ => { })) { Clock = clock };
             _travelTarget = target;
         }
         var tick = await _travel.TickAsync(cancellationToken).ConfigureAwait(false);
