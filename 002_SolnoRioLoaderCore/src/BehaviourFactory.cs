@@ -27,6 +27,8 @@ public static class BehaviourFactory
             steps.Add((BehaviourRank.Fight, new RestRunner(sending, session, new RestOptions { HpBelow = rest.HpBelow, MpBelow = rest.MpBelow }, clock).TickAsync));
         if (command.PetSupport)
             steps.Add((BehaviourRank.Fight, PetSupportStep(sending, session, inputs, clock)));
+        if (command.Resistance)
+            steps.Add((BehaviourRank.Fight, ResistanceStep(sending, session, inputs, clock)));
         if (command.PetFood)
             steps.Add((BehaviourRank.Fight, new PetFeedRunner(sending, session).TickAsync));
         if (command.Group)
@@ -105,6 +107,24 @@ public static class BehaviourFactory
                     group?.Members.MinBy(member => member.Position)?.Id == self.Id, self.Id == leaderId, clock());
             }
             return await runner.TickAsync(cancellationToken).ConfigureAwait(false);
+        };
+    }
+
+    /// <summary>Wears the pair that resists the fight around the character, and the usual pair again once it is over.</summary>
+    private static BehaviourStep ResistanceStep(IPlatformServices platform, AgentSession session, QuestInputs inputs, Func<long> clock)
+    {
+        var memory = new ResistanceMemory();
+        return async cancellationToken =>
+        {
+            var state = await platform.GetAgentStateAsync(session, cancellationToken).ConfigureAwait(false);
+            var character = await platform.GetAgentCharacterAsync(session, cancellationToken).ConfigureAwait(false);
+            var scene = await platform.GetAgentSceneAsync(session, cancellationToken).ConfigureAwait(false);
+            if (Context(state) is not { } context || state.Position.Value is not { } self
+                || character.Inventory.Value is not { } bags || scene.Scene.Value is not { } around)
+                return new BehaviourTick("resistance", "wait", "the character or the scene is not readable yet");
+            var decision = ResistanceSwitch.Decide(new ResistanceSwitchOptions(SwitchInFight: false, Restore: true), inputs.Names, bags,
+                ResistanceSwitch.ElementOfFight(inputs.Names, around.Monsters, self), context, memory, clock());
+            return await SendAsync(platform, session, "resistance", decision, cancellationToken).ConfigureAwait(false);
         };
     }
 

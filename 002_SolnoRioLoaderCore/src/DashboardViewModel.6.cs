@@ -157,6 +157,8 @@ public sealed partial class DashboardViewModel : ObservableObject
             args.Add("--pet-support");
         if (values.Toggle("automatic.group"))
             args.Add("--group");
+        if (values.Toggle("automatic.resistance"))
+            args.Add("--resistance");
         var loop = BehaviourFactory.Create(_platform, session, RunCommand.Parse(args), clock, null,
             new QuestInputs(_mapNames, _groups, TravelGraph()));
         return async cancellationToken => await loop.TickAsync(cancellationToken) is { Count: > 0 } ticks

@@ -13,6 +13,7 @@ namespace SolnoRio.Loader.Core;
 /// <item><c>--auto-use &lt;hp|mp|effect&gt;:&lt;item&gt;:&lt;threshold&gt;[:&lt;cooldown ms&gt;]</c>: one rule of <see cref="AutoUse"/>, repeatable, in priority order.</item>
 /// <item><c>--pet-food</c>, <c>--pet-support</c>, <c>--bags</c>: feed the pet, order the pet and partner into the fight, tidy the bags.</item>
 /// <item><c>--group</c>: walk to the bot's leader, or the game group's, and join it.</item>
+/// <item><c>--resistance</c>: wear the gloves and boots that resist the fight, the usual pair again after it.</item>
 /// </list>
 /// A value out of range, a missing one, or an unknown flag is an <see cref="ArgumentException"/>.
 /// </summary>
@@ -36,6 +37,8 @@ public sealed class RunCommand
     public bool Bags { get; private set; }
 
     public bool Group { get; private set; }
+
+    public bool Resistance { get; private set; }
 
     private readonly List<AutoUseRule> _autoUse = [];
 
@@ -82,6 +85,9 @@ public sealed class RunCommand
                     break;
                 case "--group":
                     command.Group = true;
+                    break;
+                case "--resistance":
+                    command.Resistance = true;
                     break;
                 default:
                     throw new ArgumentException(flag == "--agent-run" ? "--agent-run is given once." : $"Unknown flag {flag}.");

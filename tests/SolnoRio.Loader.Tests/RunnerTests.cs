@@ -279,16 +279,16 @@ public class RunnerTests
             """);
         await using var worlds = new WorldPlatform();
         var session = await worlds.AttachAsync(world);
-        var memory = new ResistanceMemory();
+        // As a run with --resistance, or the combat mode with the setting on, starts it.
+        long now = 0;
+        var loop = BehaviourFactory.Create(worlds.Platform, session, RunCommand.Parse(["--agent-run", "1", "--resistance", "--confirm-send"]),
+            () => now, null, new QuestInputs(names));
         async Task<string> Step(long at)
         {
-            var state = await worlds.Platform.GetAgentStateAsync(session, None);
-            var monsters = (await worlds.Platform.GetAgentSceneAsync(session, None)).Scene.Value!.Monsters;
-            var decision = ResistanceSwitch.Decide(new ResistanceSwitchOptions(false, true), names,
-                (await worlds.Platform.GetAgentCharacterAsync(session, None)).Inventory.Value!,
-                ResistanceSwitch.ElementOfFight(names, monsters, state.Position.Value!), await Context(worlds.Platform, session), memory, at);
-            if (decision.Request is { } request) Assert.True((await worlds.Platform.ActAsync(session, request, None)).Sent);
-            return decision.Reason;
+            now = at;
+            var tick = (await loop.TickAsync(None))[^1];
+            Assert.NotEqual(false, tick.Sent);
+            return tick.Reason;
         }
         int[] Worn() => [.. world.Bag(8)!.Items.OrderBy(item => item.Slot).Select(item => item.Vnum)];
 
