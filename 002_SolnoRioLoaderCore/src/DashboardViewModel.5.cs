@@ -276,6 +276,9 @@ public sealed partial class DashboardViewModel : ObservableObject
             if (character.Inventory.Value is { } seen)
                 client.Stats.SeeBags(seen, client.CharacterName);
             client.StatRows = StatView.Rows(client.Stats, _mapNames, Environment.TickCount64);
+            client.Chips = [.. character.Effects.Value is { } effects ? ActiveEffectChips.From(effects, character.Effects.AgeMs, _mapNames) : [],
+                .. character.Inventory.Value is { } held ? WornAmulet.Chips(held, _mapNames) : [],
+                .. character.Quests.Value is { } quests ? QuestChips.From(quests, _mapNames) : []];
             var cards = character.Inventory.Value is { } bags ? SpInventory.From(bags) : null;
             var worn = cards?.Worn;
             if (client.WornSpChoice?.Card != worn)

@@ -59,6 +59,9 @@ public sealed partial class GameClientProcess(int processId) : ObservableObject
 
     [ObservableProperty] private IReadOnlyList<StatRow> _statRows = [];
 
+    /// <summary>The overview chips: the active effects, the worn amulet and the quests in progress.</summary>
+    [ObservableProperty] private IReadOnlyList<EffectChip> _chips = [];
+
     /// <summary>The skills ticked for the rotation.</summary>
     public ObservableCollection<int> TickedSkills { get; } = [];
 

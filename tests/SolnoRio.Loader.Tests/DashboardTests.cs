@@ -94,9 +94,13 @@ public class DashboardTests
         await using var worlds = new WorldPlatform();
         var stuck = new UnloadingPlatform(worlds.Platform);
         await using var desk = new Desk(worlds: worlds, platform: stuck, before: desk => desk.Dashboard.AttachWatchPace = TimeSpan.FromMilliseconds(50));
-        var amber = await desk.OpenAsync(Character("Amber", 1001, level: 42));
+        var amberWorld = Character("Amber", 1001, level: 42);
+        amberWorld.Quests.Add(new WorldQuest { Slot = 0, Quest = 1500, Goal = 1 });
+        var amber = await desk.OpenAsync(amberWorld);
         var basil = await desk.OpenAsync(Character("Basil", 1002, map: 2, channel: 3));
         Assert.Equal((42, 1, 1), (amber.CharacterLevel, amber.MapId, amber.LastChannel));
+        // The card's overview chips come from the snapshot: here the quest in progress.
+        Assert.Contains(amber.Chips, chip => chip.IsQuest);
         Assert.Equal((2, 3, 2), (basil.MapId, basil.LastChannel, desk.Dashboard.ClientCount));
         // The window opens on the dashboard: a card per client.
         var window = new MainWindow(desk.Settings, desk.Dashboard);
