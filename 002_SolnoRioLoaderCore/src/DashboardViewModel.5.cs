@@ -86,11 +86,45 @@ public sealed partial class DashboardViewModel : ObservableObject
         CheckAutopilot();
         CheckInstantCombatChannel();
         if (_refreshRound % EcoFramesPerSecond == 0)
+        {
             CheckMemory();
+            CheckReminders();
+        }
         if (_characterRound++ % ReadEveryTicks == 0 && !_statePollQueued)
         {
             _statePollQueued = true;
             _ = ReadClientsAsync();
+        }
+    }
+
+    // The events the Tools page lists chime their lead minutes before their time, once between two
+    // checks; a list that does not read is said once, until it is changed.
+    private void CheckReminders()
+    {
+        if (_settingValues is not { } values)
+            return;
+        var now = _reminderClock();
+        var previous = _remindersCheckedAt ?? now;
+        _remindersCheckedAt = now;
+        var text = values.Text("tools.reminders");
+        IReadOnlyList<ReminderEntry> entries;
+        try
+        {
+            entries = EventReminders.Parse(text);
+            _scheduleRefused = null;
+        }
+        catch (ArgumentException refused)
+        {
+            if (_scheduleRefused != text)
+                Status = refused.Message;
+            _scheduleRefused = text;
+            return;
+        }
+        var lead = values.Number("tools.reminderLead");
+        foreach (var chime in EventReminders.Due(entries, lead, previous, now))
+        {
+            Status = chime;
+            LoaderLog.Info("reminders.chime", new { chime });
         }
     }
 

@@ -219,6 +219,11 @@ public static class FeatureCatalog
                 [
                     Text("alertWebhook", "Alert webhook", "The Discord webhook a failed channel move or low memory is posted to; empty for none."),
                 ]),
+                new("Reminders",
+                [
+                    Text("reminders", "Event reminders", "Times and names, such as 20:00 rainbow, 21:30 mini raid."),
+                    Number("reminderLead", "Reminder lead", "How long before an event's time its reminder comes.", 5, 0, EventReminders.MaxLeadMinutes, "min"),
+                ]),
             ],
         },
         new("accounts", "Accounts", FeatureCategory.General)

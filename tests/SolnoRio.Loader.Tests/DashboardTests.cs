@@ -347,6 +347,25 @@ public class DashboardTests
     }
 
     [AvaloniaFact]
+    public async Task AReminderChimesItsLeadBeforeTheEventOnceAndABadListIsSaidOnce()
+    {
+        var now = new DateTime(2027, 1, 12, 19, 49, 0);
+        await using var desk = new Desk(before: desk =>
+        {
+            desk.Dashboard.LocalClock = () => now;
+            desk["tools.reminderLead"].NumberValue = 10;
+            desk["tools.reminders"].TextValue = "20:00 rainbow";
+        });
+        await Task.Delay(1500);
+        now = now.AddSeconds(90);
+        await Until(() => desk.Dashboard.Status == "rainbow starts in 10 minutes (20:00)");
+        Assert.Single(TestSetup.LogLines("reminders.chime"), line => line.GetProperty("fields").GetProperty("chime").GetString()!.StartsWith("rainbow", StringComparison.Ordinal));
+
+        desk["tools.reminders"].TextValue = "8pm rainbow";
+        await Until(() => desk.Dashboard.Status.StartsWith("\"8pm rainbow\": start each entry with a time", StringComparison.Ordinal));
+    }
+
+    [AvaloniaFact]
     public async Task TheSpecialistCardGoesOnEveryAccountTheRichestFreeGiverIsFoundAndLowMemoryAlertsOnce()
     {
         using var webhook = new AlertWebhookReceiver();
