@@ -21,6 +21,8 @@ public sealed partial class InventoriesViewModel : ObservableObject
     readonly Func<GameClientProcess, AgentActRequest, Task<AgentActResult>> _sendAct;
     GameNames _names = GameNames.Empty;
     InventoryCell? _picked;
+    /// <summary>The bags each client's card was last built from.</summary>
+    readonly Dictionary<GameClientProcess, IReadOnlyList<BagContent>?> _built = [];
 
     [ObservableProperty] private int _selectedBag = BagView.DefaultBag;
     [ObservableProperty] private string _searchText = "";
@@ -69,11 +71,19 @@ public sealed partial class InventoriesViewModel : ObservableObject
         Rebuild();
     }
 
+    /// <summary>Rebuilds on a new name, or on a read whose bags differ from the ones shown; a read of the same bags changes nothing.</summary>
     void OnClientChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(GameClientProcess.Snapshot) or nameof(GameClientProcess.Display))
+        if (e.PropertyName is nameof(GameClientProcess.Display)
+            || e.PropertyName is nameof(GameClientProcess.Snapshot) && sender is GameClientProcess client && !SameBags(client))
             Rebuild();
     }
+
+    bool SameBags(GameClientProcess client)
+        => _built.TryGetValue(client, out var shown) && client.Snapshot?.Inventory.Value is var bags
+            && (ReferenceEquals(bags, shown) || bags is not null && shown is not null && bags.Count == shown.Count
+                && bags.Zip(shown).All(pair => pair.First.Type == pair.Second.Type && pair.First.Slots == pair.Second.Slots
+                    && pair.First.Items.SequenceEqual(pair.Second.Items)));
 
     /// <summary>The bag buttons, one card per client with the selected bag's slots, and the summary.</summary>
     void Rebuild()
@@ -83,8 +93,10 @@ public sealed partial class InventoriesViewModel : ObservableObject
         bool searching = !string.IsNullOrWhiteSpace(SearchText);
         int matches = 0;
         var blocks = new List<InventoryBlock>();
+        _built.Clear();
         foreach (var client in _clients)
         {
+            _built[client] = client.Snapshot?.Inventory.Value;
             if (client.Snapshot?.Inventory.Value is not { } bags)
             {
                 blocks.Add(new InventoryBlock(client.Display, UiText.T("Bags not read yet"), []));

@@ -253,7 +253,8 @@ public class InventoriesTests
         GameDataMaker.Make(folder);
         ItemIconConverter.Names = GameNames.Load(folder);
         List<AgentActRequest> sent = [];
-        var inventories = new InventoriesViewModel([Offline(Load("first.json")), Offline(Load("second.json"))],
+        GameClientProcess[] clients = [Offline(Load("first.json")), Offline(Load("second.json"))];
+        var inventories = new InventoriesViewModel([.. clients],
             (_, request) => { sent.Add(request); return Task.FromResult(new AgentActResult(true, null)); });
         // The main window's inventories tab, as the dashboard sets it.
         var window = new MainWindow { Height = 900, Inventories = inventories };
@@ -287,6 +288,13 @@ public class InventoriesTests
         Assert.Empty(Menu());
         Click(CellOf(0, 1));
         Assert.Equal(["Wear", "Drop", "Move"], Menu().Select(item => item.Header as string));
+        // The dashboard's reads of the same bags leave the menu open.
+        for (int read = 0; read < 3; read++)
+        {
+            clients[0].Snapshot = Offline(Load("first.json")).Snapshot;
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal(3, Menu().Count());
         Menu().Single(item => item.Header as string == "Move").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Dispatcher.UIThread.RunJobs();
         Assert.True(inventories.Blocks[0].Cells[1].IsPicked);
