@@ -23,8 +23,10 @@ public static class BehaviourFactory
         var steps = new List<(BehaviourRank, BehaviourStep)>();
         if (command.AutoUse.Count > 0)
             steps.Add((BehaviourRank.Fight, AutoUseStep(sending, session, new AutoUse(command.AutoUse), clock)));
+        // The run fights nobody itself, so the rest asks the status who hits the character.
         if (command.Rest is { } rest)
-            steps.Add((BehaviourRank.Fight, new RestRunner(sending, session, new RestOptions { HpBelow = rest.HpBelow, MpBelow = rest.MpBelow }, clock).TickAsync));
+            steps.Add((BehaviourRank.Fight, new RestRunner(sending, session, new RestOptions { HpBelow = rest.HpBelow, MpBelow = rest.MpBelow }, clock)
+                { Fighting = () => false }.TickAsync));
         if (command.PetSupport)
             steps.Add((BehaviourRank.Fight, PetSupportStep(sending, session, inputs, clock)));
         if (command.Resistance)

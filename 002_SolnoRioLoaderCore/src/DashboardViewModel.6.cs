@@ -115,10 +115,14 @@ public sealed partial class DashboardViewModel : ObservableObject
             case "Combat" when values is not null:
                 return cancellationToken => fight(cancellationToken);
             case "Quest":
-                // The keeper restarts a stopped run and gives up on one that sends nothing for long.
+                // The keeper restarts a stopped run and gives up on one that sends nothing for long; each
+                // run fights with the cast number of the first ticked skill the character has.
                 var graph = TravelGraph();
                 return new QuestPersistence(() => new QuestRunner(_platform, session, _mapNames, clock)
-                    { Graph = graph, Learned = build => KeepPortalGraph(graph, build) }, clock, processId: session.ProcessId).TickAsync;
+                {
+                    CastId = client.TickedSkills.Join(client.Snapshot?.Skills.Value ?? [], vnum => vnum, skill => skill.VNum, (_, skill) => (int?)skill.CastId).FirstOrDefault(),
+                    Graph = graph, Learned = build => KeepPortalGraph(graph, build),
+                }, clock, processId: session.ProcessId).TickAsync;
             case "Minigame" when values is not null:
                 var minigame = new MinigameRunner(_platform, session, new MinigameOptions(values.Choice("minigame.game"),
                     values.Number("minigame.level"), values.Number("minigame.rounds"), values.Number("minigame.playSeconds"),

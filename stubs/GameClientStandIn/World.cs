@@ -1,7 +1,8 @@
 // Stand-in for the game client with its agent loaded: the world one client window shows (the
 // character, its bags, pet, partner and quests, the scene of each map, the dialog on screen), read
 // from a world file, answered as the agent's frames and changed by each act plainly, as the act
-// names it. No game rules beyond that and no canned replies.
+// names it; an aggressive monster hits the character while it sits, and a kill counts on the quest
+// objectives for its monster. No game rules beyond that and no canned replies.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -243,12 +244,17 @@ public sealed partial class World
         };
         frame["gold"] = new JsonObject { ["gold"] = Character.Gold, ["seq"] = Revision };
         frame["signals"] = Signals?.DeepClone();
-        frame["combat"] = Combat?.DeepClone();
+        frame["combat"] = Combat?.DeepClone() ?? Hits();
         frame["specialistWait"] = SpecialistWait?.DeepClone();
         frame["room"] = Room?.DeepClone();
         frame["exchange"] = Exchange?.ToFrame();
         return frame;
     }
+
+    // The hits of the aggressive monsters alive on the map while the character sits; none otherwise.
+    JsonObject? Hits() => Character.Sitting && Scene.Monsters.Where(monster => monster.Aggressive && monster.HpPercent > 0).ToList() is { Count: > 0 } hitting
+        ? new JsonObject { ["hits"] = new JsonArray([.. hitting.Select(monster => new JsonObject { ["attackerId"] = monster.Id, ["targetId"] = Character.Id, ["lastAgeMs"] = 0 })]) }
+        : null;
 
     JsonObject ActResult(string? refused)
     {
@@ -290,7 +296,7 @@ public sealed partial class World
                     "itemMove" => Move(Int(act, "bag"), Int(act, "slot"), Int(act, "vnum"), Int(act, "amount"), Int(act, "bag"), Int(act, "toSlot")),
                     "bagMove" => Move(Int(act, "bag"), Int(act, "slot"), Int(act, "vnum"), null, Int(act, "toBag"), Int(act, "toSlot")),
                     "itemDrop" => Drop(Int(act, "bag"), Int(act, "slot"), Int(act, "vnum"), Int(act, "amount")),
-                    "cast" => Cast(Int(act, "targetId")),
+                    "cast" => Cast(Int(act, "castId"), Int(act, "targetId")),
                     "minigameButton" => MinigameButton(FrameParsing.Text(act, "button")!),
                     "minigameStart" => MinigameStep("ready", "playing"),
                     "minigamePlay" => FrameParsing.Text(act, "input") == "press" ? MinigamePress() : MinigameStep("playing", "score"),
@@ -350,13 +356,22 @@ public sealed partial class World
         return Enter(run.ToMap, run.ToX, run.ToY);
     }
 
-    // The cast takes the monster down.
-    string? Cast(int monsterId)
+    // The cast takes the monster down; the kill counts on the objectives for its monster, and a quest
+    // whose objectives are all reached is finished.
+    string? Cast(int castId, int monsterId)
     {
         var monster = Scene.Monsters.Find(monster => monster.Id == monsterId && monster.HpPercent > 0);
         if (monster is null)
             return "unknown_target";
         monster.HpPercent = 0;
+        Said.Add($"cast {castId} on {monsterId}");
+        foreach (var quest in Quests)
+        {
+            if (quest.Objectives.Find(objective => objective.Monster == monster.Vnum && objective.Current < objective.Maximum) is not { } counted)
+                continue;
+            counted.Current++;
+            quest.Finished = quest.Objectives.All(objective => objective.Current >= objective.Maximum);
+        }
         return null;
     }
 

@@ -80,6 +80,8 @@ public sealed class WorldObjective
 {
     public int Current { get; set; }
     public int Maximum { get; set; }
+    /// <summary>The monster whose kills count here; 0 for none.</summary>
+    public int Monster { get; set; }
 }
 
 /// <summary>What stands on one map: monsters, NPCs, other players, portals and drops.</summary>
@@ -108,6 +110,8 @@ public sealed class WorldMonster
     public int X { get; set; }
     public int Y { get; set; }
     public int HpPercent { get; set; } = 100;
+    /// <summary>Hits the character while it sits.</summary>
+    public bool Aggressive { get; set; }
 }
 
 /// <summary>An NPC; talking to it shows its dialog, and a run it offers moves the character (a teleporter).</summary>

@@ -432,6 +432,41 @@ public class DashboardTests
         Assert.Equal((5, 3, 2), (saved.Find("Basil")!.Map, saved.Find("Basil")!.Resistance, saved.Find("Amber")!.Resistance));
     }
 
+    [AvaloniaFact]
+    public async Task CombatModeSitsALowCharacterDownAndStandsItUpWhenItIsHit()
+    {
+        await using var desk = new Desk();
+        var amber = Character("Amber", 1001);
+        amber.Character.Hp.Current = 20;
+        var card = await desk.OpenAsync(amber);
+        desk.Dashboard.SetBotMode(card, "Combat");
+        await Until(() => amber.Character.Sitting);
+        amber.Scene.Monsters.Add(new() { Id = 7, Vnum = 100, X = 12, Y = 10, Aggressive = true });
+        await Until(() => !amber.Character.Sitting);
+    }
+
+    [AvaloniaFact]
+    public async Task QuestModeBehindThePlusPlanKillsWithTheTickedSkillAndFollowsTheQuestOn()
+    {
+        var (game, folder) = (Path.Combine(Path.GetTempPath(), "solnorio-game-" + Guid.NewGuid().ToString("N")), Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N")));
+        GameDataMaker.Make(game);
+        new AccountChoiceStore(Path.Combine(folder, "account-choices.json")).Save(new AccountChoiceSet { Accounts = { ["Amber"] = new AccountChoice { Skills = [240] } } });
+        await using var worlds = new WorldPlatform();
+        await using var desk = new Desk(Plan.Plus, worlds, folder, platform: new UnloadingPlatform(worlds.Platform) { Game = game });
+        var amber = Character("Amber", 1001, map: 2);
+        amber.Skills = JsonNode.Parse("""{"skills":[{"vnum":240,"castId":3,"range":4,"mpCost":0,"onCooldown":false,"targetMode":0,"targetSide":0,"zone":0}]}""");
+        amber.Maps[2] = new() { Monsters = [new() { Id = 4100, Vnum = 100, X = 12, Y = 10 }], Npcs = [new() { Id = 3300, Vnum = 300, X = 11, Y = 11 }] };
+        amber.Quests.Add(new WorldQuest { Slot = 5, Quest = 1000, Goal = 1, Objectives = [new() { Current = 4, Maximum = 5, Monster = 100 }] });
+        var card = await desk.OpenAsync(amber);
+        await Until(() => card.TickedSkills.Count == 1 && desk.Dashboard.Names.QuestDefinition(1000) is not null);
+
+        // The last toad falls to the ticked skill's cast; the quest is done and handed in to the elder.
+        desk.Dashboard.SetBotMode(card, "Quest");
+        await Until(() => amber.Said.Contains("talk 3300"));
+        Assert.Equal(["cast 3 on 4100", "talk 3300"], amber.Said.Take(2));
+        Assert.True(amber.Quests[0].Finished);
+    }
+
     [Fact]
     public void TheAutopilotsStretchesTheCallsItHearsAndTheTypedValuesFollowTheirRules()
     {
@@ -520,10 +555,12 @@ public class DashboardTests
         Assert.Equal("c", JsonDocument.Parse(Assert.Single(webhook.Messages)).RootElement.GetProperty("content").GetString());
     }
 
-    /// <summary>The program's platform, with an old agent stuck unloading in the processes it is given a step for.</summary>
+    /// <summary>The program's platform, with an old agent stuck unloading in the processes it is given a step for, and the game folder given.</summary>
     sealed class UnloadingPlatform(IPlatformServices platform) : IPlatformServices
     {
         public readonly Dictionary<int, string> Steps = [];
+        public string? Game { get; init; }
+        public string? GameFolder(int processId) => Game;
 
         public string PlatformName => platform.PlatformName;
         public IReadOnlyList<int> FindClients() => platform.FindClients();
