@@ -151,6 +151,9 @@ public sealed partial class SettingsStart : ObservableObject
     {
         var (email, password, remember, shown) = (Setting("accounts.gameEmail"), Setting("accounts.gamePassword"),
             Setting("accounts.gameRemember"), Setting("accounts.gameAccounts"));
+        // The line said last is read again in the window's language when that changes.
+        Func<string>? said = null;
+        UiText.Changed += () => { if (said is not null) shown.SetReadOnlyText(said()); };
         Setting("accounts.gameSignIn").ActionCommand = new AsyncRelayCommand(async () =>
         {
             // A password is never empty: nothing typed is no sign-in.
@@ -159,14 +162,16 @@ public sealed partial class SettingsStart : ObservableObject
                 : await signIn.SignInAsync(GameAccountId, SignInReason.Player, new GameforgeCredentials(email.TextValue ?? "",
                     new GameforgePassword(password.TextValue), remember.BoolValue), CancellationToken.None);
             password.TextValue = "";
-            shown.SetReadOnlyText(result.Succeeded
+            said = () => result.Succeeded
                 ? string.Join(", ", result.Value!.Select(account => account.DisplayName))
-                : string.Format(UiText.T("Not signed in: {0}."), result.Failure));
+                : string.Format(UiText.T("Not signed in: {0}."), result.Failure);
+            shown.SetReadOnlyText(said());
         });
         Setting("accounts.gameSignOut").ActionCommand = new AsyncRelayCommand(async () =>
         {
             await signIn.SignOutAsync(GameAccountId, CancellationToken.None);
-            shown.SetReadOnlyText(UiText.T("Signed out."));
+            said = () => UiText.T("Signed out.");
+            shown.SetReadOnlyText(said());
         });
     }
 

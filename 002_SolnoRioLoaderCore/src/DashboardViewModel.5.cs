@@ -1,6 +1,5 @@
 using System.Collections.Specialized;
 using System.ComponentModel;
-using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SolnoRio.Loader.Core.GameData;
 using SolnoRio.Loader.Core.Licensing;
@@ -56,7 +55,18 @@ public sealed partial class DashboardViewModel : ObservableObject
         _ui = SynchronizationContext.Current;
         if (_ui is not null)
             _scheduler = TaskScheduler.FromCurrentSynchronizationContext();
+        UiText.Changed += LanguageChanged;
         _ticking = TickLoopAsync();
+    }
+
+    // The window's language changed: the cards' names, the specialist-card row and the status line read again in it.
+    private void LanguageChanged()
+    {
+        foreach (var client in Clients)
+            client.LanguageChanged();
+        OnPropertyChanged(nameof(GlobalSpChoices));
+        if (_said is { } said)
+            Say(said);
     }
 
     private async Task TickLoopAsync()
@@ -384,7 +394,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     }
 
     private SpChoice SpChoiceOf(SpCard card)
-        => new(card, _mapNames.Item(card.VNum) ?? string.Create(CultureInfo.InvariantCulture, $"card {card.VNum}"));
+        => new(card, _mapNames.Item(card.VNum) ?? UiText.F("card {0}", card.VNum));
 
     // What the card's own switches and pickers change: a picked map is travelled to, and every
     // pick is remembered for the account; a cheat switch is applied. Muted while choices are restored.
@@ -473,6 +483,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 _platform.Detach(session);
         }
         _shortcuts?.Dispose();
+        UiText.Changed -= LanguageChanged;
         LoaderLog.Info("dashboard.shutdown", new { clients = Clients.Count });
     }
 }

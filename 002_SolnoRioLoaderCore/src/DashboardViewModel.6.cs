@@ -78,7 +78,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         if (mode != "Manual" && turn is null)
         {
-            Refuse(client, mode, UiText.T("this mode has no runner in this build"));
+            Refuse(client, mode, "this mode has no runner in this build");
             return;
         }
         await StopRunAsync(client);
@@ -90,7 +90,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             if (client.TravelTarget != 0)
                 client.TravelTarget = 0;
             StartRun(client, session, mode, turn, reason => ModeEnded(client, mode, reason));
-            Status = UiText.F("{0}: {1} runs.", client.Display, UiText.T(mode));
+            Say(() => UiText.F("{0}: {1} runs.", client.Display, UiText.T(mode)));
         }
         ApplyCheats(client);
     }
@@ -98,7 +98,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     // The mode does not start: the card goes back to what runs.
     private void Refuse(GameClientProcess client, string mode, string why)
     {
-        Status = UiText.F("{0}: {1} does not start: {2}", client.Display, UiText.T(mode), why);
+        Say(() => UiText.F("{0}: {1} does not start: {2}", client.Display, UiText.T(mode), UiText.T(why)));
         LoaderLog.Info("mode.refused", new { pid = client.ProcessId, mode, why });
         client.BotMode = client.AppliedBotMode;
     }
@@ -173,7 +173,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     private void ModeEnded(GameClientProcess client, string mode, string reason)
     {
         LoaderLog.Info("mode.ended", new { pid = client.ProcessId, mode, reason });
-        Status = UiText.F("{0}: {1} stopped: {2}", client.Display, UiText.T(mode), reason);
+        Say(() => UiText.F("{0}: {1} stopped: {2}", client.Display, UiText.T(mode), reason));
         client.AppliedBotMode = "Manual";
         client.BotMode = "Manual";
         if (mode == "Events" && CalledToEvent(client))
@@ -274,7 +274,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         };
         client.TravelTarget = map.Id;
         LoaderLog.Info("travel.start", new { pid = client.ProcessId, from = client.MapId, to = map.Id });
-        Status = UiText.F("{0}: travelling to {1}.", client.Display, map.Name);
+        Say(() => UiText.F("{0}: travelling to {1}.", client.Display, map.Name));
         StartRun(client, session, "travel", trip.TickAsync, reason => TripEnded(client, map, reason));
     }
 
@@ -282,7 +282,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         client.TravelTarget = 0;
         LoaderLog.Info("travel.end", new { pid = client.ProcessId, to = map.Id, map = client.MapId, reason });
-        Status = UiText.F("{0}: the trip to {1} ended: {2}", client.Display, map.Name, reason);
+        Say(() => UiText.F("{0}: the trip to {1} ended: {2}", client.Display, map.Name, reason));
         ResumeAutopilot(client, "Manual", true, reason, false);
     }
 
@@ -452,7 +452,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             if (_choicesRefused != error.Message)
             {
                 _choicesRefused = error.Message;
-                Status = UiText.F("Choices are not remembered this session: {0}", error.Message);
+                Say(() => UiText.F("Choices are not remembered this session: {0}", error.Message));
                 LoaderLog.Error("choices.write.failed", error);
             }
         }
@@ -546,7 +546,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             }));
             var done = results.Count(result => result is { Completed: true });
             LoaderLog.Info("scripts.done", new { label, done, total = results.Length });
-            Status = UiText.F("{0}: {1} of {2} done.", label, done, results.Length);
+            Say(() => UiText.F("{0}: {1} of {2} done.", label, done, results.Length));
         }, "scripts.failed");
     }
 
@@ -567,4 +567,16 @@ public sealed partial class DashboardViewModel : ObservableObject
         => [.. _mapNames.SearchMapNames(GlobalMapSearch, 200).Select(map => new MapEntry(map.Number, map.Name))];
 
     partial void OnGlobalMapSearchChanged(string value) => OnPropertyChanged(nameof(MapChoices));
+
+    /// <summary>The status line as it reads in the window's language, read again when that changes; null once another line is shown.</summary>
+    private Func<string>? _said;
+
+    /// <summary>Shows the status line and keeps it for <see cref="LanguageChanged"/>.</summary>
+    private void Say(Func<string> text)
+    {
+        Status = text();
+        _said = text;
+    }
+
+    partial void OnStatusChanged(string value) => _said = null;
 }

@@ -54,6 +54,9 @@ public sealed partial class GameClientProcess(int processId) : ObservableObject
     /// <summary>The name the client goes by on screen: its character's, or its process's.</summary>
     public string Display => CharacterName ?? UiText.F("Game client {0}", ProcessId);
 
+    /// <summary>Announces <see cref="Display"/> again once the window's language changed.</summary>
+    internal void LanguageChanged() => OnPropertyChanged(nameof(Display));
+
     /// <summary>The run's counters, fed from the bags read; <see cref="StatRows"/> shows them.</summary>
     public AccountStats Stats { get; } = new(Environment.TickCount64);
 

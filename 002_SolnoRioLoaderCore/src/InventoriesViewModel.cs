@@ -23,6 +23,8 @@ public sealed partial class InventoriesViewModel : ObservableObject
     InventoryCell? _picked;
     /// <summary>The bags each client's card was last built from.</summary>
     readonly Dictionary<GameClientProcess, IReadOnlyList<BagContent>?> _built = [];
+    /// <summary>The notice as it reads in the window's language, read again by <see cref="Rebuild"/>.</summary>
+    Func<string> _said = () => "";
 
     [ObservableProperty] private int _selectedBag = BagView.DefaultBag;
     [ObservableProperty] private string _searchText = "";
@@ -88,6 +90,7 @@ public sealed partial class InventoriesViewModel : ObservableObject
     /// <summary>The bag buttons, one card per client with the selected bag's slots, and the summary.</summary>
     void Rebuild()
     {
+        Notice = _said();
         HasNoClients = _clients.Count == 0;
         Bags = [.. Shown.Select(bag => new InventoryBagChoice(bag.Type, UiText.T(bag.Label), bag.Type == SelectedBag))];
         bool searching = !string.IsNullOrWhiteSpace(SearchText);
@@ -140,7 +143,7 @@ public sealed partial class InventoriesViewModel : ObservableObject
     public Task ActAsync(InventoryCell cell, InventoryAct act)
     {
         ItemEntry item = cell.Item;
-        return SendAsync(cell.Client, act == InventoryAct.Off ? UiText.T("Take off") : act.ToString(), context => act switch
+        return SendAsync(cell.Client, act == InventoryAct.Off ? "Take off" : act.ToString(), context => act switch
         {
             InventoryAct.Use => AgentActRequest.Use(context, cell.Bag, item.Slot, item.VNum),
             InventoryAct.UseOnPet => AgentActRequest.UseOnPet(context, cell.Bag, item.Slot, item.VNum),
@@ -156,7 +159,7 @@ public sealed partial class InventoriesViewModel : ObservableObject
     public void Pick(InventoryCell cell)
     {
         _picked = cell;
-        Notice = UiText.T("Click the slot to move it to.");
+        Say(() => UiText.T("Click the slot to move it to."));
         Rebuild();
     }
 
@@ -172,13 +175,13 @@ public sealed partial class InventoriesViewModel : ObservableObject
         _picked = null;
         Rebuild();
         if (picked.Client != cell.Client)
-            Notice = UiText.T("Items move within one character's bags.");
+            Say(() => UiText.T("Items move within one character's bags."));
         else if (picked.Bag == cell.Bag && picked.Slot == cell.Slot)
-            Notice = "";
+            Say(() => "");
         else
         {
             ItemEntry item = picked.Item;
-            await SendAsync(cell.Client, UiText.T("Move"), context => picked.Bag == cell.Bag
+            await SendAsync(cell.Client, "Move", context => picked.Bag == cell.Bag
                 ? AgentActRequest.ItemMove(context, picked.Bag, item.Slot, item.VNum, Math.Min(item.Quantity, AgentActRequest.MaxExchangeAmount), cell.Slot)
                 : AgentActRequest.BagMove(context, picked.Bag, item.Slot, item.VNum, cell.Bag, cell.Slot));
         }
@@ -196,19 +199,22 @@ public sealed partial class InventoriesViewModel : ObservableObject
         {
             var context = new ActionContext((int)(client.CharacterId ?? 0), client.MapId, client.Snapshot?.Epochs.Scene ?? 0);
             var result = await _sendAct(client, request(context));
-            Notice = result.Sent
-                ? UiText.F("{0}: {1} sent.", client.Display, what)
-                : UiText.F("{0}: {1} refused ({2}).", client.Display, what, result.Reason ?? "");
+            Say(() => result.Sent
+                ? UiText.F("{0}: {1} sent.", client.Display, UiText.T(what))
+                : UiText.F("{0}: {1} refused ({2}).", client.Display, UiText.T(what), result.Reason ?? ""));
         }
         catch (ArgumentException e)
         {
             // The request refused what was asked of it before it left.
-            Notice = UiText.F("{0}: {1} failed: {2}", client.Display, what, e.Message);
+            Say(() => UiText.F("{0}: {1} failed: {2}", client.Display, UiText.T(what), e.Message));
         }
         catch (Exception e)
         {
-            Notice = UiText.F("{0}: {1} failed: {2}", client.Display, what, e.Message);
+            Say(() => UiText.F("{0}: {1} failed: {2}", client.Display, UiText.T(what), e.Message));
             LoaderLog.Error("inventory.act", e, new { pid = client.ProcessId, act = what });
         }
     }
+
+    /// <summary>Shows the notice, kept to be read again in the window's language when that changes.</summary>
+    void Say(Func<string> notice) => Notice = (_said = notice)();
 }

@@ -19,7 +19,7 @@ namespace SolnoRio.Loader.Tests;
 public class DashboardTests
 {
     /// <summary>The dashboard over the worlds, with its settings and files in a folder of its own, and a plan's gate.</summary>
-    sealed class Desk : IAsyncDisposable
+    internal sealed class Desk : IAsyncDisposable
     {
         public readonly SettingsStart Settings;
         public readonly DashboardViewModel Dashboard;
@@ -65,7 +65,7 @@ public class DashboardTests
         }
     }
 
-    static async Task Until(Func<bool> condition, int seconds = 15)
+    internal static async Task Until(Func<bool> condition, int seconds = 15)
     {
         for (var until = DateTime.UtcNow.AddSeconds(seconds); !condition();)
         {

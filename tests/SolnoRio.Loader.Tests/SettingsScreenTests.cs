@@ -1,10 +1,12 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SolnoRio.Loader.Core;
 using SolnoRio.Loader.Core.Licensing;
+using SolnoRio.Loader.Stubs;
 using SolnoRio.Loader.Views;
 using Xunit;
 using static SolnoRio.Loader.Tests.SettingsTests;
@@ -89,6 +91,56 @@ public class SettingsScreenTests
         finally
         {
             UiText.Use(UiText.English);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task FrenchReachesTheDashboardAndInventoriesTabsAtOnceAndEnglishRestoresThem()
+    {
+        await using var desk = new DashboardTests.Desk();
+        var amber = await desk.OpenAsync(World.Load(Path.Combine(AppContext.BaseDirectory, "worlds", "first.json")));
+        await desk.OpenAsync(World.Load(Path.Combine(AppContext.BaseDirectory, "worlds", "second.json")));
+        var window = new MainWindow(desk.Settings, desk.Dashboard) { Height = 900 };
+        window.Show();
+        var inventories = desk.Dashboard.Inventories;
+        await inventories.ActAsync(inventories.Blocks[0].Cells[0], InventoryAct.Use);
+        desk.Dashboard.SetBotMode(amber, "Quest");
+        await DashboardTests.Until(() => desk.Dashboard.Status.EndsWith("Needs the plus plan.", StringComparison.Ordinal));
+        string[] english = ["Inventories", "Worn", "Search all characters by name or number", "Characters: 2", "No game client is open.",
+            "Amber: Use sent.", "Level", "map", "channel", "Attached", "Manual", "Amber: Quest does not start: Needs the plus plan."];
+        // The texts of every tab, hidden ones among them.
+        HashSet<string> Shown()
+        {
+            HashSet<string> texts = [];
+            foreach (var tab in window.Tabs.Items.Cast<TabItem>())
+            {
+                window.Tabs.SelectedItem = tab;
+                Dispatcher.UIThread.RunJobs();
+                foreach (var visual in window.GetVisualDescendants())
+                    texts.UnionWith(visual switch
+                    {
+                        TextBlock block => [block.Text ?? "", .. block.Inlines?.OfType<Run>().Select(run => run.Text ?? "") ?? []],
+                        TextBox box => [box.Watermark ?? ""],
+                        _ => [],
+                    });
+            }
+            return texts;
+        }
+        var language = Setting(desk.Settings, SettingsStart.LanguageKey);
+        try
+        {
+            Assert.Empty(english.Except(Shown()));
+            language.Choice = UiText.French;
+            var french = Shown();
+            Assert.Empty(english.Intersect(french));
+            Assert.Contains("Amber : Quête ne démarre pas : Nécessite l'offre plus.", french);
+            language.Choice = UiText.English;
+            Assert.Empty(english.Except(Shown()));
+        }
+        finally
+        {
+            UiText.Use(UiText.English);
+            window.Close();
         }
     }
 

@@ -21,13 +21,13 @@ public partial class InventoriesView : UserControl
             if (!await viewModel.DropAsync(cell) && cell.VNum.HasValue)
             {
                 MenuFlyout menu = new();
-                // Off is shown as "Take off"; every other act uses its enum name.
+                // Off is shown as "Take off"; every other act uses its enum name, in the window's language.
                 foreach (SolnoRio.Loader.Core.InventoryAct act in SolnoRio.Loader.Core.InventoryBoard.Acts(cell))
-                    menu.Items.Add(Item(act == SolnoRio.Loader.Core.InventoryAct.Off ? "Take off" : act.ToString(),
+                    menu.Items.Add(Item(SolnoRio.Loader.Core.UiText.T(act == SolnoRio.Loader.Core.InventoryAct.Off ? "Take off" : act.ToString()),
                         () => _ = viewModel.ActAsync(cell, act)));
                 // Move only marks this cell as picked; the next cell click completes it through
                 // DropAsync.
-                if (SolnoRio.Loader.Core.InventoryBoard.CanMove(cell)) menu.Items.Add(Item("Move", () => viewModel.Pick(cell)));
+                if (SolnoRio.Loader.Core.InventoryBoard.CanMove(cell)) menu.Items.Add(Item(SolnoRio.Loader.Core.UiText.T("Move"), () => viewModel.Pick(cell)));
                 menu.ShowAt(border);
             }
         }
