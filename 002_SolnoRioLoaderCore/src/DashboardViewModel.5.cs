@@ -285,6 +285,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         try
         {
             var state = await _platform.GetAgentStateAsync(session, CancellationToken.None);
+            var scene = await _platform.GetAgentSceneAsync(session, CancellationToken.None);
             var character = await _platform.GetAgentCharacterAsync(session, CancellationToken.None);
             if (client.Agent != session)
                 return;
@@ -305,6 +306,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 client.MapId = map.Id;
                 if (map.Channel is { } channel)
                     client.LastChannel = channel;
+                NpcMaps.Seen(map.Id, scene.Scene.Value?.Npcs ?? []);
             }
             client.Snapshot = character;
             if (character.Inventory.Value is { } seen)

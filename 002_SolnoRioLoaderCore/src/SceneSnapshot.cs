@@ -26,7 +26,9 @@ public sealed record SceneSnapshot(ObservedField<SceneContent> Scene)
                 [.. value.GetProperty("items").EnumerateArray().Select(item => new NearbyItem(
                     Id(item, "dropId"), Id(item, "vnum"), Cell(item, "x"), Cell(item, "y"),
                     item.GetProperty("ownerId").GetInt32(), item.GetProperty("quest").GetBoolean()))],
-                value.TryGetProperty("sitting", out var sitting) ? sitting.GetBoolean() : null)));
+                value.TryGetProperty("sitting", out var sitting) ? sitting.GetBoolean() : null,
+                [.. value.GetProperty("portals").EnumerateArray().Select(portal => new NearbyPortal(
+                    Cell(portal, "x"), Cell(portal, "y"), CharacterSnapshot.Optional(portal, "toMap", 1, 100_000) ?? 0))])));
         }
         catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or FormatException)
         {

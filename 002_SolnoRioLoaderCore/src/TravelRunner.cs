@@ -2,9 +2,9 @@ namespace SolnoRio.Loader.Core;
 
 /// <summary>
 /// One trip to a map: each tick reads where the character is, lets <see cref="TravelEngine"/>
-/// decide the next hop over the <see cref="PortalGraph"/>, and sends it. A portal that took the
-/// character to another map is learned into the graph, and <c>learned</c> is told the build of
-/// the client so the graph can be kept.
+/// decide the next hop over the <see cref="PortalGraph"/>, and sends it. The portals the map shows,
+/// and a portal that took the character to another map, are learned into the graph, and
+/// <c>learned</c> is told the build of the client so the graph can be kept.
 /// </summary>
 public sealed class TravelRunner(IPlatformServices platform, AgentSession session, PortalGraph graph, int targetMap, Action<string> learned)
 {
@@ -47,6 +47,10 @@ public sealed class TravelRunner(IPlatformServices platform, AgentSession sessio
         }
 
         var scene = await platform.GetAgentSceneAsync(session, cancellationToken).ConfigureAwait(false);
+        if ((scene.Scene.Value?.Portals ?? []).Aggregate(false, (added, portal) => graph.Add(new RouteHop(map.Id, portal.X, portal.Y, portal.To)) | added))
+        {
+            learned(state.BuildSha256);
+        }
         var context = new ActionContext(identity.Id, map.Id, state.Epochs.Scene);
         var decision = TravelEngine.Decide(new TravelSituation(
             context, position, targetMap, graph, null, Avoid, scene.Scene.Value?.Npcs, Clock(),

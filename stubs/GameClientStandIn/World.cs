@@ -221,6 +221,7 @@ public sealed partial class World
                 ["dropId"] = drop.DropId, ["vnum"] = drop.Vnum, ["x"] = drop.X, ["y"] = drop.Y, ["ownerId"] = drop.OwnerId, ["quest"] = drop.Quest,
             })]),
             ["sitting"] = Character.Sitting,
+            ["portals"] = new JsonArray([.. scene.Portals.Select(portal => new JsonObject { ["x"] = portal.X, ["y"] = portal.Y, ["toMap"] = portal.ToMap })]),
         });
         return frame;
     }

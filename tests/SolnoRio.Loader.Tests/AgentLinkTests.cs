@@ -15,7 +15,7 @@ public class AgentLinkTests
     static readonly string Worlds = Path.Combine(AppContext.BaseDirectory, "worlds");
 
     /// <summary>Starts a stand-in game client on a sample world and waits until it serves its pipe.</summary>
-    static async Task<Process> StandIn(string world, string gameFolder)
+    internal static async Task<Process> StandIn(string world, string gameFolder)
     {
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, AgentPlatform.GameClientName))
         {
@@ -256,6 +256,8 @@ public class AgentLinkTests
             frame => frame["scene"]!["value"]!["monsters"]![0]!["hpPercent"] = 101,
             frame => frame["scene"]!["value"]!.AsObject().Remove("items"),
             frame => frame.Remove("epochs"),
+            frame => frame["scene"]!["value"]!["portals"]![0]!.AsObject().Remove("x"),
+            frame => frame["scene"]!["value"]!["portals"]![0]!["toMap"] = 0,
         ];
         foreach (var breach in sceneBreaches)
         {
@@ -264,6 +266,7 @@ public class AgentLinkTests
             Assert.Throws<InvalidDataException>(() => SceneSnapshot.Parse(Element(frame)));
         }
         world.Character.Sitting = true;
-        Assert.True(SceneSnapshot.Parse(Element(world.SceneFrame())).Scene.Value!.Sitting);
+        var scene = SceneSnapshot.Parse(Element(world.SceneFrame())).Scene.Value!;
+        Assert.Equal((true, new NearbyPortal(144, 74, 2)), (scene.Sitting, Assert.Single(scene.Portals!)));
     }
 }

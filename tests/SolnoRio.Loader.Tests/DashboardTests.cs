@@ -77,15 +77,6 @@ public class DashboardTests
     static World Character(string name, int id, int level = 50, int map = 1, int channel = 1) =>
         new() { Character = new() { Id = id, Name = name, Level = level, Map = map, Channel = channel, X = 10, Y = 10 } };
 
-    static void Graph(string folder, params RouteHop[] hops)
-    {
-        var graph = new PortalGraph();
-        foreach (var hop in hops)
-            graph.Add(hop);
-        Directory.CreateDirectory(folder);
-        graph.Save(Path.Combine(folder, "portal-graph.json"));
-    }
-
     static DateTime Paris(int hour, int minute) => new(2027, 1, 12, hour - 1, minute, 0, DateTimeKind.Utc);
 
     [AvaloniaFact]
@@ -171,14 +162,15 @@ public class DashboardTests
     }
 
     [AvaloniaFact]
-    public async Task AMapPickedIsTravelledToThroughThePortalGraphAndTheTripSurvivesARestart()
+    public async Task AMapPickedIsTravelledToThroughThePortalsTheMapsShowAndTheTripSurvivesARestart()
     {
         await using var worlds = new WorldPlatform();
+        // A fresh profile: no portal graph yet.
         var folder = Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N"));
-        Graph(folder, new RouteHop(1, 30, 10, 2), new RouteHop(2, 5, 5, 3));
         var amber = Character("Amber", 1001);
         amber.Maps[1] = new() { Portals = [new() { X = 30, Y = 10, ToMap = 2, ToX = 1, ToY = 1 }] };
         amber.Maps[2] = new() { Portals = [new() { X = 5, Y = 5, ToMap = 3, ToX = 2, ToY = 2 }] };
+        amber.Maps[3] = new() { Portals = [new() { X = 2, Y = 2, ToMap = 2, ToX = 5, ToY = 6 }] };
         var checkpoint = Path.Combine(folder, "runtime-checkpoint.json");
 
         // The first run takes one step and is closed half way.
@@ -194,6 +186,11 @@ public class DashboardTests
         await Until(() => amber.Character.Map == 3);
         await Until(() => second.Dashboard.Clients.Single().TravelTarget == 0);
         Assert.Contains(TestSetup.LogLines("checkpoint.restore"), line => line.GetProperty("fields").GetProperty("Travel").GetInt32() == 3);
+        Assert.Equal([new RouteHop(1, 30, 10, 2), new RouteHop(2, 5, 5, 3)], PortalGraph.Load(Path.Combine(folder, "portal-graph.json")).Route(1, 3, null));
+
+        // No portal known or seen leads to map 9: the trip ends once every one within reach was tried.
+        second.Dashboard.Clients.Single().SelectedMap = new MapEntry(9, "map 9");
+        await Until(() => second.Dashboard.Status.Contains("the trip to map 9 ended: no known route from map 3 to map 9"));
     }
 
     [AvaloniaFact]
@@ -201,15 +198,18 @@ public class DashboardTests
     {
         var clock = Paris(19, 30);
         await using var desk = new Desk(before: desk => desk.Dashboard.LocalClock = () => clock);
-        NpcMaps.Seen(2, [new NearbyNpc(3453, EventModeOptions.LandOfDeathGate, 20, 10)]);
-        Graph(desk.Folder, new RouteHop(1, 30, 10, 2));
-        var amber = Character("Amber", 1001, level: 70);
-        amber.Maps[1] = new() { Portals = [new() { X = 30, Y = 10, ToMap = 2, ToX = 18, ToY = 10 }] };
-        amber.Maps[2] = new()
+        WorldScene Gate() => new()
         {
             Npcs = [new() { Id = 3453, Vnum = EventModeOptions.LandOfDeathGate, X = 20, Y = 10,
                 Runs = [new() { RunType = 150 }, new() { RunType = 150, RunSubtype = 1, ToMap = 150, ToX = 5, ToY = 5 }] }],
         };
+        var amber = Character("Amber", 1001, level: 70);
+        amber.Maps[1] = new() { Portals = [new() { X = 30, Y = 10, ToMap = 2, ToX = 18, ToY = 10 }] };
+        amber.Maps[2] = Gate();
+        // Basil stands by the gate: the dashboard learns its map from his card.
+        var basil = Character("Basil", 1002, map: 2);
+        basil.Maps[2] = Gate();
+        await desk.OpenAsync(basil);
         var card = await desk.OpenAsync(amber);
 
         desk.Dashboard.SetBotMode(card, "Auto-pilot");
