@@ -4,7 +4,8 @@ namespace SolnoRio.Loader.Core;
 /// Builds one account's <see cref="BehaviourLoop"/> from its <see cref="RunCommand"/>: the fight's
 /// helpers (auto-use, rest, pet support, pet food) rank as <see cref="BehaviourRank.Fight"/>, the
 /// walk to the group as <see cref="BehaviourRank.Rejoin"/>, the bag tidy-up as
-/// <see cref="BehaviourRank.Mode"/>. Without <see cref="RunCommand.ConfirmSend"/>
+/// <see cref="BehaviourRank.Mode"/>; a party's member, or a run that walks to the group, notes its
+/// place in the group book before all of them. Without <see cref="RunCommand.ConfirmSend"/>
 /// every act comes back refused as <see cref="NotConfirmed"/> and nothing reaches the game.
 /// </summary>
 public static class BehaviourFactory
@@ -21,6 +22,9 @@ public static class BehaviourFactory
         ArgumentNullException.ThrowIfNull(inputs);
         var sending = command.ConfirmSend ? platform : new Unconfirmed(platform);
         var steps = new List<(BehaviourRank, BehaviourStep)>();
+        var book = inputs.Groups ?? new GroupBook();
+        if (command.Group || leaderId is not null)
+            steps.Add((BehaviourRank.Fight, NoteStep(platform, session, book, clock, leaderId)));
         if (command.AutoUse.Count > 0)
             steps.Add((BehaviourRank.Fight, AutoUseStep(sending, session, new AutoUse(command.AutoUse), clock)));
         if (command.Rest is { } rest)
@@ -32,7 +36,7 @@ public static class BehaviourFactory
         if (command.PetFood)
             steps.Add((BehaviourRank.Fight, new PetFeedRunner(sending, session).TickAsync));
         if (command.Group)
-            steps.Add((BehaviourRank.Rejoin, GroupStep(sending, session, inputs, clock, leaderId)));
+            steps.Add((BehaviourRank.Rejoin, GroupStep(sending, session, book, inputs, clock)));
         if (command.Bags)
             steps.Add((BehaviourRank.Mode, new BagPurgeRunner(sending, session, clock).TickAsync));
         return new BehaviourLoop(steps);
@@ -88,15 +92,12 @@ public static class BehaviourFactory
     }
 
     /// <summary>
-    /// Notes the character in the group book (leading the bot's group when it is the run's leader,
-    /// leading its game group when it is first in the group's order), then walks it to the group.
+    /// Notes the character in the group book on every turn, before anything can keep the turn
+    /// (leading the bot's group when it is the run's leader, leading its game group when it is first
+    /// in the group's order), so the others know where it stands.
     /// </summary>
-    private static BehaviourStep GroupStep(IPlatformServices platform, AgentSession session, QuestInputs inputs, Func<long> clock, int? leaderId)
-    {
-        var book = inputs.Groups ?? new GroupBook();
-        var portals = inputs.Portals ?? new PortalGraph();
-        var runner = new GroupJoinRunner(platform, session, book, _ => portals, _ => { }, clock);
-        return async cancellationToken =>
+    private static BehaviourStep NoteStep(IPlatformServices platform, AgentSession session, GroupBook book, Func<long> clock, int? leaderId)
+        => async cancellationToken =>
         {
             var state = await platform.GetAgentStateAsync(session, cancellationToken).ConfigureAwait(false);
             var character = await platform.GetAgentCharacterAsync(session, cancellationToken).ConfigureAwait(false);
@@ -106,8 +107,14 @@ public static class BehaviourFactory
                 book.Note(self.Id, new GroupPlace(map.Id, at.X, at.Y, null, false), group?.GroupId ?? 0,
                     group?.Members.MinBy(member => member.Position)?.Id == self.Id, self.Id == leaderId, clock());
             }
-            return await runner.TickAsync(cancellationToken).ConfigureAwait(false);
+            return new BehaviourTick("group", "wait", "noted in the group book");
         };
+
+    /// <summary>Walks the character to the group the book says it belongs with.</summary>
+    private static BehaviourStep GroupStep(IPlatformServices platform, AgentSession session, GroupBook book, QuestInputs inputs, Func<long> clock)
+    {
+        var portals = inputs.Portals ?? new PortalGraph();
+        return new GroupJoinRunner(platform, session, book, _ => portals, _ => { }, clock).TickAsync;
     }
 
     /// <summary>Wears the pair that resists the fight around the character, and the usual pair again once it is over.</summary>

@@ -16,7 +16,7 @@ public class LicensingTests
 {
     static readonly string Arch = RuntimeInformation.RuntimeIdentifier;
 
-    static LicensingStart Start(string folder, LicensingSettings? settings = null, BetaSettings? beta = null, Plan plan = Plan.Pro,
+    internal static LicensingStart Start(string folder, LicensingSettings? settings = null, BetaSettings? beta = null, Plan plan = Plan.Pro,
         HttpClient? http = null, IUpdateApplier? applier = null, Func<bool>? idle = null, Func<bool>? automatic = null) =>
         new(folder, new FileSecretStore(Path.Combine(folder, "secrets.json")), applier ?? new RecordingUpdateApplier(), http ?? new HttpClient(),
             settings, beta, new SemVer(1, 5, 0), plan, idle ?? (() => true), automatic ?? (() => false), startTimers: false);

@@ -3,6 +3,8 @@ using System.IO.Compression;
 using System.Text.Json.Nodes;
 using SolnoRio.Loader.Core;
 using SolnoRio.Loader.Core.GameData;
+using SolnoRio.Loader.Core.Licensing;
+using SolnoRio.Loader.Platform;
 using SolnoRio.Loader.Stubs;
 using Xunit;
 
@@ -25,8 +27,8 @@ public class RunnerTests
     static BehaviourLoop Loop(IPlatformServices platform, AgentSession session, Func<long> clock, params string[] flags)
         => BehaviourFactory.Create(platform, session, RunCommand.Parse(["--agent-run", "1", .. flags, "--confirm-send"]), clock, null, new QuestInputs(GameNames.Empty));
 
-    /// <summary>Gloves and boots against water, a pendant, a water toad and an effect card.</summary>
-    internal static GameNames MadeUpNames()
+    /// <summary>A game folder of gloves and boots against water, a pendant, a water toad and its tongue lash, and an effect card.</summary>
+    internal static string MadeUpGame()
     {
         var folder = Path.Combine(Path.GetTempPath(), "solnorio-runners-" + Guid.NewGuid().ToString("N"));
         GameDataMaker.Make(folder, """
@@ -34,11 +36,14 @@ public class RunnerTests
               {"VNUM":20,"NAME":"Frost Gloves","INDEX":[0, 3, 1],"ELEMENT":[0, 0, 0, 40, 0, 0]},
               {"VNUM":21,"NAME":"Frost Boots","INDEX":[0, 4, 1],"ELEMENT":[0, 0, 0, 30, 0, 0]},
               {"VNUM":22,"NAME":"Plain Boots","INDEX":[0, 4, 1]},{"VNUM":4321,"NAME":"Wolf Pendant","INDEX":[0, 11, 1]}],
-             "monster.dat":[{"VNUM":100,"NAME":"Meadow Toad","LEVEL":5,"ATTRIB":[2, 10]}],
+             "monster.dat":[{"VNUM":100,"NAME":"Meadow Toad","LEVEL":5,"ATTRIB":[2, 10],"SKILL":[200]}],
+             "skill.dat":[{"VNUM":200,"NAME":"Tongue Lash","TARGET":[1, 3],"COOLDOWN":20}],
              "card.dat":[{"VNUM":500,"NAME":"Strength Up","DESC":"Attack rises by 10."}],"icons":[]}
             """);
-        return GameNames.Load(folder);
+        return folder;
     }
+
+    internal static GameNames MadeUpNames() => GameNames.Load(MadeUpGame());
 
     [Fact]
     public async Task GroupJoinWalksToTheLeaderOnAnotherMapJoinsItsTimeSpaceAndRejoinsAfterALoss()
@@ -81,6 +86,15 @@ public class RunnerTests
         Assert.Equal(("travel", "act", true), (back!.Source, back.Status, back.Sent));
     }
 
+    /// <summary>Runs headless over the worlds, a party behind a plan of the test's own; gives what puts the program's own attach and licensing back.</summary>
+    static Action Headless(WorldPlatform worlds, AgentSession[] sessions, Plan plan)
+    {
+        var (attach, licensing) = (AgentRun.Attach, AgentRun.Licensing);
+        AgentRun.Attach = (pid, _, _) => Task.FromResult(((IPlatformServices)worlds.Platform, sessions.Single(session => session.ProcessId == pid)));
+        AgentRun.Licensing = () => LicensingTests.Start(TestSigner.TempFolder(), plan: plan);
+        return () => (AgentRun.Attach, AgentRun.Licensing) = (attach, licensing);
+    }
+
     [Fact]
     public async Task AgentRunRunsOneAccountOrAPartyWithoutTheWindowAndRefusesABadPlan()
     {
@@ -88,7 +102,7 @@ public class RunnerTests
         World Low(int id) => W($$"""{"character":{"id":{{id}},"hp":{"current":20,"max":100} } }""");
         var (ann, bob) = (Low(1), Low(2));
         AgentSession[] sessions = [await worlds.AttachAsync(ann), await worlds.AttachAsync(bob)];
-        AgentRun.Attach = (pid, _, _) => Task.FromResult(((IPlatformServices)worlds.Platform, sessions.Single(session => session.ProcessId == pid)));
+        var programs = Headless(worlds, sessions, Plan.Free);
         var (first, second) = (sessions[0].ProcessId.ToString(CultureInfo.InvariantCulture), sessions[1].ProcessId.ToString(CultureInfo.InvariantCulture));
 
         // Without --confirm-send nothing reaches the game.
@@ -99,23 +113,87 @@ public class RunnerTests
 
         var plan = Path.GetTempFileName();
         string Members(string members) => $$"""{"schemaVersion":"solnorio.party-plan/v1","seconds":1,"members":[{{members}}]}""";
-        File.WriteAllText(plan, Members($$"""{"processId":{{first}},"leader":true,"args":["--rest","50,0"]},{"processId":{{second}},"args":["--rest","50,0"]}"""));
+        var party = $$"""{"processId":{{first}},"leader":true,"args":["--rest","50,0"]},{"processId":{{second}},"args":["--rest","50,0"]}""";
+        // A party runs several game clients at once: the free and the plus plans refuse it before any member plays.
+        Assert.Equal("Needs the pro plan.", Refused(party, 1));
+        AgentRun.Licensing = () => LicensingTests.Start(TestSigner.TempFolder(), plan: Plan.Plus);
+        Assert.Equal("Needs the pro plan.", Refused(party, 1));
+        Assert.False(ann.Character.Sitting || bob.Character.Sitting);
+
+        AgentRun.Licensing = () => LicensingTests.Start(TestSigner.TempFolder(), plan: Plan.Pro);
         Assert.Equal(0, AgentRun.Run(["--party", plan], output = new StringWriter()));
         Assert.True(ann.Character.Sitting && bob.Character.Sitting);
         Assert.Contains($"pid {second}: rest act: sit down to recover (sent)", output.ToString());
         Assert.Contains($"pid {first}: 1 actions, the time ran out", output.ToString());
 
-        string Refused(string members)
+        string Refused(string members, int code = 2)
         {
             File.WriteAllText(plan, Members(members));
             var refusal = new StringWriter();
-            Assert.Equal(2, AgentRun.Run(["--party", plan], refusal));
+            Assert.Equal(code, AgentRun.Run(["--party", plan], refusal));
             return refusal.ToString().Trim();
         }
         Assert.Equal("A party has at most one leader.", Refused("""{"processId":5,"leader":true},{"processId":6,"leader":true}"""));
         Assert.Equal("A party has 1 to 8 members.", Refused(string.Join(", ", Enumerable.Range(1, 9).Select(id => $$"""{"processId":{{id}}}"""))));
         Assert.Equal("pid 5: Unknown flag --fly.", Refused("""{"processId":5,"args":["--fly"]}"""));
         Assert.Equal("A member names its character or its process.", Refused("""{"leader":true}"""));
+        programs();
+    }
+
+    [Fact]
+    public async Task APartyPlanBringsTheMemberThroughThePortalGraphTheProgramKeepsToItsRestingLeader()
+    {
+        await using var worlds = new WorldPlatform();
+        var leader = W("""{"character":{"id":1,"map":1,"x":10,"y":10,"hp":{"current":20,"max":100}}}""");
+        var member = W("""{"character":{"id":2,"map":2,"x":5,"y":5},"maps":{"2":{"portals":[{"x":8,"y":5,"toMap":1,"toX":12,"toY":10}]}}}""");
+        AgentSession[] sessions = [await worlds.AttachAsync(leader), await worlds.AttachAsync(member)];
+        var programs = Headless(worlds, sessions, Plan.Pro);
+        // The portal graph the dashboard keeps beside the settings knows the way from map 2.
+        ProfileStore.ProtectedDirectory = TestSigner.TempFolder();
+        var graph = new PortalGraph();
+        graph.Add(new RouteHop(2, 8, 5, 1));
+        graph.Save(Path.Combine(ProfileStore.DefaultFolder, "portal-graph.json"));
+        var plan = Path.GetTempFileName();
+        File.WriteAllText(plan, $$"""
+            {"schemaVersion":"solnorio.party-plan/v1","seconds":6,"members":[{"processId":{{sessions[0].ProcessId}},"leader":true,"args":["--rest","40,30"]},
+             {"processId":{{sessions[1].ProcessId}},"args":["--group"]}]}
+            """);
+
+        Assert.Equal(0, Program.Main(["--party", plan]));
+        ProfileStore.ProtectedDirectory = null;
+        programs();
+        Assert.True(leader.Character.Sitting);
+        Assert.Equal((1, 10, 10), (member.Character.Map, member.Character.X, member.Character.Y));
+    }
+
+    [Fact]
+    public async Task AnAgentRunTakesThePetsSkillsAndTheResistingGearFromTheGameClientsData()
+    {
+        // A stand-in game client runs from its game folder, where the program finds the game's data.
+        var folder = MadeUpGame();
+        var world = Path.Combine(folder, "world.json");
+        File.WriteAllText(world, """
+            {"character":{"id":1,"x":10,"y":10},"pet":{"id":50,"vnum":100,"speed":5},
+             "bags":[{"type":0,"items":[{"slot":0,"vnum":20,"equipType":3},{"slot":1,"vnum":21,"equipType":4}]},
+              {"type":8,"items":[{"slot":3,"vnum":2,"equipType":3},{"slot":4,"vnum":22,"equipType":4}]}],
+             "maps":{"1":{"monsters":[{"id":7,"vnum":100,"x":12,"y":10}],"npcs":[{"id":50,"vnum":100,"x":11,"y":10}]}}}
+            """);
+        using var client = await AgentLinkTests.StandIn(world, folder);
+        var (console, output) = (Console.Out, new StringWriter());
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(0, Program.Main(["--agent-run", client.Id.ToString(CultureInfo.InvariantCulture), "--seconds", "5", "--pet-support", "--resistance", "--confirm-send"]));
+        }
+        finally
+        {
+            Console.SetOut(console);
+            client.Kill();
+            await client.WaitForExitAsync();
+            File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + AgentClient.PipeName(AgentPlatform.GameClientName, client.Id)));
+        }
+        Assert.Contains($"pid {client.Id}: petSupport act: the pet's skill 200 on the monster (sent)", output.ToString());
+        Assert.Contains($"pid {client.Id}: resistance act: wear the pair that resists the fight (sent)", output.ToString());
     }
 
     [Fact]
