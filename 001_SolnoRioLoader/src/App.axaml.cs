@@ -34,7 +34,8 @@ public partial class App : Application
         GameforgeSignIn = GameforgeStart.Create(SecretStore, GameforgeStart.AccountsFile);
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            Licensing = LicensingStart.ForThisBuild(SecretStore);
+            // No game client is attached before the dashboard starts.
+            Licensing = LicensingStart.ForThisBuild(SecretStore, () => Dashboard?.Idle ?? true);
             _ = Licensing.Host.StartAsync(CancellationToken.None).ContinueWith(start => LoaderLog.Error("licensing.start", start.Exception),
                 CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
             desktop.Exit += (_, _) => Licensing.Dispose();
@@ -43,7 +44,7 @@ public partial class App : Application
             Settings.JoinGameAccount(GameforgeSignIn);
             Dashboard = DashboardStart.ForThisBuild(Settings, Licensing);
             Licensing.Names = () => Dashboard.Dashboard.AccountNames;
-            desktop.MainWindow = new MainWindow(Settings, Dashboard.Dashboard)
+            desktop.MainWindow = new MainWindow(Settings, Dashboard.Dashboard, Licensing.Host)
             {
                 WindowState = LoaderOptions.StartMinimized ? WindowState.Minimized : WindowState.Normal,
             };

@@ -47,6 +47,9 @@ public sealed class DashboardStart
 
     public DashboardViewModel Dashboard { get; }
 
+    /// <summary>Whether no game client is attached, so an update may install.</summary>
+    public bool Idle => Dashboard.Clients.All(client => client.AgentLink != AgentLink.Attached);
+
     public DiscordAlertSink Alerts { get; }
 
     /// <summary>The start of this build: the game clients of <see cref="LoaderOptions.GameProcess"/>, the dashboard's files in the profile's folder.</summary>

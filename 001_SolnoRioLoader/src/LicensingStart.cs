@@ -55,17 +55,20 @@ public sealed class LicensingStart : IDisposable
     /// </summary>
     public Func<IEnumerable<string>?> Names { get; set; } = () => null;
 
-    /// <summary>The start of this build on this machine: its data folder, the secret store, the OS installer stand-in, the embedded settings.</summary>
-    public static LicensingStart ForThisBuild(ISecretStore store)
+    /// <summary>
+    /// The start of this build on this machine: its data folder, the secret store, the OS installer stand-in, the
+    /// embedded settings; an update installs only while <paramref name="idle"/> says no game client is attached.
+    /// </summary>
+    public static LicensingStart ForThisBuild(ISecretStore store, Func<bool> idle)
     {
         var folder = LoaderLog.Directory;
         var architecture = RuntimeInformation.RuntimeIdentifier;
         var version = typeof(LicensingStart).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-        // No game client runs before the dashboard does, and no setting asks for automatic updates yet.
+        // No setting asks for automatic updates yet.
         return new LicensingStart(folder, store, new RecordingUpdateApplier(),
             new HttpClient(), LicensingConfig.Load(installedCopy: true, architecture), BetaConfig.Load(architecture),
             SemVer.TryParse(version, out var running) ? running : new SemVer(0, 0, 0), BuildPlan.Current,
-            idle: () => true, automatic: () => false);
+            idle, automatic: () => false);
     }
 
     public void Dispose()

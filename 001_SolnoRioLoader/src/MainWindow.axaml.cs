@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Threading;
 using SolnoRio.Loader.Core;
+using SolnoRio.Loader.Core.Licensing;
 using SolnoRio.Loader.Views;
 
 namespace SolnoRio.Loader;
@@ -27,15 +29,18 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The window of the running program: the dashboard in its first tab, its inventories in the
-    /// inventories tab, the settings in theirs; closing the window shuts the dashboard down.
+    /// inventories tab, the settings in theirs; closing the window shuts the dashboard down. Once the
+    /// licensing host starts an update's installer, the window closes so the program exits for it.
     /// </summary>
-    public MainWindow(SettingsStart settings, DashboardViewModel dashboard) : this(settings)
+    public MainWindow(SettingsStart settings, DashboardViewModel dashboard, LicensingHost? licensing = null) : this(settings)
     {
         DashboardPage.DataContext = dashboard;
         // A settings page named on the command line opens the settings; otherwise the dashboard shows.
         Tabs.SelectedItem = LoaderOptions.InitialSection is null ? DashboardTab : SettingsTab;
         Inventories = dashboard.Inventories;
         Closed += (_, _) => dashboard.Shutdown();
+        if (licensing is not null)
+            licensing.InstallStarted += () => Dispatcher.UIThread.Post(Close);
     }
 
     private void ShowHeaders() => SettingsTab.Header = UiText.T("Settings");

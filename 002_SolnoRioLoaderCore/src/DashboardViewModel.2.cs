@@ -569,7 +569,8 @@ public sealed partial class DashboardViewModel : ObservableObject
         // With start off, no folder is created and no refresh runs.
         if (start)
         {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolnoRio");
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+                Environment.SpecialFolderOption.Create), "SolnoRio");
             Directory.CreateDirectory(folder);
             PartnerCards.Shared = new PartnerCards(Path.Combine(folder, "partner-skills.json"));
             Refresh();

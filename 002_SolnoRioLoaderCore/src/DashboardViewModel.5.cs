@@ -306,6 +306,9 @@ public sealed partial class DashboardViewModel : ObservableObject
                 if (map.Channel is { } channel)
                     client.LastChannel = channel;
             }
+            // A character seen alive and now with no HP left has died.
+            if (!bound && character.Stats.Value?.Hp.Current == 0 && client.Snapshot?.Stats.Value?.Hp.Current > 0)
+                client.Stats.Died();
             client.Snapshot = character;
             if (character.Inventory.Value is { } seen)
                 client.Stats.SeeBags(seen, client.CharacterName);
@@ -387,9 +390,13 @@ public sealed partial class DashboardViewModel : ObservableObject
         => new(card, _mapNames.Item(card.VNum) ?? string.Create(CultureInfo.InvariantCulture, $"card {card.VNum}"));
 
     // What the card's own switches and pickers change: a picked map is travelled to, and every
-    // pick is remembered for the account; a cheat switch is applied. Muted while choices are restored.
+    // pick is remembered for the account; a shared switch goes to every card, and a cheat switch the
+    // plan locks says why and goes off. Muted while choices are restored, but for the pickers' maps.
     private void OnClientChanged(object? sender, PropertyChangedEventArgs e)
     {
+        // The pickers list the card's map before they are given it, so they show it.
+        if (e.PropertyName == nameof(GameClientProcess.SelectedMap))
+            OnPropertyChanged(nameof(MapChoices));
         if (sender is not GameClientProcess client || _restoringChoices)
             return;
         switch (e.PropertyName)
@@ -399,11 +406,22 @@ public sealed partial class DashboardViewModel : ObservableObject
                 if (client.SelectedMap is { } map && map.Id != client.MapId && map.Id != client.TravelTarget)
                     EnqueueAgent(() => StartTravelAsync(client, map));
                 break;
-            case nameof(GameClientProcess.CheatEnabled):
-                RememberChoices(client);
-                ApplyCheats(client);
+            case nameof(GameClientProcess.CheatEnabled) when client.CheatEnabled && _planGate?.LockedReason("cheats") is { } locked:
+                Status = UiText.F("{0}: {1} does not start: {2}", client.Display, UiText.T("Cheats"), locked);
+                // Once the switch's own change is over, or it would stay ticked on screen.
+                Enqueue(() =>
+                {
+                    client.CheatEnabled = false;
+                    return Task.CompletedTask;
+                });
                 break;
-            case nameof(GameClientProcess.SecurityEnabled) or nameof(GameClientProcess.WantedResistance):
+            case nameof(GameClientProcess.CheatEnabled):
+                Share(client, Shared with { Cheat = client.CheatEnabled });
+                break;
+            case nameof(GameClientProcess.SecurityEnabled):
+                Share(client, Shared with { Security = client.SecurityEnabled });
+                break;
+            case nameof(GameClientProcess.WantedResistance):
                 RememberChoices(client);
                 break;
         }

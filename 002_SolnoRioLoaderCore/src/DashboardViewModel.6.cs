@@ -32,7 +32,9 @@ public sealed partial class DashboardViewModel : ObservableObject
             ForgetAutopilot(client);
         }
         client.BotMode = mode;
-        RememberMode(client, mode);
+        // A mode the plan locks is refused once applied: it is not remembered.
+        if (_planGate?.LockedReasonForMode(mode) is null)
+            RememberMode(client, mode);
         CloseCardPickers();
         EnqueueAgent(() => ApplyBotModeAsync(client));
     }
@@ -414,12 +416,12 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     /// <summary>
     /// Writes the account's choices from its card: the map, resistance, card, skills with their
-    /// cooldowns and conditions, the gear sheet, the mode and the auto-pilot, and the shared switches.
-    /// Nothing while choices are restored; a refused write is said once.
+    /// cooldowns and conditions, the gear sheet, the mode and the auto-pilot, with the shared switches.
+    /// Nothing while choices are restored or not remembered this session; a refused write is said once.
     /// </summary>
     private void RememberChoices(GameClientProcess client)
     {
-        if (_restoringChoices || _choiceStore is not { } store || Account(client) is not { } account)
+        if (_restoringChoices || _choicesRefused is not null || _choiceStore is not { } store || Account(client) is not { } account)
             return;
         var choice = new AccountChoice
         {
@@ -438,19 +440,14 @@ public sealed partial class DashboardViewModel : ObservableObject
             lock (_choicesLock)
             {
                 _choices.Accounts[account] = choice;
-                _choices.Shared = new SharedSwitches(client.SecurityEnabled, client.CheatEnabled, client.PerformanceEnabled);
                 store.Save(_choices);
             }
-            _choicesRefused = null;
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
-            if (_choicesRefused != error.Message)
-            {
-                _choicesRefused = error.Message;
-                Status = UiText.F("Choices are not remembered this session: {0}", error.Message);
-                LoaderLog.Error("choices.write.failed", error);
-            }
+            _choicesRefused = error.Message;
+            Status = UiText.F("Choices are not remembered this session: {0}", error.Message);
+            LoaderLog.Error("choices.write.failed", error);
         }
     }
 
@@ -478,13 +475,37 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
     }
 
-    /// <summary>The card's eco switch: the agent is told, and the account's choice follows.</summary>
+    /// <summary>The card's eco switch: the agent is told, and every card and the shared choice follow.</summary>
     public void ToggleEco(GameClientProcess client)
         => Enqueue(async () =>
         {
             await SendToggle(client, "/eco");
-            RememberChoices(client);
+            Share(client, Shared with { Eco = client.PerformanceEnabled });
         });
+
+    /// <summary>
+    /// A shared switch set on a card: kept for every account, carried to every card (muted, as a
+    /// restore is) with the cheats applied and the eco mode told, and remembered.
+    /// </summary>
+    private void Share(GameClientProcess client, SharedSwitches shared)
+    {
+        lock (_choicesLock)
+            _choices.Shared = shared;
+        _restoringChoices = true;
+        try
+        {
+            foreach (var other in Clients)
+                (other.SecurityEnabled, other.CheatEnabled) = (shared.Security, shared.Cheat);
+        }
+        finally
+        {
+            _restoringChoices = false;
+        }
+        foreach (var other in Clients.Where(other => other.PerformanceEnabled != shared.Eco))
+            Enqueue(() => other.PerformanceEnabled != Shared.Eco ? SendToggle(other, "/eco") : Task.CompletedTask);
+        CheatSettingsChanged();
+        RememberChoices(client);
+    }
 
     /// <summary>The script that puts the card on and switches it on, as <see cref="SpWorkflow.Plan"/> plans it from the bags.</summary>
     private Func<AgentSession, Task<ScriptResult>> SpScript(GameClientProcess client, int vnum) => async session =>
@@ -558,9 +579,13 @@ public sealed partial class DashboardViewModel : ObservableObject
         return result;
     }
 
-    /// <summary>The maps the pickers offer: those of the game data whose name holds <see cref="GlobalMapSearch"/>.</summary>
+    /// <summary>
+    /// The maps the pickers offer: the map each card travels to, so its picker shows it, then those of
+    /// the game data whose name holds <see cref="GlobalMapSearch"/>.
+    /// </summary>
     public IReadOnlyList<MapEntry> MapChoices
-        => [.. _mapNames.SearchMapNames(GlobalMapSearch, 200).Select(map => new MapEntry(map.Number, map.Name))];
+        => [.. Clients.Select(client => client.SelectedMap).OfType<MapEntry>()
+            .Union(_mapNames.SearchMapNames(GlobalMapSearch, 200).Select(map => new MapEntry(map.Number, map.Name)))];
 
     partial void OnGlobalMapSearchChanged(string value) => OnPropertyChanged(nameof(MapChoices));
 }

@@ -17,6 +17,7 @@ public static class FeatureCatalog
         new("combat", "Combat", FeatureCategory.BotMode)
         {
             Subtitle = "How the account fights, rests and revives.",
+            Available = true,
             Groups =
             [
                 new("Skills",
@@ -119,6 +120,7 @@ public static class FeatureCatalog
         new("automatic", "Automatic actions", FeatureCategory.Automatic)
         {
             Subtitle = "What the accounts do on their own.",
+            Available = true,
             Groups =
             [
                 new("On the way",

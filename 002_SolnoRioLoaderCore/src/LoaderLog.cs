@@ -13,7 +13,7 @@ public static class LoaderLog
 
     /// <summary>The folder of the log files: the program's local data folder unless a test sets another.</summary>
     public static string Directory { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolnoRio");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "SolnoRio");
 
     /// <summary>Raised after an error line is written, with its event name, exception and fields.</summary>
     public static event Action<string, Exception?, object?>? ErrorLogged;

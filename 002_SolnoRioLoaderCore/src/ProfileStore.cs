@@ -26,7 +26,7 @@ public sealed class ProfileStore
     /// </summary>
     public static string DefaultFolder =>
         ProtectedDirectory ?? System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "SolnoRio");
 
     static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };

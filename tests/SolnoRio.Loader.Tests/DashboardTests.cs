@@ -65,7 +65,7 @@ public class DashboardTests
         }
     }
 
-    static async Task Until(Func<bool> condition, int seconds = 15)
+    internal static async Task Until(Func<bool> condition, int seconds = 15)
     {
         for (var until = DateTime.UtcNow.AddSeconds(seconds); !condition();)
         {
@@ -130,6 +130,22 @@ public class DashboardTests
         // Closing the window lets the agents go.
         window.Close();
         await Until(() => !worlds.Platform.IsOpen(amber.Agent!));
+    }
+
+    [AvaloniaFact]
+    public async Task ACharacterThatDiesCountsOneDeathOnItsCard()
+    {
+        await using var desk = new Desk();
+        var amber = Character("Amber", 1001);
+        var card = await desk.OpenAsync(amber);
+        string Deaths() => card.StatRows.Single(row => row.Text == "Deaths").Detail;
+        Assert.Equal("0", Deaths());
+
+        amber.Character.Hp.Current = 0;
+        await Until(() => Deaths() == "1");
+        amber.Character.Hp.Current = 100;
+        await Task.Delay(500);
+        Assert.Equal("1", Deaths());
     }
 
     [AvaloniaFact]
@@ -275,14 +291,19 @@ public class DashboardTests
         .Where(message => message.GetProperty("type").GetString() == "tweaks")];
 
     [AvaloniaFact]
-    public async Task CheatsStayLockedOnTheFreePlanAndBehindTheGateTheTweaksAndTheirChangesReachTheAgent()
+    public async Task OnTheFreePlanTheCheatSwitchAndALockedModeSayWhyAndAreNotRememberedAndBehindTheGateTheTweaksReachTheAgent()
     {
         await using (var free = new Desk(before: desk => desk["cheats.talkFromFar"].BoolValue = true))
         {
             var amber = Character("Amber", 1001);
             var card = await free.OpenAsync(amber);
             card.CheatEnabled = true;
-            await Task.Delay(500);
+            await Until(() => !card.CheatEnabled);
+            Assert.Equal("Amber: Cheats does not start: Needs the plus plan.", free.Dashboard.Status);
+            free.Dashboard.SetBotMode(card, "Quest");
+            await Until(() => free.Dashboard.Status == "Amber: Quest does not start: Needs the plus plan.");
+            var kept = new AccountChoiceStore(Path.Combine(free.Folder, "account-choices.json")).Load();
+            Assert.Equal((false, null), (kept.Shared.Cheat, kept.Find("Amber")?.Mode));
             Assert.Empty(Tweaks(amber));
         }
 
@@ -309,34 +330,66 @@ public class DashboardTests
     }
 
     [AvaloniaFact]
-    public async Task AnAccountsChoicesComeBackWhenItBindsAgainAndAnUnreadableFileSaysTheyAreNotRemembered()
+    public async Task TwoAccountsChoicesAndSharedSwitchesComeBackAfterARestartAnUnreadableFileStaysAsItIsAndANewHomeHoldsTheFiles()
     {
         await using var worlds = new WorldPlatform();
         var folder = Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N"));
-        var amber = Character("Amber", 1001);
+        var (amber, basil) = (Character("Amber", 1001), Character("Basil", 1002, map: 2));
         await using (var first = new Desk(worlds: worlds, folder: folder))
         {
-            var card = await first.OpenAsync(amber);
-            card.RestoreSkills([11, 12]);
-            card.WantedResistance = 2;
-            card.SecurityEnabled = true;
-            first.Dashboard.SetBotMode(card, "Combat");
-            card.SelectedMap = new MapEntry(1, "map 1");
+            var amberCard = await first.OpenAsync(amber);
+            var basilCard = await first.OpenAsync(basil);
+            amberCard.RestoreSkills([11, 12]);
+            amberCard.SecurityEnabled = true;
+            // Eco set on the other card keeps the Security switch, and both follow on every card.
+            first.Dashboard.ToggleEco(basilCard);
+            await Until(() => amberCard.PerformanceEnabled);
+            Assert.True(basilCard.SecurityEnabled);
+            first.Dashboard.SetBotMode(basilCard, "Combat");
+            (amberCard.SelectedMap, basilCard.SelectedMap) = (new MapEntry(1, "map 1"), new MapEntry(2, "map 2"));
         }
 
         await using (var second = new Desk(worlds: worlds, folder: folder))
         {
-            await Until(() => second.Dashboard.Clients.SingleOrDefault()?.CharacterName == "Amber");
-            var card = second.Dashboard.Clients.Single();
-            await Until(() => card.AppliedBotMode == "Combat");
-            Assert.Equal((1, 2, true), (card.SelectedMap!.Id, card.WantedResistance, card.SecurityEnabled));
-            Assert.Equal([11, 12], card.TickedSkills);
+            // The window opens before the clients bind, as the program's does: each card's picker shows its map.
+            var window = new MainWindow(second.Settings, second.Dashboard);
+            window.Show();
+            await Until(() => second.Dashboard.Clients.Count(card => card.CharacterName is not null) == 2);
+            var (amberCard, basilCard) = (second.Client("Amber"), second.Client("Basil"));
+            await Until(() => basilCard.AppliedBotMode == "Combat" && amberCard.PerformanceEnabled && basilCard.PerformanceEnabled);
+            Assert.True(amberCard.SecurityEnabled && basilCard.SecurityEnabled);
+            Assert.Equal([11, 12], amberCard.TickedSkills);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal([1, 2], window.GetVisualDescendants().OfType<ComboBox>().Select(box => box.SelectedItem).OfType<MapEntry>().Select(map => map.Id));
+            window.Close();
         }
 
-        File.WriteAllText(Path.Combine(folder, "account-choices.json"), "{ not json");
-        await using var third = new Desk(worlds: worlds, folder: folder);
-        Assert.StartsWith("Choices are not remembered this session:", third.Dashboard.Status);
-        Assert.NotNull(third.Dashboard.ChoicesRefused);
+        var file = Path.Combine(folder, "account-choices.json");
+        File.WriteAllText(file, "{ not json");
+        await using (var third = new Desk(worlds: worlds, folder: folder))
+        {
+            Assert.StartsWith("Choices are not remembered this session:", third.Dashboard.Status);
+            await Until(() => third.Dashboard.Clients.Count(card => card.CharacterName is not null) == 2);
+            third.Client("Amber").SecurityEnabled = true;
+            third.Client("Basil").SelectedMap = new MapEntry(1, "map 1");
+            third.Dashboard.SetBotMode(third.Client("Amber"), "Combat");
+            Assert.Equal("{ not json", File.ReadAllText(file));
+        }
+
+        // A new user's home without its data folders: the program's files go under it.
+        var home = Directory.CreateTempSubdirectory("solnorio-home-").FullName;
+        var was = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", home);
+        try
+        {
+            Assert.Equal(Path.Combine(home, ".config", "SolnoRio", "ui-profile.json"), new ProfileStore().Path);
+            new DashboardViewModel(worlds.Platform).Shutdown();
+            Assert.True(Directory.Exists(Path.Combine(home, ".local", "share", "SolnoRio")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", was);
+        }
     }
 
     static World Wearing(string name, int id, int card)

@@ -3,9 +3,11 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Web;
+using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.Time.Testing;
 using SolnoRio.Loader.Core;
 using SolnoRio.Loader.Core.Licensing;
+using SolnoRio.Loader.Stubs;
 using SolnoRio.Stubs;
 using Xunit;
 using static SolnoRio.Loader.Tests.TestSigner;
@@ -219,8 +221,8 @@ public class LicensingTests
                 : new HttpResponseMessage(HttpStatusCode.NotFound) { RequestMessage = request });
     }
 
-    [Fact]
-    public async Task AStagedInstallerIsInstalledOnlyWhenIdleAndOncePerHash()
+    [AvaloniaFact]
+    public async Task AStagedInstallerIsInstalledOnlyWithNoClientAttachedOncePerHashAndTheWindowClosesForIt()
     {
         var signer = new TestSigner();
         var installer = "MSI 2.0.0"u8.ToArray();
@@ -230,12 +232,22 @@ public class LicensingTests
             signer.Envelope(Manifest(DateTimeOffset.UtcNow, "free", Arch, "beta", "2.0.0", installer)));
         var applier = new RecordingUpdateApplier();
         var folder = TempFolder();
-        var idle = false;
-        LicensingStart Open() => Start(folder, beta: beta, plan: Plan.Free, http: new HttpClient(origin), applier: applier, idle: () => idle, automatic: () => true);
+        await using var worlds = new WorldPlatform();
+        DashboardStart? dashboard = null;
+        LicensingStart Open() => Start(folder, beta: beta, plan: Plan.Free, http: new HttpClient(origin), applier: applier,
+            idle: () => dashboard!.Idle, automatic: () => true);
 
         using (var start = Open())
         {
             var host = start.Host;
+            // The window as the program builds it, over a stand-in game client.
+            var settings = new SettingsStart(start.Gate, new ProfileStore(Path.Combine(folder, "ui-profile.json")), host);
+            dashboard = new DashboardStart(worlds.Platform, settings, start.Gate, null, new HttpClient(), folder, start: false);
+            var window = new MainWindow(settings, dashboard.Dashboard, host);
+            window.Show();
+            dashboard.Dashboard.Refresh();
+            var amber = worlds.Serve(new World());
+            await DashboardTests.Until(() => !dashboard.Idle);
             // An installer that is not the one the manifest names is refused.
             origin.Files[$"https://beta.test/{Arch}/SolnoRio-setup.msi"] = "MSI 2.0.1"u8.ToArray();
             await host.TickAsync(CancellationToken.None);
@@ -246,17 +258,16 @@ public class LicensingTests
             await host.TickAsync(CancellationToken.None);
             Assert.Equal("Version 2.0.0 is downloaded and ready to install.", host.UpdateText);
             Assert.Empty(applier.Installs);
-            Assert.False(host.Install());
+            SettingsTests.Setting(settings, "updates.install").ActionCommand!.Execute(null);
             Assert.StartsWith("Close the game clients first", host.UpdateText);
 
-            idle = true;
-            var launched = 0;
-            host.InstallStarted += () => launched++;
+            await worlds.CloseAsync(amber);
+            await DashboardTests.Until(() => dashboard.Idle);
             await host.TickAsync(CancellationToken.None);
             await host.TickAsync(CancellationToken.None);
-            Assert.Equal(1, launched);
             Assert.Single(applier.Installs);
             Assert.Equal("Installing the update; the loader restarts when it is done.", host.UpdateText);
+            await DashboardTests.Until(() => !window.IsVisible);
         }
 
         // The next start finds the same installer already tried: it waits for a manual install.

@@ -51,7 +51,7 @@ public class SettingsScreenTests
         Dispatcher.UIThread.RunJobs();
         Shown<NumericUpDown>(view).Text = "1000000";
         Assert.Equal(99999, start.Values.Number("lod.gateNpc"));
-        start.Open("combat");
+        start.Open("pickup");
         Dispatcher.UIThread.RunJobs();
         Assert.True(view.NotAvailableNote.IsEffectivelyVisible);
         window.Close();

@@ -55,8 +55,8 @@ public class SettingsTests
         Assert.False(settings.Find("autopilot").IsLocked);
 
         // A page nothing reads yet says so; one the dashboard reads does not.
-        Assert.True(settings.Find("combat").IsNotAvailable);
-        Assert.Equal("Not available yet: the settings of this page do nothing for now.", settings.Find("combat").NotAvailableNote);
+        Assert.True(settings.Find("pickup").IsNotAvailable);
+        Assert.Equal("Not available yet: the settings of this page do nothing for now.", settings.Find("pickup").NotAvailableNote);
         Assert.False(settings.Find("autopilot").IsNotAvailable);
     }
 
@@ -160,7 +160,7 @@ public class SettingsTests
             "raids", "multibox", "arena", "cheats" }, id => Assert.Single(FeatureCatalog.Sections, section => section.Id == id));
         Assert.Equal("Needs the pro plan.", FreeGate().LockedReasonForMode("Raids"));
         Assert.Null(FreeGate().LockedReasonForMode("Auto-pilot"));
-        Assert.Equal(["minigame", "events", "lod", "autopilot", "cheats", "qol", "tools", "accounts", "updates"],
+        Assert.Equal(["combat", "minigame", "events", "lod", "autopilot", "automatic", "cheats", "qol", "tools", "accounts", "updates"],
             FeatureCatalog.Sections.Where(section => section.Available).Select(section => section.Id));
 
         var texts = FeatureCatalog.Sections.SelectMany(section => new[] { section.Title, section.Subtitle }

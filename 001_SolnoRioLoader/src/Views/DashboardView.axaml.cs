@@ -18,6 +18,13 @@ public partial class DashboardView : UserControl
             Dashboard?.SetBotMode(client, mode);
     }
 
+    /// <summary>A card's map picker: the map picked is set; a new list of maps that leaves it out changes nothing.</summary>
+    private void OnMap(object? sender, SelectionChangedEventArgs e)
+    {
+        if (sender is ComboBox { DataContext: GameClientProcess client, SelectedItem: MapEntry map } && map != client.SelectedMap)
+            client.SelectedMap = map;
+    }
+
     private void OnGlobalMode(object? sender, SelectionChangedEventArgs e)
     {
         if (sender is ComboBox { SelectedItem: string mode } box)
