@@ -28,9 +28,9 @@ public static class AgentRun
             ? (s_platform.Value, await s_platform.Value.AttachAsync(id, cancellationToken).ConfigureAwait(false))
             : throw new NotSupportedException($"{character}: the agent link finds a game client by its process id; give the member its processId.");
 
-    /// <summary>The licensing the plan of a party is asked through: the one the window starts.</summary>
+    /// <summary>The licensing the plan of a party is asked through: the one the window starts; a party's game clients are attached, so no update installs.</summary>
     public static Func<LicensingStart> Licensing { get; set; }
-        = () => LicensingStart.ForThisBuild(App.SecretStore ?? new FileSecretStore(Path.Combine(LoaderLog.Directory, "secrets.json")));
+        = () => LicensingStart.ForThisBuild(App.SecretStore ?? new FileSecretStore(Path.Combine(LoaderLog.Directory, "secrets.json")), () => false);
 
     /// <summary>The exit code of a headless run, or null when the arguments ask for the window.</summary>
     public static int? Run(string[] args, TextWriter output)
