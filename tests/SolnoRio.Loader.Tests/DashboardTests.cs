@@ -74,7 +74,7 @@ public class DashboardTests
         }
     }
 
-    static World Character(string name, int id, int level = 50, int map = 1, int channel = 1) =>
+    internal static World Character(string name, int id, int level = 50, int map = 1, int channel = 1) =>
         new() { Character = new() { Id = id, Name = name, Level = level, Map = map, Channel = channel, X = 10, Y = 10 } };
 
     static DateTime Paris(int hour, int minute) => new(2027, 1, 12, hour - 1, minute, 0, DateTimeKind.Utc);
@@ -329,69 +329,6 @@ public class DashboardTests
         Assert.Equal(["talkFromFar"], change.GetProperty("clear").EnumerateArray().Select(key => key.GetString()));
     }
 
-    [AvaloniaFact]
-    public async Task TwoAccountsChoicesAndSharedSwitchesComeBackAfterARestartAnUnreadableFileStaysAsItIsAndANewHomeHoldsTheFiles()
-    {
-        await using var worlds = new WorldPlatform();
-        var folder = Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N"));
-        var (amber, basil) = (Character("Amber", 1001), Character("Basil", 1002, map: 2));
-        await using (var first = new Desk(worlds: worlds, folder: folder))
-        {
-            var amberCard = await first.OpenAsync(amber);
-            var basilCard = await first.OpenAsync(basil);
-            amberCard.RestoreSkills([11, 12]);
-            amberCard.SecurityEnabled = true;
-            // Eco set on the other card keeps the Security switch, and both follow on every card.
-            first.Dashboard.ToggleEco(basilCard);
-            await Until(() => amberCard.PerformanceEnabled);
-            Assert.True(basilCard.SecurityEnabled);
-            first.Dashboard.SetBotMode(basilCard, "Combat");
-            (amberCard.SelectedMap, basilCard.SelectedMap) = (new MapEntry(1, "map 1"), new MapEntry(2, "map 2"));
-        }
-
-        await using (var second = new Desk(worlds: worlds, folder: folder))
-        {
-            // The window opens before the clients bind, as the program's does: each card's picker shows its map.
-            var window = new MainWindow(second.Settings, second.Dashboard);
-            window.Show();
-            await Until(() => second.Dashboard.Clients.Count(card => card.CharacterName is not null) == 2);
-            var (amberCard, basilCard) = (second.Client("Amber"), second.Client("Basil"));
-            await Until(() => basilCard.AppliedBotMode == "Combat" && amberCard.PerformanceEnabled && basilCard.PerformanceEnabled);
-            Assert.True(amberCard.SecurityEnabled && basilCard.SecurityEnabled);
-            Assert.Equal([11, 12], amberCard.TickedSkills);
-            Dispatcher.UIThread.RunJobs();
-            Assert.Equal([1, 2], window.GetVisualDescendants().OfType<ComboBox>().Select(box => box.SelectedItem).OfType<MapEntry>().Select(map => map.Id));
-            window.Close();
-        }
-
-        var file = Path.Combine(folder, "account-choices.json");
-        File.WriteAllText(file, "{ not json");
-        await using (var third = new Desk(worlds: worlds, folder: folder))
-        {
-            Assert.StartsWith("Choices are not remembered this session:", third.Dashboard.Status);
-            await Until(() => third.Dashboard.Clients.Count(card => card.CharacterName is not null) == 2);
-            third.Client("Amber").SecurityEnabled = true;
-            third.Client("Basil").SelectedMap = new MapEntry(1, "map 1");
-            third.Dashboard.SetBotMode(third.Client("Amber"), "Combat");
-            Assert.Equal("{ not json", File.ReadAllText(file));
-        }
-
-        // A new user's home without its data folders: the program's files go under it.
-        var home = Directory.CreateTempSubdirectory("solnorio-home-").FullName;
-        var was = Environment.GetEnvironmentVariable("HOME");
-        Environment.SetEnvironmentVariable("HOME", home);
-        try
-        {
-            Assert.Equal(Path.Combine(home, ".config", "SolnoRio", "ui-profile.json"), new ProfileStore().Path);
-            new DashboardViewModel(worlds.Platform).Shutdown();
-            Assert.True(Directory.Exists(Path.Combine(home, ".local", "share", "SolnoRio")));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("HOME", was);
-        }
-    }
-
     static World Wearing(string name, int id, int card)
     {
         var world = Character(name, id);
@@ -628,5 +565,73 @@ public class DashboardTests
         public Task<ReceiveSnapshot> ReceiveAsync(AgentSession session, string topic, CancellationToken cancellationToken) => platform.ReceiveAsync(session, topic, cancellationToken);
         public Task<AgentActResult> ActAsync(AgentSession session, AgentActRequest request, CancellationToken cancellationToken) => platform.ActAsync(session, request, cancellationToken);
         public Task<JsonElement> DispatchAsync(AgentSession session, string json, CancellationToken cancellationToken) => platform.DispatchAsync(session, json, cancellationToken);
+    }
+}
+
+/// <summary>The dashboard's choices over restarts, and a new user's HOME, which is the whole process's: alone, after the others.</summary>
+[Collection(nameof(SettingsScreenTests))]
+public class DashboardChoicesTests
+{
+    [AvaloniaFact]
+    public async Task TwoAccountsChoicesAndSharedSwitchesComeBackAfterARestartAnUnreadableFileStaysAsItIsAndANewHomeHoldsTheFiles()
+    {
+        await using var worlds = new WorldPlatform();
+        var folder = Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N"));
+        var (amber, basil) = (DashboardTests.Character("Amber", 1001), DashboardTests.Character("Basil", 1002, map: 2));
+        await using (var first = new DashboardTests.Desk(worlds: worlds, folder: folder))
+        {
+            var amberCard = await first.OpenAsync(amber);
+            var basilCard = await first.OpenAsync(basil);
+            amberCard.RestoreSkills([11, 12]);
+            amberCard.SecurityEnabled = true;
+            // Eco set on the other card keeps the Security switch, and both follow on every card.
+            first.Dashboard.ToggleEco(basilCard);
+            await DashboardTests.Until(() => amberCard.PerformanceEnabled);
+            Assert.True(basilCard.SecurityEnabled);
+            first.Dashboard.SetBotMode(basilCard, "Combat");
+            (amberCard.SelectedMap, basilCard.SelectedMap) = (new MapEntry(1, "map 1"), new MapEntry(2, "map 2"));
+        }
+
+        await using (var second = new DashboardTests.Desk(worlds: worlds, folder: folder))
+        {
+            // The window opens before the clients bind, as the program's does: each card's picker shows its map.
+            var window = new MainWindow(second.Settings, second.Dashboard);
+            window.Show();
+            await DashboardTests.Until(() => second.Dashboard.Clients.Count(card => card.CharacterName is not null) == 2);
+            var (amberCard, basilCard) = (second.Client("Amber"), second.Client("Basil"));
+            await DashboardTests.Until(() => basilCard.AppliedBotMode == "Combat" && amberCard.PerformanceEnabled && basilCard.PerformanceEnabled);
+            Assert.True(amberCard.SecurityEnabled && basilCard.SecurityEnabled);
+            Assert.Equal([11, 12], amberCard.TickedSkills);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal([1, 2], window.GetVisualDescendants().OfType<ComboBox>().Select(box => box.SelectedItem).OfType<MapEntry>().Select(map => map.Id));
+            window.Close();
+        }
+
+        var file = Path.Combine(folder, "account-choices.json");
+        File.WriteAllText(file, "{ not json");
+        await using (var third = new DashboardTests.Desk(worlds: worlds, folder: folder))
+        {
+            Assert.StartsWith("Choices are not remembered this session:", third.Dashboard.Status);
+            await DashboardTests.Until(() => third.Dashboard.Clients.Count(card => card.CharacterName is not null) == 2);
+            third.Client("Amber").SecurityEnabled = true;
+            third.Client("Basil").SelectedMap = new MapEntry(1, "map 1");
+            third.Dashboard.SetBotMode(third.Client("Amber"), "Combat");
+            Assert.Equal("{ not json", File.ReadAllText(file));
+        }
+
+        // A new user's home without its data folders: the program's files go under it.
+        var home = Directory.CreateTempSubdirectory("solnorio-home-").FullName;
+        var was = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", home);
+        try
+        {
+            Assert.Equal(Path.Combine(home, ".config", "SolnoRio", "ui-profile.json"), new ProfileStore().Path);
+            new DashboardViewModel(worlds.Platform).Shutdown();
+            Assert.True(Directory.Exists(Path.Combine(home, ".local", "share", "SolnoRio")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", was);
+        }
     }
 }

@@ -6,6 +6,8 @@ using Xunit;
 
 namespace SolnoRio.Loader.Tests;
 
+/// <summary>The reporter keeps every error the process logs: these run alone, after the others.</summary>
+[Collection(nameof(SettingsScreenTests))]
 public class ErrorReportTests
 {
     [Fact]
