@@ -23,8 +23,9 @@ public static class BehaviourFactory
         var sending = command.ConfirmSend ? platform : new Unconfirmed(platform);
         var steps = new List<(BehaviourRank, BehaviourStep)>();
         var book = inputs.Groups ?? new GroupBook();
+        var portals = inputs.Portals ?? new PortalGraph();
         if (command.Group || leaderId is not null)
-            steps.Add((BehaviourRank.Fight, NoteStep(platform, session, book, clock, leaderId)));
+            steps.Add((BehaviourRank.Fight, NoteStep(platform, session, book, portals, clock, leaderId)));
         if (command.AutoUse.Count > 0)
             steps.Add((BehaviourRank.Fight, AutoUseStep(sending, session, new AutoUse(command.AutoUse), clock)));
         // The run fights nobody itself, so the rest asks the status who hits the character.
@@ -38,7 +39,7 @@ public static class BehaviourFactory
         if (command.PetFood)
             steps.Add((BehaviourRank.Fight, new PetFeedRunner(sending, session).TickAsync));
         if (command.Group)
-            steps.Add((BehaviourRank.Rejoin, GroupStep(sending, session, book, inputs, clock)));
+            steps.Add((BehaviourRank.Rejoin, GroupStep(sending, session, book, portals, clock)));
         if (command.Bags)
             steps.Add((BehaviourRank.Mode, new BagPurgeRunner(sending, session, clock).TickAsync));
         return new BehaviourLoop(steps);
@@ -96,15 +97,17 @@ public static class BehaviourFactory
     /// <summary>
     /// Notes the character in the group book on every turn, before anything can keep the turn
     /// (leading the bot's group when it is the run's leader, leading its game group when it is first
-    /// in the group's order), so the others know where it stands.
+    /// in the group's order), so the others know where it stands, and the portals its map shows in the graph.
     /// </summary>
-    private static BehaviourStep NoteStep(IPlatformServices platform, AgentSession session, GroupBook book, Func<long> clock, int? leaderId)
+    private static BehaviourStep NoteStep(IPlatformServices platform, AgentSession session, GroupBook book, PortalGraph portals, Func<long> clock, int? leaderId)
         => async cancellationToken =>
         {
             var state = await platform.GetAgentStateAsync(session, cancellationToken).ConfigureAwait(false);
             var character = await platform.GetAgentCharacterAsync(session, cancellationToken).ConfigureAwait(false);
+            var scene = await platform.GetAgentSceneAsync(session, cancellationToken).ConfigureAwait(false);
             if (state.Identity.Value is { } self && state.Map.Value is { } map && state.Position.Value is { } at)
             {
+                portals.Seen(map.Id, scene.Scene.Value?.Portals ?? []);
                 var group = character.Group.Value;
                 book.Note(self.Id, new GroupPlace(map.Id, at.X, at.Y, null, false), group?.GroupId ?? 0,
                     group?.Members.MinBy(member => member.Position)?.Id == self.Id, self.Id == leaderId, clock());
@@ -113,11 +116,8 @@ public static class BehaviourFactory
         };
 
     /// <summary>Walks the character to the group the book says it belongs with.</summary>
-    private static BehaviourStep GroupStep(IPlatformServices platform, AgentSession session, GroupBook book, QuestInputs inputs, Func<long> clock)
-    {
-        var portals = inputs.Portals ?? new PortalGraph();
-        return new GroupJoinRunner(platform, session, book, _ => portals, _ => { }, clock).TickAsync;
-    }
+    private static BehaviourStep GroupStep(IPlatformServices platform, AgentSession session, GroupBook book, PortalGraph portals, Func<long> clock)
+        => new GroupJoinRunner(platform, session, book, _ => portals, _ => { }, clock).TickAsync;
 
     /// <summary>Wears the pair that resists the fight around the character, and the usual pair again once it is over.</summary>
     private static BehaviourStep ResistanceStep(IPlatformServices platform, AgentSession session, QuestInputs inputs, Func<long> clock)

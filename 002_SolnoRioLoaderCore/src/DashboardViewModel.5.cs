@@ -288,8 +288,8 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
     }
 
-    // Reads the character onto its card, binds a new character (its checkpoint and its remembered
-    // choices), then looks at the status for an event call.
+    // Reads the character onto its card and the portals its map shows into the graph, binds a new
+    // character (its checkpoint and its remembered choices), then looks at the status for an event call.
     private async Task ReadClientAsync(GameClientProcess client, AgentSession session)
     {
         try
@@ -317,6 +317,8 @@ public sealed partial class DashboardViewModel : ObservableObject
                 if (map.Channel is { } channel)
                     client.LastChannel = channel;
                 NpcMaps.Seen(map.Id, scene.Scene.Value?.Npcs ?? []);
+                if (TravelGraph() is var graph && graph.Seen(map.Id, scene.Scene.Value?.Portals ?? []))
+                    KeepPortalGraph(graph, state.BuildSha256);
             }
             // A character seen alive and now with no HP left has died.
             if (!bound && character.Stats.Value?.Hp.Current == 0 && client.Snapshot?.Stats.Value?.Hp.Current > 0)

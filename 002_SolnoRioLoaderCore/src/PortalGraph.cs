@@ -65,6 +65,10 @@ public sealed class PortalGraph
         }
     }
 
+    /// <summary>The portals a map shows, with their destinations. True when the graph changed.</summary>
+    public bool Seen(int map, IEnumerable<NearbyPortal> portals)
+        => portals.Aggregate(false, (added, portal) => Add(new RouteHop(map, portal.X, portal.Y, portal.To)) | added);
+
     /// <summary>
     /// A crossing: the character stood at <paramref name="at"/> on <paramref name="from"/>, took
     /// the portal there and came out on <paramref name="to"/>. The nearest known portal within

@@ -47,7 +47,7 @@ public sealed class TravelRunner(IPlatformServices platform, AgentSession sessio
         }
 
         var scene = await platform.GetAgentSceneAsync(session, cancellationToken).ConfigureAwait(false);
-        if ((scene.Scene.Value?.Portals ?? []).Aggregate(false, (added, portal) => graph.Add(new RouteHop(map.Id, portal.X, portal.Y, portal.To)) | added))
+        if (graph.Seen(map.Id, scene.Scene.Value?.Portals ?? []))
         {
             learned(state.BuildSha256);
         }

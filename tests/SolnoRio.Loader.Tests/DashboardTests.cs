@@ -210,6 +210,20 @@ public class DashboardTests
     }
 
     [AvaloniaFact]
+    public async Task OnAFreshProfileJoinAGroupWalksTheMemberThroughThePortalItsMapShowsToTheLeaderAndTheGraphKeepsIt()
+    {
+        await using var desk = new Desk(before: desk => desk["automatic.group"].BoolValue = true);
+        var group = JsonNode.Parse("""{"groupId":7,"members":[{"id":1001,"position":0},{"id":1002,"position":1}]}""");
+        var (amber, basil) = (Character("Amber", 1001, map: 2), Character("Basil", 1002));
+        (amber.Group, basil.Group) = (group, group!.DeepClone());
+        basil.Maps[1] = new() { Portals = [new() { X = 12, Y = 10, ToMap = 2, ToX = 5, ToY = 5 }] };
+        foreach (var world in new[] { amber, basil })
+            desk.Dashboard.SetBotMode(await desk.OpenAsync(world), "Combat");
+        await Until(() => (basil.Character.Map, basil.Character.X, basil.Character.Y) == (2, 10, 10));
+        Assert.Equal([new RouteHop(1, 12, 10, 2)], PortalGraph.Load(Path.Combine(desk.Folder, "portal-graph.json")).Route(1, 2, null));
+    }
+
+    [AvaloniaFact]
     public async Task TheAutopilotPlaysTheFillerThenWalksToTheGateAndPlaysTheLandOfDeathOnceItOpens()
     {
         var clock = Paris(19, 30);

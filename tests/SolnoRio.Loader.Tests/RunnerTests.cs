@@ -141,18 +141,15 @@ public class RunnerTests
     }
 
     [Fact]
-    public async Task APartyPlanBringsTheMemberThroughThePortalGraphTheProgramKeepsToItsRestingLeader()
+    public async Task APartyPlanOnAFreshProfileBringsTheMemberThroughThePortalItsMapShowsToItsRestingLeader()
     {
         await using var worlds = new WorldPlatform();
         var leader = W("""{"character":{"id":1,"map":1,"x":10,"y":10,"hp":{"current":20,"max":100}}}""");
         var member = W("""{"character":{"id":2,"map":2,"x":5,"y":5},"maps":{"2":{"portals":[{"x":8,"y":5,"toMap":1,"toX":12,"toY":10}]}}}""");
         AgentSession[] sessions = [await worlds.AttachAsync(leader), await worlds.AttachAsync(member)];
         var programs = Headless(worlds, sessions, Plan.Pro);
-        // The portal graph the dashboard keeps beside the settings knows the way from map 2.
+        // A fresh profile: no portal graph beside the settings, the member's map shows the way.
         ProfileStore.ProtectedDirectory = TestSigner.TempFolder();
-        var graph = new PortalGraph();
-        graph.Add(new RouteHop(2, 8, 5, 1));
-        graph.Save(Path.Combine(ProfileStore.DefaultFolder, "portal-graph.json"));
         var plan = Path.GetTempFileName();
         File.WriteAllText(plan, $$"""
             {"schemaVersion":"solnorio.party-plan/v1","seconds":6,"members":[{"processId":{{sessions[0].ProcessId}},"leader":true,"args":["--rest","40,30"]},
