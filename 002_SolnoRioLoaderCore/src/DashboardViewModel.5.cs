@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SolnoRio.Loader.Core.GameData;
 using SolnoRio.Loader.Core.Licensing;
@@ -160,6 +161,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 var client = new GameClientProcess(pid) { AgentNote = NoAgentNote, TravelChanged = () => _checkpointDirty = true };
                 Clients.Add(client);
                 client.PropertyChanged += OnClientChanged;
+                client.TickedSkills.CollectionChanged += (_, _) => RememberChoices(client);
                 LoaderLog.Info("clients.found", new { pid });
             }
             if (ClientCount != Clients.Count)
@@ -337,6 +339,8 @@ public sealed partial class DashboardViewModel : ObservableObject
                 client.WornSpChoice = worn is null ? null : SpChoiceOf(worn);
                 OnPropertyChanged(nameof(GlobalSpChoices));
             }
+            if (character.Skills.Value is { } skills && !client.SkillChoices.Select(choice => (choice.VNum, choice.Label)).SequenceEqual(skills.Select(skill => (skill.VNum, SkillLabel(skill.VNum)))))
+                client.SkillChoices = [.. skills.Select(skill => new SkillChoice(client, skill.VNum, SkillLabel(skill.VNum)))];
             if (cards is not null && !client.SpChoices.Select(choice => choice.Card).SequenceEqual([.. worn is null ? [] : new[] { worn }, .. cards.Cards]))
                 client.SpChoices = [.. client.WornSpChoice is { } on ? [on] : Array.Empty<SpChoice>(), .. cards.Cards.Select(SpChoiceOf)];
             if (bound)
@@ -402,6 +406,8 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private SpChoice SpChoiceOf(SpCard card)
         => new(card, _mapNames.Item(card.VNum) ?? UiText.F("card {0}", card.VNum));
+
+    private string SkillLabel(int vnum) => _mapNames.Skill(vnum) ?? vnum.ToString(CultureInfo.InvariantCulture);
 
     // What the card's own switches and pickers change: a picked map is travelled to, and every
     // pick is remembered for the account; a shared switch goes to every card, and a cheat switch the

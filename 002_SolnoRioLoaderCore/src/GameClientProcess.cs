@@ -68,6 +68,9 @@ public sealed partial class GameClientProcess(int processId) : ObservableObject
     /// <summary>The skills ticked for the rotation.</summary>
     public ObservableCollection<int> TickedSkills { get; } = [];
 
+    /// <summary>The character's skills as the agent reads them, named, for the Combat page's ticks.</summary>
+    [ObservableProperty] private IReadOnlyList<SkillChoice> _skillChoices = [];
+
     /// <summary>Lets one scripted action run on the client at a time.</summary>
     public SemaphoreSlim ActionGate { get; } = new(1, 1);
 

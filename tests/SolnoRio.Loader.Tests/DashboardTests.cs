@@ -8,6 +8,7 @@ using SolnoRio.Loader.Core;
 using SolnoRio.Loader.Core.Licensing;
 using SolnoRio.Stubs;
 using SolnoRio.Loader.Stubs;
+using SolnoRio.Loader.Views;
 using Xunit;
 
 namespace SolnoRio.Loader.Tests;
@@ -454,7 +455,6 @@ public class DashboardTests
     {
         var (game, folder) = (Path.Combine(Path.GetTempPath(), "solnorio-game-" + Guid.NewGuid().ToString("N")), Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N")));
         GameDataMaker.Make(game);
-        new AccountChoiceStore(Path.Combine(folder, "account-choices.json")).Save(new AccountChoiceSet { Accounts = { ["Amber"] = new AccountChoice { Skills = [240] } } });
         await using var worlds = new WorldPlatform();
         await using var desk = new Desk(Plan.Plus, worlds, folder, platform: new UnloadingPlatform(worlds.Platform) { Game = game });
         var amber = Character("Amber", 1001, map: 2);
@@ -462,13 +462,17 @@ public class DashboardTests
         amber.Maps[2] = new() { Monsters = [new() { Id = 4100, Vnum = 100, X = 12, Y = 10 }], Npcs = [new() { Id = 3300, Vnum = 300, X = 11, Y = 11 }] };
         amber.Quests.Add(new WorldQuest { Slot = 5, Quest = 1000, Goal = 1, Objectives = [new() { Current = 4, Maximum = 5, Monster = 100 }] });
         var card = await desk.OpenAsync(amber);
-        await Until(() => card.TickedSkills.Count == 1 && desk.Dashboard.Names.QuestDefinition(1000) is not null);
+        var window = new MainWindow(desk.Settings, desk.Dashboard);
+        window.Show();
+        (await SettingsScreenTests.SkillBoxesAsync(window, desk.Settings, "240"))[0].IsChecked = true;
+        await Until(() => desk.Dashboard.Names.QuestDefinition(1000) is not null);
 
         // The last toad falls to the ticked skill's cast; the quest is done and handed in to the elder.
         desk.Dashboard.SetBotMode(card, "Quest");
         await Until(() => amber.Said.Contains("talk 3300"));
         Assert.Equal(["cast 3 on 4100", "talk 3300"], amber.Said.Take(2));
         Assert.True(amber.Quests[0].Finished);
+        window.Close();
     }
 
     [Fact]
@@ -560,7 +564,7 @@ public class DashboardTests
     }
 
     /// <summary>The program's platform, with an old agent stuck unloading in the processes it is given a step for, and the game folder given.</summary>
-    sealed class UnloadingPlatform(IPlatformServices platform) : IPlatformServices
+    internal sealed class UnloadingPlatform(IPlatformServices platform) : IPlatformServices
     {
         public readonly Dictionary<int, string> Steps = [];
         public string? Game { get; init; }

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
@@ -140,6 +141,48 @@ public class SettingsScreenTests
         finally
         {
             UiText.Use(UiText.English);
+            window.Close();
+        }
+    }
+
+    /// <summary>Sets the Combat page's rotation to Manual and waits for the tick boxes the window shows under the accounts.</summary>
+    internal static async Task<List<CheckBox>> SkillBoxesAsync(MainWindow window, SettingsStart settings, params string[] labels)
+    {
+        window.Tabs.SelectedItem = window.SettingsTab;
+        settings.Open("combat");
+        Setting(settings, "combat.rotation").Choice = "Manual";
+        List<CheckBox> boxes = [];
+        await DashboardTests.Until(() =>
+        {
+            Dispatcher.UIThread.RunJobs();
+            boxes = [.. window.GetVisualDescendants().OfType<CheckBox>().Where(box => box.IsEffectivelyVisible && box.DataContext is SkillChoice)];
+            return boxes.Select(box => box.Content as string).SequenceEqual(labels);
+        });
+        return boxes;
+    }
+
+    [AvaloniaFact]
+    public async Task AManualRotationListsEachAccountsSkillsByNameAndATickedSkillIsStillTickedAfterARestart()
+    {
+        var (game, folder) = (Path.Combine(Path.GetTempPath(), "solnorio-game-" + Guid.NewGuid().ToString("N")), Path.Combine(Path.GetTempPath(), "solnorio-desk-" + Guid.NewGuid().ToString("N")));
+        GameDataMaker.Make(game);
+        await using var worlds = new WorldPlatform();
+        var amber = DashboardTests.Character("Amber", 1001);
+        amber.Skills = JsonNode.Parse("""{"skills":[{"vnum":200,"castId":1,"range":4,"mpCost":0,"onCooldown":false,"targetMode":0,"targetSide":0,"zone":0},{"vnum":201,"castId":2,"range":4,"mpCost":0,"onCooldown":false,"targetMode":0,"targetSide":0,"zone":0}]}""");
+        worlds.Serve(amber);
+        foreach (var restarted in new[] { false, true })
+        {
+            await using var desk = new DashboardTests.Desk(worlds: worlds, folder: folder, platform: new DashboardTests.UnloadingPlatform(worlds.Platform) { Game = game });
+            var window = new MainWindow(desk.Settings, desk.Dashboard);
+            window.Show();
+            var boxes = await SkillBoxesAsync(window, desk.Settings, "Tongue Lash", "Mud Splash");
+            Assert.Equal("Amber", Shown<TextBlock>(window, block => block.DataContext is GameClientProcess).Text);
+            if (restarted)
+                await DashboardTests.Until(() => boxes[0].IsChecked == true);
+            else
+                boxes[0].IsChecked = true;
+            Assert.False(boxes[1].IsChecked);
+            Assert.Equal([200], desk.Client("Amber").TickedSkills);
             window.Close();
         }
     }
