@@ -24,8 +24,9 @@ public static class BehaviourFactory
         var steps = new List<(BehaviourRank, BehaviourStep)>();
         var book = inputs.Groups ?? new GroupBook();
         var portals = inputs.Portals ?? new PortalGraph();
+        var learned = inputs.Learned ?? (_ => { });
         if (command.Group || leaderId is not null)
-            steps.Add((BehaviourRank.Fight, NoteStep(platform, session, book, portals, clock, leaderId)));
+            steps.Add((BehaviourRank.Fight, NoteStep(platform, session, book, portals, learned, clock, leaderId)));
         if (command.AutoUse.Count > 0)
             steps.Add((BehaviourRank.Fight, AutoUseStep(sending, session, new AutoUse(command.AutoUse), clock)));
         // The run fights nobody itself, so the rest asks the status who hits the character.
@@ -39,7 +40,7 @@ public static class BehaviourFactory
         if (command.PetFood)
             steps.Add((BehaviourRank.Fight, new PetFeedRunner(sending, session).TickAsync));
         if (command.Group)
-            steps.Add((BehaviourRank.Rejoin, GroupStep(sending, session, book, portals, clock)));
+            steps.Add((BehaviourRank.Rejoin, GroupStep(sending, session, book, portals, learned, clock)));
         if (command.Bags)
             steps.Add((BehaviourRank.Mode, new BagPurgeRunner(sending, session, clock).TickAsync));
         return new BehaviourLoop(steps);
@@ -99,7 +100,8 @@ public static class BehaviourFactory
     /// (leading the bot's group when it is the run's leader, leading its game group when it is first
     /// in the group's order), so the others know where it stands, and the portals its map shows in the graph.
     /// </summary>
-    private static BehaviourStep NoteStep(IPlatformServices platform, AgentSession session, GroupBook book, PortalGraph portals, Func<long> clock, int? leaderId)
+    private static BehaviourStep NoteStep(IPlatformServices platform, AgentSession session, GroupBook book, PortalGraph portals,
+        Action<string> learned, Func<long> clock, int? leaderId)
         => async cancellationToken =>
         {
             var state = await platform.GetAgentStateAsync(session, cancellationToken).ConfigureAwait(false);
@@ -107,7 +109,8 @@ public static class BehaviourFactory
             var scene = await platform.GetAgentSceneAsync(session, cancellationToken).ConfigureAwait(false);
             if (state.Identity.Value is { } self && state.Map.Value is { } map && state.Position.Value is { } at)
             {
-                portals.Seen(map.Id, scene.Scene.Value?.Portals ?? []);
+                if (portals.Seen(map.Id, scene.Scene.Value?.Portals ?? []))
+                    learned(state.BuildSha256);
                 var group = character.Group.Value;
                 book.Note(self.Id, new GroupPlace(map.Id, at.X, at.Y, null, false), group?.GroupId ?? 0,
                     group?.Members.MinBy(member => member.Position)?.Id == self.Id, self.Id == leaderId, clock());
@@ -116,8 +119,9 @@ public static class BehaviourFactory
         };
 
     /// <summary>Walks the character to the group the book says it belongs with.</summary>
-    private static BehaviourStep GroupStep(IPlatformServices platform, AgentSession session, GroupBook book, PortalGraph portals, Func<long> clock)
-        => new GroupJoinRunner(platform, session, book, _ => portals, _ => { }, clock).TickAsync;
+    private static BehaviourStep GroupStep(IPlatformServices platform, AgentSession session, GroupBook book, PortalGraph portals,
+        Action<string> learned, Func<long> clock)
+        => new GroupJoinRunner(platform, session, book, _ => portals, learned, clock).TickAsync;
 
     /// <summary>Wears the pair that resists the fight around the character, and the usual pair again once it is over.</summary>
     private static BehaviourStep ResistanceStep(IPlatformServices platform, AgentSession session, QuestInputs inputs, Func<long> clock)

@@ -165,8 +165,9 @@ public sealed partial class DashboardViewModel : ObservableObject
             args.Add("--group");
         if (values.Toggle("automatic.resistance"))
             args.Add("--resistance");
+        var graph = TravelGraph();
         var loop = BehaviourFactory.Create(_platform, session, RunCommand.Parse(args), clock, null,
-            new QuestInputs(_mapNames, _groups, TravelGraph()));
+            new QuestInputs(_mapNames, _groups, graph, build => KeepPortalGraph(graph, build)));
         return async cancellationToken => await loop.TickAsync(cancellationToken) is { Count: > 0 } ticks
             ? ticks[^1] : new BehaviourTick("combat", "wait", "nothing to do");
     }
