@@ -42,7 +42,7 @@ public sealed class AllocationWatch : EventListener
         GC.CollectionCount(1),
         GC.CollectionCount(2),
     ];
-    uint _faults;
+    uint _faults = MemoryResidence.Check()?.PageFaults ?? 0;
 
     System.Threading.Timer? _timer;
 

@@ -107,10 +107,9 @@ public sealed class PetFeedRunner
             return new BehaviourTick(Source, "act", string.Create(CultureInfo.InvariantCulture, $"the hungry pet gets item {item.VNum}"), fed.Sent, fed.Reason);
         }
 
-        // The premium kibble is fed only while the pet is selected.
-        _selected = true;
-        // _selected is already set, so the next pass feeds whatever this send reports.
         AgentActResult selected = await platform.ActAsync(session, AgentActRequest.Target(context, "npc", pet.Id), cancellationToken).ConfigureAwait(false);
+        // The premium kibble is fed only while the pet is selected, so a selection that was not sent is tried again.
+        _selected = selected.Sent;
         return new BehaviourTick(Source, "act", "the pet is selected for the premium kibble", selected.Sent, selected.Reason);
     }
 

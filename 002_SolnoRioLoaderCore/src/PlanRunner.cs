@@ -110,6 +110,12 @@ public static class PlanRunner
                 }
             }
 
+            // A later wait counts from the report its own cast follows, not from the first one's.
+            if (step.StartsServerWait && startedAt > 0)
+            {
+                before = (await ServerWaitAsync(platform, session, cancellationToken).ConfigureAwait(false)).Wait?.Seq ?? before;
+            }
+
             var result = await platform.ActAsync(session, step.ToRequest(context), cancellationToken).ConfigureAwait(false);
             var askedAt = Environment.TickCount64;
             var waited = 0;

@@ -111,7 +111,7 @@ public class LicensingTests
         var store = new FileSecretStore(Path.Combine(folder, "secrets.json"));
         store.Set("license.refresh", "r-1");
         store.Set("license.entitlement", signer.Token(DateTimeOffset.UtcNow.AddMinutes(-1)));
-        using var start = Start(folder, new LicensingSettings(server.Url, Issuer, signer.Keys, signer.Keys, Arch));
+        using var start = Start(folder, new LicensingSettings(server.Url, Issuer, signer.Keys, signer.Keys, Arch), http: new HttpClient(new SlowTokenExchange()));
         var host = start.Host;
         host.Runtime.LoadCached();
         Assert.Equal(LicenseState.SignedIn, host.Runtime.State);
@@ -138,12 +138,18 @@ public class LicensingTests
         Assert.Null(store.Get("license.refresh"));
         Assert.False(start.Gate.Allows("cheats"));
 
-        // Sign-in: a local connection that never speaks stalls the listener for its 2 s and is
-        // dropped; the browser's callback then reaches the token exchange, which is refused.
+        // Sign-in: a local connection that sends a wrong request and resets is let go, one that never
+        // speaks stalls the listener for its 2 s and is dropped; the browser's callback then reaches
+        // the token exchange, which is slower than 2 s and refused, and the browser is told so.
         var signingIn = host.SignInAsync(CancellationToken.None);
         var link = new Uri(host.SignInText[host.SignInText.IndexOf("http", StringComparison.Ordinal)..]);
         var query = HttpUtility.ParseQueryString(link.Query);
         var port = int.Parse(query["port"]!);
+        using (var reset = new TcpClient { LingerState = new LingerOption(true, 0) })
+        {
+            await reset.ConnectAsync(IPAddress.Loopback, port);
+            await reset.GetStream().WriteAsync("GET / HTTP/1.1\r\n\r\n"u8.ToArray());
+        }
         using var silent = new TcpClient();
         await silent.ConnectAsync(IPAddress.Loopback, port);
         await Task.Delay(200);
@@ -155,6 +161,16 @@ public class LicensingTests
         Assert.Equal(LicenseState.SignedOut, host.Runtime.State);
         Assert.Contains(server.Requests, line => line.StartsWith("POST /v1/auth/token", StringComparison.Ordinal) && line.Contains("one-time-code"));
         Assert.Contains(server.Requests, line => line.StartsWith("GET /v1/packs/quest-tuning", StringComparison.Ordinal));
+    }
+
+    /// <summary>Holds the token exchange 2.5 s, as a slow network does.</summary>
+    sealed class SlowTokenExchange() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri!.AbsolutePath == "/v1/auth/token") await Task.Delay(2500, cancellationToken);
+            return await base.SendAsync(request, cancellationToken);
+        }
     }
 
     sealed class Seats : ISeatService
@@ -254,9 +270,13 @@ public class LicensingTests
             Assert.Equal("The download was refused: UntrustedDownload.", host.UpdateText);
             Assert.False(host.UpdateReady);
 
+            // A staged file of the installer's name and size but other bytes is fetched again.
+            var staged = Path.Combine(folder, "updates", Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(installer)) + ".msi");
+            File.WriteAllBytes(staged, "MSI 2.0.1"u8.ToArray());
             origin.Files[$"https://beta.test/{Arch}/SolnoRio-setup.msi"] = installer;
             await host.TickAsync(CancellationToken.None);
             Assert.Equal("Version 2.0.0 is downloaded and ready to install.", host.UpdateText);
+            Assert.Equal(installer, File.ReadAllBytes(staged));
             Assert.Empty(applier.Installs);
             SettingsTests.Setting(settings, "updates.install").ActionCommand!.Execute(null);
             Assert.StartsWith("Close the game clients first", host.UpdateText);

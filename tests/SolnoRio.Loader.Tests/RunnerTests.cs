@@ -300,6 +300,17 @@ public class RunnerTests
             .Where(fields => fields.GetProperty("ProcessId").GetInt32() == session.ProcessId).ToList();
         Assert.True(logged[0].GetProperty("Answered").GetBoolean());
         Assert.True(logged[1].GetProperty("Timeout").GetBoolean());
+
+        // A second switch-off waits for its own answer, not the one the first got.
+        var (said, late) = (world.Said.Count, 0);
+        run = await PlanRunner.RunAsync(worlds.Platform, session, context, new ActionPlan([.. waits.Steps, .. waits.Steps]), (_, _) =>
+        {
+            var sent = world.Said.Count - said;
+            if (sent == 1 || sent == 3 && ++late == 3)
+                world.SpecialistWait = JsonNode.Parse($$$"""{"seq":{{{6 + (sent + 1) / 2}}},"seconds":0,"ageMs":0}""");
+            return Task.CompletedTask;
+        }, None);
+        Assert.Equal((true, 3), (run.Completed, late));
     }
 
     [Fact]

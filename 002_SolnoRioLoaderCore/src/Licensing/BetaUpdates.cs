@@ -76,10 +76,17 @@ public sealed class BetaUpdates
         string destination = Path.Combine(stagingDirectory, offer.Manifest.Installer.Sha256 + ".msi");
 
         // A lingering file only answers when it is the manifest's own: sha256 names it, the size
-        // confirms it - a truncated write never counts as an answer.
+        // and its own sha256 confirm it - a truncated or changed file never counts as an answer.
         return File.Exists(destination) && new FileInfo(destination).Length == offer.Manifest.Installer.Size
+            && string.Equals(Sha256Of(destination), offer.Manifest.Installer.Sha256, StringComparison.Ordinal)
             ? Task.FromResult(destination)
             : UpdateDownloader.DownloadAsync(_http, DownloadRoot, offer.Manifest, null, stagingDirectory, cancellationToken);
+    }
+
+    private static string Sha256Of(string path)
+    {
+        using FileStream file = File.OpenRead(path);
+        return Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(file));
     }
 
     /// <summary>

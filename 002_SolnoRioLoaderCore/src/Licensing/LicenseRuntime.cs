@@ -200,26 +200,30 @@ public sealed class LicenseRuntime : ISeatService
 						// listener below.
 						continue;
 					}
-					// A well-formed but wrong request is answered and the loop keeps waiting for
-					// the real callback.
+					// A wrong request is answered where it still listens, and the loop keeps waiting
+					// for the real callback.
 					if (code is null)
 					{
-						await RespondAsync(stream, HttpStatusCode.BadRequest, "The Bot Repository callback was invalid.", timeout.Token).ConfigureAwait(false);
+						try { await RespondAsync(stream, HttpStatusCode.BadRequest, "The Bot Repository callback was invalid.", timeout.Token).ConfigureAwait(false); }
+						catch (Exception error) when (IsRecoverable(error)) { }
 						continue;
 					}
 					// The listener stops before the exchange, so no second callback can be
 					// accepted once a code is taken.
 					listener.Stop();
-					// The exchange shares the 2 s per-connection budget with reading the callback.
-					var success = await ExchangeAsync(code, verifier, generation, timeout.Token).ConfigureAwait(false);
+					// The exchange and its answer have what is left of the sign-in's deadline, not the
+					// 2 s that reading the callback had.
+					var success = await ExchangeAsync(code, verifier, generation, deadline.Token).ConfigureAwait(false);
 					await RespondAsync(stream, success ? HttpStatusCode.OK : HttpStatusCode.BadRequest,
-						success ? "You can close this tab and return to the Loader." : "Sign-in expired or could not be completed.", timeout.Token).ConfigureAwait(false);
+						success ? "You can close this tab and return to the Loader." : "Sign-in expired or could not be completed.", deadline.Token).ConfigureAwait(false);
 					return success;
 				}
 			}
 			throw new TimeoutException("The service browser expired.");
 		}
 		catch (Exception error) when (IsRecoverable(error)) { return false; }
+		// Whatever ends the wait, the loopback port is closed.
+		finally { listener.Stop(); }
 	}
 
 	private async Task<bool> ExchangeAsync(string code, string verifier, int generation, CancellationToken cancellationToken)

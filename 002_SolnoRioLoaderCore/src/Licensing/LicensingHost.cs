@@ -414,6 +414,8 @@ public sealed class LicensingHost : IDisposable
             var downloaded = _beta is not null
                 ? await _beta.DownloadAsync(offer, _staging, limit.Token).ConfigureAwait(false)
                 : await _runtime.DownloadAsync(offer, _staging, limit.Token).ConfigureAwait(false);
+            // A sign-out during the download cleared the offer, so the file is not kept for install.
+            if (_offer is null) return;
             _downloaded = downloaded;
             Say(ref _updateText, UiText.F("Version {0} is downloaded and ready to install.", offer.Manifest.Version));
         }

@@ -94,6 +94,9 @@ public sealed class SeatLeaseKeeper : ISeatLeases, IDisposable
             // Keys are re-acquired one at a time. A slow call delays the rest, and a throw ends
             // this beat for the remaining keys.
             var outcome = await _service.AcquireSeatAsync(key, cancellationToken).ConfigureAwait(false);
+            // A key released meanwhile is given back again, so this beat does not keep its seat.
+            lock (_gate)
+                if (!_held.Contains(key)) { _ = ReleaseQuietlyAsync(key); continue; }
             Adopt(outcome);
             // A Full outcome is only logged. The key stays held and is tried again on the next
             // beat.
