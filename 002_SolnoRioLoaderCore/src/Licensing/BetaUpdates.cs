@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -86,7 +87,7 @@ public sealed class BetaUpdates
     private static string Sha256Of(string path)
     {
         using FileStream file = File.OpenRead(path);
-        return Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(file));
+        return Convert.ToHexStringLower(SHA256.HashData(file));
     }
 
     /// <summary>
