@@ -66,7 +66,7 @@ public static class AgentRun
         var result = await PartyRunner.RunMemberAsync(string.Create(CultureInfo.InvariantCulture, $"pid {command.ProcessId}"), loop,
             happened => Print(output, happened),
             () => !stopped && (command.Seconds is not { } seconds || clock.Elapsed.TotalSeconds < seconds),
-            () => Task.Delay(650), CancellationToken.None).ConfigureAwait(false);
+            () => Task.Delay(DashboardViewModel.TurnMs), CancellationToken.None).ConfigureAwait(false);
         Print(output, result);
         return 0;
     }
