@@ -357,7 +357,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                     client.RestoreSkillConditions(conditions);
                 }
             }
-            // One shared truth: the same restore writes every client (#8589).
+            // One shared truth: the same restore writes every client.
             var shared = Shared;
             client.SecurityEnabled = shared.Security;
             client.CheatEnabled = shared.Cheat;
@@ -396,7 +396,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
     }
 
-    // The switches set once for every account and followed by every account after it (#8589).
+    // The switches set once for every account and followed by every account after it.
     SharedSwitches Shared
     {
         get { lock (_choicesLock) { return _choices.Shared; } }
