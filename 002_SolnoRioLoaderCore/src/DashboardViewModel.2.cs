@@ -169,9 +169,9 @@ public sealed partial class DashboardViewModel : ObservableObject
             // Failures still waiting go along, so a restarted game does not retry them at once.
             foreach (var pair in _errandFailedAt.ToArray())
             {
-                var (engraver, key) = pair.Key;
+                var (owner, key) = pair.Key;
                 var at = pair.Value;
-                if (ReferenceEquals(engraver, client) && nowMs - at < ArrowErrandAgainMs)
+                if (ReferenceEquals(owner, client) && nowMs - at < ArrowErrandAgainMs)
                 {
                     // Tick milliseconds become wall-clock time so the value survives a restart.
                     // For example, a failure 20,000 ms ago at 12:00:30 is saved as 12:00:10.
