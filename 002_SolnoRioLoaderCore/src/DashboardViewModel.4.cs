@@ -29,15 +29,15 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// <param name="wanted">Tweaks wanted so far, by key.</param>
     /// <param name="setting">Setting key.</param>
     /// <param name="tweak">Key the agent keeps it by.</param>
-    /// <param name="percent">Value the tweak holds (the cast bar's ms,
+    /// <param name="value">Value the tweak holds (the cast bar's ms,
     /// the speed), when it takes one.</param>
     private static void WantTweak(
-        string setting, string tweak, int? percent,
+        string setting, string tweak, int? value,
         IDictionary<string, int?> wanted, ISettingValues values)
     {
         if (values.Toggle("cheats." + setting))
         {
-            wanted[tweak] = percent;
+            wanted[tweak] = value;
         }
     }
 
