@@ -46,8 +46,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// <returns>Time left, or none when no retry is set.</returns>
     private static long? When(GameClientProcess client)
     {
-        long? retryAt = client.PartnerSpRetryAt;
-        if (retryAt is not { } at)
+        if (client.PartnerSpRetryAt is not { } at)
         {
             return null;
         }
