@@ -398,8 +398,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         if (!state.LandOfDeathDone)
             return state.Ended;
-        HashSet<string> skipped = [.. state.Ended, "LoD"];
-        return skipped;
+        return [.. state.Ended, "LoD"];
     }
 
     private static void NewPeriod(GameClientProcess client, AutopilotState state, DateTime now)
