@@ -358,7 +358,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         var (mode, why) = Autopilot.Choose(options, client.CharacterLevel, client.LastChannel, now, Skipped(state));
         int gate = LandOfDeathGateMap();
         MapEntry? walk = null;
-        if (mode == "LoD" && gate != 0 && client.MapId != 0 && client.MapId != gate && client.MapId != 150)
+        if (mode == "LoD" && gate != 0 && client.MapId != 0 && client.MapId != gate && client.MapId != EventModeOptions.LandOfDeathMap)
         {
             if (state.GateTrips < AutopilotGateTrips)
             {
