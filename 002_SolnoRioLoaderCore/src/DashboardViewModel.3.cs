@@ -306,7 +306,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 var state = await _platform.ReceiveAsync(side.Session, "status", cancellationToken).ConfigureAwait(false);
                 // Example: with 20000 missing, a giver needs at least 70000 gold. The strict
                 // comparison keeps the first candidate found on a tie.
-                if (state is { On: true, Gold: { Gold: var characterGold } } && characterGold >= missing + 50000 &&
+                if (state is { On: true, Gold: { Gold: var characterGold } } && characterGold >= missing + GoldTopUp.Reserve &&
                     state.Exchange is not { Open: true } && state.Raid is null && !RoomEngine.InRoom(state.Room) &&
                     (best is null || characterGold > best.Value.Gold))
                 {
@@ -404,7 +404,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             Clients.Where(client => client.AgentLink == AgentLink.Attached && !_channelMoves.ContainsKey(client.ProcessId)).Select(client => new InstantCombatChannel.Account(
                 client.ProcessId, client.LastChannel, ChannelFree(client), client.CharacterLevel,
                 _channelOrigins.TryGetValue(client.ProcessId, out var back) ? back : null)).ToArray(),
-            now, 3 - _channelMoves.Count))
+            now, InstantCombatChannel.AtOnce - _channelMoves.Count))
         {
             var client = Clients.FirstOrDefault(client => client.ProcessId == move.Pid);
             // A client that is gone or whose channel is unknown is not moved.
