@@ -256,7 +256,7 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     public void PutOnWornSpOnAll()
     {
-        var skills = new List<(GameClientProcess Client, Func<AgentSession, Task<ScriptResult>> Run)>();
+        var scripts = new List<(GameClientProcess Client, Func<AgentSession, Task<ScriptResult>> Run)>();
         foreach (var client in Clients)
         {
             if (client.WornSpChoice is not { } worn)
@@ -265,18 +265,18 @@ public sealed partial class DashboardViewModel : ObservableObject
             // if a script does not finish.
             client.WantedSp = worn.Card.VNum;
             RememberChoices(client);
-            skills.Add((client, SpScript(client, worn.Card.VNum)));
+            scripts.Add((client, SpScript(client, worn.Card.VNum)));
         }
         IsGlobalSpPickerOpen = false;
-        LoaderLog.Info("clients.sp", new { Done = skills.Count, Total = Clients.Count });
+        LoaderLog.Info("clients.sp", new { Done = scripts.Count, Total = Clients.Count });
         // With no account wearing a card, only the status is set and no script starts.
-        if (skills.Count == 0)
+        if (scripts.Count == 0)
         {
             Status = UiText.T("All accounts: no account wears a specialist card (or the bags are not read yet).");
             return;
         }
         LaunchScripts(UiText.F("All accounts: putting on the worn card of {0} of {1}",
-            skills.Count, Clients.Count), skills);
+            scripts.Count, Clients.Count), scripts);
     }
 
     // The attached account on another reachable map that holds the most gold, at least the missing amount plus 50000, and is free to trade.
