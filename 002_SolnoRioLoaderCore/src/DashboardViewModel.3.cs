@@ -66,8 +66,8 @@ public sealed partial class DashboardViewModel : ObservableObject
     private void NoticeEventCall(GameClientProcess client, AgentSession session, ReceiveSnapshot seen,
         SynchronizationContext? ui)
     {
-        if (seen.Dialog is not null && _settingValues is { } noticed
-            && BotModeSettings.JoinedTypes(noticed) is { Count: > 0 } joined
+        if (seen.Dialog is not null && _settingValues is { } values
+            && BotModeSettings.JoinedTypes(values) is { Count: > 0 } joined
             && EventCall.Invited(seen, joined) is not null)
         {
             // Run inline when already on the dashboard's context or when none is given; otherwise
