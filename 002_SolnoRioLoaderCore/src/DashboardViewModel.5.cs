@@ -12,7 +12,7 @@ namespace SolnoRio.Loader.Core;
 public sealed partial class DashboardViewModel : ObservableObject
 {
     /// <summary>How often the running game clients are looked for, in ticks (one a second).</summary>
-    private const int DiscoverEveryTicks = EcoFramesPerSecond;
+    private const int DiscoverEveryTicks = TicksPerSecond;
 
     /// <summary>How often each attached client's character is read onto its card, in ticks.</summary>
     private const int ReadEveryTicks = 3;
@@ -74,7 +74,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         while (!_shuttingDown)
         {
-            await Task.Delay(1000 / EcoFramesPerSecond);
+            await Task.Delay(1000 / TicksPerSecond);
             if (_shuttingDown)
                 return;
             try
@@ -96,7 +96,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         CheckpointTick();
         CheckAutopilot();
         CheckInstantCombatChannel();
-        if (_refreshRound % EcoFramesPerSecond == 0)
+        if (_refreshRound % TicksPerSecond == 0)
         {
             CheckMemory();
             CheckReminders();

@@ -84,7 +84,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// 100 ms is the rhythm NosTale itself moves at, so a read sees where a character stands now
     /// rather than where it stood when the last tick happened to land.
     /// </summary>
-    public const int EcoFramesPerSecond = 10;
+    public const int TicksPerSecond = 10;
     /// <summary>How long before the arrows fallback is tried again.</summary>
     private const long ArrowsFallbackAgainMs = 30_000;
     /// <summary>How many times the arrows fallback is tried.</summary>
