@@ -240,7 +240,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         {
             // Set BEFORE the map is queued, or the very first trip refresh can lose the race.
             _checkpointResuming[character] = (info, t + 30_000);
-            var map = new MapEntry(trip, _mapNames.Map(trip) ?? string.Create(CultureInfo.InvariantCulture, $"map {trip}"));
+            var map = new MapEntry(trip, _names.Map(trip) ?? string.Create(CultureInfo.InvariantCulture, $"map {trip}"));
             // Checked again when the agent runs, since the client may have moved or changed mode
             // by then.
             EnqueueAgent(() => client.TravelTarget == 0 && client.BotMode == "Manual"
@@ -337,7 +337,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 // wins.
                 if (c.Map > 0 && client.SelectedMap is null)
                 {
-                    client.SelectedMap = new MapEntry(c.Map, _mapNames.Map(c.Map) ?? string.Create(CultureInfo.InvariantCulture, $"map {c.Map}"));
+                    client.SelectedMap = new MapEntry(c.Map, _names.Map(c.Map) ?? string.Create(CultureInfo.InvariantCulture, $"map {c.Map}"));
                 }
                 // The deliberate resistance only; Sp is not written back.
                 if (c.Resistance is not 0 && client.WantedResistance is 0)
@@ -482,7 +482,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     [ObservableProperty]
     string _globalMapSearch = string.Empty;
 
-    GameData.GameNames _mapNames = GameData.GameNames.Empty;
+    GameData.GameNames _names = GameData.GameNames.Empty;
 
     [ObservableProperty]
     string _globalModeSearch = string.Empty;

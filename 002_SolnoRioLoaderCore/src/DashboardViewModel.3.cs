@@ -221,7 +221,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         // A manual account with no travel target (0) is left where it is. The invariant-culture
         // name is used when the map has no known name.
         if (before.TravelTarget != 0)
-            EnqueueAgent(() => StartTravelAsync(client, new MapEntry(before.TravelTarget, _mapNames.Map(before.TravelTarget)
+            EnqueueAgent(() => StartTravelAsync(client, new MapEntry(before.TravelTarget, _names.Map(before.TravelTarget)
                 ?? string.Create(CultureInfo.InvariantCulture, $"map {before.TravelTarget}"))));
     }
 

@@ -328,10 +328,10 @@ public sealed partial class DashboardViewModel : ObservableObject
             client.Snapshot = character;
             if (character.Inventory.Value is { } seen)
                 client.Stats.SeeBags(seen, client.CharacterName);
-            client.StatRows = StatView.Rows(client.Stats, _mapNames, Environment.TickCount64);
-            client.Chips = [.. character.Effects.Value is { } effects ? ActiveEffectChips.From(effects, character.Effects.AgeMs, _mapNames) : [],
-                .. character.Inventory.Value is { } held ? WornAmulet.Chips(held, _mapNames) : [],
-                .. character.Quests.Value is { } quests ? QuestChips.From(quests, _mapNames) : []];
+            client.StatRows = StatView.Rows(client.Stats, _names, Environment.TickCount64);
+            client.Chips = [.. character.Effects.Value is { } effects ? ActiveEffectChips.From(effects, character.Effects.AgeMs, _names) : [],
+                .. character.Inventory.Value is { } held ? WornAmulet.Chips(held, _names) : [],
+                .. character.Quests.Value is { } quests ? QuestChips.From(quests, _names) : []];
             var cards = character.Inventory.Value is { } bags ? SpInventory.From(bags) : null;
             var worn = cards?.Worn;
             if (client.WornSpChoice?.Card != worn)
@@ -365,7 +365,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     public IReadOnlyList<string> AccountNames => _accountNames;
 
     /// <summary>The game's names, from the folder of the first client whose data could be read; empty before.</summary>
-    public GameNames Names => _mapNames;
+    public GameNames Names => _names;
 
     // The game's names from the client's folder, read once per folder; a folder without them is
     // read again after NamesRetryDelay.
@@ -395,9 +395,9 @@ public sealed partial class DashboardViewModel : ObservableObject
             _namesFailedAt = DateTime.UtcNow;
             return;
         }
-        if (_mapNames != GameNames.Empty)
+        if (_names != GameNames.Empty)
             return;
-        _mapNames = names;
+        _names = names;
         Inventories.Names = names;
         OnPropertyChanged(nameof(Names));
         OnPropertyChanged(nameof(MapChoices));
@@ -405,9 +405,9 @@ public sealed partial class DashboardViewModel : ObservableObject
     }
 
     private SpChoice SpChoiceOf(SpCard card)
-        => new(card, _mapNames.Item(card.VNum) ?? UiText.F("card {0}", card.VNum));
+        => new(card, _names.Item(card.VNum) ?? UiText.F("card {0}", card.VNum));
 
-    private string SkillLabel(int vnum) => _mapNames.Skill(vnum) ?? vnum.ToString(CultureInfo.InvariantCulture);
+    private string SkillLabel(int vnum) => _names.Skill(vnum) ?? vnum.ToString(CultureInfo.InvariantCulture);
 
     // What the card's own switches and pickers change: a picked map is travelled to, and every
     // pick is remembered for the account; a shared switch goes to every card, and a cheat switch the

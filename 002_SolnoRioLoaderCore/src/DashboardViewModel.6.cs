@@ -120,7 +120,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 // The keeper restarts a stopped run and gives up on one that sends nothing for long; each
                 // run fights with the cast number of the first ticked skill the character has.
                 var graph = TravelGraph();
-                return new QuestPersistence(() => new QuestRunner(_platform, session, _mapNames, clock)
+                return new QuestPersistence(() => new QuestRunner(_platform, session, _names, clock)
                 {
                     CastId = client.TickedSkills.Join(client.Snapshot?.Skills.Value ?? [], vnum => vnum, skill => skill.VNum, (_, skill) => (int?)skill.CastId).FirstOrDefault(),
                     Graph = graph, Learned = build => KeepPortalGraph(graph, build),
@@ -167,7 +167,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             args.Add("--resistance");
         var graph = TravelGraph();
         var loop = BehaviourFactory.Create(_platform, session, RunCommand.Parse(args), clock, null,
-            new QuestInputs(_mapNames, _groups, graph, build => KeepPortalGraph(graph, build)));
+            new QuestInputs(_names, _groups, graph, build => KeepPortalGraph(graph, build)));
         return async cancellationToken => await loop.TickAsync(cancellationToken) is { Count: > 0 } ticks
             ? ticks[^1] : new BehaviourTick("combat", "wait", "nothing to do");
     }
@@ -346,7 +346,7 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private MapDanger TravelDanger()
     {
-        var names = _mapNames;
+        var names = _names;
         if (_mapDanger is not { } known || known.Names != names)
             _mapDanger = known = (names, Core.MapDanger.Shipped(names.Monster));
         return known.Danger;
@@ -520,7 +520,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         if (state.Identity.Value is not { } identity || state.Map.Value is not { } map || character.Inventory.Value is not { } bags)
             return new ScriptResult(false) { Reason = "the character is not readable" };
         // The agent says nothing of the character's own transformation: the card is taken as not switched on.
-        var plan = SpWorkflow.Plan(bags, vnum, false, null, _mapNames);
+        var plan = SpWorkflow.Plan(bags, vnum, false, null, _names);
         if (plan.Problem is { } problem)
             return new ScriptResult(false) { Reason = problem };
         var run = await PlanRunner.RunAsync(_platform, session, new ActionContext(identity.Id, map.Id, state.Epochs.Scene),
@@ -590,7 +590,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<MapEntry> MapChoices
         => [.. Clients.Select(client => client.SelectedMap).OfType<MapEntry>()
-            .Union(_mapNames.SearchMapNames(GlobalMapSearch, 200).Select(map => new MapEntry(map.Number, map.Name)))];
+            .Union(_names.SearchMapNames(GlobalMapSearch, 200).Select(map => new MapEntry(map.Number, map.Name)))];
 
     partial void OnGlobalMapSearchChanged(string value) => OnPropertyChanged(nameof(MapChoices));
 

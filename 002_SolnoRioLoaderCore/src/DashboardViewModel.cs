@@ -225,7 +225,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// new build recomputes it.</summary>
     private (GameNames Names, MapDanger Danger)? _mapDanger;
     /// <summary>Where each skill buys and what stands between the account and it: the same recording
-    /// as <see cref="_mapDanger"/>. <c>_mapNames</c> is the part of it the teaching guard reads: the
+    /// as <see cref="_mapDanger"/>. <c>_names</c> is the part of it the teaching guard reads: the
     /// very same instance, the very same rename, so the target it is handed is the one decided on.</summary>
     private (GameNames Names, LevelMaps Maps)? _levelMaps;
     /// <summary>How long a single fight is worth more than standing still.</summary>
@@ -364,7 +364,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             {
                 state.GateTrips++;
                 state.OnGateTrip = true;
-                walk = new MapEntry(gate, _mapNames.Map(gate) ?? string.Create(CultureInfo.InvariantCulture, $"map {gate}"));
+                walk = new MapEntry(gate, _names.Map(gate) ?? string.Create(CultureInfo.InvariantCulture, $"map {gate}"));
                 why += ": walking to its gate first";
                 mode = "Manual";
             }
