@@ -84,7 +84,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// 100 ms is the rhythm NosTale itself moves at, so a read sees where a character stands now
     /// rather than where it stood when the last tick happened to land.
     /// </summary>
-    public const int EcoFramesPerSecond = 10;
+    public const int TicksPerSecond = 10;
     /// <summary>How long before the arrows fallback is tried again.</summary>
     private const long ArrowsFallbackAgainMs = 30_000;
     /// <summary>How many times the arrows fallback is tried.</summary>
@@ -225,7 +225,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// new build recomputes it.</summary>
     private (GameNames Names, MapDanger Danger)? _mapDanger;
     /// <summary>Where each skill buys and what stands between the account and it: the same recording
-    /// as <see cref="_mapDanger"/>. <c>_mapNames</c> is the part of it the teaching guard reads: the
+    /// as <see cref="_mapDanger"/>. <c>_names</c> is the part of it the teaching guard reads: the
     /// very same instance, the very same rename, so the target it is handed is the one decided on.</summary>
     private (GameNames Names, LevelMaps Maps)? _levelMaps;
     /// <summary>How long a single fight is worth more than standing still.</summary>
@@ -358,13 +358,13 @@ public sealed partial class DashboardViewModel : ObservableObject
         var (mode, why) = Autopilot.Choose(options, client.CharacterLevel, client.LastChannel, now, Skipped(state));
         int gate = LandOfDeathGateMap();
         MapEntry? walk = null;
-        if (mode == "LoD" && gate != 0 && client.MapId != 0 && client.MapId != gate && client.MapId != 150)
+        if (mode == "LoD" && gate != 0 && client.MapId != 0 && client.MapId != gate && client.MapId != EventModeOptions.LandOfDeathMap)
         {
             if (state.GateTrips < AutopilotGateTrips)
             {
                 state.GateTrips++;
                 state.OnGateTrip = true;
-                walk = new MapEntry(gate, _mapNames.Map(gate) ?? string.Create(CultureInfo.InvariantCulture, $"map {gate}"));
+                walk = new MapEntry(gate, _names.Map(gate) ?? string.Create(CultureInfo.InvariantCulture, $"map {gate}"));
                 why += ": walking to its gate first";
                 mode = "Manual";
             }
@@ -398,8 +398,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         if (!state.LandOfDeathDone)
             return state.Ended;
-        HashSet<string> skipped = [.. state.Ended, "LoD"];
-        return skipped;
+        return [.. state.Ended, "LoD"];
     }
 
     private static void NewPeriod(GameClientProcess client, AutopilotState state, DateTime now)

@@ -66,8 +66,8 @@ public sealed partial class DashboardViewModel : ObservableObject
     private void NoticeEventCall(GameClientProcess client, AgentSession session, ReceiveSnapshot seen,
         SynchronizationContext? ui)
     {
-        if (seen.Dialog is not null && _settingValues is { } noticed
-            && BotModeSettings.JoinedTypes(noticed) is { Count: > 0 } joined
+        if (seen.Dialog is not null && _settingValues is { } values
+            && BotModeSettings.JoinedTypes(values) is { Count: > 0 } joined
             && EventCall.Invited(seen, joined) is not null)
         {
             // Run inline when already on the dashboard's context or when none is given; otherwise
@@ -221,7 +221,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         // A manual account with no travel target (0) is left where it is. The invariant-culture
         // name is used when the map has no known name.
         if (before.TravelTarget != 0)
-            EnqueueAgent(() => StartTravelAsync(client, new MapEntry(before.TravelTarget, _mapNames.Map(before.TravelTarget)
+            EnqueueAgent(() => StartTravelAsync(client, new MapEntry(before.TravelTarget, _names.Map(before.TravelTarget)
                 ?? string.Create(CultureInfo.InvariantCulture, $"map {before.TravelTarget}"))));
     }
 
@@ -256,7 +256,7 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     public void PutOnWornSpOnAll()
     {
-        var skills = new List<(GameClientProcess Client, Func<AgentSession, Task<ScriptResult>> Run)>();
+        var scripts = new List<(GameClientProcess Client, Func<AgentSession, Task<ScriptResult>> Run)>();
         foreach (var client in Clients)
         {
             if (client.WornSpChoice is not { } worn)
@@ -265,18 +265,18 @@ public sealed partial class DashboardViewModel : ObservableObject
             // if a script does not finish.
             client.WantedSp = worn.Card.VNum;
             RememberChoices(client);
-            skills.Add((client, SpScript(client, worn.Card.VNum)));
+            scripts.Add((client, SpScript(client, worn.Card.VNum)));
         }
         IsGlobalSpPickerOpen = false;
-        LoaderLog.Info("clients.sp", new { Done = skills.Count, Total = Clients.Count });
+        LoaderLog.Info("clients.sp", new { Done = scripts.Count, Total = Clients.Count });
         // With no account wearing a card, only the status is set and no script starts.
-        if (skills.Count == 0)
+        if (scripts.Count == 0)
         {
             Status = UiText.T("All accounts: no account wears a specialist card (or the bags are not read yet).");
             return;
         }
         LaunchScripts(UiText.F("All accounts: putting on the worn card of {0} of {1}",
-            skills.Count, Clients.Count), skills);
+            scripts.Count, Clients.Count), scripts);
     }
 
     // The attached account on another reachable map that holds the most gold, at least the missing amount plus 50000, and is free to trade.
@@ -306,7 +306,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 var state = await _platform.ReceiveAsync(side.Session, "status", cancellationToken).ConfigureAwait(false);
                 // Example: with 20000 missing, a giver needs at least 70000 gold. The strict
                 // comparison keeps the first candidate found on a tie.
-                if (state is { On: true, Gold: { Gold: var characterGold } } && characterGold >= missing + 50000 &&
+                if (state is { On: true, Gold: { Gold: var characterGold } } && characterGold >= missing + GoldTopUp.Reserve &&
                     state.Exchange is not { Open: true } && state.Raid is null && !RoomEngine.InRoom(state.Room) &&
                     (best is null || characterGold > best.Value.Gold))
                 {
@@ -404,7 +404,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             Clients.Where(client => client.AgentLink == AgentLink.Attached && !_channelMoves.ContainsKey(client.ProcessId)).Select(client => new InstantCombatChannel.Account(
                 client.ProcessId, client.LastChannel, ChannelFree(client), client.CharacterLevel,
                 _channelOrigins.TryGetValue(client.ProcessId, out var back) ? back : null)).ToArray(),
-            now, 3 - _channelMoves.Count))
+            now, InstantCombatChannel.AtOnce - _channelMoves.Count))
         {
             var client = Clients.FirstOrDefault(client => client.ProcessId == move.Pid);
             // A client that is gone or whose channel is unknown is not moved.

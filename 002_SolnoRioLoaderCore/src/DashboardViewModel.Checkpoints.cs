@@ -169,9 +169,9 @@ public sealed partial class DashboardViewModel : ObservableObject
             // Failures still waiting go along, so a restarted game does not retry them at once.
             foreach (var pair in _errandFailedAt.ToArray())
             {
-                var (engraver, key) = pair.Key;
+                var (owner, key) = pair.Key;
                 var at = pair.Value;
-                if (ReferenceEquals(engraver, client) && nowMs - at < ArrowErrandAgainMs)
+                if (ReferenceEquals(owner, client) && nowMs - at < ArrowErrandAgainMs)
                 {
                     // Tick milliseconds become wall-clock time so the value survives a restart.
                     // For example, a failure 20,000 ms ago at 12:00:30 is saved as 12:00:10.
@@ -240,7 +240,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         {
             // Set BEFORE the map is queued, or the very first trip refresh can lose the race.
             _checkpointResuming[character] = (info, t + 30_000);
-            var map = new MapEntry(trip, _mapNames.Map(trip) ?? string.Create(CultureInfo.InvariantCulture, $"map {trip}"));
+            var map = new MapEntry(trip, _names.Map(trip) ?? string.Create(CultureInfo.InvariantCulture, $"map {trip}"));
             // Checked again when the agent runs, since the client may have moved or changed mode
             // by then.
             EnqueueAgent(() => client.TravelTarget == 0 && client.BotMode == "Manual"
@@ -337,7 +337,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 // wins.
                 if (c.Map > 0 && client.SelectedMap is null)
                 {
-                    client.SelectedMap = new MapEntry(c.Map, _mapNames.Map(c.Map) ?? string.Create(CultureInfo.InvariantCulture, $"map {c.Map}"));
+                    client.SelectedMap = new MapEntry(c.Map, _names.Map(c.Map) ?? string.Create(CultureInfo.InvariantCulture, $"map {c.Map}"));
                 }
                 // The deliberate resistance only; Sp is not written back.
                 if (c.Resistance is not 0 && client.WantedResistance is 0)
@@ -357,7 +357,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                     client.RestoreSkillConditions(conditions);
                 }
             }
-            // One shared truth: the same restore writes every client (#8589).
+            // One shared truth: the same restore writes every client.
             var shared = Shared;
             client.SecurityEnabled = shared.Security;
             client.CheatEnabled = shared.Cheat;
@@ -396,7 +396,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
     }
 
-    // The switches set once for every account and followed by every account after it (#8589).
+    // The switches set once for every account and followed by every account after it.
     SharedSwitches Shared
     {
         get { lock (_choicesLock) { return _choices.Shared; } }
@@ -482,7 +482,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     [ObservableProperty]
     string _globalMapSearch = string.Empty;
 
-    GameData.GameNames _mapNames = GameData.GameNames.Empty;
+    GameData.GameNames _names = GameData.GameNames.Empty;
 
     [ObservableProperty]
     string _globalModeSearch = string.Empty;
