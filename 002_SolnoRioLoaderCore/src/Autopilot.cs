@@ -101,7 +101,7 @@ namespace SolnoRio.Loader.Core
 
             // A null level fails the lifted comparison. Ended is checked under "LoD", not the
             // schedule's game name.
-            if (options.LandOfDeath && level >= 65 && channel is { } ch &&
+            if (options.LandOfDeath && level >= EventModeOptions.LandOfDeathLevel && channel is { } ch &&
                 !ended.Contains(LandOfDeath) &&
                 LandOfDeathUntil(nostaleNow, ch) is { } until)
                 return (LandOfDeath, $"the Land of Death is open on channel {ch} until {until:HH:mm}");
