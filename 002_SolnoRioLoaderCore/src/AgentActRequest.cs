@@ -807,7 +807,7 @@ public sealed record AgentActRequest(
         // keeps its exact value through a JSON reader that turns numbers into doubles. Zero is
         // refused like a negative epoch, and this exception names the whole context rather than
         // the property.
-        if (context.SceneEpoch is < 1 or > 9_007_199_254_740_991)
+        if (context.SceneEpoch is < 1 or > FrameParsing.MaxEpoch)
             throw new ArgumentOutOfRangeException(nameof(context));
 
         return context;
