@@ -211,7 +211,7 @@ public sealed record AgentActRequest(
         "use",
         Checked(context),
         new Dictionary<string, object?>(Use(context,
-            bag is 9
+            bag is CharacterSnapshot.MountBag
                 ? throw new ArgumentOutOfRangeException(nameof(bag), "a mount is not used on the pet")
                 : bag, slot, vnum).Fields) { ["onPet"] = true }
     );
