@@ -90,7 +90,7 @@ public sealed class BagPurgeRunner
             _asked[(1, mount.Slot)] = now;
             AgentActResult stored = await _platform.ActAsync(
                 _session,
-                AgentActRequest.BagMove(context, 1, mount.Slot, mount.VNum, 9, keep),
+                AgentActRequest.BagMove(context, 1, mount.Slot, mount.VNum, CharacterSnapshot.MountBag, keep),
                 cancellationToken).ConfigureAwait(false);
 
             LoaderLog.Info("bag.mount", new { _session.ProcessId, Map = place.Id, mount.Slot, mount.VNum, Keep = keep, stored.Sent, stored.Reason });
