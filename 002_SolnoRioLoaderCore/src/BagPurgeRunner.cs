@@ -65,7 +65,7 @@ public sealed class BagPurgeRunner
         if (BagPurge.Next(bags, Asked, now) is (int bag, { } drop))
         {
             // A single drop is capped at 999, so a stack of 1500 sends 999.
-            int amount = Math.Min(drop.Quantity, 999);
+            int amount = Math.Min(drop.Quantity, AgentActRequest.MaxExchangeAmount);
             // Marked before the request is sent, so a refused or failing send still counts as
             // asked.
             _asked[(bag, drop.Slot)] = now;
