@@ -216,8 +216,7 @@ public static partial class EventModeEngine
             return EngineDecision.Stop("the gate did not let the character in: check the hours and the family");
         }
 
-        var step = memory.GateStep;
-        switch (step)
+        switch (memory.GateStep)
         {
             case 0:
                 memory.GateStep = 1;
