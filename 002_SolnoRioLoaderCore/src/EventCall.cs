@@ -31,7 +31,7 @@ public static class EventCall
         if (!seen.On || seen.Raid is not null || RoomEngine.InRoom(seen.Room) || map == 150) return null;
         var shown = seen.Dialog;
         // A dialog exactly 60000 ms old is still accepted.
-        if (shown is null || shown.AgeMs > 60000) return null;
+        if (shown is null || shown.AgeMs > EventModeEngine.InvitationAgeMs) return null;
         // Follows the order of types, not of the dialog. The nullable cast makes no match return
         // null rather than 0.
         return types.Cast<int?>().FirstOrDefault(type => shown.InvitesTo(type!.Value));
