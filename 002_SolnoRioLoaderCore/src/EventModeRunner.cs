@@ -71,7 +71,7 @@ public sealed class EventModeRunner
             var upcoming = options.InvitationTypes
                 .Select(EventSchedule.Game).OfType<string>().Distinct()
                 .Select(game => EventSchedule.Next(game, now) is { } next
-                    ? new { Game = game, When = next.Item1.ToString("ddd HH:mm", System.Globalization.CultureInfo.InvariantCulture), next.Item2.Channels }
+                    ? new { Game = game, When = next.Start.ToString("ddd HH:mm", System.Globalization.CultureInfo.InvariantCulture), next.Slot.Channels }
                     : null)
                 .OfType<object>().ToArray();
             LoaderLog.Info("event.schedule", new { session.ProcessId, Now = now.ToString("ddd HH:mm", System.Globalization.CultureInfo.InvariantCulture), Upcoming = upcoming });
