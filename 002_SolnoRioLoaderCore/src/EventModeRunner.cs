@@ -44,7 +44,7 @@ public sealed class EventModeRunner
     public async Task<BehaviourTick> TickAsync(BehaviourStep fight, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(fight);
-        BehaviourTick? add = null;
+        BehaviourTick? defence = null;
 
         // The invitation this loader was already taken to, replayed into its memory once.
         if (!_answeredTaken && options.Answered is { } answered)
@@ -169,9 +169,9 @@ public sealed class EventModeRunner
         if (decision.Kind == EngineKind.Wait)
         {
             // Nothing for the event to do while waiting: defend the team.
-            if (Defend is { } step && (add = await step(cancellationToken).ConfigureAwait(false)) is not null and not { Status: "wait" })
+            if (Defend is { } step && (defence = await step(cancellationToken).ConfigureAwait(false)) is not null and not { Status: "wait" })
             {
-                return add;
+                return defence;
             }
 
             return new BehaviourTick("event", "wait", decision.Reason);
