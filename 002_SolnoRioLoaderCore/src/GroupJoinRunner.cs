@@ -245,7 +245,7 @@ public sealed class GroupJoinRunner
         // Example: 5 cells from the goal last tick and 8 now is 8 > 5 + 2, so the character
         // strayed; 7 now would not count. Without any goal it never strays.
         return goal is not null && Math.Max(Math.Abs(here.X - goal.X), Math.Abs(here.Y - goal.Y))
-            > Math.Max(Math.Abs(last.X - goal.X), Math.Abs(last.Y - goal.Y)) + 2;
+            > Math.Max(Math.Abs(last.X - goal.X), Math.Abs(last.Y - goal.Y)) + StrayCells;
     }
 
     /// <summary>
