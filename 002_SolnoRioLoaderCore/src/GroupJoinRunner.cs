@@ -220,8 +220,8 @@ public sealed class GroupJoinRunner
         }
 
         // A stone only answers while the character is close up to it.
-        var guri = dialogs.Room?.Stones is { } pool && pool.Any(stone => Math.Max(Math.Abs(position.X - stone.X), Math.Abs(position.Y - stone.Y)) <= 6);
-        if (guri is not true)
+        var nearStone = dialogs.Room?.Stones is { } pool && pool.Any(stone => Math.Max(Math.Abs(position.X - stone.X), Math.Abs(position.Y - stone.Y)) <= 6);
+        if (nearStone is not true)
         {
             return null;
         }
