@@ -267,13 +267,13 @@ public sealed class GroupJoinRunner
 
         // Whoever is furthest behind is the member the others have to be with.
         var furthest = _book.MostBehindOf(self.Id, now);
-        if (furthest is not { } ahead)
+        if (furthest is not { } member)
         {
             SupportedQuest = null;
             Supporting(self.Id, null, 0, 0);
             return null;
         }
-        var behind = ahead.Behind;
+        var behind = member.Behind;
 
         try
         {
@@ -282,7 +282,7 @@ public sealed class GroupJoinRunner
         finally
         {
             // The finally block logs the support state even if the turn throws or is cancelled.
-            Supporting(self.Id, SupportedQuest, ahead.Other, ahead.Progress);
+            Supporting(self.Id, SupportedQuest, member.Other, member.Progress);
         }
     }
 
