@@ -288,14 +288,14 @@ public sealed class GroupJoinRunner
 
     private (int? Quest, long Progress) _supportSaid = (null, 0);
 
-    private void Supporting(int self, int? played, int own, long of)
+    private void Supporting(int self, int? played, int own, long progress)
     {
-        (int? Quest, long Progress) now = played is null ? ((int?)null, 0L) : (played, of);
+        (int? Quest, long Progress) support = played is null ? ((int?)null, 0L) : (played, progress);
         // Only changes are logged. Progress is zeroed while no quest is supported, so a progress
         // change alone does not log again.
-        if (now == _supportSaid) return;
-        _supportSaid = now;
-        LoaderLog.Info("quest.support", new { pid = _session.ProcessId, self, own, played, progress = played.HasValue ? of : (long?)null });
+        if (support == _supportSaid) return;
+        _supportSaid = support;
+        LoaderLog.Info("quest.support", new { pid = _session.ProcessId, self, own, played, progress = played.HasValue ? progress : (long?)null });
     }
 
     private async Task<BehaviourTick?> SupportTurnAsync(AgentSnapshot state, int self, GroupPlace behind, long now, CancellationToken cancellationToken)
