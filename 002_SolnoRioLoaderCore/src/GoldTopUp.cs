@@ -99,8 +99,8 @@ public static class GoldTopUp
             return "a character is not readable yet";
 
         var giverRead = await platform.ReceiveAsync(giver.Session, "status", cancellationToken).ConfigureAwait(false);
-        var readerStatus = await platform.ReceiveAsync(receiver.Session, "status", cancellationToken).ConfigureAwait(false);
-        if (!giverRead.On || !readerStatus.On)
+        var receiverRead = await platform.ReceiveAsync(receiver.Session, "status", cancellationToken).ConfigureAwait(false);
+        if (!giverRead.On || !receiverRead.On)
             return "the game's messages of a character are not watched";
         var gold = giverRead.Gold;
         // The reserve is checked only when gold moves. Sending 1,000,000 needs at least 1,050,000
@@ -111,7 +111,7 @@ public static class GoldTopUp
         // An open window on either side stops the run before any request is sent.
         ExchangeShown? window = giverRead.Exchange;
         if (window?.Open is not true)
-            window = readerStatus.Exchange;
+            window = receiverRead.Exchange;
         if (window?.Open is true)
             return "an exchange window is already open";
 
@@ -119,9 +119,9 @@ public static class GoldTopUp
         // below accept only newer dialogs and windows, so a stale window or question from an
         // earlier trade cannot pass as this one.
         var giverWindow = giverRead.Exchange?.Seq ?? 0;
-        var receiverWindow = readerStatus.Exchange?.Seq ?? 0;
-        var question = readerStatus.Dialog?.Sequence ?? 0u;
-        var loads = readerStatus.Gold?.Seq ?? 0;
+        var receiverWindow = receiverRead.Exchange?.Seq ?? 0;
+        var question = receiverRead.Dialog?.Sequence ?? 0u;
+        var loads = receiverRead.Gold?.Seq ?? 0;
         void Log(string step, object? more = null)
             => LoaderLog.Info(topic + step, new
             {
@@ -133,7 +133,7 @@ public static class GoldTopUp
                 ms = Environment.TickCount64 - started,
                 more
             });
-        Log("start", new { giverGold = gold?.Gold, receiverGold = readerStatus.Gold?.Gold });
+        Log("start", new { giverGold = gold?.Gold, receiverGold = receiverRead.Gold?.Gold });
 
         // Registered before the request goes out, so that Awaits already recognises the giver's
         // dialog when it reaches the receiver.
