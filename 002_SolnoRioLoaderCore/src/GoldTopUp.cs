@@ -190,10 +190,10 @@ public static class GoldTopUp
 
             // The receiver offers nothing first. The giver waits until it sees that empty side,
             // with no gold and no bank, and only then offers.
-            AgentActResult offererOffer = await platform.ActAsync(receiver.Session, AgentActRequest.ExchangeOffer(receiving, giver.Id, 0), cancellationToken).ConfigureAwait(false);
-            Log("receiver.offer", new { offererOffer.Sent, offererOffer.Reason });
-            if (!offererOffer.Sent)
-                return $"the receiver's offer was refused: {offererOffer.Reason}";
+            AgentActResult receiverOffer = await platform.ActAsync(receiver.Session, AgentActRequest.ExchangeOffer(receiving, giver.Id, 0), cancellationToken).ConfigureAwait(false);
+            Log("receiver.offer", new { receiverOffer.Sent, receiverOffer.Reason });
+            if (!receiverOffer.Sent)
+                return $"the receiver's offer was refused: {receiverOffer.Reason}";
 
             ReceiveSnapshot? givenInto = await WaitAsync(
                 platform,
