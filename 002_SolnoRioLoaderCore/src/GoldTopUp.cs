@@ -121,7 +121,7 @@ public static class GoldTopUp
         var giverWindow = giverRead.Exchange?.Seq ?? 0;
         var receiverWindow = receiverRead.Exchange?.Seq ?? 0;
         var question = receiverRead.Dialog?.Sequence ?? 0u;
-        var loads = receiverRead.Gold?.Seq ?? 0;
+        var receiverGoldSeq = receiverRead.Gold?.Seq ?? 0;
         void Log(string step, object? more = null)
             => LoaderLog.Info(topic + step, new
             {
@@ -258,7 +258,7 @@ public static class GoldTopUp
                 receiver.Session,
                 seen => seen.Exchange is { Open: false, Closed: 1 } shown
                     && shown.PartnerId == giver.Id
-                    && (amount == 0 || seen.Gold?.Seq > loads),
+                    && (amount == 0 || seen.Gold?.Seq > receiverGoldSeq),
                 delay,
                 cancellationToken).ConfigureAwait(false);
             closed = carried is not null;
