@@ -125,13 +125,13 @@ public sealed class GearReadings
         lock (_byPlace)
         {
             var wornKey = (EquippedBag, equipType);
-            var emptyKey = (MainBag, bagSlot);
+            var bagKey = (MainBag, bagSlot);
             // Both sides are removed before either is written, so a swap doesn't overwrite; an
             // empty side leaves the other side empty.
-            var had = _byPlace.Remove(emptyKey, out var worn);
-            var empty = _byPlace.Remove(wornKey, out var hollow);
-            if (had) _byPlace[wornKey] = worn;
-            if (empty) _byPlace[emptyKey] = hollow;
+            var inBag = _byPlace.Remove(bagKey, out var worn);
+            var wasWorn = _byPlace.Remove(wornKey, out var takenOff);
+            if (inBag) _byPlace[wornKey] = worn;
+            if (wasWorn) _byPlace[bagKey] = takenOff;
         }
     }
 
