@@ -18,7 +18,7 @@ public static class QuestScriptTable
         var script = 0;          // Script being read.
         var followed = 0;        // Last "quest": the quest a "target" belongs to.
         var future = 0;          // Last "q_complete": where this script leads.
-        var target = 0;          // Last "talk", handed to the next quest; 0 once taken.
+        var talk = 0;            // Last "talk", handed to the next quest; 0 once taken.
         QuestTarget? activeTarget = null;
 
         foreach (var raw in table.Split('\n'))
@@ -40,7 +40,7 @@ public static class QuestScriptTable
                     ? block : 0;
                 followed = 0;
                 future = 0;
-                target = 0;
+                talk = 0;
                 activeTarget = null;
                 continue;
             }
@@ -67,18 +67,18 @@ public static class QuestScriptTable
                     followed = Value(2);
                     // TryAdd keeps the first entry for a quest id, so a quest named again later
                     // changes nothing but the following chain.
-                    entries.TryAdd(followed, new(activeTarget, target, 0, script, 0));
-                    target = 0;
+                    entries.TryAdd(followed, new(activeTarget, talk, 0, script, 0));
+                    talk = 0;
                     future = 0;
                     activeTarget = null;
                     break;
                 case "talk":
-                    target = Value(2);
+                    talk = Value(2);
                     // A talk read after a q_complete is recorded once on the completed quest, then
                     // forgotten.
                     if (future != 0 && entries.TryGetValue(future, out var awaited))
                     {
-                        entries[future] = awaited with { TalkAfter = target };
+                        entries[future] = awaited with { TalkAfter = talk };
                         future = 0;
                     }
                     break;
