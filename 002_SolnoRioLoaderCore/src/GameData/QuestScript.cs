@@ -17,7 +17,7 @@ public static class QuestScriptTable
         var entries = new Dictionary<int, QuestScriptEntry>();
         var script = 0;          // Script being read.
         var followed = 0;        // Last "quest": the quest a "target" belongs to.
-        var future = 0;          // Last "q_complete": where this script leads.
+        var completed = 0;       // Last "q_complete": where this script leads.
         var talk = 0;            // Last "talk", handed to the next quest; 0 once taken.
         QuestTarget? activeTarget = null;
 
@@ -39,7 +39,7 @@ public static class QuestScriptTable
                 script = int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var block)
                     ? block : 0;
                 followed = 0;
-                future = 0;
+                completed = 0;
                 talk = 0;
                 activeTarget = null;
                 continue;
@@ -69,17 +69,17 @@ public static class QuestScriptTable
                     // changes nothing but the following chain.
                     entries.TryAdd(followed, new(activeTarget, talk, 0, script, 0));
                     talk = 0;
-                    future = 0;
+                    completed = 0;
                     activeTarget = null;
                     break;
                 case "talk":
                     talk = Value(2);
                     // A talk read after a q_complete is recorded once on the completed quest, then
                     // forgotten.
-                    if (future != 0 && entries.TryGetValue(future, out var awaited))
+                    if (completed != 0 && entries.TryGetValue(completed, out var awaited))
                     {
-                        entries[future] = awaited with { TalkAfter = talk };
-                        future = 0;
+                        entries[completed] = awaited with { TalkAfter = talk };
+                        completed = 0;
                     }
                     break;
                 case "target":
@@ -89,13 +89,13 @@ public static class QuestScriptTable
                     // A target after a quest and before any q_complete belongs to that quest.
                     // Otherwise it is held for the next quest. Key 0 is never present, so a target
                     // before any quest is held.
-                    if (future == 0 && entries.TryGetValue(followed, out var earlier))
+                    if (completed == 0 && entries.TryGetValue(followed, out var earlier))
                         entries[followed] = earlier with { Target = targeted };
                     else
                         activeTarget = targeted;
                     break;
                 case "q_complete":
-                    if (Value(2) > 0) future = Value(2);
+                    if (Value(2) > 0) completed = Value(2);
                     break;
                 default:
                     break;
