@@ -220,8 +220,8 @@ public sealed class GroupJoinRunner
         }
 
         // A stone only answers while the character is close up to it.
-        var guri = dialogs.Room?.Stones is { } pool && pool.Any(stone => Math.Max(Math.Abs(position.X - stone.X), Math.Abs(position.Y - stone.Y)) <= 6);
-        if (guri is not true)
+        var nearStone = dialogs.Room?.Stones is { } pool && pool.Any(stone => Math.Max(Math.Abs(position.X - stone.X), Math.Abs(position.Y - stone.Y)) <= 6);
+        if (nearStone is not true)
         {
             return null;
         }
@@ -245,7 +245,7 @@ public sealed class GroupJoinRunner
         // Example: 5 cells from the goal last tick and 8 now is 8 > 5 + 2, so the character
         // strayed; 7 now would not count. Without any goal it never strays.
         return goal is not null && Math.Max(Math.Abs(here.X - goal.X), Math.Abs(here.Y - goal.Y))
-            > Math.Max(Math.Abs(last.X - goal.X), Math.Abs(last.Y - goal.Y)) + 2;
+            > Math.Max(Math.Abs(last.X - goal.X), Math.Abs(last.Y - goal.Y)) + StrayCells;
     }
 
     /// <summary>
@@ -267,13 +267,13 @@ public sealed class GroupJoinRunner
 
         // Whoever is furthest behind is the member the others have to be with.
         var furthest = _book.MostBehindOf(self.Id, now);
-        if (furthest is not { } ahead)
+        if (furthest is not { } member)
         {
             SupportedQuest = null;
             Supporting(self.Id, null, 0, 0);
             return null;
         }
-        var behind = ahead.Behind;
+        var behind = member.Behind;
 
         try
         {
@@ -282,20 +282,20 @@ public sealed class GroupJoinRunner
         finally
         {
             // The finally block logs the support state even if the turn throws or is cancelled.
-            Supporting(self.Id, SupportedQuest, ahead.Other, ahead.Progress);
+            Supporting(self.Id, SupportedQuest, member.Other, member.Progress);
         }
     }
 
     private (int? Quest, long Progress) _supportSaid = (null, 0);
 
-    private void Supporting(int self, int? played, int own, long of)
+    private void Supporting(int self, int? played, int own, long progress)
     {
-        (int? Quest, long Progress) now = played is null ? ((int?)null, 0L) : (played, of);
+        (int? Quest, long Progress) support = played is null ? ((int?)null, 0L) : (played, progress);
         // Only changes are logged. Progress is zeroed while no quest is supported, so a progress
         // change alone does not log again.
-        if (now == _supportSaid) return;
-        _supportSaid = now;
-        LoaderLog.Info("quest.support", new { pid = _session.ProcessId, self, own, played, progress = played.HasValue ? of : (long?)null });
+        if (support == _supportSaid) return;
+        _supportSaid = support;
+        LoaderLog.Info("quest.support", new { pid = _session.ProcessId, self, own, played, progress = played.HasValue ? progress : (long?)null });
     }
 
     private async Task<BehaviourTick?> SupportTurnAsync(AgentSnapshot state, int self, GroupPlace behind, long now, CancellationToken cancellationToken)

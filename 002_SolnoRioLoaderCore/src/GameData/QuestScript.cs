@@ -17,8 +17,8 @@ public static class QuestScriptTable
         var entries = new Dictionary<int, QuestScriptEntry>();
         var script = 0;          // Script being read.
         var followed = 0;        // Last "quest": the quest a "target" belongs to.
-        var future = 0;          // Last "q_complete": where this script leads.
-        var target = 0;          // Last "talk", handed to the next quest; 0 once taken.
+        var completed = 0;       // Last "q_complete": where this script leads.
+        var talk = 0;            // Last "talk", handed to the next quest; 0 once taken.
         QuestTarget? activeTarget = null;
 
         foreach (var raw in table.Split('\n'))
@@ -39,8 +39,8 @@ public static class QuestScriptTable
                 script = int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var block)
                     ? block : 0;
                 followed = 0;
-                future = 0;
-                target = 0;
+                completed = 0;
+                talk = 0;
                 activeTarget = null;
                 continue;
             }
@@ -67,19 +67,19 @@ public static class QuestScriptTable
                     followed = Value(2);
                     // TryAdd keeps the first entry for a quest id, so a quest named again later
                     // changes nothing but the following chain.
-                    entries.TryAdd(followed, new(activeTarget, target, 0, script, 0));
-                    target = 0;
-                    future = 0;
+                    entries.TryAdd(followed, new(activeTarget, talk, 0, script, 0));
+                    talk = 0;
+                    completed = 0;
                     activeTarget = null;
                     break;
                 case "talk":
-                    target = Value(2);
+                    talk = Value(2);
                     // A talk read after a q_complete is recorded once on the completed quest, then
                     // forgotten.
-                    if (future != 0 && entries.TryGetValue(future, out var awaited))
+                    if (completed != 0 && entries.TryGetValue(completed, out var awaited))
                     {
-                        entries[future] = awaited with { TalkAfter = target };
-                        future = 0;
+                        entries[completed] = awaited with { TalkAfter = talk };
+                        completed = 0;
                     }
                     break;
                 case "target":
@@ -89,13 +89,13 @@ public static class QuestScriptTable
                     // A target after a quest and before any q_complete belongs to that quest.
                     // Otherwise it is held for the next quest. Key 0 is never present, so a target
                     // before any quest is held.
-                    if (future == 0 && entries.TryGetValue(followed, out var earlier))
+                    if (completed == 0 && entries.TryGetValue(followed, out var earlier))
                         entries[followed] = earlier with { Target = targeted };
                     else
                         activeTarget = targeted;
                     break;
                 case "q_complete":
-                    if (Value(2) > 0) future = Value(2);
+                    if (Value(2) > 0) completed = Value(2);
                     break;
                 default:
                     break;
