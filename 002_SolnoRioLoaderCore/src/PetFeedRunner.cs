@@ -98,7 +98,7 @@ public sealed class PetFeedRunner
 
         ActionContext context = new ActionContext(identity.Id, place.Id, state.Epochs.Scene);
         // Item 2663 takes two passes: this one selects the pet, a later one feeds it.
-        if (item.VNum != 2663 || _selected) {
+        if (item.VNum != PetFood.PremiumVNum || _selected) {
             // Cleared before sending, so a use that fails is not retried until another hunger
             // signal.
             _hungry = false;
