@@ -89,7 +89,7 @@ public sealed class PetFeedRunner
 
         // A missing inventory counts as empty bags and ends in the no-food wait.
         IReadOnlyList<BagContent> bags = (character.Inventory.HasValue ? character.Inventory.Value : null) ?? Array.Empty<BagContent>();
-        ItemEntry? item = PetFood.Pick(bags, out int contents);
+        ItemEntry? item = PetFood.Pick(bags, out int bag);
         if (item == null) {
             // With no food, hunger returns only with a later hunger signal.
             _hungry = false;
@@ -102,7 +102,7 @@ public sealed class PetFeedRunner
             // Cleared before sending, so a use that fails is not retried until another hunger
             // signal.
             _hungry = false;
-            AgentActResult fed = await platform.ActAsync(session, AgentActRequest.UseOnPet(context, contents, item.Slot, item.VNum), cancellationToken)
+            AgentActResult fed = await platform.ActAsync(session, AgentActRequest.UseOnPet(context, bag, item.Slot, item.VNum), cancellationToken)
                 .ConfigureAwait(false);
             return new BehaviourTick(Source, "act", string.Create(CultureInfo.InvariantCulture, $"the hungry pet gets item {item.VNum}"), fed.Sent, fed.Reason);
         }
