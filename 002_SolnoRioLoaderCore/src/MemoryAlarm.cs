@@ -35,12 +35,12 @@ public sealed class MemoryAlarm
         }
         // A raised alarm stays up until the reading falls below 85, and a clear one goes up only
         // at 90. A reading of 88 therefore keeps either state as it is.
-        var difference = Raised ? percent >= ClearPercent : percent >= RaisePercent;
-        if ( difference == Raised )
+        var raised = Raised ? percent >= ClearPercent : percent >= RaisePercent;
+        if ( raised == Raised )
         {
             return false;
         }
-        Raised = difference;
+        Raised = raised;
         return true;
     }
 }
