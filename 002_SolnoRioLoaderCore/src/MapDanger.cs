@@ -37,15 +37,15 @@ public sealed class MapDanger
         var limit = characterLevel + Margin;
         // Thresholds are tried from lowest to highest. For example, a character at level 20 gives
         // a limit of 25, and map levels 30, 40 and 30 give the thresholds 25, 30 and 40.
-        var strongest = _levels.Values.Where( level => level > limit ).Distinct().Order()
+        var thresholds = _levels.Values.Where( level => level > limit ).Distinct().Order()
             .Prepend( limit );
-        foreach ( var strength in strongest )
+        foreach ( var threshold in thresholds )
         {
             // The first threshold that still leaves a route wins, so the fewest strong maps stay
             // allowed.
-            if ( graph.Route( from, to, map => Level( map ) > strength, teleporters: true ) is not null )
+            if ( graph.Route( from, to, map => Level( map ) > threshold, teleporters: true ) is not null )
             {
-                return map => Level( map ) > strength;
+                return map => Level( map ) > threshold;
             }
         }
         // Reached only when no threshold leaves a route. When levels above the limit exist, the
