@@ -166,16 +166,15 @@ public static class PetSupport
         {
             if (options.Follows is not null && at is not null)
             {
-                var home = at;
                 // Largest-axis distance: a pet at 10,10 with its character at 13,14 is 4 away and
                 // is walked back. At 3 or fewer it counts as beside the character.
-                if (Math.Max(Math.Abs(home.X - self.X), Math.Abs(home.Y - self.Y)) > 3 &&
+                if (Math.Max(Math.Abs(at.X - self.X), Math.Abs(at.Y - self.Y)) > 3 &&
                     !pet.CantMove && pet.Speed > 0)
                 {
                     // Cleared so the beast's own pick does not hold on to the target it is
                     // leaving.
                     memory.LastTargetId = 0;
-                    var held = Held(scene, self, home, memory.PetMoves, "pet");
+                    var held = Held(scene, self, at, memory.PetMoves, "pet");
                     if (held is not null) return EngineDecision.Wait(held);
                     // A walk order goes out at most once per 1500 ms after PetMoves.LastMoveAtMs.
                     // Between orders the pet is left to finish walking.
@@ -314,9 +313,8 @@ public static class PetSupport
         {
             if (options.Follows is not null && at is not null)
             {
-                var home = at;
                 // Unlike the beast, the partner's walk back is not gated on movement or speed.
-                if (Math.Max(Math.Abs(home.X - self.X), Math.Abs(home.Y - self.Y)) > 3)
+                if (Math.Max(Math.Abs(at.X - self.X), Math.Abs(at.Y - self.Y)) > 3)
                 {
                     memory.PartnerTargetId = 0;
                     var held = Held(scene, self, at, memory.PartnerMoves, "partner");
