@@ -191,13 +191,11 @@ public static class PetSupport
         }
 
         var skills = options.Skills;
-        // Where the pet stands and where its target is.
-        var targetCell = at;
         // The target's cell is set only when the pet's own cell is known, because reach needs
         // both.
-        var observed = targetCell is null ? null : new Position(target.X, target.Y);
+        var observed = at is null ? null : new Position(target.X, target.Y);
         // A skill standing in reach wins over any move.
-        if (skills is not null && targetCell is not null && observed is not null)
+        if (skills is not null && at is not null && observed is not null)
         {
             // Skills whose ready time has passed, or was never recorded, are tried in the order
             // OfMonster gives them. The first usable one is cast.
@@ -210,7 +208,7 @@ public static class PetSupport
                     // A skill with a ground range of 0 or less is skipped here and never tried as
                     // an entity skill.
                     if (landsIn <= 0) continue;
-                    var cell = MateSkills.GroundCell(landsIn, targetCell, observed);
+                    var cell = MateSkills.GroundCell(landsIn, at, observed);
                     // With no cell to land on, the next skill is tried.
                     if (cell is null) continue;
                     memory.SkillReadyAtMs[id] = nowMs + skills.WaitMs(id);
@@ -220,7 +218,7 @@ public static class PetSupport
                 // An entity skill needs the pet within its range of the target, by the same
                 // largest-axis distance.
                 if (skills.EntityRange?.Invoke(id) is { } reaches && reaches > 0 &&
-                    Math.Max(Math.Abs(targetCell.X - observed.X), Math.Abs(targetCell.Y - observed.Y)) <= reaches)
+                    Math.Max(Math.Abs(at.X - observed.X), Math.Abs(at.Y - observed.Y)) <= reaches)
                 {
                     memory.SkillReadyAtMs[id] = nowMs + skills.WaitMs(id);
                     return EngineDecision.Act(AgentActRequest.PetSkill(context, id, "monster", target.Id),
@@ -228,17 +226,16 @@ public static class PetSupport
                 }
             }
         }
-        if (targetCell is not null)
+        if (at is not null)
         {
-            var appearsAt = targetCell;
             // Only a gap of more than one cell on an axis counts as not reached, so a diagonal
             // neighbour is close enough.
-            if (Math.Max(Math.Abs(appearsAt.X - target.X), Math.Abs(appearsAt.Y - target.Y)) > 1)
+            if (Math.Max(Math.Abs(at.X - target.X), Math.Abs(at.Y - target.Y)) > 1)
             {
                 if (pet.CantMove || pet.Speed <= 0) return EngineDecision.Wait("the pet cannot move now");
                 // Set on walking, so OwnTarget keeps this monster on the next tick.
                 memory.LastTargetId = target.Id;
-                var held = Held(scene, self, targetCell, memory.PetMoves, "pet");
+                var held = Held(scene, self, at, memory.PetMoves, "pet");
                 if (held is not null) return EngineDecision.Wait(held);
                 if (nowMs - memory.PetMoves.LastMoveAtMs >= 1500)
                 {
@@ -254,7 +251,7 @@ public static class PetSupport
         {
             // Reach is not checked here: any skill with a positive entity range is cast on the
             // monster outright, and a ground skill of a pet not in the scene lands on the monster.
-            var caster = targetCell ?? new Position(target.X, target.Y);
+            var caster = at ?? new Position(target.X, target.Y);
             foreach (var id in skills.OfMonster(pet.Vnum)
                          .Where(skill => memory.SkillReadyAtMs.GetValueOrDefault(skill, long.MinValue) <= nowMs))
             {
