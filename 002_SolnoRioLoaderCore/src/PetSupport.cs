@@ -168,7 +168,7 @@ public static class PetSupport
             {
                 // Largest-axis distance: a pet at 10,10 with its character at 13,14 is 4 away and
                 // is walked back. At 3 or fewer it counts as beside the character.
-                if (Math.Max(Math.Abs(at.X - self.X), Math.Abs(at.Y - self.Y)) > 3 &&
+                if (Math.Max(Math.Abs(at.X - self.X), Math.Abs(at.Y - self.Y)) > PetSupportOptions.StayNear &&
                     !pet.CantMove && pet.Speed > 0)
                 {
                     // Cleared so the beast's own pick does not hold on to the target it is
@@ -311,7 +311,7 @@ public static class PetSupport
             if (options.Follows is not null && at is not null)
             {
                 // Unlike the beast, the partner's walk back is not gated on movement or speed.
-                if (Math.Max(Math.Abs(at.X - self.X), Math.Abs(at.Y - self.Y)) > 3)
+                if (Math.Max(Math.Abs(at.X - self.X), Math.Abs(at.Y - self.Y)) > PetSupportOptions.StayNear)
                 {
                     memory.PartnerTargetId = 0;
                     var held = Held(scene, self, at, memory.PartnerMoves, "partner");
