@@ -178,7 +178,7 @@ public static class PetSupport
                     if (held is not null) return EngineDecision.Wait(held);
                     // A walk order goes out at most once per 1500 ms after PetMoves.LastMoveAtMs.
                     // Between orders the pet is left to finish walking.
-                    if (nowMs - memory.PetMoves.LastMoveAtMs >= 1500)
+                    if (nowMs - memory.PetMoves.LastMoveAtMs >= PetSupportOptions.MoveWaitMs)
                     {
                         memory.PetMoves.LastMoveAtMs = nowMs;
                         return EngineDecision.Act(AgentActRequest.PetWalk(context, self.X, self.Y, false),
@@ -237,7 +237,7 @@ public static class PetSupport
                 memory.LastTargetId = target.Id;
                 var held = Held(scene, self, at, memory.PetMoves, "pet");
                 if (held is not null) return EngineDecision.Wait(held);
-                if (nowMs - memory.PetMoves.LastMoveAtMs >= 1500)
+                if (nowMs - memory.PetMoves.LastMoveAtMs >= PetSupportOptions.MoveWaitMs)
                 {
                     memory.PetMoves.LastMoveAtMs = nowMs;
                     return EngineDecision.Act(AgentActRequest.PetWalk(context, target.X, target.Y, false),
@@ -316,7 +316,7 @@ public static class PetSupport
                     memory.PartnerTargetId = 0;
                     var held = Held(scene, self, at, memory.PartnerMoves, "partner");
                     if (held is not null) return EngineDecision.Wait(held);
-                    if (nowMs - memory.PartnerMoves.LastMoveAtMs >= 1500)
+                    if (nowMs - memory.PartnerMoves.LastMoveAtMs >= PetSupportOptions.MoveWaitMs)
                     {
                         memory.PartnerMoves.LastMoveAtMs = nowMs;
                         return EngineDecision.Act(AgentActRequest.PetWalk(context, self.X, self.Y, true),
