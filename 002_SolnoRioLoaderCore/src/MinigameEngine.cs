@@ -138,8 +138,8 @@ public static class MinigameEngine
             {
                 return EngineDecision.Stop( $"done: {done}" );
             }
-            // -1 means no wait is running. The first closed beat starts the 30 s wait, and line
-            // 358 clears it so each closing gets its own wait.
+            // -1 means no wait is running. The first closed beat starts the 30 s wait, and an open
+            // window clears it so each closing gets its own wait.
             memory.ClosedSinceMs = memory.ClosedSinceMs < 0 ? nowMs : memory.ClosedSinceMs;
             return nowMs - memory.ClosedSinceMs > WindowWaitMs
                 ? EngineDecision.Stop( $"the window of a production building is not open: open the {Title( options.Game )} in the game first" )
