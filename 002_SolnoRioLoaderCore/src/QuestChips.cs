@@ -87,8 +87,7 @@ public static class QuestChips
             // A TimeSpace step with fewer than two Data entries falls through to the default
             // description.
             case QuestStepKind.TimeSpace when plan.Data is { Count: >= 2 }:
-                int step4 = plan.Data[1];
-                return string.Create(CultureInfo.InvariantCulture, $"[{step.Count}Niv] Espace-temps n° {step4}");
+                return string.Create(CultureInfo.InvariantCulture, $"[{step.Count}Niv] Espace-temps n° {plan.Data[1]}");
             case QuestStepKind.Kill:
             case QuestStepKind.Capture:
                 return names.MonsterName(step.Target) is { } monster ? monster : QuestPlanner.Describe(step, names);
