@@ -81,7 +81,7 @@ public static class QuestChips
                 return null;
             // Only Goal 13 names its target through the item lookup on Data[1]; when that yields
             // no name, the next case shows the raw number instead.
-            case QuestStepKind.TimeSpace when plan.Goal == 13 && plan.Data is { Count: >= 2 }
+            case QuestStepKind.TimeSpace when plan.Goal == QuestPlanner.BuildTimeSpace && plan.Data is { Count: >= 2 }
                                               && names.Item(plan.Data[1]) is { } targetMap:
                 return targetMap;
             // A TimeSpace step with fewer than two Data entries falls through to the default
