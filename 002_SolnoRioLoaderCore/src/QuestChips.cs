@@ -24,22 +24,22 @@ public static class QuestChips
 
     private static EffectChip Chip(QuestEntry quest, GameNames? names)
     {
-        string question = names?.Quest(quest.Quest)
+        string title = names?.Quest(quest.Quest)
             ?? string.Create(CultureInfo.InvariantCulture, $"Quest {quest.Quest}");
         string progress = Progress(quest);
-        string summary = Objective(quest, names) ?? question;
+        string summary = Objective(quest, names) ?? title;
         // When there is no counted objective and the quest is unfinished, progress is empty and
         // the target is the summary alone.
         string target = progress.Length == 0 ? summary : $"{summary} {progress}";
-        List<string> rows = [question];
-        QuestPlace? plan = QuestAtlas.Find(quest.Quest);
-        if (plan is not null)
+        List<string> rows = [title];
+        QuestPlace? place = QuestAtlas.Find(quest.Quest);
+        if (place is not null)
             rows.Add(string.Create(
                 CultureInfo.InvariantCulture,
-                $"{plan.Category}: quest {plan.Order + 1} of {plan.Count}"));
-        string? place = names?.QuestDescription(quest.Quest);
-        if (place is not null && place.Length > 0)
-            rows.Add(place); // the journal's own description of the step
+                $"{place.Category}: quest {place.Order + 1} of {place.Count}"));
+        string? description = names?.QuestDescription(quest.Quest);
+        if (description is not null && description.Length > 0)
+            rows.Add(description); // the journal's own description of the step
         for (int id = 0; id < quest.Objectives.Count; id++)
         {
             QuestObjective objective = quest.Objectives[id];
@@ -51,10 +51,10 @@ public static class QuestChips
                 CultureInfo.InvariantCulture,
                 $"Objective {id + 1}: {objective.Current} of {objective.Maximum}"));
         }
-        QuestDefinition? plan2 = names?.QuestDefinition(quest.Quest);
-        if (plan2 is not null)
+        QuestDefinition? definition = names?.QuestDefinition(quest.Quest);
+        if (definition is not null)
         {
-            QuestStep step = QuestPlanner.Next(plan2, quest);
+            QuestStep step = QuestPlanner.Next(definition, quest);
             if (step is not null && step.Kind != QuestStepKind.Unsupported)
                 rows.Add("Next: " + QuestPlanner.Describe(step, names));
         }
