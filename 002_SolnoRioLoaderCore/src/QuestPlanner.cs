@@ -178,7 +178,7 @@ public static class QuestPlanner
                 place ?? (QuestTimeSpaces.MapOf(definition.Id) is { } spot
                     ? new SolnoRio.Loader.Core.GameData.QuestTarget(spot, 0, 0) : null)),
             // Raids.
-            3 or 11 or 25 => Unsupported("raid quests wait for their engine (#7)"),
+            3 or 11 or 25 => Unsupported("raid quests wait for their engine"),
             _ => Unsupported(string.Create(CultureInfo.InvariantCulture, $"goal type {definition.Goal} is not automated")),
         };
     }
