@@ -274,7 +274,7 @@ public sealed class RestRunner
             if (_clock() - _memory.SatAtMs > _options.MaxSitMs)
             {
                 _memory.Sitting = false;
-                _memory.PausedUntilMs = _clock() + 30000;
+                _memory.PausedUntilMs = _clock() + Rest.GiveUpPauseMs;
                 return new BehaviourTick("rest", "wait",
                     "the rest took too long and the character cannot be read", null, null);
             }
