@@ -77,11 +77,9 @@ public sealed class RestRunner
         // Food is never used on maps 2005 and 2009; the rest logic below still runs there.
         if (map is 2005 or 2009)
             return null;
-        var hpField = state.Hp;
-        var mpField = state.Mp;
-        if (hpField is not { Validity: FieldValidity.Valid, Value: { } hp }
+        if (state.Hp is not { Validity: FieldValidity.Valid, Value: { } hp }
             || hp.Current <= 0
-            || mpField is not { Validity: FieldValidity.Valid, Value: { } mp })
+            || state.Mp is not { Validity: FieldValidity.Valid, Value: { } mp })
         {
             return null; // not just after a login, and not dead
         }
