@@ -66,10 +66,10 @@ public static class ResistanceGear
         {
             // The partner passes its own worn list, so the character's worn bag (type 8) is read
             // only when `worn` is null.
-            var current = (worn ?? bags.FirstOrDefault(bag => bag.Type == 8)?.Items)?.FirstOrDefault(item => item.Slot == slot);
+            var current = (worn ?? bags.FirstOrDefault(bag => bag.Type == InventoryBoard.WornBag)?.Items)?.FirstOrDefault(item => item.Slot == slot);
             // The worn piece sets the bar to beat. With nothing worn, any piece that resists the
             // element at all scores above (0, 0).
-            var worst = current is null ? (Match: 0, Total: 0) : Score(names, readings, 8, current, slot, element);
+            var worst = current is null ? (Match: 0, Total: 0) : Score(names, readings, InventoryBoard.WornBag, current, slot, element);
             ItemEntry? best = null;
             foreach (var item in bags.FirstOrDefault(bag => bag.Type == 0)?.Items ?? Array.Empty<ItemEntry>())
             {
