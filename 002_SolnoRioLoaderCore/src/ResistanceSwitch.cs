@@ -127,7 +127,7 @@ public static class ResistanceSwitch
         ArgumentNullException.ThrowIfNull(bags);
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(memory);
-        var worn = bags.FirstOrDefault(bag => bag.Type == 8)?.Items ?? Array.Empty<ItemEntry>();
+        var worn = bags.FirstOrDefault(bag => bag.Type == InventoryBoard.WornBag)?.Items ?? Array.Empty<ItemEntry>();
         foreach (var item in worn)
         {
             // A piece that now shows as worn gets its tries cleared, so it may be asked for again
@@ -290,7 +290,7 @@ public static class ResistanceSwitch
     private static Dictionary<int, int> WornPair(IReadOnlyList<BagContent> bags)
     {
         var pair = new Dictionary<int, int>();
-        foreach (var item in bags.FirstOrDefault(bag => bag.Type == 8)?.Items ?? Array.Empty<ItemEntry>())
+        foreach (var item in bags.FirstOrDefault(bag => bag.Type == InventoryBoard.WornBag)?.Items ?? Array.Empty<ItemEntry>())
         {
             if (item.Slot is ResistanceGear.GlovesType or ResistanceGear.BootsType)
             {
