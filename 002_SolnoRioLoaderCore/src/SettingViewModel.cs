@@ -140,7 +140,7 @@ public sealed partial class SettingViewModel : ObservableObject
         _boolValue = definition.DefaultBool;
         _textValue = definition.DefaultText;
         _choice = definition.DefaultChoice;
-        _numberValue = (decimal)definition.DefaultNumber;
+        _numberValue = definition.DefaultNumber;
         _choices = DrawChoices();
         UiText.Changed += OnLanguageChanged;
     }
@@ -162,8 +162,8 @@ public sealed partial class SettingViewModel : ObservableObject
     public bool IsNumber => Definition.Kind is SettingKind.Number;
 
     /// <summary>A number's bounds, and its unit - the view writes these around the value itself.</summary>
-    public decimal Minimum => (decimal)Definition.Minimum;
-    public decimal Maximum => (decimal)Definition.Maximum;
+    public decimal Minimum => Definition.Minimum;
+    public decimal Maximum => Definition.Maximum;
     public string Unit => UiText.T(Definition.Unit);
     public bool IsChoice => Definition.Kind is SettingKind.Choice;
     public bool IsReadOnlySetting => Definition.Kind is SettingKind.ReadOnly;
