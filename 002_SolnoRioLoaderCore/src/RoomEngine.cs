@@ -103,7 +103,7 @@ public static class RoomEngine
                 .FirstOrDefault();
             if (pulled.Npc is { } left)
             {
-                if (pulled.Bar.Pulls > 0 && pulled.Bar.AgeMs < 7500)
+                if (pulled.Bar.Pulls > 0 && pulled.Bar.AgeMs < RouteEngine.LeverRetryMs)
                     return EngineDecision.Wait("the lever's bar runs: the one who pulled it stands still");
                 // PortalRange also sets how near the character must be to work a lever.
                 if (Distance(self, left.X, left.Y) <= PortalRange)
