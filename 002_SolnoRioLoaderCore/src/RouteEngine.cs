@@ -188,7 +188,7 @@ public static class RouteEngine
         }
 
         // Within one tile the portal is taken from where the member stands.
-        if (Distance(self, entrance.X, entrance.Y) > 1)
+        if (Distance(self, entrance.X, entrance.Y) > RoomEngine.PortalRange)
         {
             return EngineDecision.Act(AgentActRequest.Walk(context, entrance.X, entrance.Y), "walk to the door of the route");
         }
@@ -227,7 +227,7 @@ public static class RouteEngine
         }
 
         // Casting starts within 4 tiles; farther away the member walks up first.
-        return Distance(self, target.X, target.Y) <= 4
+        return Distance(self, target.X, target.Y) <= RoomEngine.CastRange
             ? EngineDecision.Act(AgentActRequest.CastOnMonster(context, cast, target.Id), "cast on the monster")
             : EngineDecision.Act(AgentActRequest.Walk(context, target.X, target.Y), "walk to the monster");
     }
@@ -262,7 +262,7 @@ public static class RouteEngine
             return EngineDecision.Wait(alive.Count > 0 ? LeverBarRuns : LeverNotAnswered);
         }
 
-        return Distance(self, npc.X, npc.Y) <= 1
+        return Distance(self, npc.X, npc.Y) <= RoomEngine.PortalRange
             ? EngineDecision.Act(AgentActRequest.NpcRequest(context, npc.Id), "pull the lever")
             : EngineDecision.Act(AgentActRequest.Walk(context, npc.X, npc.Y), "walk to the lever");
     }
