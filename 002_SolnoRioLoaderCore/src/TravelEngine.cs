@@ -152,7 +152,7 @@ public static class TravelEngine
             ? way[0] : null;
         // The teleporter's stored cell is used only while the npc is off screen and farther than
         // TalkRange; once it is seen, Teleport walks to where it actually stands.
-        if (hop?.Npc is { } link && link.At is Position at && await_npcs() && Math.Max(Math.Abs(s.Self.X - at.X), Math.Abs(s.Self.Y - at.Y)) > TalkRange)
+        if (hop?.Npc is { } link && link.At is Position at && TeleporterOffScreen() && Math.Max(Math.Abs(s.Self.X - at.X), Math.Abs(s.Self.Y - at.Y)) > TalkRange)
         {
             // The teleporter is not on screen yet: walk towards where it stands.
             Position go = s.Grid is { } grid ? GridPath.NextWaypoint(grid, s.Self, at, LongestWalk) ?? at : at;
@@ -191,6 +191,6 @@ public static class TravelEngine
         return EngineDecision.Act(AgentActRequest.Walk(s.Context, step.X, step.Y), "walk to the portal");
 
         // A null npc list counts as the teleporter not being on screen.
-        bool await_npcs() => s.Npcs == null || !s.Npcs.Any(npc => npc.Id == link.Npc);
+        bool TeleporterOffScreen() => s.Npcs == null || !s.Npcs.Any(npc => npc.Id == link.Npc);
     }
 }
