@@ -49,9 +49,9 @@ public static class SpChooser
         var good = LeastResisted(monsterResists) ?? (worst != 0 ? Beats(worst) : 0);
         // An unworn FireMageCard sorts after every other card, whatever its upgrade, so it is only
         // chosen when nothing else is owned.
-        static int announced(SpCard card) => card.VNum == FireMageCard && card.Place != SpPlace.Worn ? 1 : 0;
+        static int unwornFireMage(SpCard card) => card.VNum == FireMageCard && card.Place != SpPlace.Worn ? 1 : 0;
         return (inventory.Worn is null ? inventory.Cards : inventory.Cards.Prepend(inventory.Worn))
-            .OrderBy(announced)
+            .OrderBy(unwornFireMage)
             .ThenByDescending(card => card.Upgrade + (good != 0 && elementOfCard(card.VNum) == good
                                                           ? ElementWorthUpgrades
                                                           : 0))
