@@ -210,8 +210,8 @@ public static class SpWorkflow
     private static ActionPlan? AddFairy(IReadOnlyList<BagContent> bags, int element, GameNames names,
         List<PlanStep> steps)
     {
-        var pets = bags.FirstOrDefault(bag => bag.Type == 8);
-        var worn = pets?.Items.FirstOrDefault(item => item.Slot == FairyEquipType);
+        var wornBag = bags.FirstOrDefault(bag => bag.Type == 8);
+        var worn = wornBag?.Items.FirstOrDefault(item => item.Slot == FairyEquipType);
         // If the worn fairy already has the element, nothing is added.
         if (worn is not null && names.Fairy(worn.VNum)?.Element == element) { return null; }
         // The highest Rate wins, and the first found keeps a tie. Without a match, no fairy step
