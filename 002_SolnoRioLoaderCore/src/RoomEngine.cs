@@ -133,12 +133,12 @@ public static class RoomEngine
         // the door the run came through is put last among the open ones
         var cameBy = cameFrom is char from ? RouteEngine.Door(room, from) : null;
         // a door learned for this room wins while it is open and not pressed out
-        var handle = (explore?.Invoke(room)) is { Disabled: false } learned
+        var learnedDoor = (explore?.Invoke(room)) is { Disabled: false } learned
             && (pressedHere?.Invoke(learned)) is not >= PressesBeforeGivingUp ? learned : null;
         // False sorts before true. Pressed-out doors go last, then the doors taken most often,
         // then the door the run came by. Distance and Index break the remaining ties, so the
         // choice is repeatable.
-        var best = handle ?? room.Portals
+        var best = learnedDoor ?? room.Portals
             .Where(portal => !portal.Disabled)
             .OrderBy(portal => (pressedHere?.Invoke(portal)) is >= PressesBeforeGivingUp)
             .ThenBy(portal => (taken?.Invoke(portal)) ?? 0)
