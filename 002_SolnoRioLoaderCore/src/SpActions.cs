@@ -49,9 +49,9 @@ public static class SpChooser
         var good = LeastResisted(monsterResists) ?? (worst != 0 ? Beats(worst) : 0);
         // An unworn FireMageCard sorts after every other card, whatever its upgrade, so it is only
         // chosen when nothing else is owned.
-        static int announced(SpCard card) => card.VNum == FireMageCard && card.Place != SpPlace.Worn ? 1 : 0;
+        static int unwornFireMage(SpCard card) => card.VNum == FireMageCard && card.Place != SpPlace.Worn ? 1 : 0;
         return (inventory.Worn is null ? inventory.Cards : inventory.Cards.Prepend(inventory.Worn))
-            .OrderBy(announced)
+            .OrderBy(unwornFireMage)
             .ThenByDescending(card => card.Upgrade + (good != 0 && elementOfCard(card.VNum) == good
                                                           ? ElementWorthUpgrades
                                                           : 0))
@@ -210,8 +210,8 @@ public static class SpWorkflow
     private static ActionPlan? AddFairy(IReadOnlyList<BagContent> bags, int element, GameNames names,
         List<PlanStep> steps)
     {
-        var pets = bags.FirstOrDefault(bag => bag.Type == 8);
-        var worn = pets?.Items.FirstOrDefault(item => item.Slot == FairyEquipType);
+        var wornBag = bags.FirstOrDefault(bag => bag.Type == 8);
+        var worn = wornBag?.Items.FirstOrDefault(item => item.Slot == FairyEquipType);
         // If the worn fairy already has the element, nothing is added.
         if (worn is not null && names.Fairy(worn.VNum)?.Element == element) { return null; }
         // The highest Rate wins, and the first found keeps a tie. Without a match, no fairy step
