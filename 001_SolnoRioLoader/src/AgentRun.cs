@@ -19,7 +19,7 @@ public static class AgentRun
     private static readonly Lazy<AgentPlatform> s_platform = new(() => new AgentPlatform(LoaderOptions.GameProcess));
 
     /// <summary>
-    /// THE PLATFORM SPOT. Attaches to the game client of a process id, or else of a character name,
+    /// Attaches to the game client of a process id, or else of a character name,
     /// and gives the platform and the session to run over: the program's agent link
     /// (<see cref="AgentPlatform"/>), which finds a game client by its process id only.
     /// </summary>
