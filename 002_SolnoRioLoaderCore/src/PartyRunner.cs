@@ -188,7 +188,7 @@ public static class PartyRunner
                                                questInputs(account));
             return RunMemberAsync(account.Member.Label, loop, report,
                                   () => clock.Elapsed.TotalSeconds < plan.Seconds,
-                                  () => Task.Delay(650, cancellationToken), cancellationToken);
+                                  () => Task.Delay(DashboardViewModel.TurnMs, cancellationToken), cancellationToken);
         })).ConfigureAwait(false);
     }
 }
