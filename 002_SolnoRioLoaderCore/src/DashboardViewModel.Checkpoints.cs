@@ -239,7 +239,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         if (goAway)
         {
             // Set BEFORE the map is queued, or the very first trip refresh can lose the race.
-            _checkpointResuming[character] = (info, t + 30_000);
+            _checkpointResuming[character] = (info, t + CheckpointResumeMs);
             var map = new MapEntry(trip, _names.Map(trip) ?? string.Create(CultureInfo.InvariantCulture, $"map {trip}"));
             // Checked again when the agent runs, since the client may have moved or changed mode
             // by then.
