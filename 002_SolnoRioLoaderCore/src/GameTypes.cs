@@ -62,7 +62,7 @@ public static class InstantCombatChannel
     /// minute left out. This interval belongs to the odd hour.
     /// </summary>
     public static bool Leading(DateTime local) =>
-        local.Hour % 2 is 1 && local.Minute >= 60 - LeadMinutes && local.Minute < 59;
+        local.Hour % 2 is 1 && local.Minute >= 60 - LeadMinutes && local.Minute < 60 - LastMoveMinutes;
 
     /// <summary>
     /// Outside the lead-up to the even hour and outside the first
