@@ -200,10 +200,10 @@ public static class ResistanceSwitch
                 if ((onSlot is null || onSlot.VNum != vnum) && memory.Tries.GetValueOrDefault(vnum) < MaxPieceTries)
                 {
                     // The usual piece is looked for by its vnum in the main bag.
-                    var onGear = main.FirstOrDefault(item => item.VNum == vnum);
-                    if (onGear is not null)
+                    var inBag = main.FirstOrDefault(item => item.VNum == vnum);
+                    if (inBag is not null)
                     {
-                        return Wear(context, onGear.Slot, vnum, memory, nowMs, "wear the usual pair again");
+                        return Wear(context, inBag.Slot, vnum, memory, nowMs, "wear the usual pair again");
                     }
                 }
             }
